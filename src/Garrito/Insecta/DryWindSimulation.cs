@@ -2,7 +2,7 @@ using System; using System.Collections.Generic; using System.Linq;
 namespace Garrito.Insecta {
 public sealed partial class DryWindSimulation {
 public const string Protocol="TDW-R003-playable-v1"; public WindState S;
-public DryWindSimulation(WindState state=null){S=state??NewState();}
+public DryWindSimulation(WindState state=null){S=state??NewState();water=TotalWater;}
 static WindState NewState(){var s=new WindState();string[] n={"Mara","Silex","Vey","Kite","Ilyr","Asha","Nemi","Orin","Brass","Sern","Ferro","Veil","Tess","Miro","Rell","Player"},b={"Bee","Beetle","Mosquito","Dragonfly","Wasp","Bumblebee","Ant","Bee","Fly","Mosquito","Beetle","Spider","Wasp","Fly","Hornet","Fly"},p={"U","Q","M","H","Q","R","U","F","M","F","D","D","M","R","R","R"};for(int i=0;i<n.Length;i++)s.agents.Add(new WindAgent{id=i==15?"PLAYER":"CHAR-"+(i+1).ToString("000"),name=n[i],body=b[i],place=p[i],previous=p[i],lastAction="T0",capacity=i==14?3:i==10?2:1,intention="Наблюдает за местом"});
  Seed(s,"Miro","Light",90); Seed(s,"Miro","Patrol",45); Seed(s,"Ilyr","Marking",90); Seed(s,"Veil","Vibration",90); Seed(s,"Mara","Repair",95); Seed(s,"Ferro","Repair",95); return s;}
 static void Seed(WindState s,string name,string claim,int confidence){s.agents.Find(a=>a.name==name).beliefs.Add(new WindBelief{claim=claim,confidence=confidence,source="T0"});}
@@ -44,7 +44,7 @@ bool LoadWater(WindAgent a){if(a.place!="M"||a.cargo>0||S.M<=0||!Agent("Tess").a
 void Deliver(WindAgent a){if(a.cargo<=0||!StartAction(a,"Передаёт воду убежищу"))return;var amount=a.cargo;S.R+=amount;a.cargo=0;S.lastWaterEvent=Record(a.name,"DELIVER","R",a.name+" доставил "+amount+" воды","Собственный груз и потребность убежища",  "Сохранить груз",S.lastWaterEvent).id;}
 void Dispatch(WindAgent a){
  if(a.place!="U"&&a.place!="M"){Go(a,"U");return;}
- if(a.place=="M"&&S.redirected&&S.U>0){var e=Record(a.name,"OBSERVE","M","Nemi видит воду в подводящем канале Root","Соседний открытый канал снова мокрый","Продолжать брать воду рынка",S.lastWaterEvent);a.lastAction=e.id;Go(a,"U");return;}
+ if(a.place=="M"&&S.redirected&&S.U>0){var seen=Record(a.name,"OBSERVE","M","Nemi видит воду в подводящем канале Root","Соседний открытый канал снова мокрый","Продолжать брать воду рынка",S.lastWaterEvent);a.lastAction=seen.id;Go(a,"U");return;}
  if(a.place=="M"&&!a.marketPermission){if(Agent("Tess").available){a.marketPermission=true;Record("Tess","AGREEMENT","M","Tess разрешила Nemi учтённые поставки","Общий запас U исчерпан; личная встреча","Сберечь резерв",S.lastWaterEvent);}return;}
  if(Stock(a.place)==0){if(a.place=="U"){Go(a,"M");return;}a.intention="Ищет новый источник";return;}if(!StartAction(a,"Организует доставку воды"))return;var destination=S.turn%2==0?"R":"F";var amount=Math.Min(4,Stock(a.place));StockDelta(a.place,-amount);StockDelta(destination,amount);var e=Record(a.name,"DISPATCH",a.place,"Nemi: "+amount+" воды "+a.place+" → "+destination,"Одна работа группы носильщиков по укрытым U–M–R–F; чередующийся план, не всеведение","Оставить запас / отправить другому месту",S.lastWaterEvent);if(a.place=="M")S.debts.Add(new WindDebt{debtor="Nemi",creditor="Tess",amount=amount,reason="Вернуть после восстановления подачи",source=e.id});S.lastWaterEvent=e.id;}
 void Engineer(WindAgent a){if(!a.measured){if(a.place=="U"||a.place=="D")Measure(a);else Go(a,"D");return;}if(Knows(a,"Actuator")&&Knows(a,"Correlation")&&S.powered&&!S.redirected){Disconnect(a.name);return;}if(Knows(a,"Off")){if(a.place!="Q")Go(a,"Q");else a.intention="Объясняет цену отключения";return;}Go(a,"X");}

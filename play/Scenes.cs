@@ -1,0 +1,20 @@
+using System;
+using System.Collections.Generic;
+using UnityEngine.StandIn;
+
+namespace Play
+{
+    // The scene table: each scene of the build and the root component that builds it.
+    public static class Scenes
+    {
+        public static readonly List<(string name, Type root)> Table = new List<(string, Type)>
+        {
+        };
+
+        public static void Boot(string scene)
+        {
+            Host.Boot(Table);
+            Host.Start(scene);
+        }
+    }
+}

@@ -1,0 +1,100 @@
+// Stand-in for Unity's player host: what the start (play/) and the tests call to boot the engine
+// stand-in, load a scene from the scene table, run frames and turn commands into input.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine.EventSystems;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+
+namespace UnityEngine.StandIn
+{
+    public static class Host
+    {
+        // Clears every object and static of the stand-in, registers the scene table and runs the
+        // [RuntimeInitializeOnLoadMethod] steps that come before the first scene, in Unity's order.
+        public static void Boot(IEnumerable<(string name, Type root)> scenes)
+        {
+            Engine.Reset(); Time.Reset(); Input.Reset(); SceneManager.Reset(); Resources.Reset(); PlayerPrefs.Reset();
+            GUI.pendingClick = null; EventSystem.current = null;
+            foreach (var s in scenes) SceneManager.Register(s.name, s.root);
+            Engine.RunInitializers(RuntimeInitializeLoadType.SubsystemRegistration, RuntimeInitializeLoadType.AfterAssembliesLoaded, RuntimeInitializeLoadType.BeforeSplashScreen, RuntimeInitializeLoadType.BeforeSceneLoad);
+        }
+
+        public static void Start(string scene)
+        {
+            if (SceneManager.IndexOf(scene) < 0) SceneManager.LoadScene(scene);
+            else SceneManager.Load(scene);
+            Engine.RunInitializers(RuntimeInitializeLoadType.AfterSceneLoad);
+        }
+
+        public static void Frames(int n) { for (int i = 0; i < n; i++) Engine.Frame(); }
+        public static void Seconds(float s) => Frames(Mathf.Max(1, Mathf.RoundToInt(s / Time.Step)));
+
+        public static void Key(KeyCode key, int frames = 1) { Input.PressKey(key, frames); Frames(frames); }
+
+        public static void Pointer(float x, float y) { Input.MoveMouse(new Vector2(x, y)); Frames(1); }
+
+        // A click (press, then release a frame later), or only "down" or "up" for a drag.
+        public static void Mouse(int button, string only = null)
+        {
+            if (only != "up") { Input.SetMouseButton(button, true); Frames(1); }
+            if (only != "down") { Input.SetMouseButton(button, false); Frames(1); }
+        }
+
+        public static void Scroll(float y) { Input.Scroll(new Vector2(0, y)); Frames(1); }
+
+        static string Label(Component c) => string.Join(" ", c.GetComponentsInChildren<Text>().Select(t => t.text).Where(t => !string.IsNullOrEmpty(t)));
+
+        // Presses the active, interactable button whose label holds the text (an exact label first),
+        // else the IMGUI button of that label on the next OnGUI pass. False when neither exists.
+        public static bool Click(string text)
+        {
+            var buttons = Engine.Find<Button>(false).Where(b => b.isActiveAndEnabled && b.IsInteractable()).ToList();
+            var button = buttons.FirstOrDefault(b => b.GetComponentsInChildren<Text>().Any(t => t.text == text)) ?? buttons.FirstOrDefault(b => Label(b).Contains(text));
+            if (button)
+            {
+                if (EventSystem.current) EventSystem.current.SetSelectedGameObject(button.gameObject);
+                button.OnPointerClick(new PointerEventData { position = Input.mousePosition });
+                Frames(1);
+                return true;
+            }
+            bool drawn = GUI.LastFrame.Any(l => l.StartsWith("[") && l.Contains(text));
+            GUI.pendingClick = text; Frames(1);
+            bool clicked = GUI.pendingClick == null; GUI.pendingClick = null;
+            return drawn && clicked;
+        }
+
+        // Types into the selected input field, else the first active one, then submits it.
+        public static bool Type(string text)
+        {
+            var selected = EventSystem.current ? EventSystem.current.currentSelectedGameObject : null;
+            var field = selected && selected.activeInHierarchy ? selected.GetComponent<InputField>() : null;
+            if (!field) field = Engine.Find<InputField>(false).FirstOrDefault(f => f.isActiveAndEnabled && f.IsInteractable());
+            if (!field) return false;
+            field.text = text;
+            field.onEndEdit.Invoke(field.text);
+            field.onSubmit.Invoke(field.text);
+            Frames(1);
+            return true;
+        }
+
+        static bool Visible(Graphic g)
+        {
+            if (!g.isActiveAndEnabled) return false;
+            for (var t = g.transform; t != null; t = t.parent) { var group = t.gameObject.GetComponent<CanvasGroup>(); if (group && group.enabled && group.alpha <= 0f) return false; }
+            return true;
+        }
+
+        // The active scene, then every visible text, one a line.
+        public static List<string> ScreenLines()
+        {
+            var lines = new List<string> { "scene: " + SceneManager.GetActiveScene().name };
+            foreach (var t in Engine.Find<Text>(false)) if (Visible(t) && !string.IsNullOrWhiteSpace(t.text)) lines.Add(t.text.Replace("\n", " / "));
+            lines.AddRange(GUI.LastFrame);
+            return lines;
+        }
+
+        public static string ActiveScene => SceneManager.GetActiveScene().name;
+    }
+}

@@ -1,0 +1,280 @@
+// Stand-in for Unity (cameras with real projection, lights, renderers, meshes, materials, textures,
+// colliders and Physics.Raycast against sphere and box colliders), written from this project's calls.
+// Rendering itself is plain data: nothing is drawn.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+
+namespace UnityEngine.Rendering
+{
+    public enum AmbientMode { Skybox = 0, Trilight = 1, Flat = 3, Custom = 4 }
+    public enum IndexFormat { UInt16, UInt32 }
+}
+
+namespace UnityEngine
+{
+    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
+    public enum LightType { Spot, Directional, Point }
+    public enum LightShadows { None, Hard, Soft }
+    public enum FogMode { Linear = 1, Exponential, ExponentialSquared }
+
+    public static class RenderSettings
+    {
+        public static bool fog { get; set; }
+        public static FogMode fogMode { get; set; } = FogMode.ExponentialSquared;
+        public static float fogDensity { get; set; }
+        public static Color fogColor { get; set; }
+        public static Color ambientLight { get; set; }
+        public static Rendering.AmbientMode ambientMode { get; set; }
+        public static Color ambientSkyColor { get; set; }
+        public static Color ambientEquatorColor { get; set; }
+        public static Color ambientGroundColor { get; set; }
+    }
+    public static class QualitySettings { public static int vSyncCount { get; set; } = 1; }
+
+    public sealed class Camera : Behaviour
+    {
+        public float fieldOfView { get; set; } = 60f;
+        public float nearClipPlane { get; set; } = .3f;
+        public float farClipPlane { get; set; } = 1000f;
+        public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
+        public Color backgroundColor { get; set; }
+        public float depth { get; set; }
+        public float aspect => pixelWidth / (float)pixelHeight;
+        public int pixelWidth => Screen.width;
+        public int pixelHeight => Screen.height;
+        public static Camera main => Engine.Find<Camera>(false).FirstOrDefault(c => c.enabled && c.CompareTag("MainCamera"));
+        float TanHalf => Mathf.Tan(fieldOfView * .5f * Mathf.Deg2Rad);
+        public Vector3 WorldToScreenPoint(Vector3 p)
+        {
+            var local = Quaternion.Inverse(transform.rotation) * (p - transform.position);
+            float h = local.z * TanHalf, w = h * aspect;
+            return new Vector3((local.x / w + 1f) * .5f * pixelWidth, (local.y / h + 1f) * .5f * pixelHeight, local.z);
+        }
+        public Ray ScreenPointToRay(Vector3 screen)
+        {
+            float nx = screen.x / pixelWidth * 2f - 1f, ny = screen.y / pixelHeight * 2f - 1f;
+            var dir = transform.rotation * new Vector3(nx * TanHalf * aspect, ny * TanHalf, 1f);
+            return new Ray(transform.position + dir * nearClipPlane, dir);
+        }
+        public Vector3 ScreenToWorldPoint(Vector3 screen) { var r = ScreenPointToRay(screen); var d = r.direction; float along = screen.z / Vector3.Dot(d, transform.forward); return transform.position + d * along; }
+    }
+
+    public sealed class Light : Behaviour
+    {
+        public LightType type { get; set; } = LightType.Point;
+        public float intensity { get; set; } = 1f;
+        public Color color { get; set; } = Color.white;
+        public LightShadows shadows { get; set; }
+        public float range { get; set; } = 10f;
+    }
+    public sealed class AudioListener : Behaviour { }
+
+    public class Shader : Object
+    {
+        public static Shader Find(string name) => new Shader { name = name };
+    }
+
+    public class Material : Object
+    {
+        readonly Dictionary<string, object> props = new Dictionary<string, object>();
+        readonly HashSet<string> keywords = new HashSet<string>();
+        public Shader shader { get; set; }
+        public Material(Shader shader) { this.shader = shader; }
+        public Material(Material source)
+        {
+            if (source == null) throw new ArgumentNullException(nameof(source));
+            shader = source.shader; name = source.name;
+            foreach (var p in source.props) props[p.Key] = p.Value;
+            keywords.UnionWith(source.keywords);
+        }
+        internal Material() { shader = new Shader { name = "Universal Render Pipeline/Lit" }; }
+        public Color color { get => GetColor("_BaseColor"); set { SetColor("_BaseColor", value); SetColor("_Color", value); } }
+        public Texture mainTexture { get => GetTexture("_BaseMap"); set => SetTexture("_BaseMap", value); }
+        public int renderQueue { get; set; } = 2000;
+        public void SetColor(string n, Color c) => props[n] = c;
+        public Color GetColor(string n) => props.TryGetValue(n, out var v) && v is Color c ? c : Color.white;
+        public void SetFloat(string n, float f) => props[n] = f;
+        public float GetFloat(string n) => props.TryGetValue(n, out var v) && v is float f ? f : 0f;
+        public void SetTexture(string n, Texture t) => props[n] = t;
+        public Texture GetTexture(string n) => props.TryGetValue(n, out var v) ? v as Texture : null;
+        public bool HasProperty(string n) => true;
+        public void EnableKeyword(string k) => keywords.Add(k);
+        public void DisableKeyword(string k) => keywords.Remove(k);
+        public bool IsKeywordEnabled(string k) => keywords.Contains(k);
+    }
+
+    public enum TextureFormat { RGBA32 = 4, RGB24 = 3, ARGB32 = 5 }
+    public enum TextureWrapMode { Repeat, Clamp }
+    public enum FilterMode { Point, Bilinear, Trilinear }
+    public class Texture : Object
+    {
+        public virtual int width { get; protected set; }
+        public virtual int height { get; protected set; }
+        public TextureWrapMode wrapMode { get; set; }
+        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
+    }
+    public sealed class Texture2D : Texture
+    {
+        Color[] pixels;
+        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
+        public Texture2D(int width, int height, TextureFormat format, bool mipChain) { this.width = width; this.height = height; pixels = new Color[width * height]; }
+        internal static Texture2D FromFile(string file) => new Texture2D(1, 1) { name = Path.GetFileNameWithoutExtension(file) };
+        public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = c; }
+        public Color GetPixel(int x, int y) => pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
+        public void SetPixels(Color[] c) { pixels = (Color[])c.Clone(); }
+        public Color[] GetPixels() => (Color[])pixels.Clone();
+        public void Apply() { }
+        public void Apply(bool mips, bool noLonger = false) { }
+    }
+    public sealed class Font : Object { public Material material { get; } = new Material(); }
+
+    public class Mesh : Object
+    {
+        public string meshName => name;
+        public Vector3[] vertices { get; set; } = new Vector3[0];
+        public int[] triangles { get; set; } = new int[0];
+        public Vector2[] uv { get; set; } = new Vector2[0];
+        public Vector3[] normals { get; set; } = new Vector3[0];
+        public Color[] colors { get; set; } = new Color[0];
+        public Rendering.IndexFormat indexFormat { get; set; }
+        public Bounds bounds { get; set; }
+        public void RecalculateNormals() { normals = new Vector3[vertices.Length]; }
+        public void RecalculateBounds()
+        {
+            if (vertices.Length == 0) { bounds = default; return; }
+            var b = new Bounds(vertices[0], Vector3.zero); foreach (var v in vertices) b.Encapsulate(v); bounds = b;
+        }
+        internal static Mesh Primitive(PrimitiveType t)
+        {
+            var size = t == PrimitiveType.Plane ? new Vector3(10, 0, 10) : t == PrimitiveType.Quad ? new Vector3(1, 1, 0) : t == PrimitiveType.Capsule || t == PrimitiveType.Cylinder ? new Vector3(1, 2, 1) : Vector3.one;
+            return new Mesh { name = t.ToString(), bounds = new Bounds(Vector3.zero, size) };
+        }
+    }
+    public sealed class MeshFilter : Component
+    {
+        public Mesh sharedMesh { get; set; }
+        public Mesh mesh { get => sharedMesh ??= new Mesh(); set => sharedMesh = value; }
+    }
+    public class Renderer : Component
+    {
+        bool on = true;
+        public bool enabled { get => on; set => on = value; }
+        public Material sharedMaterial { get => sharedMaterials.Length > 0 ? sharedMaterials[0] : null; set => sharedMaterials = new[] { value }; }
+        public Material material { get => sharedMaterial ??= new Material(); set => sharedMaterial = value; }
+        public Material[] sharedMaterials { get; set; } = new Material[0];
+        public Material[] materials { get => sharedMaterials; set => sharedMaterials = value; }
+        public bool isVisible => on && gameObject.activeInHierarchy;
+        protected virtual Bounds LocalBounds => GetComponent<MeshFilter>()?.sharedMesh?.bounds ?? default;
+        // The world box around the local bounds, as Unity gives it.
+        public Bounds bounds
+        {
+            get
+            {
+                var lb = LocalBounds; var m = transform.localToWorldMatrix;
+                var b = new Bounds(m.MultiplyPoint3x4(lb.center), Vector3.zero);
+                for (int i = 0; i < 8; i++)
+                    b.Encapsulate(m.MultiplyPoint3x4(lb.center + Vector3.Scale(lb.extents, new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1))));
+                return b;
+            }
+        }
+    }
+    public sealed class MeshRenderer : Renderer { }
+    public sealed class LineRenderer : Renderer
+    {
+        Vector3[] points = new Vector3[0];
+        public bool useWorldSpace { get; set; } = true;
+        public bool loop { get; set; }
+        public float widthMultiplier { get; set; } = 1f;
+        public float startWidth { get; set; } = 1f;
+        public float endWidth { get; set; } = 1f;
+        public Color startColor { get; set; } = Color.white;
+        public Color endColor { get; set; } = Color.white;
+        public int numCornerVertices { get; set; }
+        public int numCapVertices { get; set; }
+        public int positionCount { get => points.Length; set => Array.Resize(ref points, value); }
+        public void SetPosition(int i, Vector3 p) => points[i] = p;
+        public Vector3 GetPosition(int i) => points[i];
+        public void SetPositions(Vector3[] p) { points = (Vector3[])p.Clone(); }
+        protected override Bounds LocalBounds
+        {
+            get { if (points.Length == 0) return default; var b = new Bounds(points[0], Vector3.zero); foreach (var p in points) b.Encapsulate(p); if (useWorldSpace) b.center = transform.InverseTransformPoint(b.center); return b; }
+        }
+    }
+
+    public class Collider : Component
+    {
+        public bool enabled { get; set; } = true;
+        public bool isTrigger { get; set; }
+        internal virtual bool Hit(Ray ray, out float distance, out Vector3 normal) { distance = 0; normal = default; return false; }
+    }
+    public sealed class SphereCollider : Collider
+    {
+        public float radius { get; set; } = .5f;
+        public Vector3 center { get; set; }
+        internal override bool Hit(Ray ray, out float distance, out Vector3 normal)
+        {
+            var s = transform.lossyScale; float r = radius * Mathf.Max(Mathf.Abs(s.x), Mathf.Max(Mathf.Abs(s.y), Mathf.Abs(s.z)));
+            var c = transform.TransformPoint(center); var oc = ray.origin - c;
+            float b = Vector3.Dot(oc, ray.direction), q = oc.sqrMagnitude - r * r, disc = b * b - q;
+            distance = 0; normal = default;
+            if (disc < 0) return false;
+            float sq = Mathf.Sqrt(disc), t = -b - sq; if (t < 0) t = -b + sq; if (t < 0) return false;
+            distance = t; normal = (ray.GetPoint(t) - c).normalized; return true;
+        }
+    }
+    public sealed class BoxCollider : Collider
+    {
+        public Vector3 size { get; set; } = Vector3.one;
+        public Vector3 center { get; set; }
+        internal override bool Hit(Ray ray, out float distance, out Vector3 normal)
+        {
+            var inv = transform.worldToLocalMatrix;
+            var o = inv.MultiplyPoint3x4(ray.origin) - center; var d = inv.MultiplyVector(ray.direction);
+            float tmin = float.NegativeInfinity, tmax = float.PositiveInfinity; int axis = 0;
+            distance = 0; normal = default;
+            for (int i = 0; i < 3; i++)
+            {
+                float h = size[i] * .5f;
+                if (Mathf.Abs(d[i]) < 1e-9f) { if (o[i] < -h || o[i] > h) return false; continue; }
+                float a = (-h - o[i]) / d[i], b = (h - o[i]) / d[i]; if (a > b) { var k = a; a = b; b = k; }
+                if (a > tmin) { tmin = a; axis = i; }
+                tmax = Mathf.Min(tmax, b);
+            }
+            if (tmax < Mathf.Max(tmin, 0)) return false;
+            var localHit = o + d * Mathf.Max(tmin, 0);
+            distance = Vector3.Distance(ray.origin, transform.TransformPoint(localHit + center));
+            var n = Vector3.zero; n[axis] = -Mathf.Sign(d[axis]); normal = transform.TransformDirection(n).normalized;
+            return true;
+        }
+    }
+    public sealed class CapsuleCollider : Collider { public float radius { get; set; } = .5f; public float height { get; set; } = 2f; public Vector3 center { get; set; } }
+    public sealed class MeshCollider : Collider { public Mesh sharedMesh { get; set; } }
+
+    public struct RaycastHit
+    {
+        public Collider collider { get; internal set; }
+        public Vector3 point { get; internal set; }
+        public Vector3 normal { get; internal set; }
+        public float distance { get; internal set; }
+        public Transform transform => collider ? collider.transform : null;
+    }
+
+    public static class Physics
+    {
+        public const int DefaultRaycastLayers = -5;
+        public static bool Raycast(Ray ray, out RaycastHit hit, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers)
+        {
+            hit = default; float best = maxDistance; bool any = false;
+            foreach (var c in Engine.Find<Collider>(false))
+            {
+                if (!c.enabled || (layerMask & (1 << c.gameObject.layer)) == 0) continue;
+                if (c.Hit(ray, out float d, out var n) && d <= best) { best = d; any = true; hit = new RaycastHit { collider = c, point = ray.GetPoint(d), normal = n, distance = d }; }
+            }
+            return any;
+        }
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers) => Raycast(new Ray(origin, direction), out hit, maxDistance, layerMask);
+        public static void SyncTransforms() { }
+    }
+}

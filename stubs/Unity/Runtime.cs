@@ -1,0 +1,365 @@
+// Stand-in for Unity (Time at a fixed 1/60 s step, Input fed by the start, Screen, Application, Debug to
+// standard output, Resources from src/Resources, PlayerPrefs in a file, JsonUtility handed on to
+// Newtonsoft.Json, SceneManager with the start's scene table), written from this project's calls.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Serialization;
+
+namespace UnityEngine
+{
+    public static class Time
+    {
+        public const float Step = 1f / 60f;
+        internal static float fixedAccumulator;
+        internal static bool InFixed;
+        public static float timeScale { get; set; } = 1f;
+        public static float time { get; private set; }
+        public static float unscaledTime { get; private set; }
+        public static float realtimeSinceStartup => unscaledTime;
+        public static double timeAsDouble => time;
+        public static float deltaTime => InFixed ? fixedDeltaTime * timeScale : Step * timeScale;
+        public static float unscaledDeltaTime => Step;
+        public static float smoothDeltaTime => deltaTime;
+        public static float fixedDeltaTime { get; set; } = .02f;
+        public static float fixedTime { get; private set; }
+        public static int frameCount { get; private set; }
+        internal static void Advance()
+        {
+            frameCount++; unscaledTime += Step; time += Step * timeScale;
+            fixedAccumulator += Step * timeScale;
+        }
+        internal static void Reset() { time = unscaledTime = 0; frameCount = 0; fixedAccumulator = 0; timeScale = 1; }
+    }
+
+    public enum KeyCode
+    {
+        None = 0, Backspace = 8, Tab = 9, Return = 13, Escape = 27, Space = 32,
+        Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
+        A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
+        Delete = 127, Keypad0 = 256, KeypadEnter = 271, UpArrow = 273, DownArrow, RightArrow, LeftArrow,
+        Insert, Home, End, PageUp, PageDown,
+        F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
+        RightShift = 303, LeftShift, RightControl, LeftControl, RightAlt, LeftAlt,
+        Mouse0 = 323, Mouse1, Mouse2
+    }
+    public enum TouchPhase { Began, Moved, Stationary, Ended, Canceled }
+    public struct Touch
+    {
+        public int fingerId { get; set; }
+        public Vector2 position { get; set; }
+        public Vector2 deltaPosition { get; set; }
+        public TouchPhase phase { get; set; }
+        public int tapCount { get; set; }
+    }
+
+    // The start feeds the keys, pointer and touches; the project's code reads them as from Unity's Input.
+    public static class Input
+    {
+        static readonly Dictionary<KeyCode, int> held = new Dictionary<KeyCode, int>();
+        static readonly HashSet<KeyCode> down = new HashSet<KeyCode>(), up = new HashSet<KeyCode>();
+        static readonly bool[] buttons = new bool[3], buttonsDown = new bool[3], buttonsUp = new bool[3];
+        static Vector3 mouse, lastMouse;
+        static readonly List<Touch> touchList = new List<Touch>();
+        public static bool simulateMouseWithTouches { get; set; } = true;
+        public static bool multiTouchEnabled { get; set; } = true;
+        public static Vector3 mousePosition => mouse;
+        public static Vector2 mouseScrollDelta { get; private set; }
+        public static string inputString { get; private set; } = "";
+        public static bool anyKey => held.Count > 0 || buttons.Any(b => b);
+        public static bool anyKeyDown => down.Count > 0 || buttonsDown.Any(b => b);
+        public static bool GetKey(KeyCode k) => held.ContainsKey(k) || (k >= KeyCode.Mouse0 && k <= KeyCode.Mouse2 && buttons[k - KeyCode.Mouse0]);
+        public static bool GetKeyDown(KeyCode k) => down.Contains(k) || (k >= KeyCode.Mouse0 && k <= KeyCode.Mouse2 && buttonsDown[k - KeyCode.Mouse0]);
+        public static bool GetKeyUp(KeyCode k) => up.Contains(k) || (k >= KeyCode.Mouse0 && k <= KeyCode.Mouse2 && buttonsUp[k - KeyCode.Mouse0]);
+        public static bool GetMouseButton(int b) => buttons[b];
+        public static bool GetMouseButtonDown(int b) => buttonsDown[b];
+        public static bool GetMouseButtonUp(int b) => buttonsUp[b];
+        public static int touchCount => touchList.Count;
+        public static Touch[] touches => touchList.ToArray();
+        public static Touch GetTouch(int i) => touchList[i];
+        public static float GetAxisRaw(string axis)
+        {
+            switch (axis)
+            {
+                case "Mouse X": return (mouse.x - lastMouse.x) * .1f;
+                case "Mouse Y": return (mouse.y - lastMouse.y) * .1f;
+                case "Mouse ScrollWheel": return mouseScrollDelta.y * .1f;
+                case "Horizontal": return (GetKey(KeyCode.D) || GetKey(KeyCode.RightArrow) ? 1 : 0) - (GetKey(KeyCode.A) || GetKey(KeyCode.LeftArrow) ? 1 : 0);
+                case "Vertical": return (GetKey(KeyCode.W) || GetKey(KeyCode.UpArrow) ? 1 : 0) - (GetKey(KeyCode.S) || GetKey(KeyCode.DownArrow) ? 1 : 0);
+                default: throw new ArgumentException("Input Axis " + axis + " is not setup.");
+            }
+        }
+        public static float GetAxis(string axis) => GetAxisRaw(axis);
+
+        // --- fed by the start ---
+        public static void PressKey(KeyCode k, int frames)
+        {
+            if (!held.ContainsKey(k)) down.Add(k);
+            held[k] = Math.Max(1, frames);
+            if (k >= KeyCode.A && k <= KeyCode.Z) inputString += (char)k;
+        }
+        public static void MoveMouse(Vector2 p) { mouse = new Vector3(p.x, p.y, 0); }
+        public static void SetMouseButton(int b, bool pressed)
+        {
+            if (buttons[b] == pressed) return;
+            buttons[b] = pressed;
+            if (pressed) buttonsDown[b] = true; else buttonsUp[b] = true;
+        }
+        public static void Scroll(Vector2 delta) { mouseScrollDelta = delta; }
+        public static void SetTouches(IEnumerable<Touch> list) { touchList.Clear(); touchList.AddRange(list); }
+        internal static void EndFrame()
+        {
+            down.Clear(); up.Clear();
+            foreach (var k in held.Keys.ToList()) if (--held[k] <= 0) { held.Remove(k); up.Add(k); }
+            for (int i = 0; i < 3; i++) { buttonsDown[i] = false; buttonsUp[i] = false; }
+            lastMouse = mouse; mouseScrollDelta = Vector2.zero; inputString = "";
+        }
+        internal static void Reset() { held.Clear(); down.Clear(); up.Clear(); touchList.Clear(); for (int i = 0; i < 3; i++) buttons[i] = buttonsDown[i] = buttonsUp[i] = false; mouse = lastMouse = Vector3.zero; }
+    }
+
+    public enum FullScreenMode { ExclusiveFullScreen, FullScreenWindow, MaximizedWindow, Windowed }
+    public enum ScreenOrientation { Portrait = 1, PortraitUpsideDown, LandscapeLeft, LandscapeRight, AutoRotation }
+    public static class Screen
+    {
+        public static int width { get; internal set; } = 1440;
+        public static int height { get; internal set; } = 900;
+        public static float dpi => 96f;
+        public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.Windowed;
+        public static bool fullScreen { get => fullScreenMode != FullScreenMode.Windowed; set => fullScreenMode = value ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed; }
+        public static Rect safeArea => new Rect(0, 0, width, height);
+        public static ScreenOrientation orientation { get; set; } = ScreenOrientation.LandscapeLeft;
+        public static void SetResolution(int w, int h, bool full) { width = w; height = h; fullScreen = full; }
+    }
+
+    public enum RuntimePlatform { LinuxPlayer = 13, WindowsPlayer = 2, Android = 11, IPhonePlayer = 8, WebGLPlayer = 17 }
+    public static class Application
+    {
+        public static int targetFrameRate { get; set; } = -1;
+        public static bool isMobilePlatform => false;
+        public static bool isEditor => false;
+        public static bool isPlaying => true;
+        public static bool isFocused => true;
+        public static bool runInBackground { get; set; }
+        public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
+        public static string version => "1.0";
+        public static string productName => "Garrito";
+        public static string dataPath => AppContext.BaseDirectory;
+        public static string streamingAssetsPath => Path.Combine(AppContext.BaseDirectory, "StreamingAssets");
+        public static string persistentDataPath
+        {
+            get
+            {
+                var dir = Environment.GetEnvironmentVariable("PROGRAM_DATA");
+                if (string.IsNullOrEmpty(dir)) dir = Path.Combine(Path.GetTempPath(), "garrito-program");
+                Directory.CreateDirectory(dir);
+                return dir;
+            }
+        }
+        public static void OpenURL(string url) => Debug.Log("Application.OpenURL " + url);
+        public static void Quit() => Debug.Log("Application.Quit");
+    }
+
+    public enum LogType { Error, Assert, Warning, Log, Exception }
+    public static class Debug
+    {
+        public static event Action<string, string, LogType> Logged;
+        static void Write(object m, LogType type)
+        {
+            var text = m?.ToString() ?? "Null";
+            Console.Out.WriteLine(text);
+            Logged?.Invoke(text, "", type);
+        }
+        public static void Log(object message) => Write(message, LogType.Log);
+        public static void Log(object message, Object context) => Write(message, LogType.Log);
+        public static void LogFormat(string format, params object[] args) => Write(string.Format(format, args), LogType.Log);
+        public static void LogWarning(object message) => Write(message, LogType.Warning);
+        public static void LogWarning(object message, Object context) => Write(message, LogType.Warning);
+        public static void LogError(object message) => Write(message, LogType.Error);
+        public static void LogError(object message, Object context) => Write(message, LogType.Error);
+        public static void LogException(Exception e) => Write(e.GetType().FullName + ": " + e.Message + "\n" + e.StackTrace, LogType.Exception);
+        public static void DrawLine(Vector3 a, Vector3 b, Color c, float d = 0) { }
+    }
+
+    public class TextAsset : Object
+    {
+        readonly byte[] data;
+        public TextAsset(string text) { data = System.Text.Encoding.UTF8.GetBytes(text); }
+        internal TextAsset(byte[] bytes) { data = bytes; }
+        public string text => System.Text.Encoding.UTF8.GetString(data);
+        public byte[] bytes => data;
+    }
+
+    public sealed class ResourceRequest : AsyncOperation { public Object asset { get; internal set; } }
+
+    // Reads src/Resources, copied beside the build output: JSON and text become TextAssets, an empty
+    // placeholder file loads as a blank object of the asked type.
+    public static class Resources
+    {
+        public static string Root => Path.Combine(AppContext.BaseDirectory, "Resources");
+        static readonly Dictionary<(string, Type), Object> cache = new Dictionary<(string, Type), Object>();
+        static string FileFor(string path)
+        {
+            var dir = Path.GetDirectoryName(Path.Combine(Root, path));
+            if (!Directory.Exists(dir)) return null;
+            var name = Path.GetFileName(path);
+            return Directory.GetFiles(dir).FirstOrDefault(f => Path.GetFileNameWithoutExtension(f) == name);
+        }
+        public static T Load<T>(string path) where T : Object => (T)Load(path, typeof(T));
+        public static Object Load(string path) => Load(path, typeof(Object));
+        public static Object Load(string path, Type type)
+        {
+            if (cache.TryGetValue((path, type), out var hit) && hit) return hit;
+            var file = FileFor(path); if (file == null) return null;
+            Object asset;
+            if (type == typeof(TextAsset) || (type == typeof(Object) && new FileInfo(file).Length > 0)) asset = new TextAsset(File.ReadAllBytes(file));
+            else if (type == typeof(GameObject)) { var prefab = new GameObject(Path.GetFileName(path)); Engine.Objects.Remove(prefab); asset = prefab; }
+            else if (type == typeof(Texture2D) || type == typeof(Texture)) asset = Texture2D.FromFile(file);
+            else if (type == typeof(Object)) asset = new Object();
+            else asset = (Object)Activator.CreateInstance(type, true);
+            asset.name = Path.GetFileName(path);
+            return cache[(path, type)] = asset;
+        }
+        public static T[] LoadAll<T>(string path) where T : Object
+        {
+            var dir = Path.Combine(Root, path);
+            if (!Directory.Exists(dir)) return new T[0];
+            return Directory.GetFiles(dir).Select(f => Load<T>(Path.Combine(path, Path.GetFileNameWithoutExtension(f)))).Where(a => a != null).ToArray();
+        }
+        public static ResourceRequest LoadAsync<T>(string path) where T : Object
+        {
+            int due = Time.frameCount + 1; var r = new ResourceRequest();
+            r.poll = () => { if (Time.frameCount < due) return false; r.asset ??= Load<T>(path); return true; };
+            return r;
+        }
+        public static T GetBuiltinResource<T>(string path) where T : Object { var o = (T)Activator.CreateInstance(typeof(T), true); o.name = Path.GetFileNameWithoutExtension(path); return o; }
+        public static void UnloadAsset(Object o) { }
+        public static AsyncOperation UnloadUnusedAssets() => new AsyncOperation();
+        internal static void Reset() => cache.Clear();
+    }
+
+    public static class PlayerPrefs
+    {
+        static Dictionary<string, string> values;
+        static string FilePath => Path.Combine(Application.persistentDataPath, "playerprefs.json");
+        static Dictionary<string, string> Values => values ??= File.Exists(FilePath) ? JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(FilePath)) : new Dictionary<string, string>();
+        public static bool HasKey(string k) => Values.ContainsKey(k);
+        public static string GetString(string k, string d = "") => Values.TryGetValue(k, out var v) ? v : d;
+        public static int GetInt(string k, int d = 0) => Values.TryGetValue(k, out var v) && int.TryParse(v, out var i) ? i : d;
+        public static float GetFloat(string k, float d = 0) => Values.TryGetValue(k, out var v) && float.TryParse(v, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var f) ? f : d;
+        public static void SetString(string k, string v) => Values[k] = v;
+        public static void SetInt(string k, int v) => Values[k] = v.ToString();
+        public static void SetFloat(string k, float v) => Values[k] = v.ToString(System.Globalization.CultureInfo.InvariantCulture);
+        public static void DeleteKey(string k) => Values.Remove(k);
+        public static void DeleteAll() => Values.Clear();
+        public static void Save() => File.WriteAllText(FilePath, JsonConvert.SerializeObject(Values));
+        internal static void Reset() => values = null;
+    }
+
+    // Unity's JsonUtility writes public fields and [SerializeField] fields, never properties.
+    public static class JsonUtility
+    {
+        sealed class FieldsOnly : DefaultContractResolver
+        {
+            protected override List<MemberInfo> GetSerializableMembers(Type t)
+            {
+                var list = new List<MemberInfo>();
+                for (var k = t; k != null && k != typeof(object); k = k.BaseType)
+                    foreach (var f in k.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                        if ((f.IsPublic || f.IsDefined(typeof(SerializeField))) && !f.IsNotSerialized && !f.IsInitOnly && !typeof(Delegate).IsAssignableFrom(f.FieldType)) list.Add(f);
+                return list;
+            }
+            protected override JsonProperty CreateProperty(MemberInfo m, MemberSerialization s) { var p = base.CreateProperty(m, s); p.Readable = p.Writable = true; return p; }
+        }
+        static readonly JsonSerializerSettings settings = new JsonSerializerSettings { ContractResolver = new FieldsOnly(), ObjectCreationHandling = ObjectCreationHandling.Replace, MissingMemberHandling = MissingMemberHandling.Ignore, ReferenceLoopHandling = ReferenceLoopHandling.Ignore };
+        public static string ToJson(object o) => ToJson(o, false);
+        public static string ToJson(object o, bool pretty) => o == null ? "" : JsonConvert.SerializeObject(o, pretty ? Formatting.Indented : Formatting.None, settings);
+        public static T FromJson<T>(string json) => string.IsNullOrEmpty(json) ? default : JsonConvert.DeserializeObject<T>(json, settings);
+        public static object FromJson(string json, Type t) => JsonConvert.DeserializeObject(json, t, settings);
+        public static void FromJsonOverwrite(string json, object o) => JsonConvert.PopulateObject(json, o, settings);
+    }
+}
+
+namespace UnityEngine.SceneManagement
+{
+    public enum LoadSceneMode { Single, Additive }
+    public struct Scene : IEquatable<Scene>
+    {
+        internal readonly string sceneName; internal readonly int handle; readonly int index;
+        internal Scene(string name, int buildIndex, int handle) { sceneName = name; index = buildIndex; this.handle = handle; }
+        public string name => sceneName;
+        public int buildIndex => index;
+        public bool isLoaded => handle != 0;
+        public bool IsValid() => handle != 0;
+        public GameObject[] GetRootGameObjects() { var self = this; return Engine.Objects.Where(g => g.Alive && g.transform.parent == null && g.scene == self).ToArray(); }
+        public static bool operator ==(Scene a, Scene b) => a.handle == b.handle;
+        public static bool operator !=(Scene a, Scene b) => a.handle != b.handle;
+        public bool Equals(Scene o) => handle == o.handle;
+        public override bool Equals(object o) => o is Scene s && Equals(s);
+        public override int GetHashCode() => handle;
+    }
+
+    public static class SceneManager
+    {
+        // The scene table the start registers: a scene name and the root component that builds it.
+        static readonly List<(string name, Type root)> table = new List<(string, Type)>();
+        static int handles;
+        static (string name, AsyncOperation op, bool[] done)? pending;
+        public static event Action<Scene, LoadSceneMode> sceneLoaded;
+        public static event Action<Scene> sceneUnloaded;
+        public static event Action<Scene, Scene> activeSceneChanged;
+        public static int sceneCountInBuildSettings => table.Count;
+        public static int sceneCount => 1;
+        public static void Register(string name, Type root) { table.RemoveAll(e => e.name == name); table.Add((name, root)); }
+        internal static int IndexOf(string name) => table.FindIndex(e => e.name == name);
+        internal static string NameAt(int i) => i >= 0 && i < table.Count ? table[i].name : null;
+        public static Scene GetActiveScene() => Engine.ActiveScene;
+        public static Scene GetSceneByName(string name) => Engine.ActiveScene.name == name ? Engine.ActiveScene : default;
+        public static bool SetActiveScene(Scene s) => s == Engine.ActiveScene;
+        public static void MoveGameObjectToScene(GameObject g, Scene s) { g.transform.root.gameObject.scene = s; }
+        public static void LoadScene(string name) => LoadScene(name, LoadSceneMode.Single);
+        public static void LoadScene(int index) => LoadScene(NameAt(index) ?? "#" + index);
+        public static void LoadScene(string name, LoadSceneMode mode) => Queue(name);
+        public static AsyncOperation LoadSceneAsync(string name) => Queue(name);
+        public static AsyncOperation LoadSceneAsync(string name, LoadSceneMode mode) => Queue(name);
+        public static AsyncOperation LoadSceneAsync(int index) => Queue(NameAt(index) ?? "#" + index);
+        static AsyncOperation Queue(string name)
+        {
+            if (IndexOf(name) < 0)
+            {
+                Debug.LogError("Scene '" + name + "' couldn't be loaded because it has not been added to the build settings or the AssetBundle has not been loaded.");
+                return null;
+            }
+            var done = new bool[1]; var op = new AsyncOperation { poll = () => done[0] };
+            pending = (name, op, done);
+            return op;
+        }
+        // Runs at the end of the frame, as Unity swaps scenes between frames.
+        internal static void RunPending()
+        {
+            if (pending == null) return;
+            var p = pending.Value; pending = null;
+            Load(p.name);
+            p.done[0] = true;
+        }
+        internal static void Load(string name)
+        {
+            var old = Engine.ActiveScene;
+            if (old.IsValid()) { Engine.UnloadScene(old); sceneUnloaded?.Invoke(old); }
+            var scene = new Scene(name, IndexOf(name), ++handles);
+            Engine.ActiveScene = scene;
+            var root = table[IndexOf(name)].root;
+            new GameObject(root.Name).AddComponent(root);
+            activeSceneChanged?.Invoke(old, scene);
+            sceneLoaded?.Invoke(scene, LoadSceneMode.Single);
+        }
+        internal static void Reset() { table.Clear(); pending = null; sceneLoaded = null; sceneUnloaded = null; activeSceneChanged = null; Engine.ActiveScene = default; }
+    }
+
+    public static class SceneUtility
+    {
+        public static int GetBuildIndexByScenePath(string path) => SceneManager.IndexOf(System.IO.Path.GetFileNameWithoutExtension(path));
+    }
+}
