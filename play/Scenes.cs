@@ -9,6 +9,7 @@ namespace Play
     {
         public static readonly List<(string name, Type root)> Table = new List<(string, Type)>
         {
+            ("Universe", typeof(Garrito.Universe.UniverseHub)),
         };
 
         public static void Boot(string scene)

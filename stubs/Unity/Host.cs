@@ -79,10 +79,16 @@ namespace UnityEngine.StandIn
             return true;
         }
 
+        // Active, not faded out, and not scrolled out of a clipping rect.
         static bool Visible(Graphic g)
         {
             if (!g.isActiveAndEnabled) return false;
-            for (var t = g.transform; t != null; t = t.parent) { var group = t.gameObject.GetComponent<CanvasGroup>(); if (group && group.enabled && group.alpha <= 0f) return false; }
+            var area = g.rectTransform.CanvasRect();
+            for (var t = g.transform; t != null; t = t.parent)
+            {
+                var group = t.gameObject.GetComponent<CanvasGroup>(); if (group && group.enabled && group.alpha <= 0f) return false;
+                if (t.gameObject.GetComponent<RectMask2D>() && !((RectTransform)t).CanvasRect().Overlaps(area)) return false;
+            }
             return true;
         }
 

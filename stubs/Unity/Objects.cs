@@ -12,7 +12,6 @@ namespace UnityEngine
 {
     [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
     [AttributeUsage(AttributeTargets.Field)] public sealed class HideInInspector : Attribute { }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class NonSerializedAttribute : Attribute { }
     [AttributeUsage(AttributeTargets.Field, AllowMultiple = true)] public sealed class HeaderAttribute : Attribute { public HeaderAttribute(string header) { } }
     [AttributeUsage(AttributeTargets.Field)] public sealed class TooltipAttribute : Attribute { public TooltipAttribute(string tooltip) { } }
     [AttributeUsage(AttributeTargets.Field)] public sealed class RangeAttribute : Attribute { public RangeAttribute(float min, float max) { } }
@@ -36,7 +35,8 @@ namespace UnityEngine
         static int nextId;
         int id = ++nextId;
         internal bool destroyed;
-        public string name { get; set; } = "";
+        string ownName = "";
+        public virtual string name { get => ownName; set => ownName = value; }
         public HideFlags hideFlags { get; set; }
         public int GetInstanceID() => id;
         internal virtual bool Alive => !destroyed;
@@ -124,7 +124,7 @@ namespace UnityEngine
                 if (req.Type != null && !GetComponent(req.Type)) AddComponent(req.Type);
             if (Engine.NeedsRect(type) && !(transform is RectTransform)) Engine.MakeRect(this);
             var c = (Component)Activator.CreateInstance(type, true);
-            c.gameObject = this; c.name = name;
+            c.gameObject = this;
             components.Add(c);
             Engine.Added(c);
             return c;
@@ -133,9 +133,9 @@ namespace UnityEngine
         public Component GetComponent(Type type) => components.FirstOrDefault(c => c.Alive && type.IsInstanceOfType(c));
         public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
         public T[] GetComponents<T>() => components.Where(c => c.Alive && c is T).Cast<T>().ToArray();
-        public T GetComponentInChildren<T>(bool includeInactive = false) => transform.GetComponentInChildren<T>(includeInactive);
-        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => transform.GetComponentsInChildren<T>(includeInactive);
-        public T GetComponentInParent<T>() => transform.GetComponentInParent<T>();
+        public T GetComponentInChildren<T>(bool includeInactive = false) => transform.FindInChildren<T>(includeInactive);
+        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => transform.FindAllInChildren<T>(includeInactive);
+        public T GetComponentInParent<T>() => transform.FindInParent<T>();
         public static GameObject Find(string name) => Engine.Objects.FirstOrDefault(g => g.activeInHierarchy && (g.name == name || (name.Contains('/') && Engine.PathOf(g.transform).EndsWith(name))));
         public static GameObject FindWithTag(string tag) => Engine.Objects.FirstOrDefault(g => g.activeInHierarchy && g.tag == tag);
         public static GameObject FindGameObjectWithTag(string tag) => FindWithTag(tag);
@@ -147,6 +147,7 @@ namespace UnityEngine
     {
         public GameObject gameObject { get; internal set; }
         internal override bool Alive => !destroyed && gameObject != null && !gameObject.destroyed;
+        public override string name { get => gameObject != null ? gameObject.name : base.name; set { if (gameObject != null) gameObject.name = value; else base.name = value; } }
         public Transform transform => gameObject.transform;
         public string tag { get => gameObject.tag; set => gameObject.tag = value; }
         public bool CompareTag(string t) => gameObject.tag == t;
@@ -266,21 +267,21 @@ namespace UnityEngine
         public void Rotate(Vector3 axis, float angle, Space space = Space.Self) { var q = Quaternion.AngleAxis(angle, axis); if (space == Space.Self) localRotation = lr * q; else rotation = q * rotation; }
         public void RotateAround(Vector3 point, Vector3 axis, float angle) { var q = Quaternion.AngleAxis(angle, axis); position = point + q * (position - point); rotation = q * rotation; }
 
-        internal T GetComponentInChildren<T>(bool inactive)
+        internal T FindInChildren<T>(bool inactive)
         {
             if (!inactive && !gameObject.activeInHierarchy) return default;
             var own = gameObject.GetComponent<T>(); if (own != null) return own;
-            foreach (var c in children) { var r = c.GetComponentInChildren<T>(inactive); if (r != null) return r; }
+            foreach (var c in children) { var r = c.FindInChildren<T>(inactive); if (r != null) return r; }
             return default;
         }
-        internal T[] GetComponentsInChildren<T>(bool inactive) { var list = new List<T>(); Collect(list, inactive); return list.ToArray(); }
+        internal T[] FindAllInChildren<T>(bool inactive) { var list = new List<T>(); Collect(list, inactive); return list.ToArray(); }
         void Collect<T>(List<T> list, bool inactive)
         {
             if (!inactive && !gameObject.activeInHierarchy) return;
             list.AddRange(gameObject.GetComponents<T>());
             foreach (var c in children.ToList()) c.Collect(list, inactive);
         }
-        internal T GetComponentInParent<T>()
+        internal T FindInParent<T>()
         {
             for (var t = this; t != null; t = t.parentT) { var c = t.gameObject.GetComponent<T>(); if (c != null) return c; }
             return default;

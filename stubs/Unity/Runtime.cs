@@ -158,6 +158,9 @@ namespace UnityEngine
                 return dir;
             }
         }
+        public delegate void LogCallback(string condition, string stackTrace, LogType type);
+        public static event LogCallback logMessageReceived;
+        internal static void Logged(string text, LogType type) => logMessageReceived?.Invoke(text, "", type);
         public static void OpenURL(string url) => Debug.Log("Application.OpenURL " + url);
         public static void Quit() => Debug.Log("Application.Quit");
     }
@@ -165,12 +168,11 @@ namespace UnityEngine
     public enum LogType { Error, Assert, Warning, Log, Exception }
     public static class Debug
     {
-        public static event Action<string, string, LogType> Logged;
         static void Write(object m, LogType type)
         {
             var text = m?.ToString() ?? "Null";
             Console.Out.WriteLine(text);
-            Logged?.Invoke(text, "", type);
+            Application.Logged(text, type);
         }
         public static void Log(object message) => Write(message, LogType.Log);
         public static void Log(object message, Object context) => Write(message, LogType.Log);
@@ -268,7 +270,7 @@ namespace UnityEngine
                 var list = new List<MemberInfo>();
                 for (var k = t; k != null && k != typeof(object); k = k.BaseType)
                     foreach (var f in k.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                        if ((f.IsPublic || f.IsDefined(typeof(SerializeField))) && !f.IsNotSerialized && !f.IsInitOnly && !typeof(Delegate).IsAssignableFrom(f.FieldType)) list.Add(f);
+                        if ((f.IsPublic || f.IsDefined(typeof(SerializeField))) && !f.IsDefined(typeof(NonSerializedAttribute)) && !f.IsInitOnly && !typeof(Delegate).IsAssignableFrom(f.FieldType)) list.Add(f);
                 return list;
             }
             protected override JsonProperty CreateProperty(MemberInfo m, MemberSerialization s) { var p = base.CreateProperty(m, s); p.Readable = p.Writable = true; return p; }

@@ -110,6 +110,7 @@ public sealed class UniverseHub : MonoBehaviour {
         if(routesView) routesView.SetActive(true);
         transit?.ShowAll();
         nova?.Stop();
+        traveling=false;
     }
 
     NativeNovaClient nova;
@@ -130,15 +131,14 @@ public sealed class UniverseHub : MonoBehaviour {
         var curve=NativeTransitNetwork.RoutePath(route,from,to);
         bool reverse=catalog.planets[Selected].id==route.to;
         float duration=1.8f,elapsed=0f;
-        while(elapsed<duration) {
+        while(elapsed<duration&&traveling) {
             elapsed+=Time.unscaledDeltaTime;
             float u=Mathf.SmoothStep(0,1,Mathf.Clamp01(elapsed/duration));
             targetFocus=curve.Point(reverse?1f-u:u);
             targetDistance=28;
             yield return null;
         }
-        traveling=false;
-        Select(destination);
+        if(traveling){traveling=false;Select(destination);}
     }
 
     void Pan(Vector2 pixels) {

@@ -1,0 +1,21 @@
+using Garrito.Universe;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+namespace Braleno.Meridian {
+// The hyperloop from Meridian's hub into Eridan. The flight scene finds this object by name and knows the traveller came from the Universe hub.
+public sealed class BralenoMeridian : MonoBehaviour {
+    public const string ReturnName = "Meridian Return (Universe)";
+    public static void Enter() {
+        if(NativeNavigation.Busy) return;
+        var glue = GameObject.Find(ReturnName);
+        if(!glue) glue = new GameObject(ReturnName, typeof(BralenoMeridian));
+        DontDestroyOnLoad(glue);
+        NativeNavigation.Go("BralenoFlight");
+        if(!NativeNavigation.Busy) Destroy(glue);
+    }
+    void OnEnable() { SceneManager.sceneLoaded += Loaded; }
+    void OnDisable() { SceneManager.sceneLoaded -= Loaded; }
+    void Loaded(Scene scene, LoadSceneMode mode) { if(scene.name != "BralenoFlight") Destroy(gameObject); }
+}
+}
