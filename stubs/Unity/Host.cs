@@ -42,6 +42,20 @@ namespace UnityEngine.StandIn
             if (only != "down") { Input.SetMouseButton(button, false); Frames(1); }
         }
 
+        // One finger: a tap at a point, or a drag to a second point over ten frames.
+        public static void Touch(Vector2 from, Vector2? to = null)
+        {
+            Vector2 at = from, end = to ?? from;
+            Input.SetTouches(new[] { new Touch { fingerId = 0, position = at, phase = TouchPhase.Began } }); Frames(1);
+            for (int i = 1; to != null && i <= 10; i++)
+            {
+                var next = Vector2.Lerp(from, end, i / 10f);
+                Input.SetTouches(new[] { new Touch { fingerId = 0, position = next, deltaPosition = next - at, phase = TouchPhase.Moved } }); at = next; Frames(1);
+            }
+            Input.SetTouches(new[] { new Touch { fingerId = 0, position = end, phase = TouchPhase.Ended } }); Frames(1);
+            Input.SetTouches(new Touch[0]);
+        }
+
         public static void Scroll(float y) { Input.Scroll(new Vector2(0, y)); Frames(1); }
 
         static string Label(Component c) => string.Join(" ", c.GetComponentsInChildren<Text>().Select(t => t.text).Where(t => !string.IsNullOrEmpty(t)));

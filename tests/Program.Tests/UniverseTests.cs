@@ -186,5 +186,58 @@ namespace Program.Tests
             }
             finally { TelegramLogin.SignOut(); Environment.SetEnvironmentVariable("GARRITO_NOVA_URL", null); }
         }
+            [Fact]
+        public void KeysButtonsAndTheOrbitCameraSteerTheOverview()
+        {
+            using var boot = new Boot("Universe", 120);
+            var eye = Camera.main.transform;
+            Host.Key(KeyCode.F11);
+            Assert.True(Screen.fullScreen);
+            Assert.True(Host.Click("На весь экран"));
+            Assert.False(Screen.fullScreen);
+            Assert.True(Host.Click("Анимация: вкл."));
+            Assert.False(NativeHubGlass.Motion);
+            Assert.Contains("Анимация: выкл.", Boot.Screen);
+            Host.Click("Анимация: выкл.");
+            var before = eye.rotation;
+            Host.Pointer(300, 300); Host.Mouse(0, "down"); Host.Pointer(500, 350); Host.Pointer(700, 400); Host.Mouse(0, "up");
+            Host.Frames(60);
+            Assert.True(Quaternion.Angle(before, eye.rotation) > 10f);
+            float distance = Vector3.Distance(eye.position, Hub.transform.position);
+            Host.Scroll(10); Host.Frames(60);
+            Assert.True(Vector3.Distance(eye.position, Hub.transform.position) < distance);
+            Host.Key(KeyCode.Tab);
+            Host.Click("Fame");
+            Host.Key(KeyCode.Tab);
+            Host.Key(KeyCode.Escape);
+            Assert.Contains("Войти на Fame · Enter", Boot.Screen);
+            Host.Key(KeyCode.Escape);
+            Host.Frames(20);
+            Assert.DoesNotContain("Войти на Fame · Enter", Boot.Screen);
+        }
+
+        [Fact]
+        public void MobileLayoutTakesTouchesInsteadOfTheMouse()
+        {
+            NativeDevice.ForceMobile = true;
+            try
+            {
+                using var boot = new Boot("Universe", 240);
+                Assert.Contains("Палец — вращение   /   Два пальца — сдвиг и масштаб", Boot.Screen);
+                var point = Camera.main.WorldToScreenPoint(GameObject.Find("music").transform.position);
+                Host.Pointer(point.x, point.y);
+                Host.Mouse(0);
+                Assert.Equal(Index("city"), Hub.Selected);
+                Host.Touch(point);
+                Host.Frames(15);
+                Assert.Equal(Index("music"), Hub.Selected);
+                Assert.Contains("Открыть веб-версию ↗", Boot.Screen);
+                var before = Camera.main.transform.rotation;
+                Host.Touch(new Vector2(200, 200), new Vector2(500, 260));
+                Host.Frames(60);
+                Assert.True(Quaternion.Angle(before, Camera.main.transform.rotation) > 10f);
+            }
+            finally { NativeDevice.ForceMobile = false; }
+        }
     }
 }
