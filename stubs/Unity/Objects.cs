@@ -11,13 +11,7 @@ using UnityEngine.SceneManagement;
 namespace UnityEngine
 {
     [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class HideInInspector : Attribute { }
-    [AttributeUsage(AttributeTargets.Field, AllowMultiple = true)] public sealed class HeaderAttribute : Attribute { public HeaderAttribute(string header) { } }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class TooltipAttribute : Attribute { public TooltipAttribute(string tooltip) { } }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class RangeAttribute : Attribute { public RangeAttribute(float min, float max) { } }
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)] public sealed class RequireComponent : Attribute { public Type Type; public RequireComponent(Type type) { Type = type; } }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class DisallowMultipleComponent : Attribute { }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class DefaultExecutionOrder : Attribute { public int order; public DefaultExecutionOrder(int order) { this.order = order; } }
     public enum RuntimeInitializeLoadType { AfterSceneLoad, BeforeSceneLoad, AfterAssembliesLoaded, BeforeSplashScreen, SubsystemRegistration }
     [AttributeUsage(AttributeTargets.Method)]
     public sealed class RuntimeInitializeOnLoadMethodAttribute : Attribute
@@ -26,9 +20,6 @@ namespace UnityEngine
         public RuntimeInitializeOnLoadMethodAttribute() : this(RuntimeInitializeLoadType.AfterSceneLoad) { }
         public RuntimeInitializeOnLoadMethodAttribute(RuntimeInitializeLoadType loadType) { this.loadType = loadType; }
     }
-    public enum FindObjectsInactive { Exclude, Include }
-    public enum FindObjectsSortMode { None, InstanceID }
-    public enum HideFlags { None = 0, HideAndDontSave = 61, DontSave = 52 }
 
     public class Object
     {
@@ -37,8 +28,6 @@ namespace UnityEngine
         internal bool destroyed;
         string ownName = "";
         public virtual string name { get => ownName; set => ownName = value; }
-        public HideFlags hideFlags { get; set; }
-        public int GetInstanceID() => id;
         internal virtual bool Alive => !destroyed;
         public static implicit operator bool(Object o) => !ReferenceEquals(o, null) && o.Alive;
         public static bool operator ==(Object a, Object b)
@@ -53,7 +42,6 @@ namespace UnityEngine
         public override string ToString() => name + " (" + GetType().FullName + ")";
 
         public static void Destroy(Object o) { if (o) Engine.Destroy(o); }
-        public static void Destroy(Object o, float delay) { if (o) Engine.DestroyLater(o, delay); }
         public static void DestroyImmediate(Object o) { if (o) Engine.DestroyNow(o); }
         public static void DontDestroyOnLoad(Object o)
         {
@@ -62,25 +50,8 @@ namespace UnityEngine
         }
 
         internal Object CloneShallow() { var c = (Object)MemberwiseClone(); c.id = ++nextId; c.destroyed = false; return c; }
-        public static T Instantiate<T>(T original) where T : Object => (T)Engine.Instantiate(original, null, false);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Engine.Instantiate(original, parent, false);
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Engine.Instantiate(original, parent, worldPositionStays);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => Instantiate(original, position, rotation, null);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
-        {
-            var copy = (T)Engine.Instantiate(original, parent, false);
-            var t = (copy as GameObject)?.transform ?? (copy as Component)?.transform;
-            if (t) t.SetPositionAndRotation(position, rotation);
-            return copy;
-        }
-
-        public static T FindObjectOfType<T>() where T : Object => FindAnyObjectByType<T>();
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object => Engine.Find<T>(includeInactive).FirstOrDefault();
         public static T FindAnyObjectByType<T>() where T : Object => Engine.Find<T>(false).FirstOrDefault();
-        public static T FindFirstObjectByType<T>() where T : Object => Engine.Find<T>(false).FirstOrDefault();
-        public static T[] FindObjectsOfType<T>() where T : Object => Engine.Find<T>(false).ToArray();
-        public static T[] FindObjectsByType<T>(FindObjectsSortMode sort) where T : Object => Engine.Find<T>(false).ToArray();
-        public static T[] FindObjectsByType<T>(FindObjectsInactive inactive, FindObjectsSortMode sort) where T : Object => Engine.Find<T>(inactive == FindObjectsInactive.Include).ToArray();
     }
 
     public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
@@ -93,8 +64,6 @@ namespace UnityEngine
         public Transform transform { get; internal set; }
         public string tag { get; set; } = "Untagged";
         public int layer { get; set; }
-        public bool isStatic { get; set; }
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, new Type[0]) { }
         public GameObject(string name, params Type[] types)
         {
@@ -131,15 +100,12 @@ namespace UnityEngine
         }
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
         public Component GetComponent(Type type) => components.FirstOrDefault(c => c.Alive && type.IsInstanceOfType(c));
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
         public T[] GetComponents<T>() => components.Where(c => c.Alive && c is T).Cast<T>().ToArray();
         public T GetComponentInChildren<T>(bool includeInactive = false) => transform.FindInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => transform.FindAllInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => transform.FindInParent<T>();
         public static GameObject Find(string name) => Engine.Objects.FirstOrDefault(g => g.activeInHierarchy && (g.name == name || (name.Contains('/') && Engine.PathOf(g.transform).EndsWith(name))));
         public static GameObject FindWithTag(string tag) => Engine.Objects.FirstOrDefault(g => g.activeInHierarchy && g.tag == tag);
-        public static GameObject FindGameObjectWithTag(string tag) => FindWithTag(tag);
-        public static GameObject[] FindGameObjectsWithTag(string tag) => Engine.Objects.Where(g => g.activeInHierarchy && g.tag == tag).ToArray();
         public static GameObject CreatePrimitive(PrimitiveType type) => Engine.Primitive(type);
     }
 
@@ -153,12 +119,10 @@ namespace UnityEngine
         public bool CompareTag(string t) => gameObject.tag == t;
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public Component GetComponent(Type type) => gameObject.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
-        public void SendMessage(string method) => Engine.Call(this, method);
     }
 
     public class Behaviour : Component
@@ -174,13 +138,8 @@ namespace UnityEngine
 
     public class MonoBehaviour : Behaviour
     {
-        public bool useGUILayout { get; set; } = true;
         public Coroutine StartCoroutine(IEnumerator routine) => Engine.StartCoroutine(this, routine);
         public void StopCoroutine(Coroutine routine) { if (routine != null) routine.stopped = true; }
-        public void StopCoroutine(IEnumerator routine) => Engine.StopCoroutine(this, routine);
-        public void StopAllCoroutines() => Engine.StopCoroutines(this);
-        public void Invoke(string method, float delay) => StartCoroutine(Engine.InvokeLater(this, method, delay));
-        public static void print(object message) => Debug.Log(message);
     }
 
     public enum Space { World, Self }
@@ -215,10 +174,8 @@ namespace UnityEngine
             }
             if (was != gameObject.activeInHierarchy) Engine.ActivationChanged(gameObject, !was);
         }
-        public int GetSiblingIndex() => parentT != null ? parentT.children.IndexOf(this) : 0;
         public void SetSiblingIndex(int i) { if (parentT == null) return; parentT.children.Remove(this); parentT.children.Insert(Mathf.Clamp(i, 0, parentT.children.Count), this); }
         public void SetAsFirstSibling() => SetSiblingIndex(0);
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
         public bool IsChildOf(Transform p) { for (var t = this; t != null; t = t.parentT) if (t == p) return true; return false; }
         public Transform Find(string n)
         {
@@ -226,12 +183,10 @@ namespace UnityEngine
             foreach (var part in n.Split('/')) { t = t.children.FirstOrDefault(c => c.Alive && c.gameObject.name == part); if (t == null) return null; }
             return t;
         }
-        public void DetachChildren() { foreach (var c in children.ToList()) c.SetParent(null); }
 
         public Vector3 localPosition { get => lp; set { lp = value; hasChanged = true; } }
         public Quaternion localRotation { get => lr; set { lr = value.normalized; hasChanged = true; } }
         public Vector3 localScale { get => ls; set { ls = value; hasChanged = true; } }
-        public Vector3 localEulerAngles { get => lr.eulerAngles; set => localRotation = Quaternion.Euler(value); }
         public Matrix4x4 localToWorldMatrix => parentT != null ? parentT.localToWorldMatrix * Matrix4x4.TRS(lp, lr, ls) : Matrix4x4.TRS(lp, lr, ls);
         public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
         public Vector3 position
@@ -244,28 +199,16 @@ namespace UnityEngine
             get => parentT != null ? parentT.rotation * lr : lr;
             set => localRotation = parentT != null ? Quaternion.Inverse(parentT.rotation) * value : value;
         }
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 lossyScale { get { var s = ls; for (var t = parentT; t != null; t = t.parentT) s = Vector3.Scale(s, t.ls); return s; } }
         public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
         public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
-        public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
-        public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
-        public void SetLocalPositionAndRotation(Vector3 p, Quaternion r) { localPosition = p; localRotation = r; }
         public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
-        public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
         public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public Vector3 TransformVector(Vector3 v) => localToWorldMatrix.MultiplyVector(v);
-        public Vector3 InverseTransformVector(Vector3 v) => worldToLocalMatrix.MultiplyVector(v);
         public void LookAt(Vector3 target) => LookAt(target, Vector3.up);
         public void LookAt(Vector3 target, Vector3 worldUp) { var d = target - position; if (d.sqrMagnitude > 1E-10f) rotation = Quaternion.LookRotation(d, worldUp); }
-        public void LookAt(Transform target) => LookAt(target.position);
-        public void Translate(Vector3 d, Space space = Space.Self) => position += space == Space.Self ? rotation * d : d;
         public void Rotate(Vector3 euler, Space space = Space.Self) { var q = Quaternion.Euler(euler); if (space == Space.Self) localRotation = lr * q; else rotation = q * rotation; }
         public void Rotate(float x, float y, float z, Space space = Space.Self) => Rotate(new Vector3(x, y, z), space);
-        public void Rotate(Vector3 axis, float angle, Space space = Space.Self) { var q = Quaternion.AngleAxis(angle, axis); if (space == Space.Self) localRotation = lr * q; else rotation = q * rotation; }
-        public void RotateAround(Vector3 point, Vector3 axis, float angle) { var q = Quaternion.AngleAxis(angle, axis); position = point + q * (position - point); rotation = q * rotation; }
 
         internal T FindInChildren<T>(bool inactive)
         {
@@ -317,13 +260,6 @@ namespace UnityEngine
                 return new Rect(-Vector2.Scale(pivot, size), size);
             }
         }
-        public void SetSizeWithCurrentAnchors(RectTransform.Axis axis, float size)
-        {
-            var ps = ParentSize; var s = sizeDelta;
-            if (axis == Axis.Horizontal) s.x = size - (anchorMax.x - anchorMin.x) * ps.x; else s.y = size - (anchorMax.y - anchorMin.y) * ps.y;
-            sizeDelta = s;
-        }
-        public enum Axis { Horizontal, Vertical }
         // The rect in its canvas's units, origin bottom-left of the canvas.
         internal Rect CanvasRect()
         {

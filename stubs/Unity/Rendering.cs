@@ -9,27 +9,18 @@ using System.Linq;
 namespace UnityEngine.Rendering
 {
     public enum AmbientMode { Skybox = 0, Trilight = 1, Flat = 3, Custom = 4 }
-    public enum IndexFormat { UInt16, UInt32 }
 }
 
 namespace UnityEngine
 {
     public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
     public enum LightType { Spot, Directional, Point }
-    public enum LightShadows { None, Hard, Soft }
-    public enum FogMode { Linear = 1, Exponential, ExponentialSquared }
 
     public static class RenderSettings
     {
         public static bool fog { get; set; }
-        public static FogMode fogMode { get; set; } = FogMode.ExponentialSquared;
-        public static float fogDensity { get; set; }
-        public static Color fogColor { get; set; }
         public static Color ambientLight { get; set; }
         public static Rendering.AmbientMode ambientMode { get; set; }
-        public static Color ambientSkyColor { get; set; }
-        public static Color ambientEquatorColor { get; set; }
-        public static Color ambientGroundColor { get; set; }
     }
     public static class QualitySettings { public static int vSyncCount { get; set; } = 1; }
 
@@ -40,7 +31,6 @@ namespace UnityEngine
         public float farClipPlane { get; set; } = 1000f;
         public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
         public Color backgroundColor { get; set; }
-        public float depth { get; set; }
         public float aspect => pixelWidth / (float)pixelHeight;
         public int pixelWidth => Screen.width;
         public int pixelHeight => Screen.height;
@@ -58,7 +48,6 @@ namespace UnityEngine
             var dir = transform.rotation * new Vector3(nx * TanHalf * aspect, ny * TanHalf, 1f);
             return new Ray(transform.position + dir * nearClipPlane, dir);
         }
-        public Vector3 ScreenToWorldPoint(Vector3 screen) { var r = ScreenPointToRay(screen); var d = r.direction; float along = screen.z / Vector3.Dot(d, transform.forward); return transform.position + d * along; }
     }
 
     public sealed class Light : Behaviour
@@ -66,8 +55,6 @@ namespace UnityEngine
         public LightType type { get; set; } = LightType.Point;
         public float intensity { get; set; } = 1f;
         public Color color { get; set; } = Color.white;
-        public LightShadows shadows { get; set; }
-        public float range { get; set; } = 10f;
     }
     public sealed class AudioListener : Behaviour { }
 
@@ -91,29 +78,16 @@ namespace UnityEngine
         }
         internal Material() { shader = new Shader { name = "Universal Render Pipeline/Lit" }; }
         public Color color { get => GetColor("_BaseColor"); set { SetColor("_BaseColor", value); SetColor("_Color", value); } }
-        public Texture mainTexture { get => GetTexture("_BaseMap"); set => SetTexture("_BaseMap", value); }
-        public int renderQueue { get; set; } = 2000;
         public void SetColor(string n, Color c) => props[n] = c;
         public Color GetColor(string n) => props.TryGetValue(n, out var v) && v is Color c ? c : Color.white;
-        public void SetFloat(string n, float f) => props[n] = f;
-        public float GetFloat(string n) => props.TryGetValue(n, out var v) && v is float f ? f : 0f;
-        public void SetTexture(string n, Texture t) => props[n] = t;
-        public Texture GetTexture(string n) => props.TryGetValue(n, out var v) ? v as Texture : null;
-        public bool HasProperty(string n) => true;
         public void EnableKeyword(string k) => keywords.Add(k);
-        public void DisableKeyword(string k) => keywords.Remove(k);
-        public bool IsKeywordEnabled(string k) => keywords.Contains(k);
     }
 
     public enum TextureFormat { RGBA32 = 4, RGB24 = 3, ARGB32 = 5 }
-    public enum TextureWrapMode { Repeat, Clamp }
-    public enum FilterMode { Point, Bilinear, Trilinear }
     public class Texture : Object
     {
         public virtual int width { get; protected set; }
         public virtual int height { get; protected set; }
-        public TextureWrapMode wrapMode { get; set; }
-        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
     }
     public sealed class Texture2D : Texture
     {
@@ -121,31 +95,12 @@ namespace UnityEngine
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat format, bool mipChain) { this.width = width; this.height = height; pixels = new Color[width * height]; }
         internal static Texture2D FromFile(string file) => new Texture2D(1, 1) { name = Path.GetFileNameWithoutExtension(file) };
-        public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = c; }
-        public Color GetPixel(int x, int y) => pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
-        public void SetPixels(Color[] c) { pixels = (Color[])c.Clone(); }
-        public Color[] GetPixels() => (Color[])pixels.Clone();
-        public void Apply() { }
-        public void Apply(bool mips, bool noLonger = false) { }
     }
-    public sealed class Font : Object { public Material material { get; } = new Material(); }
+    public sealed class Font : Object { }
 
     public class Mesh : Object
     {
-        public string meshName => name;
-        public Vector3[] vertices { get; set; } = new Vector3[0];
-        public int[] triangles { get; set; } = new int[0];
-        public Vector2[] uv { get; set; } = new Vector2[0];
-        public Vector3[] normals { get; set; } = new Vector3[0];
-        public Color[] colors { get; set; } = new Color[0];
-        public Rendering.IndexFormat indexFormat { get; set; }
         public Bounds bounds { get; set; }
-        public void RecalculateNormals() { normals = new Vector3[vertices.Length]; }
-        public void RecalculateBounds()
-        {
-            if (vertices.Length == 0) { bounds = default; return; }
-            var b = new Bounds(vertices[0], Vector3.zero); foreach (var v in vertices) b.Encapsulate(v); bounds = b;
-        }
         internal static Mesh Primitive(PrimitiveType t)
         {
             var size = t == PrimitiveType.Plane ? new Vector3(10, 0, 10) : t == PrimitiveType.Quad ? new Vector3(1, 1, 0) : t == PrimitiveType.Capsule || t == PrimitiveType.Cylinder ? new Vector3(1, 2, 1) : Vector3.one;
@@ -155,17 +110,13 @@ namespace UnityEngine
     public sealed class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh ??= new Mesh(); set => sharedMesh = value; }
     }
     public class Renderer : Component
     {
         bool on = true;
         public bool enabled { get => on; set => on = value; }
         public Material sharedMaterial { get => sharedMaterials.Length > 0 ? sharedMaterials[0] : null; set => sharedMaterials = new[] { value }; }
-        public Material material { get => sharedMaterial ??= new Material(); set => sharedMaterial = value; }
         public Material[] sharedMaterials { get; set; } = new Material[0];
-        public Material[] materials { get => sharedMaterials; set => sharedMaterials = value; }
-        public bool isVisible => on && gameObject.activeInHierarchy;
         protected virtual Bounds LocalBounds => GetComponent<MeshFilter>()?.sharedMesh?.bounds ?? default;
         // The world box around the local bounds, as Unity gives it.
         public Bounds bounds
@@ -185,18 +136,9 @@ namespace UnityEngine
     {
         Vector3[] points = new Vector3[0];
         public bool useWorldSpace { get; set; } = true;
-        public bool loop { get; set; }
         public float widthMultiplier { get; set; } = 1f;
-        public float startWidth { get; set; } = 1f;
-        public float endWidth { get; set; } = 1f;
-        public Color startColor { get; set; } = Color.white;
-        public Color endColor { get; set; } = Color.white;
-        public int numCornerVertices { get; set; }
-        public int numCapVertices { get; set; }
         public int positionCount { get => points.Length; set => Array.Resize(ref points, value); }
         public void SetPosition(int i, Vector3 p) => points[i] = p;
-        public Vector3 GetPosition(int i) => points[i];
-        public void SetPositions(Vector3[] p) { points = (Vector3[])p.Clone(); }
         protected override Bounds LocalBounds
         {
             get { if (points.Length == 0) return default; var b = new Bounds(points[0], Vector3.zero); foreach (var p in points) b.Encapsulate(p); if (useWorldSpace) b.center = transform.InverseTransformPoint(b.center); return b; }
@@ -206,7 +148,6 @@ namespace UnityEngine
     public class Collider : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isTrigger { get; set; }
         internal virtual bool Hit(Ray ray, out float distance, out Vector3 normal) { distance = 0; normal = default; return false; }
     }
     public sealed class SphereCollider : Collider
@@ -249,8 +190,8 @@ namespace UnityEngine
             return true;
         }
     }
-    public sealed class CapsuleCollider : Collider { public float radius { get; set; } = .5f; public float height { get; set; } = 2f; public Vector3 center { get; set; } }
-    public sealed class MeshCollider : Collider { public Mesh sharedMesh { get; set; } }
+    public sealed class CapsuleCollider : Collider { }
+    public sealed class MeshCollider : Collider { }
 
     public struct RaycastHit
     {
@@ -258,7 +199,6 @@ namespace UnityEngine
         public Vector3 point { get; internal set; }
         public Vector3 normal { get; internal set; }
         public float distance { get; internal set; }
-        public Transform transform => collider ? collider.transform : null;
     }
 
     public static class Physics
@@ -275,6 +215,5 @@ namespace UnityEngine
             return any;
         }
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers) => Raycast(new Ray(origin, direction), out hit, maxDistance, layerMask);
-        public static void SyncTransforms() { }
     }
 }

@@ -121,33 +121,19 @@ namespace UnityEngine
     }
 
     public enum FullScreenMode { ExclusiveFullScreen, FullScreenWindow, MaximizedWindow, Windowed }
-    public enum ScreenOrientation { Portrait = 1, PortraitUpsideDown, LandscapeLeft, LandscapeRight, AutoRotation }
     public static class Screen
     {
         public static int width { get; internal set; } = 1440;
         public static int height { get; internal set; } = 900;
-        public static float dpi => 96f;
         public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.Windowed;
         public static bool fullScreen { get => fullScreenMode != FullScreenMode.Windowed; set => fullScreenMode = value ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed; }
         public static Rect safeArea => new Rect(0, 0, width, height);
-        public static ScreenOrientation orientation { get; set; } = ScreenOrientation.LandscapeLeft;
-        public static void SetResolution(int w, int h, bool full) { width = w; height = h; fullScreen = full; }
     }
 
-    public enum RuntimePlatform { LinuxPlayer = 13, WindowsPlayer = 2, Android = 11, IPhonePlayer = 8, WebGLPlayer = 17 }
     public static class Application
     {
         public static int targetFrameRate { get; set; } = -1;
         public static bool isMobilePlatform => false;
-        public static bool isEditor => false;
-        public static bool isPlaying => true;
-        public static bool isFocused => true;
-        public static bool runInBackground { get; set; }
-        public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
-        public static string version => "1.0";
-        public static string productName => "Garrito";
-        public static string dataPath => AppContext.BaseDirectory;
-        public static string streamingAssetsPath => Path.Combine(AppContext.BaseDirectory, "StreamingAssets");
         public static string persistentDataPath
         {
             get
@@ -162,7 +148,6 @@ namespace UnityEngine
         public static event LogCallback logMessageReceived;
         internal static void Logged(string text, LogType type) => logMessageReceived?.Invoke(text, "", type);
         public static void OpenURL(string url) => Debug.Log("Application.OpenURL " + url);
-        public static void Quit() => Debug.Log("Application.Quit");
     }
 
     public enum LogType { Error, Assert, Warning, Log, Exception }
@@ -176,22 +161,18 @@ namespace UnityEngine
         }
         public static void Log(object message) => Write(message, LogType.Log);
         public static void Log(object message, Object context) => Write(message, LogType.Log);
-        public static void LogFormat(string format, params object[] args) => Write(string.Format(format, args), LogType.Log);
         public static void LogWarning(object message) => Write(message, LogType.Warning);
         public static void LogWarning(object message, Object context) => Write(message, LogType.Warning);
         public static void LogError(object message) => Write(message, LogType.Error);
         public static void LogError(object message, Object context) => Write(message, LogType.Error);
         public static void LogException(Exception e) => Write(e.GetType().FullName + ": " + e.Message + "\n" + e.StackTrace, LogType.Exception);
-        public static void DrawLine(Vector3 a, Vector3 b, Color c, float d = 0) { }
     }
 
     public class TextAsset : Object
     {
         readonly byte[] data;
-        public TextAsset(string text) { data = System.Text.Encoding.UTF8.GetBytes(text); }
         internal TextAsset(byte[] bytes) { data = bytes; }
         public string text => System.Text.Encoding.UTF8.GetString(data);
-        public byte[] bytes => data;
     }
 
     public sealed class ResourceRequest : AsyncOperation { public Object asset { get; internal set; } }
@@ -224,12 +205,6 @@ namespace UnityEngine
             asset.name = Path.GetFileName(path);
             return cache[(path, type)] = asset;
         }
-        public static T[] LoadAll<T>(string path) where T : Object
-        {
-            var dir = Path.Combine(Root, path);
-            if (!Directory.Exists(dir)) return new T[0];
-            return Directory.GetFiles(dir).Select(f => Load<T>(Path.Combine(path, Path.GetFileNameWithoutExtension(f)))).Where(a => a != null).ToArray();
-        }
         public static ResourceRequest LoadAsync<T>(string path) where T : Object
         {
             int due = Time.frameCount + 1; var r = new ResourceRequest();
@@ -237,8 +212,6 @@ namespace UnityEngine
             return r;
         }
         public static T GetBuiltinResource<T>(string path) where T : Object { var o = (T)Activator.CreateInstance(typeof(T), true); o.name = Path.GetFileNameWithoutExtension(path); return o; }
-        public static void UnloadAsset(Object o) { }
-        public static AsyncOperation UnloadUnusedAssets() => new AsyncOperation();
         internal static void Reset() => cache.Clear();
     }
 
@@ -280,7 +253,6 @@ namespace UnityEngine
         public static string ToJson(object o, bool pretty) => o == null ? "" : JsonConvert.SerializeObject(o, pretty ? Formatting.Indented : Formatting.None, settings);
         public static T FromJson<T>(string json) => string.IsNullOrEmpty(json) ? default : JsonConvert.DeserializeObject<T>(json, settings);
         public static object FromJson(string json, Type t) => JsonConvert.DeserializeObject(json, t, settings);
-        public static void FromJsonOverwrite(string json, object o) => JsonConvert.PopulateObject(json, o, settings);
     }
 }
 
@@ -312,15 +284,10 @@ namespace UnityEngine.SceneManagement
         public static event Action<Scene, LoadSceneMode> sceneLoaded;
         public static event Action<Scene> sceneUnloaded;
         public static event Action<Scene, Scene> activeSceneChanged;
-        public static int sceneCountInBuildSettings => table.Count;
-        public static int sceneCount => 1;
         public static void Register(string name, Type root) { table.RemoveAll(e => e.name == name); table.Add((name, root)); }
         internal static int IndexOf(string name) => table.FindIndex(e => e.name == name);
         internal static string NameAt(int i) => i >= 0 && i < table.Count ? table[i].name : null;
         public static Scene GetActiveScene() => Engine.ActiveScene;
-        public static Scene GetSceneByName(string name) => Engine.ActiveScene.name == name ? Engine.ActiveScene : default;
-        public static bool SetActiveScene(Scene s) => s == Engine.ActiveScene;
-        public static void MoveGameObjectToScene(GameObject g, Scene s) { g.transform.root.gameObject.scene = s; }
         public static void LoadScene(string name) => LoadScene(name, LoadSceneMode.Single);
         public static void LoadScene(int index) => LoadScene(NameAt(index) ?? "#" + index);
         public static void LoadScene(string name, LoadSceneMode mode) => Queue(name);
@@ -358,10 +325,5 @@ namespace UnityEngine.SceneManagement
             sceneLoaded?.Invoke(scene, LoadSceneMode.Single);
         }
         internal static void Reset() { table.Clear(); pending = null; sceneLoaded = null; sceneUnloaded = null; activeSceneChanged = null; Engine.ActiveScene = default; }
-    }
-
-    public static class SceneUtility
-    {
-        public static int GetBuildIndexByScenePath(string path) => SceneManager.IndexOf(System.IO.Path.GetFileNameWithoutExtension(path));
     }
 }

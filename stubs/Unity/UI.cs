@@ -11,21 +11,16 @@ namespace UnityEngine.Events
 {
     public delegate void UnityAction();
     public delegate void UnityAction<T0>(T0 arg0);
-    public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
     public class UnityEvent
     {
         readonly List<UnityAction> calls = new List<UnityAction>();
         public void AddListener(UnityAction a) => calls.Add(a);
-        public void RemoveListener(UnityAction a) => calls.Remove(a);
-        public void RemoveAllListeners() => calls.Clear();
         public void Invoke() { foreach (var c in calls.ToList()) c(); }
     }
     public class UnityEvent<T0>
     {
         readonly List<UnityAction<T0>> calls = new List<UnityAction<T0>>();
         public void AddListener(UnityAction<T0> a) => calls.Add(a);
-        public void RemoveListener(UnityAction<T0> a) => calls.Remove(a);
-        public void RemoveAllListeners() => calls.Clear();
         public void Invoke(T0 v) { foreach (var c in calls.ToList()) c(v); }
     }
 }
@@ -36,14 +31,11 @@ namespace UnityEngine
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
     public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
     public enum HorizontalWrapMode { Wrap, Overflow }
-    public enum VerticalWrapMode { Truncate, Overflow }
 
     public sealed class Canvas : Behaviour
     {
         public RenderMode renderMode { get; set; } = RenderMode.ScreenSpaceOverlay;
         public int sortingOrder { get; set; }
-        public bool pixelPerfect { get; set; }
-        public Camera worldCamera { get; set; }
         public float scaleFactor
         {
             get
@@ -63,11 +55,6 @@ namespace UnityEngine
         public bool interactable { get; set; } = true;
         public bool blocksRaycasts { get; set; } = true;
     }
-    public sealed class Sprite : Object
-    {
-        public Texture2D texture { get; private set; }
-        public static Sprite Create(Texture2D t, Rect r, Vector2 pivot, float pixelsPerUnit = 100f) => new Sprite { texture = t };
-    }
 
     public static class RectTransformUtility
     {
@@ -79,19 +66,13 @@ namespace UnityEngine
             local = screen / scale - (r.position + Vector2.Scale(rect.pivot, r.size));
             return true;
         }
-        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screen) => Pointing.ScreenRect(rect).Contains(screen);
     }
 
     public class GUIStyle
     {
-        public TextAnchor alignment { get; set; }
-        public FontStyle fontStyle { get; set; }
-        public int fontSize { get; set; }
-        public bool wordWrap { get; set; }
         public GUIStyle() { }
-        public GUIStyle(GUIStyle other) { alignment = other.alignment; fontStyle = other.fontStyle; fontSize = other.fontSize; wordWrap = other.wordWrap; }
     }
-    public sealed class GUISkin { public GUIStyle label { get; } = new GUIStyle(); public GUIStyle button { get; } = new GUIStyle(); public GUIStyle box { get; } = new GUIStyle(); }
+    public sealed class GUISkin { public GUIStyle label { get; } = new GUIStyle(); public GUIStyle button { get; } = new GUIStyle(); }
 
     // IMGUI: GUI.Button answers true on the frame the start's click names it; the labels and buttons
     // drawn in the last OnGUI pass are kept for the start's screen listing.
@@ -101,11 +82,7 @@ namespace UnityEngine
         static readonly List<string> drawing = new List<string>();
         internal static List<string> LastFrame { get; private set; } = new List<string>();
         public static GUISkin skin { get; } = new GUISkin();
-        public static Color color { get; set; } = Color.white;
-        public static Color backgroundColor { get; set; } = Color.white;
         public static bool enabled { get; set; } = true;
-        public static int depth { get; set; }
-        public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
         internal static void BeginFrame() => drawing.Clear();
         internal static void EndFrame() { LastFrame = drawing.ToList(); }
         public static bool Button(Rect r, string text) => Button(r, text, skin.button);
@@ -117,24 +94,17 @@ namespace UnityEngine
         }
         public static void Label(Rect r, string text) => Label(r, text, skin.label);
         public static void Label(Rect r, string text, GUIStyle style) { if (!string.IsNullOrEmpty(text)) drawing.Add(text); }
-        public static void Box(Rect r, string text) { if (!string.IsNullOrEmpty(text)) drawing.Add(text); }
-        public static void DrawTexture(Rect r, Texture t) { }
     }
 }
 
 namespace UnityEngine.EventSystems
 {
     public abstract class UIBehaviour : MonoBehaviour { }
-    public class BaseEventData { public GameObject selectedObject => EventSystem.current ? EventSystem.current.currentSelectedGameObject : null; }
+    public class BaseEventData { }
     public class PointerEventData : BaseEventData
     {
-        public enum InputButton { Left, Right, Middle }
         public Vector2 position { get; set; }
-        public Vector2 delta { get; set; }
-        public Vector2 pressPosition { get; set; }
-        public InputButton button { get; set; }
         public int pointerId { get; set; }
-        public GameObject pointerPress { get; set; }
     }
     public interface IEventSystemHandler { }
     public interface IPointerDownHandler : IEventSystemHandler { void OnPointerDown(PointerEventData e); }
@@ -142,7 +112,6 @@ namespace UnityEngine.EventSystems
     public interface IPointerClickHandler : IEventSystemHandler { void OnPointerClick(PointerEventData e); }
     public interface IPointerEnterHandler : IEventSystemHandler { void OnPointerEnter(PointerEventData e); }
     public interface IPointerExitHandler : IEventSystemHandler { void OnPointerExit(PointerEventData e); }
-    public interface IDragHandler : IEventSystemHandler { void OnDrag(PointerEventData e); }
     public interface ISelectHandler : IEventSystemHandler { void OnSelect(BaseEventData e); }
     public interface IDeselectHandler : IEventSystemHandler { void OnDeselect(BaseEventData e); }
 
@@ -155,7 +124,6 @@ namespace UnityEngine.EventSystems
         static EventSystem active;
         public static EventSystem current { get => active ? active : null; set => active = value; }
         public GameObject currentSelectedGameObject { get; private set; }
-        public bool sendNavigationEvents { get; set; } = true;
         GameObject pressed, hovered;
         void OnEnable() { if (!active) active = this; }
         void OnDisable() { if (active == this) active = null; }
@@ -246,26 +214,11 @@ namespace UnityEngine.UI
     {
         public virtual Color color { get; set; } = Color.white;
         public bool raycastTarget { get; set; } = true;
-        public Material material { get; set; }
         public RectTransform rectTransform => (RectTransform)transform;
-        public Canvas canvas => GetComponentInParent<Canvas>();
-        public virtual void SetAllDirty() { }
     }
-    public abstract class MaskableGraphic : Graphic { public bool maskable { get; set; } = true; }
+    public abstract class MaskableGraphic : Graphic { }
     public sealed class Image : MaskableGraphic
     {
-        public enum Type { Simple, Sliced, Tiled, Filled }
-        public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
-        public Sprite sprite { get; set; }
-        public Type type { get; set; }
-        public FillMethod fillMethod { get; set; }
-        public float fillAmount { get; set; } = 1f;
-        public bool preserveAspect { get; set; }
-    }
-    public sealed class RawImage : MaskableGraphic
-    {
-        public Texture texture { get; set; }
-        public Rect uvRect { get; set; } = new Rect(0, 0, 1, 1);
     }
     public class Text : MaskableGraphic
     {
@@ -274,16 +227,12 @@ namespace UnityEngine.UI
         public int fontSize { get; set; } = 14;
         public FontStyle fontStyle { get; set; }
         public TextAnchor alignment { get; set; }
-        public bool supportRichText { get; set; } = true;
         public bool resizeTextForBestFit { get; set; }
         public int resizeTextMinSize { get; set; } = 10;
         public int resizeTextMaxSize { get; set; } = 40;
-        public float lineSpacing { get; set; } = 1f;
         public HorizontalWrapMode horizontalOverflow { get; set; }
-        public VerticalWrapMode verticalOverflow { get; set; }
         // An estimate of the laid-out width: about half an em a character on the longest line.
         public float preferredWidth => (text ?? "").Split('\n').Max(l => l.Length) * fontSize * .55f;
-        public float preferredHeight => (text ?? "").Split('\n').Length * fontSize * 1.2f * lineSpacing;
     }
     public abstract class BaseMeshEffect : UIBehaviour { }
     public class Shadow : BaseMeshEffect
@@ -291,24 +240,13 @@ namespace UnityEngine.UI
         public Color effectColor { get; set; } = new Color(0, 0, 0, .5f);
         public Vector2 effectDistance { get; set; } = new Vector2(1, -1);
     }
-    public sealed class Outline : Shadow { }
-    public sealed class Mask : UIBehaviour { public bool showMaskGraphic { get; set; } = true; }
+    public sealed class Mask : UIBehaviour { }
     public sealed class RectMask2D : UIBehaviour { }
 
-    public struct ColorBlock
-    {
-        public Color normalColor, highlightedColor, pressedColor, selectedColor, disabledColor;
-        public float colorMultiplier, fadeDuration;
-        public static ColorBlock defaultColorBlock => new ColorBlock { normalColor = Color.white, highlightedColor = new Color(.96f, .96f, .96f), pressedColor = new Color(.78f, .78f, .78f), selectedColor = new Color(.96f, .96f, .96f), disabledColor = new Color(.78f, .78f, .78f, .5f), colorMultiplier = 1, fadeDuration = .1f };
-    }
     public class Selectable : UIBehaviour, IPointerDownHandler, IPointerUpHandler, IPointerEnterHandler, IPointerExitHandler
     {
-        public enum Transition { None, ColorTint, SpriteSwap, Animation }
         public bool interactable { get; set; } = true;
         public Graphic targetGraphic { get; set; }
-        public Transition transition { get; set; } = Transition.ColorTint;
-        public ColorBlock colors { get; set; } = ColorBlock.defaultColorBlock;
-        public Image image { get => targetGraphic as Image; set => targetGraphic = value; }
         public bool IsInteractable()
         {
             if (!interactable) return false;
@@ -329,8 +267,6 @@ namespace UnityEngine.UI
     }
     public class InputField : Selectable, IPointerClickHandler
     {
-        public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom }
-        public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
         public class OnChangeEvent : UnityEvent<string> { }
         public class SubmitEvent : UnityEvent<string> { }
         string value = "";
@@ -340,9 +276,6 @@ namespace UnityEngine.UI
         public Text textComponent { get; set; }
         public Graphic placeholder { get; set; }
         public int characterLimit { get; set; }
-        public ContentType contentType { get; set; }
-        public LineType lineType { get; set; }
-        public bool isFocused => EventSystem.current && EventSystem.current.currentSelectedGameObject == gameObject;
         // Setting the text shows it, hides the placeholder while it isn't empty and reports the change.
         public string text
         {
@@ -356,8 +289,6 @@ namespace UnityEngine.UI
                 if (changed) onValueChanged.Invoke(v);
             }
         }
-        public void ActivateInputField() => Select();
-        public void DeactivateInputField() { }
         public void OnPointerClick(PointerEventData e) { if (IsInteractable()) Select(); }
     }
     public class ScrollRect : UIBehaviour
@@ -366,10 +297,7 @@ namespace UnityEngine.UI
         public RectTransform content { get; set; }
         public RectTransform viewport { get; set; }
         public bool horizontal { get; set; } = true;
-        public bool vertical { get; set; } = true;
         public MovementType movementType { get; set; } = MovementType.Elastic;
-        public float scrollSensitivity { get; set; } = 1f;
-        public float verticalNormalizedPosition { get; set; } = 1f;
     }
     public sealed class CanvasScaler : UIBehaviour
     {

@@ -19,16 +19,15 @@ public sealed class NativeAccount : MonoBehaviour {
         NativeHubGlass.Button(rect, "×", new Vector2(362, -16), new Vector2(40, 40), () => Close()).GetComponentInChildren<Text>().alignment = TextAnchor.MiddleCenter;
         status = NativeHubGlass.Label(rect, "", new Vector2(24, -58), new Vector2(372, 92), 16, new Color(.77f, .83f, .89f));
         NativeHubGlass.Button(rect, "Войти через Telegram", new Vector2(24, -176), new Vector2(372, 48), SignIn, true);
-        Refresh(SignedIn ? "Вход выполнен: " + TelegramLogin.User : "Вход не выполнен. Войди через Telegram, чтобы говорить с Nova.");
+        status.text = SignedIn ? "Вход выполнен: " + TelegramLogin.User : "Вход не выполнен. Войди через Telegram, чтобы говорить с Nova.";
         panel.SetActive(open);
         if(open) shown = this;
     }
 
     public void Show() { if(!panel) return; panel.SetActive(true); shown = this; }
     void Close() { if(panel) panel.SetActive(false); }
-    void Refresh(string text) { status.text = text; }
     void SignIn() {
-        TelegramLogin.Request(user => Refresh(user != null ? "Вход выполнен: " + user : "Вход не подтверждён. Доступ подтверждает владелец вселенной."));
+        TelegramLogin.Request(user => status.text = user != null ? "Вход выполнен: " + user : "Вход не подтверждён. Доступ подтверждает владелец вселенной.");
     }
 
     void Update() {

@@ -44,7 +44,7 @@ public sealed class NativeBarryOrbit : MonoBehaviour {
 public sealed class NativeCinemaLoop : MonoBehaviour {
     static readonly Color[] Reels = { new Color(1f, .42f, .49f), new Color(.55f, .86f, 1f), new Color(1f, .84f, .45f), new Color(.77f, .55f, 1f) };
     Renderer screen;
-    void Start() { foreach(var r in GetComponentsInChildren<Renderer>()) if(r.transform.localScale.x > 4f) screen = r; }
+    void Start() { foreach(var r in GetComponentsInChildren<Renderer>()) if(r.transform.localScale.x > 4f && r.transform.localScale.z < 1f) screen = r; }
     void Update() {
         if(!screen || !NativeHubGlass.Motion) return;
         float reel = Time.time / 6f; int i = Mathf.FloorToInt(reel) % Reels.Length;
