@@ -12,7 +12,7 @@ namespace UnityEngine.Networking
     {
         public string text { get; internal set; } = "";
     }
-    public sealed class UnityWebRequestAsyncOperation : AsyncOperation { public UnityWebRequest webRequest { get; internal set; } }
+    public sealed class UnityWebRequestAsyncOperation : AsyncOperation { }
 
     public sealed class UnityWebRequest : IDisposable
     {
@@ -32,7 +32,7 @@ namespace UnityEngine.Networking
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
             task = Run();
-            return new UnityWebRequestAsyncOperation { webRequest = this, poll = () => isDone };
+            return new UnityWebRequestAsyncOperation { poll = () => isDone };
         }
         async Task Run()
         {

@@ -150,7 +150,6 @@ namespace UnityEngine
         internal readonly List<Transform> children = new List<Transform>();
         Vector3 lp, ls = Vector3.one;
         Quaternion lr = Quaternion.identity;
-        public bool hasChanged { get; set; }
 
         public Transform parent { get => parentT; set => SetParent(value, true); }
         public Transform root { get { var t = this; while (t.parentT != null) t = t.parentT; return t; } }
@@ -184,9 +183,9 @@ namespace UnityEngine
             return t;
         }
 
-        public Vector3 localPosition { get => lp; set { lp = value; hasChanged = true; } }
-        public Quaternion localRotation { get => lr; set { lr = value.normalized; hasChanged = true; } }
-        public Vector3 localScale { get => ls; set { ls = value; hasChanged = true; } }
+        public Vector3 localPosition { get => lp; set => lp = value; }
+        public Quaternion localRotation { get => lr; set => lr = value.normalized; }
+        public Vector3 localScale { get => ls; set => ls = value; }
         public Matrix4x4 localToWorldMatrix => parentT != null ? parentT.localToWorldMatrix * Matrix4x4.TRS(lp, lr, ls) : Matrix4x4.TRS(lp, lr, ls);
         public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
         public Vector3 position

@@ -282,8 +282,6 @@ namespace UnityEngine.SceneManagement
         static int handles;
         static (string name, AsyncOperation op, bool[] done)? pending;
         public static event Action<Scene, LoadSceneMode> sceneLoaded;
-        public static event Action<Scene> sceneUnloaded;
-        public static event Action<Scene, Scene> activeSceneChanged;
         public static void Register(string name, Type root) { table.RemoveAll(e => e.name == name); table.Add((name, root)); }
         internal static int IndexOf(string name) => table.FindIndex(e => e.name == name);
         internal static string NameAt(int i) => i >= 0 && i < table.Count ? table[i].name : null;
@@ -316,14 +314,13 @@ namespace UnityEngine.SceneManagement
         internal static void Load(string name)
         {
             var old = Engine.ActiveScene;
-            if (old.IsValid()) { Engine.UnloadScene(old); sceneUnloaded?.Invoke(old); }
+            if (old.IsValid()) Engine.UnloadScene(old);
             var scene = new Scene(name, IndexOf(name), ++handles);
             Engine.ActiveScene = scene;
             var root = table[IndexOf(name)].root;
             new GameObject(root.Name).AddComponent(root);
-            activeSceneChanged?.Invoke(old, scene);
             sceneLoaded?.Invoke(scene, LoadSceneMode.Single);
         }
-        internal static void Reset() { table.Clear(); pending = null; sceneLoaded = null; sceneUnloaded = null; activeSceneChanged = null; Engine.ActiveScene = default; }
+        internal static void Reset() { table.Clear(); pending = null; sceneLoaded = null; Engine.ActiveScene = default; }
     }
 }

@@ -112,8 +112,6 @@ namespace UnityEngine.EventSystems
     public interface IPointerClickHandler : IEventSystemHandler { void OnPointerClick(PointerEventData e); }
     public interface IPointerEnterHandler : IEventSystemHandler { void OnPointerEnter(PointerEventData e); }
     public interface IPointerExitHandler : IEventSystemHandler { void OnPointerExit(PointerEventData e); }
-    public interface ISelectHandler : IEventSystemHandler { void OnSelect(BaseEventData e); }
-    public interface IDeselectHandler : IEventSystemHandler { void OnDeselect(BaseEventData e); }
 
     public class BaseInputModule : UIBehaviour { }
     public sealed class StandaloneInputModule : BaseInputModule { }
@@ -127,22 +125,16 @@ namespace UnityEngine.EventSystems
         GameObject pressed, hovered;
         void OnEnable() { if (!active) active = this; }
         void OnDisable() { if (active == this) active = null; }
-        public void SetSelectedGameObject(GameObject g)
-        {
-            if (currentSelectedGameObject == g) return;
-            var old = currentSelectedGameObject; currentSelectedGameObject = g;
-            if (old) Send<IDeselectHandler>(old, h => h.OnDeselect(new BaseEventData()), false);
-            if (g) Send<ISelectHandler>(g, h => h.OnSelect(new BaseEventData()), false);
-        }
+        public void SetSelectedGameObject(GameObject g) => currentSelectedGameObject = g;
         public bool IsPointerOverGameObject() => Pointing.Raycast(Input.mousePosition) != null;
         public bool IsPointerOverGameObject(int pointerId) => Pointing.Raycast(pointerId < 0 ? (Vector2)Input.mousePosition : Input.touches.FirstOrDefault(t => t.fingerId == pointerId).position) != null;
-        static GameObject Send<T>(GameObject g, Action<T> call, bool bubble = true) where T : class, IEventSystemHandler
+        // Calls the handlers on the nearest object, from g up, that has any; returns that object.
+        static GameObject Send<T>(GameObject g, Action<T> call) where T : class, IEventSystemHandler
         {
-            for (var t = g ? g.transform : null; t != null; t = bubble ? t.parent : null)
+            for (var t = g ? g.transform : null; t != null; t = t.parent)
             {
                 var hs = t.gameObject.GetComponents<T>().Where(h => !(h is Behaviour b) || b.isActiveAndEnabled).ToList();
                 if (hs.Count > 0) { foreach (var h in hs) call(h); return t.gameObject; }
-                if (!bubble) break;
             }
             return null;
         }
