@@ -46,6 +46,7 @@ namespace Play
                 case "mouse": Host.Mouse(parts.Length > 0 ? (int)Number(parts[0]) : 0, parts.Length > 1 ? parts[1] : null); break;
                 case "touch": Host.Touch(new Vector2(Number(parts[0]), Number(parts[1])), parts.Length > 3 ? new Vector2(Number(parts[2]), Number(parts[3])) : (Vector2?)null); break;
                 case "scroll": Host.Scroll(Number(parts[0])); break;
+                case "where": Console.WriteLine(Host.Where()); break;
                 case "screen": foreach (var l in Host.ScreenLines()) Console.WriteLine(l); break;
                 default: Console.WriteLine("unknown command: " + verb); break;
             }

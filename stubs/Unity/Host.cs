@@ -115,6 +115,15 @@ namespace UnityEngine.StandIn
             return lines;
         }
 
+        // The main camera's position and heading (degrees clockwise from +z).
+        public static string Where()
+        {
+            var cam = Camera.main;
+            if (!cam) return "scene: " + ActiveScene + " · no main camera";
+            var f = cam.transform.forward; float heading = (Mathf.Atan2(f.x, f.z) * Mathf.Rad2Deg + 360f) % 360f;
+            return $"scene: {ActiveScene} · camera {cam.transform.position} · heading {heading:F0}°";
+        }
+
         public static string ActiveScene => SceneManager.GetActiveScene().name;
     }
 }

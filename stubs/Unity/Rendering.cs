@@ -94,7 +94,43 @@ namespace UnityEngine
         Color[] pixels;
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat format, bool mipChain) { this.width = width; this.height = height; pixels = new Color[width * height]; }
+        internal void Fill(Color c) { for (int i = 0; i < pixels.Length; i++) pixels[i] = c; }
+        // An 8-bit RGBA PNG of the pixels (row 0 of the texture is the bottom of the image).
+        public byte[] EncodeToPNG()
+        {
+            var raw = new MemoryStream();
+            for (int y = height - 1; y >= 0; y--)
+            {
+                raw.WriteByte(0);
+                for (int x = 0; x < width; x++) { Color32 c = pixels[y * width + x]; raw.WriteByte(c.r); raw.WriteByte(c.g); raw.WriteByte(c.b); raw.WriteByte(c.a); }
+            }
+            var packed = new MemoryStream();
+            using (var z = new System.IO.Compression.ZLibStream(packed, System.IO.Compression.CompressionLevel.Optimal, true)) raw.WriteTo(z);
+            var png = new MemoryStream(); png.Write(new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 });
+            var head = new byte[13]; BigEndian(head, 0, width); BigEndian(head, 4, height); head[8] = 8; head[9] = 6;
+            Chunk(png, "IHDR", head); Chunk(png, "IDAT", packed.ToArray()); Chunk(png, "IEND", new byte[0]);
+            return png.ToArray();
+        }
+        static void BigEndian(byte[] b, int at, long v) { for (int i = 0; i < 4; i++) b[at + i] = (byte)(v >> (24 - 8 * i)); }
+        static void Chunk(Stream s, string type, byte[] data)
+        {
+            var b = new byte[4]; BigEndian(b, 0, data.Length); s.Write(b);
+            var body = System.Text.Encoding.ASCII.GetBytes(type).Concat(data).ToArray(); s.Write(body);
+            uint crc = 0xFFFFFFFF;
+            foreach (var x in body) { crc ^= x; for (int k = 0; k < 8; k++) crc = (crc >> 1) ^ (0xEDB88320u & (uint)-(int)(crc & 1)); }
+            BigEndian(b, 0, ~crc); s.Write(b);
+        }
         internal static Texture2D FromFile(string file) => new Texture2D(1, 1) { name = Path.GetFileNameWithoutExtension(file) };
+    }
+    // No renderer draws here: a screenshot is the screen in the main camera's clear colour.
+    public static class ScreenCapture
+    {
+        public static void CaptureScreenshot(string filename)
+        {
+            var shot = new Texture2D(Screen.width, Screen.height); var cam = Camera.main;
+            shot.Fill(cam ? cam.backgroundColor : Color.black);
+            File.WriteAllBytes(filename, shot.EncodeToPNG());
+        }
     }
     public sealed class Font : Object { }
 
@@ -169,7 +205,9 @@ namespace UnityEngine
     {
         public Vector3 size { get; set; } = Vector3.one;
         public Vector3 center { get; set; }
-        internal override bool Hit(Ray ray, out float distance, out Vector3 normal)
+        internal override bool Hit(Ray ray, out float distance, out Vector3 normal) => Box(transform, center, size, ray, out distance, out normal);
+        // A ray against a box in the local space of a transform.
+        internal static bool Box(Transform transform, Vector3 center, Vector3 size, Ray ray, out float distance, out Vector3 normal)
         {
             var inv = transform.worldToLocalMatrix;
             var o = inv.MultiplyPoint3x4(ray.origin) - center; var d = inv.MultiplyVector(ray.direction);
@@ -191,7 +229,100 @@ namespace UnityEngine
         }
     }
     public sealed class CapsuleCollider : Collider { }
-    public sealed class MeshCollider : Collider { }
+    // A mesh is hit as the box of its bounds (a plane is a flat box).
+    public sealed class MeshCollider : Collider
+    {
+        public Mesh sharedMesh { get; set; }
+        internal override bool Hit(Ray ray, out float distance, out Vector3 normal)
+        {
+            var b = (sharedMesh ?? GetComponent<MeshFilter>()?.sharedMesh)?.bounds;
+            distance = 0; normal = default;
+            return b != null && BoxCollider.Box(transform, b.Value.center, b.Value.size, ray, out distance, out normal);
+        }
+    }
+
+    public enum CollisionFlags { None = 0, Sides = 1, Above = 2, Below = 4 }
+    public class ControllerColliderHit
+    {
+        public CharacterController controller { get; internal set; }
+        public Collider collider { get; internal set; }
+        public GameObject gameObject => collider.gameObject;
+        public Transform transform => collider.transform;
+        public Vector3 point { get; internal set; }
+        public Vector3 normal { get; internal set; }
+        public Vector3 moveDirection { get; internal set; }
+        public float moveLength { get; internal set; }
+    }
+
+    // A capsule walker: Move slides along the colliders it meets (rays from the capsule), climbs what
+    // is within stepOffset, stands on the ground below its feet and tells its scripts of each contact.
+    public sealed class CharacterController : Collider
+    {
+        public float height { get; set; } = 2f;
+        public float radius { get; set; } = .5f;
+        public Vector3 center { get; set; }
+        public float stepOffset { get; set; } = .3f;
+        public float slopeLimit { get; set; } = 45f;
+        public float skinWidth { get; set; } = .08f;
+        public float minMoveDistance { get; set; } = .001f;
+        public bool isGrounded { get; private set; }
+        public Vector3 velocity { get; private set; }
+        public CollisionFlags collisionFlags { get; private set; }
+
+        bool Cast(Vector3 from, Vector3 dir, float length, out RaycastHit hit)
+        {
+            hit = default; float best = length; bool any = false;
+            foreach (var c in Engine.Find<Collider>(false))
+            {
+                if (!c.enabled || c is CharacterController || c.transform.IsChildOf(transform)) continue;
+                if (c.Hit(new Ray(from, dir), out float d, out var n) && d <= best) { best = d; any = true; hit = new RaycastHit { collider = c, point = from + dir * d, normal = n, distance = d }; }
+            }
+            return any;
+        }
+        void Touch(RaycastHit hit, Vector3 motion)
+        {
+            var contact = new ControllerColliderHit { controller = this, collider = hit.collider, point = hit.point, normal = hit.normal, moveDirection = motion.normalized, moveLength = motion.magnitude };
+            foreach (var c in gameObject.GetComponents<MonoBehaviour>()) Engine.Call(c, "OnControllerColliderHit", contact);
+        }
+
+        public CollisionFlags Move(Vector3 motion)
+        {
+            var start = transform.position;
+            if (motion.magnitude < minMoveDistance) return collisionFlags = CollisionFlags.None;
+            var flags = CollisionFlags.None; var hits = new List<RaycastHit>();
+            float scale = Mathf.Abs(transform.lossyScale.y), half = height * .5f * scale, r = radius * scale;
+            var feet = transform.TransformPoint(center) - Vector3.up * half;
+            var flat = new Vector3(motion.x, 0, motion.z);
+            if (flat.sqrMagnitude > 1e-10f)
+            {
+                float length = flat.magnitude; var dir = flat / length;
+                if (Cast(feet + Vector3.up * (stepOffset + skinWidth), dir, length + r, out var wall))
+                {
+                    flags |= CollisionFlags.Sides; hits.Add(wall);
+                    var along = flat - Vector3.Dot(flat, wall.normal) * wall.normal; along.y = 0;
+                    flat = dir * Mathf.Max(0, wall.distance - r) + (Cast(feet + Vector3.up * (stepOffset + skinWidth), along.normalized, along.magnitude + r, out _) ? Vector3.zero : along);
+                }
+                feet += flat;
+            }
+            float reach = stepOffset + skinWidth * 2f;
+            if (motion.y > 0)
+            {
+                if (Cast(feet + Vector3.up * half * 2f, Vector3.up, motion.y, out var roof)) { flags |= CollisionFlags.Above; hits.Add(roof); feet.y += Mathf.Max(0, roof.distance - skinWidth); }
+                else feet.y += motion.y;
+            }
+            else if (Cast(feet + Vector3.up * reach, Vector3.down, reach + Mathf.Max(0, -motion.y) + skinWidth, out var ground) && ground.point.y >= feet.y + Mathf.Min(0, motion.y) - skinWidth)
+            {
+                flags |= CollisionFlags.Below; hits.Add(ground); feet.y = ground.point.y;
+            }
+            else feet.y += motion.y;
+            transform.position += feet - (transform.TransformPoint(center) - Vector3.up * half);
+            isGrounded = (flags & CollisionFlags.Below) != 0;
+            velocity = (transform.position - start) / Mathf.Max(Time.deltaTime, 1e-6f);
+            collisionFlags = flags;
+            foreach (var h in hits) Touch(h, motion);
+            return flags;
+        }
+    }
 
     public struct RaycastHit
     {

@@ -150,6 +150,12 @@ namespace UnityEngine
         public static void OpenURL(string url) => Debug.Log("Application.OpenURL " + url);
     }
 
+    public static class SystemInfo
+    {
+        public static string deviceModel => Environment.MachineName;
+        public static string graphicsDeviceName => "Null Device";
+    }
+
     public enum LogType { Error, Assert, Warning, Log, Exception }
     public static class Debug
     {
@@ -253,6 +259,14 @@ namespace UnityEngine
         public static string ToJson(object o, bool pretty) => o == null ? "" : JsonConvert.SerializeObject(o, pretty ? Formatting.Indented : Formatting.None, settings);
         public static T FromJson<T>(string json) => string.IsNullOrEmpty(json) ? default : JsonConvert.DeserializeObject<T>(json, settings);
         public static object FromJson(string json, Type t) => JsonConvert.DeserializeObject(json, t, settings);
+    }
+}
+
+namespace UnityEngine.Profiling
+{
+    public static class Profiler
+    {
+        public static long GetTotalAllocatedMemoryLong() => GC.GetTotalMemory(false);
     }
 }
 

@@ -212,6 +212,10 @@ namespace UnityEngine.UI
     public sealed class Image : MaskableGraphic
     {
     }
+    public sealed class RawImage : MaskableGraphic
+    {
+        public Texture texture { get; set; }
+    }
     public class Text : MaskableGraphic
     {
         public string text { get; set; } = "";
@@ -300,4 +304,9 @@ namespace UnityEngine.UI
         public float scaleFactor { get; set; } = 1f;
     }
     public sealed class GraphicRaycaster : UIBehaviour { }
+}
+
+namespace TMPro
+{
+    public class TextMeshProUGUI : UnityEngine.UI.Text { }
 }
