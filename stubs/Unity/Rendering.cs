@@ -11,6 +11,12 @@ namespace UnityEngine.Rendering
     public enum AmbientMode { Skybox = 0, Trilight = 1, Flat = 3, Custom = 4 }
 }
 
+namespace UnityEngine.Rendering.Universal
+{
+    // URP's per-camera data: present so that the namespace the scripts import exists.
+    public sealed class UniversalAdditionalCameraData : MonoBehaviour { }
+}
+
 namespace UnityEngine
 {
     public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
@@ -57,6 +63,9 @@ namespace UnityEngine
         public Color color { get; set; } = Color.white;
     }
     public sealed class AudioListener : Behaviour { }
+    // Animation writers: present so that a rig can be checked for them; nothing plays.
+    public sealed class Animation : Behaviour { }
+    public sealed class Animator : Behaviour { }
 
     public class Shader : Object
     {
@@ -346,5 +355,7 @@ namespace UnityEngine
             return any;
         }
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers) => Raycast(new Ray(origin, direction), out hit, maxDistance, layerMask);
+        // Colliders are read from their transforms at each query, so there is nothing to sync.
+        public static void SyncTransforms() { }
     }
 }

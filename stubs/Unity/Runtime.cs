@@ -134,6 +134,7 @@ namespace UnityEngine
     {
         public static int targetFrameRate { get; set; } = -1;
         public static bool isMobilePlatform => false;
+        public static string unityVersion => "6000.0 (stand-in)";
         public static string persistentDataPath
         {
             get

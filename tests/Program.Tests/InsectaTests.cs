@@ -1,6 +1,10 @@
 using System;
+using System.IO;
 using System.Linq;
 using Garrito.Insecta;
+using Garrito.Insecta.Integration;
+using UnityEngine;
+using UnityEngine.StandIn;
 using Xunit;
 
 namespace Program.Tests
@@ -90,6 +94,106 @@ namespace Program.Tests
             Assert.Equal(sim.S.restrictionEvent, sim.S.events.Last().parents.Single());
             sim.Step();
             Assert.True(sim.Move("Player", "D"));
+        }
+    
+        static BodyIntegrationApp App => UnityEngine.Object.FindAnyObjectByType<BodyIntegrationApp>();
+
+        static void Live(BodyIntegrationApp app, int ticks) { for (int i = 0; i < ticks; i++) { app.World.Tick(.02f); app.Living.Tick(.02f); } }
+
+        [Fact]
+        public void DemoKeysLandTheBodyOnAPerchAndTakeItOffAgain()
+        {
+            using var boot = new Boot("PartnerDemo", 5);
+            var c = App.Controller;
+            Host.Key(KeyCode.L);
+            Host.Seconds(3);
+            Assert.Equal(BodyLocomotionState.Grounded, c.State);
+            Assert.Equal(1, c.Landings);
+            Assert.Contains(Boot.Screen, l => l.StartsWith("INSECTA · Grounded on perch 0"));
+            foreach (var step in new[] { "Airborne->Approach", "Approach->Landing", "Landing->Contact", "Contact->Grounded" }) Assert.Equal(1, c.TransitionCounts[step]);
+            Host.Key(KeyCode.T);
+            Host.Seconds(1);
+            Assert.Equal(BodyLocomotionState.Airborne, c.State);
+            var at = c.Body.position;
+            Host.Key(KeyCode.W, 60);
+            Assert.True(c.Body.position.z - at.z > .2f);
+        }
+
+        [Fact]
+        public void SensedPumpDimsBehindAnOccluderAndFallsToZeroWhenStopped()
+        {
+            using var boot = new Boot("PartnerDemo", 1);
+            var app = App; var pump = app.Sensory.Sources.First(x => x.Channel == BodySensory.Channel.Mechanical);
+            app.Controller.Body.position = pump.Position + Vector3.up * .3f;
+            float Sense()
+            {
+                app.Sensory.Reset(); app.Sensory.Tick(.1f, Vector3.zero, FlightMode.DriftObserve, true);
+                return app.Sensory.Percepts.Where(p => p.Channel == BodySensory.Channel.Mechanical).Select(p => p.Strength).DefaultIfEmpty(0).Max();
+            }
+            float clear = Sense();
+            Assert.True(clear > .1f);
+            var slab = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            slab.transform.position = pump.Position + Vector3.up * .15f; slab.transform.localScale = new Vector3(.2f, .02f, .2f);
+            Assert.Equal(clear, Sense());
+            slab.layer = DistrictZone.OccluderLayer;
+            Assert.InRange(Sense(), 1e-4f, clear * .25f);
+            app.World.PumpActive = false;
+            Assert.Equal(0, Sense());
+        }
+
+        [Fact]
+        public void LivingDistrictKeepsEveryDropOfWaterAndOrdersItsLedger()
+        {
+            using var boot = new Boot("PartnerDemo", 1);
+            var app = App; app.BeginLivingFixture(); var s = app.Living.State;
+            for (int i = 0; i < 100; i++) { Live(app, 50); Assert.Equal(s.initialWater, app.Living.Account()); }
+            Assert.Contains(s.events, e => e.action == "ResourceTransfer" && e.actor != "player");
+            Assert.True(s.consumed > 0);
+            Assert.False(app.Living.PlayerInteract(new Vector3(100, 100, 100), "pickup"));
+            Assert.True(app.Living.PlayerInteract(LivingNavigation.Pump, "pickup"));
+            Assert.Equal(.5f, s.playerWater);
+            Assert.Equal(s.initialWater, app.Living.Account());
+            for (int i = 0; i < s.events.Count; i++)
+            {
+                Assert.Equal("e" + (i + 1).ToString("D7"), s.events[i].id);
+                Assert.All(s.events[i].causes, c => Assert.True(string.CompareOrdinal(c, s.events[i].id) < 0));
+            }
+        }
+
+        [Fact]
+        public void SavedDistrictReloadsExactlyAndRefusesABrokenSave()
+        {
+            using var boot = new Boot("PartnerDemo", 1);
+            var app = App; app.BeginLivingFixture();
+            Live(app, 1000);
+            string saved = app.Living.SaveJson();
+            Live(app, 300);
+            string control = app.Living.SaveJson();
+            Assert.True(app.Living.LoadJson(saved));
+            Assert.Equal(saved, app.Living.SaveJson());
+            Live(app, 300);
+            Assert.Equal(control, app.Living.SaveJson());
+            var moreWater = JsonUtility.FromJson<LivingState>(control); moreWater.refugeWater += 1;
+            var laterCause = JsonUtility.FromJson<LivingState>(control); laterCause.events[1].causes.Add(laterCause.events[2].id);
+            foreach (var broken in new[] { "{", "{}", JsonUtility.ToJson(moreWater), JsonUtility.ToJson(laterCause) })
+            {
+                Assert.False(app.Living.LoadJson(broken));
+                Assert.Equal(control, app.Living.SaveJson());
+            }
+        }
+
+        [Fact]
+        public void BodyVerifierRunsToItsEndWithEveryCheckPassing()
+        {
+            using var boot = new Boot("PartnerDemo", 1);
+            var app = App; app.Output = Directory.CreateTempSubdirectory("insecta-body").FullName; app.Verifying = true;
+            app.StartCoroutine(BodyIndependentVerifier.Run(app));
+            for (int i = 0; i < 3000 && !boot.Log.Any(l => l.StartsWith("BODY_VERIFY_COMPLETE")); i++) Host.Frames(1);
+            var report = JsonUtility.FromJson<BodyIndependentVerifier.Report>(File.ReadAllText(Path.Combine(app.Output, "body-verifier.json")));
+            Assert.Equal("PARTIAL", report.verdict);
+            Assert.All(report.tests, t => Assert.Equal("PASS", t.status));
+            Assert.Equal(0, report.discontinuities + report.impossibleTransitions + report.groundFlightPose + report.unreachableSamples + report.ownershipConflicts);
+            Assert.False(app.Verifying);
         }
     }
 }
