@@ -27,7 +27,7 @@ namespace Garrito.Insecta.Integration
         {
             var cam = new GameObject("Main Camera", typeof(Camera)) { tag = "MainCamera" };
             view = cam.GetComponent<Camera>(); view.clearFlags = CameraClearFlags.SolidColor; view.backgroundColor = new Color(.78f, .72f, .55f);
-            World = new DistrictWorld(); Zone = new DistrictZone(transform);
+            World = new DistrictWorld(); Zone = new DistrictZone(transform); World.LaneBarrier = Zone.LaneBarrier;
             var body = new GameObject("Insect body"); var model = GameObject.CreatePrimitive(PrimitiveType.Sphere);
             model.name = "Body model"; model.transform.SetParent(body.transform, false); model.transform.localScale = new Vector3(.08f, .05f, .25f);
             Controller = new BodyLocomotion(body.transform, World, Zone); Controller.Rig.Model = model;
@@ -52,6 +52,7 @@ namespace Garrito.Insecta.Integration
             Debug.Log("INSECTA_QA output " + Output);
             Verifying = true; yield return BodyIndependentVerifier.Run(this);
             Verifying = true; yield return LivingVerifier.Run(this);
+            yield return SpineVerifier.Run(this);
             Verifying = false;
             Debug.Log("INSECTA_QA_DONE " + Output);
         }

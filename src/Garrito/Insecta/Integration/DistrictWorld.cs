@@ -7,8 +7,8 @@ namespace Garrito.Insecta.Integration
     // The first district's physical state, kept whole so that a save holds it (LivingState.world).
     [Serializable] public sealed class DistrictWorldState
     {
-        public bool pumpActive = true, weatherStrong, waterEnabled, biologicalActive = true;
-        public float reservoir = 6f, drained, flowCarry, phase, time, wear = .35f;
+        public bool pumpActive = true, weatherStrong, waterEnabled, biologicalActive = true, spindleStalled, bypassOpen, leak, laneClosed;
+        public float reservoir = 6f, drained, flowCarry, phase, time, wear = .35f, leaked, leakCarry;
     }
 
     // The district's world: the reservoir and its pump, the water line to the spray, the weather and its
@@ -19,6 +19,8 @@ namespace Garrito.Insecta.Integration
         public const float Quantum = 1f / 256f;
         public static readonly Vector3 WaterOutlet = new Vector3(1.95f, .35f, 1.15f), PumpHousing = new Vector3(2.15f, .45f, 1.5f), BeetleLoop = new Vector3(-.6f, .35f, 2f);
         public DistrictWorldState S = new DistrictWorldState();
+        // The lane between the hub and the pump, a layer-8 mass while it is closed.
+        public Collider LaneBarrier;
         public readonly List<BodySensory.Emitter> Emitters = new List<BodySensory.Emitter>
         {
             new BodySensory.Emitter { Channel = BodySensory.Channel.Water, Position = WaterOutlet },
@@ -48,6 +50,12 @@ namespace Garrito.Insecta.Integration
                 S.flowCarry += WaterFlow * dt;
                 while (S.flowCarry >= Quantum && S.reservoir >= Quantum) { S.flowCarry -= Quantum; S.reservoir -= Quantum; S.drained += Quantum; }
             }
+            if (S.leak)
+            {
+                S.leakCarry += .02f * dt;
+                while (S.leakCarry >= Quantum && S.reservoir >= Quantum) { S.leakCarry -= Quantum; S.reservoir -= Quantum; S.drained += Quantum; S.leaked += Quantum; }
+            }
+            if (LaneBarrier) LaneBarrier.enabled = S.laneClosed;
             if (S.pumpActive) S.wear = Mathf.Min(1, S.wear + .003f * dt);
             if (S.biologicalActive) S.phase = (S.phase + .4f * dt) % (2 * Mathf.PI);
             Emitters[2].Position = BeetleLoop + new Vector3(Mathf.Cos(S.phase), 0, Mathf.Sin(S.phase)) * .25f;
@@ -99,6 +107,8 @@ namespace Garrito.Insecta.Integration
             (new Vector3(1.9f, .3f, 1.35f), 0, .15f, "stone", true),
         };
 
+        public Collider LaneBarrier;
+
         public DistrictZone(Transform parent)
         {
             Perches = new BodyPerch[Layout.Length];
@@ -114,6 +124,9 @@ namespace Garrito.Insecta.Integration
                 var g = GameObject.CreatePrimitive(PrimitiveType.Cube); g.name = name; g.layer = OccluderLayer;
                 g.transform.SetParent(parent, false); g.transform.position = at; g.transform.localScale = size;
             }
+            var lane = GameObject.CreatePrimitive(PrimitiveType.Cube); lane.name = "Lane collapse"; lane.layer = OccluderLayer;
+            lane.transform.SetParent(parent, false); lane.transform.position = new Vector3(1f, .62f, 1.5f); lane.transform.localScale = new Vector3(.15f, .7f, .8f);
+            LaneBarrier = lane.GetComponent<Collider>(); LaneBarrier.enabled = false;
         }
     }
 

@@ -24,7 +24,7 @@ namespace Garrito.Insecta.Integration
         public float water, injury;
         public List<LivingBelief> beliefs = new List<LivingBelief>();
         public List<LivingRelationship> relationships = new List<LivingRelationship>();
-        public string task = "", taskEvent = "", lastEvent = "";
+        public string task = "", taskEvent = "", lastEvent = "", pass = "";
         public int step, routeIndex;
         public float nextThink, nextLook;
         public List<Vector3> route = new List<Vector3>();
@@ -39,6 +39,7 @@ namespace Garrito.Insecta.Integration
         public uint rng;
         public DistrictWorldState world;
         public bool routeRestricted;
+        public float noticeLegitimacy;
         public string playerInspection = "";
         public List<LivingAgent> agents = new List<LivingAgent>();
         public List<LivingEvent> events = new List<LivingEvent>();
@@ -88,6 +89,14 @@ namespace Garrito.Insecta.Integration
         }
     }
 
+    // How a story's runtime lets its residents choose and act: the district asks it first, inside its own
+    // tick, so whatever the residents do they do themselves.
+    public interface IResidentPolicy
+    {
+        bool Choose(LivingDistrict district, LivingAgent agent);
+        bool Reach(LivingDistrict district, LivingAgent agent);
+    }
+
     // Six residents who look, talk, decide and act for themselves around the pump and the refuge. Every
     // change is an event in one ledger with its causes; water moves in quanta and is never made or lost.
     public sealed class LivingDistrict
@@ -95,12 +104,14 @@ namespace Garrito.Insecta.Integration
         public const int Version = 13;
         public const float Speed = .4f, Voice = 1.3f, Sight = 1.3f, Touch = .35f, Load = .25f, Drink = 1f / 64f;
         public LivingState State;
+        public IResidentPolicy Policy;
         readonly DistrictWorld world;
         public LivingDistrict(DistrictWorld world) { this.world = world; }
+        public DistrictWorld World => world;
 
         public LivingAgent Agent(string id) => State.agents.Find(a => a.id == id);
         public float Account() => world.Reservoir + world.Drained + State.refugeWater + State.playerWater + State.consumed + State.agents.Sum(a => a.water);
-        float Roll() { var s = State; s.rng ^= s.rng << 13; s.rng ^= s.rng >> 17; s.rng ^= s.rng << 5; return s.rng / 4294967296f; }
+        public float Roll() { var s = State; s.rng ^= s.rng << 13; s.rng ^= s.rng >> 17; s.rng ^= s.rng << 5; return s.rng / 4294967296f; }
 
         public string Record(string actor, string action, string detail, params string[] causes)
         {
@@ -116,6 +127,7 @@ namespace Garrito.Insecta.Integration
         // The one T0 of the district: the same bytes every time.
         public void Begin()
         {
+            Policy = null;
             State = new LivingState { rng = 2463534242u, refugeWater = 1f, world = world.S };
             var s = State; float y = .62f;
             s.agents.Add(Resident("mara", "weevil", .5f, .6f, .5f, new Vector3(2f, y, 1.25f), new Vector3(2f, y, 1.25f), "maintain", "repair"));
@@ -157,8 +169,8 @@ namespace Garrito.Insecta.Integration
         }
 
         // --- perception ---
-        bool Sees(LivingAgent a, Vector3 at) => Vector3.Distance(a.position, at) <= Sight && LivingNavigation.SegmentClear(a.position, at);
-        void Believe(LivingAgent a, string topic, float value, float confidence, string source, string evidence)
+        public bool Sees(LivingAgent a, Vector3 at) => Vector3.Distance(a.position, at) <= Sight && LivingNavigation.SegmentClear(a.position, at);
+        public void Believe(LivingAgent a, string topic, float value, float confidence, string source, string evidence)
         {
             var b = a.Belief(topic); if (b == null) a.beliefs.Add(b = new LivingBelief { topic = topic });
             b.value = value; b.confidence = confidence; b.source = source; b.sourceEvent = evidence;
@@ -168,30 +180,39 @@ namespace Garrito.Insecta.Integration
             if (State.needs.Any(n => n.kind == kind && n.open)) return;
             State.needs.Add(new LivingNeed { kind = kind, createdEvent = Record(by.id, "TaskNeedCreated", kind + " " + detail, cause) });
         }
+        // A look at what is within sight that differs from what the resident believes.
+        string Notice(LivingAgent a, string topic, float value, string detail)
+        {
+            var b = a.Belief(topic);
+            if (b != null && Mathf.Abs(b.value - value) < .15f) return null;
+            string seen = Record(a.id, "Observation", detail, a.taskEvent != "" ? a.taskEvent : b != null ? b.sourceEvent : a.lastEvent);
+            Believe(a, topic, value, .9f, a.id, seen); return seen;
+        }
         void Look(LivingAgent a)
         {
-            var s = State;
-            if (Sees(a, LivingNavigation.Refuge))
+            var s = State; var w = world.S; string seen;
+            if (Sees(a, LivingNavigation.Refuge) && (seen = Notice(a, "refuge-water", s.refugeWater, "Visible refuge water " + s.refugeWater.ToString("0.00"))) != null)
             {
-                var b = a.Belief("refuge-water");
-                if (Mathf.Abs(b.value - s.refugeWater) >= .15f)
-                {
-                    string seen = Record(a.id, "Observation", "Visible refuge water " + s.refugeWater.ToString("0.00"), a.taskEvent != "" ? a.taskEvent : b.sourceEvent);
-                    Believe(a, "refuge-water", s.refugeWater, .9f, a.id, seen);
-                    if (s.refugeWater < .7f) Need(a, "water", "refuge down to " + s.refugeWater.ToString("0.00"), seen);
-                    else foreach (var n in s.needs.Where(n => n.kind == "water")) n.open = false;
-                }
+                if (s.refugeWater < .7f) Need(a, "water", "refuge down to " + s.refugeWater.ToString("0.00"), seen);
+                else foreach (var n in s.needs.Where(n => n.kind == "water")) n.open = false;
             }
             if (Sees(a, LivingNavigation.Pump))
             {
-                var b = a.Belief("pump-wear"); var on = a.Belief("pump-running"); float running = world.PumpActive ? 1 : 0;
-                if (Mathf.Abs(b.value - world.S.wear) >= .15f || on.value != running)
+                if (w.spindleStalled && (seen = Notice(a, "spindle", 1, "Visible stalled spindle at the pump")) != null) { Believe(a, "pump-running", 0, .9f, a.id, seen); Need(a, "repair", "stalled spindle", seen); }
+                if (!w.spindleStalled && a.Belief("spindle")?.value > .5f) Notice(a, "spindle", 0, "Local pump spindle turning");
+                if (w.leak) Notice(a, "leak", 1, "Arrived to find test leak at the pump");
+                float running = world.PumpActive ? 1 : 0;
+                var wear = a.Belief("pump-wear");
+                if (Mathf.Abs(wear.value - w.wear) >= .15f || a.Belief("pump-running").value != running)
                 {
-                    string seen = Record(a.id, "Observation", "Local pump " + (world.PumpActive ? "running" : "stopped") + " wear " + world.S.wear.ToString("0.00"), a.taskEvent != "" ? a.taskEvent : b.sourceEvent);
-                    Believe(a, "pump-wear", world.S.wear, .9f, a.id, seen); Believe(a, "pump-running", running, .9f, a.id, seen);
-                    if (world.S.wear >= .45f || running == 0) Need(a, "repair", "pump " + (running == 0 ? "stopped" : "spindle wear " + world.S.wear.ToString("0.00")), seen);
+                    seen = Record(a.id, "Observation", "Local pump " + (world.PumpActive ? "running" : "stopped") + " wear " + w.wear.ToString("0.00"), a.taskEvent != "" ? a.taskEvent : wear.sourceEvent);
+                    Believe(a, "pump-wear", w.wear, .9f, a.id, seen); Believe(a, "pump-running", running, .9f, a.id, seen);
+                    if (w.wear >= .45f || running == 0) Need(a, "repair", "pump " + (running == 0 ? "stopped" : "spindle wear " + w.wear.ToString("0.00")), seen);
                 }
             }
+            if (s.routeRestricted && Sees(a, LivingNavigation.Checkpoint) && Notice(a, "authority", s.noticeLegitimacy, "Local checkpoint notice: pump access restricted, legitimacy " + s.noticeLegitimacy.ToString("0.00")) != null
+                && a.pass == "" && a.route.Count > 0 && Vector3.Distance(a.route[a.route.Count - 1], LivingNavigation.Pump) < .2f)
+                Go(a, LivingNavigation.Pump);
         }
 
         // --- voice ---
@@ -202,7 +223,9 @@ namespace Garrito.Insecta.Integration
             m.sentEvent = Record(sender, "MessageSent", m.id + " " + topic + " to " + to.id + " value " + value.ToString("0.00"), cause);
             State.messages.Add(m); return m;
         }
-        IEnumerable<LivingAgent> Listeners(Vector3 from, string except) => State.agents.Where(x => x.id != except && Vector3.Distance(x.position, from) <= Voice && LivingNavigation.SegmentClear(from, x.position));
+        public IEnumerable<LivingAgent> Listeners(Vector3 from, string except) => State.agents.Where(x => x.id != except && Vector3.Distance(x.position, from) <= Voice && LivingNavigation.SegmentClear(from, x.position));
+        // Everyone in earshot who has not yet heard this from the speaker.
+        public List<LivingAgent> Fresh(LivingAgent a, LivingBelief news) => Listeners(a.position, a.id).Where(x => !State.messages.Any(m => m.sender == a.id && m.receiver == x.id && m.sourceEvent == news.sourceEvent)).ToList();
 
         void Deliver(LivingMessage m)
         {
@@ -212,6 +235,13 @@ namespace Garrito.Insecta.Integration
             float trust = sender != null ? to.Toward(sender.id).trust : .8f, heard = m.confidence * trust * (1 - .5f * to.skepticism);
             string receipt = Record(to.id, "MessageReceived", m.id + " " + m.topic + " from " + m.sender + " value " + m.value.ToString("0.00") + " heard=" + heard.ToString("0.000"), m.sentEvent);
             var held = to.Belief(m.topic);
+            if (held != null && Mathf.Abs(held.value - m.value) < .05f)
+            {
+                float was = held.confidence; held.confidence = Mathf.Min(.95f, Mathf.Max(held.confidence, heard) + .05f);
+                Record(to.id, "BeliefRevision", m.topic + " Retained " + held.value.ToString("0.00") + ", confidence " + was.ToString("0.00") + " -> " + held.confidence.ToString("0.00") + " confirmed by " + m.sender, receipt);
+                if (sender != null && held.source == to.id) Trust(to, sender.id, .03f, "Report matches own observation", receipt);
+                return;
+            }
             if (held != null && held.source == to.id && held.confidence >= heard)
             {
                 Record(to.id, "BeliefResisted", "Retained " + m.topic + " " + held.value.ToString("0.00") + " over " + m.value.ToString("0.00") + " from " + m.source, receipt);
@@ -223,7 +253,7 @@ namespace Garrito.Insecta.Integration
             if (m.topic == "sabotage" && m.value > .5f && heard > .2f) Need(to, "inspection", "pump sabotage reported by " + m.source, receipt);
         }
 
-        void Trust(LivingAgent a, string other, float change, string why, string cause)
+        public void Trust(LivingAgent a, string other, float change, string why, string cause)
         {
             var r = a.Toward(other); if (r == null) return;
             float before = r.trust; r.trust = Mathf.Clamp01(r.trust + change);
@@ -231,65 +261,121 @@ namespace Garrito.Insecta.Integration
         }
 
         // --- choice ---
-        struct Option { public string action; public float score; public string[] evidence; }
+        struct Option { public string action, topic; public float score; public string[] evidence; }
+        static readonly string[] News = { "sabotage", "spindle", "authority" };
         float Drive(LivingAgent a, string drive, float strong, float weak) => a.drives.Contains(drive) ? strong : weak;
+        float Voiced(LivingAgent a, string topic) => topic == "sabotage" ? Drive(a, "talk", 1.1f, Drive(a, "inform", .8f, .25f)) : topic == "authority" ? Drive(a, "guard", 1f, .2f) : Drive(a, "inform", .8f, Drive(a, "maintain", .6f, .25f));
         List<Option> Options(LivingAgent a)
         {
-            var list = new List<Option> { new Option { action = "rest", score = .2f, evidence = new[] { a.lastEvent != "" ? a.lastEvent : State.events[0].id } } };
-            var refuge = a.Belief("refuge-water"); var wear = a.Belief("pump-wear"); var on = a.Belief("pump-running"); var rumour = a.Belief("sabotage");
-            list.Add(new Option { action = "fetch", score = Drive(a, "carry", 1.2f, .35f) * a.empathy * Mathf.Max(0, .9f - refuge.value) * 2.5f * on.value, evidence = new[] { refuge.sourceEvent, on.sourceEvent } });
+            string last = a.lastEvent != "" ? a.lastEvent : State.events[0].id;
+            var list = new List<Option> { new Option { action = "rest", score = .2f, evidence = new[] { last } } };
+            var refuge = a.Belief("refuge-water"); var wear = a.Belief("pump-wear"); var on = a.Belief("pump-running"); var rumour = a.Belief("sabotage"); var stall = a.Belief("spindle");
+            list.Add(new Option { action = "fetch", score = Drive(a, "carry", 1.2f, .35f) * a.empathy * Mathf.Max(0, .9f - refuge.value) * 2.5f * (on.value > .5f ? 1 : .35f), evidence = new[] { refuge.sourceEvent, on.sourceEvent } });
             list.Add(new Option { action = "service", score = Drive(a, "maintain", 1.4f, .1f) * Mathf.Max((1 - on.value) * .25f, wear.value - .35f) * 2.5f, evidence = new[] { wear.sourceEvent, on.sourceEvent } });
+            if (stall != null && stall.value > .5f) list.Add(new Option { action = "repair", score = Drive(a, "repair", 1.6f, .05f) * stall.confidence, evidence = new[] { stall.sourceEvent, a.Belief("bypass-needed")?.sourceEvent } });
             if (rumour != null && rumour.source != a.id)
                 list.Add(new Option { action = "inspect", score = rumour.value * rumour.confidence * (.4f + a.curiosity) * 1.4f, evidence = new[] { rumour.sourceEvent } });
-            var news = a.beliefs.Where(b => b.source == a.id && b.topic == "sabotage").FirstOrDefault();
-            if (news != null)
+            foreach (var topic in News)
             {
-                int fresh = Listeners(a.position, a.id).Count(x => !State.messages.Any(m => m.sender == a.id && m.receiver == x.id && m.sourceEvent == news.sourceEvent));
-                list.Add(new Option { action = "share", score = news.confidence * Drive(a, "talk", 1.1f, Drive(a, "inform", .8f, .25f)) * Mathf.Min(fresh, 2) * .5f, evidence = new[] { news.sourceEvent } });
+                var news = a.Belief(topic); if (news == null || news.source != a.id || (topic == "spindle" && news.value < .5f)) continue;
+                list.Add(new Option { action = "share", topic = topic, score = news.confidence * Voiced(a, topic) * Mathf.Min(Fresh(a, news).Count, 2) * .5f, evidence = new[] { news.sourceEvent } });
             }
-            if (a.drives.Contains("guard")) list.Add(new Option { action = "patrol", score = .22f, evidence = new[] { a.lastEvent != "" ? a.lastEvent : State.events[0].id } });
+            if (a.drives.Contains("guard")) list.Add(new Option { action = "patrol", score = .22f, evidence = new[] { last } });
             return list;
         }
 
         void Think(LivingAgent a)
         {
+            if (Policy != null && Policy.Choose(this, a)) return;
             var options = Options(a);
             for (int i = 0; i < options.Count; i++) { var o = options[i]; o.score += (Roll() - .5f) * .08f; options[i] = o; }
             var best = options.OrderByDescending(o => o.score).First();
-            a.taskEvent = Record(a.id, "Decision", best.action + " score " + best.score.ToString("0.00") + " candidates=" + string.Join(",", options.Select(o => o.action + ":" + o.score.ToString("0.00"))), best.evidence);
-            a.task = best.action; a.step = 0;
+            a.taskEvent = Record(a.id, "Decision", best.action + (best.topic != null ? " " + best.topic : "") + " score " + best.score.ToString("0.00") + " candidates=" + string.Join(",", options.Select(o => o.action + ":" + o.score.ToString("0.00"))), best.evidence);
+            a.task = best.action; a.step = 0; if (!State.routeRestricted) a.pass = "";
             switch (a.task)
             {
-                case "fetch": case "service": case "inspect": Go(a, LivingNavigation.Pump); break;
+                case "fetch": case "service": case "inspect": case "repair": Go(a, LivingNavigation.Pump); break;
                 case "patrol": Go(a, LivingNavigation.Checkpoint); break;
-                case "share": Share(a); break;
+                case "share": Share(a, best.topic); break;
                 default: Go(a, a.home); break;
             }
         }
 
-        void Go(LivingAgent a, Vector3 place)
+        // Heading for the pump while the checkpoint restricts it: the resident weighs the notice it has seen
+        // or heard against its own doubt and either asks for access first or goes round.
+        bool Access(LivingAgent a)
         {
+            var notice = a.Belief("authority");
+            if (!State.routeRestricted || a.pass != "" || notice == null || Vector3.Distance(a.position, LivingNavigation.Pump) < 1f) return false;
+            float ask = notice.value * (1 - .5f * a.skepticism) + Drive(a, "order", .3f, 0) + (Roll() - .5f) * .08f, round = (1 - notice.value) * .7f + .1f + (Roll() - .5f) * .08f;
+            string choice = ask >= round ? "request-access" : "bypass";
+            a.taskEvent = Record(a.id, "Decision", choice + " for " + a.task + " candidates=request-access:" + ask.ToString("0.00") + ",bypass:" + round.ToString("0.00"), notice.sourceEvent, a.taskEvent);
+            if (choice == "bypass") { a.pass = "bypass"; return false; }
+            a.pass = "pending"; Go(a, LivingNavigation.Checkpoint); return true;
+        }
+
+        public void Go(LivingAgent a, Vector3 place)
+        {
+            if (place.Equals(LivingNavigation.Pump) && Policy == null && Access(a)) return;
             var near = place + (a.home - place).normalized * Mathf.Min(.12f, Vector3.Distance(a.home, place));
             a.route = LivingNavigation.Plan(a.position, near, true, world); a.routeIndex = 0;
             if (a.route.Count == 0) Fail(a, "no clear way");
             else if (Vector3.Distance(a.position, near) < 1e-4f) { a.route.Clear(); Reached(a); }
         }
-        void Done(LivingAgent a, float pause) { a.task = ""; a.taskEvent = ""; a.step = 0; a.nextThink = State.time + pause; }
-        void Fail(LivingAgent a, string why) { Record(a.id, "ActionFailed", a.task + " " + why, a.taskEvent); Done(a, 3f); }
+        public void Done(LivingAgent a, float pause) { a.task = ""; a.taskEvent = ""; a.step = 0; a.nextThink = State.time + pause; }
+        void Fail(LivingAgent a, string why) { Record(a.id, "ActionFailed", a.task + " " + why, a.taskEvent); Done(a, 6f); }
 
-        void Share(LivingAgent a)
+        void Share(LivingAgent a, string topic)
         {
-            var news = a.beliefs.First(b => b.source == a.id && b.topic == "sabotage");
-            foreach (var x in Listeners(a.position, a.id).ToList())
-                if (!State.messages.Any(m => m.sender == a.id && m.receiver == x.id && m.sourceEvent == news.sourceEvent))
-                    Say(a.id, x, a.position, news.topic, news.value, news.confidence, a.id, news.sourceEvent, a.taskEvent);
+            var news = a.Belief(topic);
+            foreach (var x in Fresh(a, news)) Say(a.id, x, a.position, news.topic, news.value, news.confidence, a.id, news.sourceEvent, a.taskEvent);
             Done(a, 4f);
+        }
+
+        // The spindle frees only with the bypass open; forced under line pressure it opens a test leak.
+        void Repair(LivingAgent a)
+        {
+            var w = world.S;
+            if (!w.spindleStalled) { Done(a, 4f); return; }
+            var lesson = a.Belief("bypass-needed");
+            if (lesson != null && !w.bypassOpen)
+            {
+                string closed = Record(a.id, "Observation", "Visible closed bypass at the pump", a.taskEvent, lesson.sourceEvent);
+                w.bypassOpen = true; Record(a.id, "WorldStateChange", "bypass opened", closed);
+            }
+            string attempt;
+            if (!w.bypassOpen)
+            {
+                attempt = Record(a.id, "MaintenanceAttemptFailed", "spindle jammed under line pressure; test leak opened", a.taskEvent);
+                w.leak = true; Believe(a, "bypass-needed", 1, .9f, a.id, attempt);
+            }
+            else
+            {
+                attempt = Record(a.id, "MaintenanceStabilized", "spindle freed with the bypass open; leak closed, pump running", a.taskEvent, lesson != null ? lesson.sourceEvent : null);
+                w.spindleStalled = false; w.leak = false; w.bypassOpen = false; world.PumpActive = true;
+                Believe(a, "spindle", 0, .9f, a.id, attempt); Believe(a, "pump-running", 1, .9f, a.id, attempt); Believe(a, "leak", 0, .9f, a.id, attempt);
+                foreach (var n in State.needs.Where(n => n.kind == "repair")) n.open = false;
+            }
+            foreach (var x in State.agents.Where(x => x != a && Sees(x, LivingNavigation.Pump)).ToList())
+            {
+                string saw = Record(x.id, "MaintenanceObserved", a.id + " at the pump: " + (w.spindleStalled ? "attempt failed" : "stabilized"), attempt);
+                if (!w.spindleStalled) Trust(x, a.id, .05f, "Saw the pump stabilized", saw);
+            }
+            Done(a, 5f);
         }
 
         // Arrived where the task's step is done.
         void Reached(LivingAgent a)
         {
             var s = State;
+            if (a.pass == "pending")
+            {
+                a.pass = "granted";
+                a.taskEvent = Record(a.id, "AuthorityAcknowledged", "asked the checkpoint for pump access, legitimacy " + s.noticeLegitimacy.ToString("0.00"), a.taskEvent);
+                foreach (var guard in s.agents.Where(g => g != a && g.drives.Contains("guard") && Sees(g, a.position)).ToList()) Trust(guard, a.id, .05f, "Respected the checkpoint", a.taskEvent);
+                Go(a, LivingNavigation.Pump); return;
+            }
+            if (Policy != null && Policy.Reach(this, a)) return;
             switch (a.task + a.step)
             {
                 case "fetch0":
@@ -302,7 +388,9 @@ namespace Garrito.Insecta.Integration
                     string given = Record(a.id, "ResourceTransfer", a.id + " -> refuge " + carried.ToString("0.00"), a.taskEvent);
                     foreach (var keeper in s.agents.Where(k => k != a && k.drives.Contains("shelter") && Sees(k, a.position))) Trust(keeper, a.id, .05f, "Gratitude for water delivered", given);
                     Done(a, 5f); return;
+                case "repair0": Repair(a); return;
                 case "service0":
+                    if (world.S.spindleStalled) { Fail(a, "spindle stalled"); return; }
                     float before = world.S.wear; world.S.wear = .1f; world.PumpActive = true;
                     string fixedIt = Record(a.id, "WorldStateChange", "pump serviced and running, wear " + before.ToString("0.00") + " -> 0.10", a.taskEvent);
                     Believe(a, "pump-wear", .1f, .9f, a.id, fixedIt); Believe(a, "pump-running", 1, .9f, a.id, fixedIt);
