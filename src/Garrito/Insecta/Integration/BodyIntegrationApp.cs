@@ -53,6 +53,7 @@ namespace Garrito.Insecta.Integration
             Verifying = true; yield return BodyIndependentVerifier.Run(this);
             Verifying = true; yield return LivingVerifier.Run(this);
             yield return SpineVerifier.Run(this);
+            yield return CharacterSpineVerifier.Run(this);
             Verifying = false;
             Debug.Log("INSECTA_QA_DONE " + Output);
         }

@@ -40,7 +40,7 @@ namespace Garrito.Insecta.Integration
         public DistrictWorldState world;
         public bool routeRestricted;
         public float noticeLegitimacy;
-        public string playerInspection = "";
+        public string playerInspection = "", routeMark = "";
         public List<LivingAgent> agents = new List<LivingAgent>();
         public List<LivingEvent> events = new List<LivingEvent>();
         public List<LivingMessage> messages = new List<LivingMessage>();
@@ -51,7 +51,7 @@ namespace Garrito.Insecta.Integration
     // of layer-8 masses, else by a detour, never through.
     public static class LivingNavigation
     {
-        public static readonly Vector3 Refuge = new Vector3(-2.15f, .62f, 1.5f), Pump = new Vector3(2.15f, .62f, 1.5f), Hub = new Vector3(0, .62f, 1.5f), Checkpoint = new Vector3(0, .62f, .6f);
+        public static readonly Vector3 Refuge = new Vector3(-2.15f, .62f, 1.5f), Pump = new Vector3(2.15f, .62f, 1.5f), Hub = new Vector3(0, .62f, 1.5f), Checkpoint = new Vector3(0, .62f, .6f), Lane = new Vector3(1f, .62f, 1.5f);
         const float Clearance = .1f, UnsafeWind = .3f;
         public static bool SegmentClear(Vector3 a, Vector3 b)
         {
@@ -210,6 +210,8 @@ namespace Garrito.Insecta.Integration
                     if (w.wear >= .45f || running == 0) Need(a, "repair", "pump " + (running == 0 ? "stopped" : "spindle wear " + w.wear.ToString("0.00")), seen);
                 }
             }
+            if (w.laneClosed && (Sees(a, LivingNavigation.Lane - Vector3.right * .2f) || Sees(a, LivingNavigation.Lane + Vector3.right * .2f))) Notice(a, "route-hazard", 1, "Saw the lane between hub and pump collapse");
+            if (s.routeMark != "" && Sees(a, LivingNavigation.Hub)) Notice(a, "map-evidence", .8f, "Visible route mark at the hub");
             if (s.routeRestricted && Sees(a, LivingNavigation.Checkpoint) && Notice(a, "authority", s.noticeLegitimacy, "Local checkpoint notice: pump access restricted, legitimacy " + s.noticeLegitimacy.ToString("0.00")) != null
                 && a.pass == "" && a.route.Count > 0 && Vector3.Distance(a.route[a.route.Count - 1], LivingNavigation.Pump) < .2f)
                 Go(a, LivingNavigation.Pump);
@@ -224,8 +226,9 @@ namespace Garrito.Insecta.Integration
             State.messages.Add(m); return m;
         }
         public IEnumerable<LivingAgent> Listeners(Vector3 from, string except) => State.agents.Where(x => x.id != except && Vector3.Distance(x.position, from) <= Voice && LivingNavigation.SegmentClear(from, x.position));
-        // Everyone in earshot who has not yet heard this from the speaker.
-        public List<LivingAgent> Fresh(LivingAgent a, LivingBelief news) => Listeners(a.position, a.id).Where(x => !State.messages.Any(m => m.sender == a.id && m.receiver == x.id && m.sourceEvent == news.sourceEvent)).ToList();
+        // Everyone in earshot who has not yet heard this from the speaker (or, asked so, who does not hold it yet).
+        public List<LivingAgent> Fresh(LivingAgent a, LivingBelief news, bool unknownOnly = false) => Listeners(a.position, a.id).Where(x => !State.messages.Any(m => m.sender == a.id && m.receiver == x.id && m.sourceEvent == news.sourceEvent)
+            && !(unknownOnly && x.Belief(news.topic) is LivingBelief held && Mathf.Abs(held.value - news.value) < .05f)).ToList();
 
         void Deliver(LivingMessage m)
         {
@@ -239,7 +242,7 @@ namespace Garrito.Insecta.Integration
             {
                 float was = held.confidence; held.confidence = Mathf.Min(.95f, Mathf.Max(held.confidence, heard) + .05f);
                 Record(to.id, "BeliefRevision", m.topic + " Retained " + held.value.ToString("0.00") + ", confidence " + was.ToString("0.00") + " -> " + held.confidence.ToString("0.00") + " confirmed by " + m.sender, receipt);
-                if (sender != null && held.source == to.id) Trust(to, sender.id, .03f, "Report matches own observation", receipt);
+                if (sender != null && held.source == to.id && !State.events.Any(e => e.actor == to.id && e.action == "RelationshipChange" && e.detail.StartsWith(sender.id + " Report matches"))) Trust(to, sender.id, .03f, "Report matches own observation", receipt);
                 return;
             }
             if (held != null && held.source == to.id && held.confidence >= heard)
@@ -379,7 +382,12 @@ namespace Garrito.Insecta.Integration
             switch (a.task + a.step)
             {
                 case "fetch0":
-                    if (!world.PumpActive || world.Reservoir < Load) { Fail(a, "pump " + (world.PumpActive ? "dry" : "stopped")); Believe(a, "pump-running", world.PumpActive ? 1 : 0, .9f, a.id, a.lastEvent); return; }
+                    if (!world.PumpActive || world.Reservoir < Load)
+                    {
+                        Fail(a, "pump " + (world.PumpActive ? "dry" : "stopped")); Believe(a, "pump-running", world.PumpActive ? 1 : 0, .9f, a.id, a.lastEvent);
+                        foreach (var keeper in s.agents.Where(k => k != a && k.drives.Contains("maintain")).ToList()) Trust(a, keeper.id, -.05f, "Pump was down when I came for water", a.lastEvent);
+                        return;
+                    }
                     world.Reservoir -= Load; a.water += Load;
                     a.taskEvent = Record(a.id, "ResourceTransfer", "reservoir -> " + a.id + " " + Load.ToString("0.00"), a.taskEvent);
                     a.step = 1; Go(a, LivingNavigation.Refuge); return;
