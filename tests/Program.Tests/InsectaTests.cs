@@ -182,18 +182,123 @@ namespace Program.Tests
             }
         }
 
+        // Runs a verifier as the app runs it, to the line it logs at its end.
+        static BodyIntegrationApp Verify(Boot boot, Func<BodyIntegrationApp, System.Collections.IEnumerator> verifier, string done)
+        {
+            var app = App; app.Output = Directory.CreateTempSubdirectory("insecta-qa").FullName; app.Verifying = true;
+            app.StartCoroutine(verifier(app));
+            for (int i = 0; i < 20000 && !boot.Log.Any(l => l.StartsWith(done)); i++) Host.Frames(1);
+            return app;
+        }
+        static T Report<T>(BodyIntegrationApp app, string file) => JsonUtility.FromJson<T>(File.ReadAllText(Path.Combine(app.Output, file)));
+
         [Fact]
         public void BodyVerifierRunsToItsEndWithEveryCheckPassing()
         {
             using var boot = new Boot("PartnerDemo", 1);
-            var app = App; app.Output = Directory.CreateTempSubdirectory("insecta-body").FullName; app.Verifying = true;
-            app.StartCoroutine(BodyIndependentVerifier.Run(app));
-            for (int i = 0; i < 3000 && !boot.Log.Any(l => l.StartsWith("BODY_VERIFY_COMPLETE")); i++) Host.Frames(1);
+            var app = Verify(boot, BodyIndependentVerifier.Run, "BODY_VERIFY_COMPLETE");
             var report = JsonUtility.FromJson<BodyIndependentVerifier.Report>(File.ReadAllText(Path.Combine(app.Output, "body-verifier.json")));
             Assert.Equal("PARTIAL", report.verdict);
             Assert.All(report.tests, t => Assert.Equal("PASS", t.status));
             Assert.Equal(0, report.discontinuities + report.impossibleTransitions + report.groundFlightPose + report.unreachableSamples + report.ownershipConflicts);
             Assert.False(app.Verifying);
+        }
+    
+        // One fixed tick of a story as the scene runs it: world, residents, then the story's pressure.
+        static void Story(BodyIntegrationApp app, Action<float> runtime, int ticks) { for (int i = 0; i < ticks; i++) { app.World.Tick(.02f); app.Living.Tick(.02f); runtime(.02f); } }
+
+        [Fact]
+        public void EachStoryReplaysToTheByteAndResumesExactlyFromAMidRunSave()
+        {
+            using var boot = new Boot("PartnerDemo", 1);
+            var app = App;
+            var stories = new (Func<(Action<float> tick, Func<string> save, Func<string, bool> load)> start, int ticks)[]
+            {
+                (() => { app.BeginLivingFixture(); var r = new ScenarioRuntime(app.World, app.Zone, app.Living); r.Restart("A"); return (r.Tick, r.SaveJson, r.LoadJson); }, 1800),
+                (() => { app.BeginLivingFixture(); var r = new ThirdRouteRuntime(app.World, app.Zone, app.Living); r.Restart("B"); return (r.Tick, r.SaveJson, r.LoadJson); }, 1600),
+                (() => { app.BeginLivingFixture(); var r = new CrossStoryRuntime(app.World, app.Zone, app.Living); r.Restart("D"); return (r.Tick, r.SaveJson, r.LoadJson); }, 1500),
+            };
+            foreach (var (start, ticks) in stories)
+            {
+                var first = start(); Story(app, first.tick, ticks);
+                string saved = first.save();
+                Story(app, first.tick, 300);
+                string control = first.save();
+                var second = start(); Story(app, second.tick, ticks);
+                Assert.Equal(saved, second.save());
+                Story(app, second.tick, 100);
+                Assert.True(second.load(saved));
+                Assert.Equal(saved, second.save());
+                Story(app, second.tick, 300);
+                Assert.Equal(control, second.save());
+            }
+        }
+
+        [Fact]
+        public void ForgedSnapshotsAreRefusedWithoutTouchingTheStory()
+        {
+            using var boot = new Boot("PartnerDemo", 1);
+            var app = App; app.BeginLivingFixture();
+            var spine = new ScenarioRuntime(app.World, app.Zone, app.Living); spine.Restart("A");
+            Story(app, spine.Tick, 1500);
+            string stable = spine.SaveJson();
+            var forged = JsonUtility.FromJson<ScenarioSnapshot>(stable);
+            Assert.NotEqual("", forged.context.failureEvent);
+            forged.context.failureEvent = forged.runtime.events[0].causes.Count > 0 ? forged.runtime.events[0].causes[0] : "e0000001";
+            forged.checksum = ScenarioRuntime.SnapshotChecksum(forged);
+            Assert.False(spine.LoadJson(JsonUtility.ToJson(forged)));
+            Assert.Equal(stable, spine.SaveJson());
+            app.BeginLivingFixture();
+            var route = new ThirdRouteRuntime(app.World, app.Zone, app.Living); route.Restart("A");
+            Story(app, route.Tick, 1200);
+            stable = route.SaveJson();
+            var scored = JsonUtility.FromJson<ThirdRouteSnapshot>(stable);
+            scored.context.decisions[0].candidates[1].history += .5f; scored.checksum = ThirdRouteRuntime.SnapshotChecksum(scored);
+            var charged = JsonUtility.FromJson<ThirdRouteSnapshot>(stable);
+            charged.context.interfaceCharge = 1; charged.context.characters[0].lastFailure = charged.context.decisions[0].eventId; charged.checksum = ThirdRouteRuntime.SnapshotChecksum(charged);
+            foreach (var bad in new[] { scored, charged }) { Assert.False(route.LoadJson(JsonUtility.ToJson(bad))); Assert.Equal(stable, route.SaveJson()); }
+        }
+
+        [Fact]
+        public void BiographyImportRefusesASourceWhoseHashDiffers()
+        {
+            using var boot = new Boot("PartnerDemo", 1);
+            var shipped = Resources.Load<TextAsset>("CrossStory/third-route-A").text;
+            var package = CrossStoryBiography.For("A");
+            Assert.Equal(ScenarioRuntime.Hash(shipped), package.sourceSnapshotHash);
+            Assert.True(CrossStoryBiography.TryLoadBoundary(CrossStoryBiography.SaveBoundary(package), "A", out _));
+            var altered = CrossStoryBiography.Import("third-route-A", shipped.Replace("\\\"trust\\\":0.", "\\\"trust\\\":0.0"));
+            Assert.NotEqual(package.sourceSnapshotHash, altered.sourceSnapshotHash);
+            Assert.False(CrossStoryBiography.TryLoadBoundary(CrossStoryBiography.SaveBoundary(altered), "A", out var loaded));
+            Assert.Null(loaded);
+            Assert.False(CrossStoryBiography.TryLoadBoundary(CrossStoryBiography.SaveBoundary(package), "D", out _));
+        }
+
+        [Fact]
+        public void SpineVerifierRunsToItsEndWithEveryCheckPassing()
+        {
+            using var boot = new Boot("PartnerDemo", 1);
+            var report = Report<SpineVerifier.Report>(Verify(boot, SpineVerifier.Run, "SPINE_VERIFIER_DONE"), "spine-verifier.json");
+            Assert.Equal("PARTIAL", report.verdict);
+            Assert.DoesNotContain(report.tests, t => t.status == "FAIL");
+        }
+
+        [Fact]
+        public void CharacterSpineVerifierRunsToItsEndWithNoIntegrityFailure()
+        {
+            using var boot = new Boot("PartnerDemo", 1);
+            var report = Report<CharacterSpineVerifier.Report>(Verify(boot, CharacterSpineVerifier.Run, "CHARACTER_SPINE_VERIFIER_DONE"), "character-spine-verifier.json");
+            Assert.NotEqual("FAIL", report.verdict);
+            Assert.True(report.tests.Count(t => t.status == "PASS") > 80);
+        }
+
+        [Fact]
+        public void CrossStoryVerifierRunsToItsEndWithNoIntegrityFailure()
+        {
+            using var boot = new Boot("PartnerDemo", 1);
+            var report = Report<CrossStoryVerifier.Report>(Verify(boot, CrossStoryVerifier.Run, "CROSS_STORY_VERIFIER_DONE"), "cross-story-verifier.json");
+            Assert.NotEqual("FAIL", report.verdict);
+            Assert.Contains(report.tests, t => t.name == "A_actual_v16_field_provenance" && t.status == "PASS");
         }
     }
 }

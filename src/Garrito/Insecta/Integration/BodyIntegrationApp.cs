@@ -54,6 +54,8 @@ namespace Garrito.Insecta.Integration
             Verifying = true; yield return LivingVerifier.Run(this);
             yield return SpineVerifier.Run(this);
             yield return CharacterSpineVerifier.Run(this);
+            yield return CrossStoryVerifier.Run(this);
+            Controller.Reset("integration QA complete, back to the demo"); BeginLivingFixture();
             Verifying = false;
             Debug.Log("INSECTA_QA_DONE " + Output);
         }

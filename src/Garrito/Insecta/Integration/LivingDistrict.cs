@@ -39,8 +39,8 @@ namespace Garrito.Insecta.Integration
         public uint rng;
         public DistrictWorldState world;
         public bool routeRestricted;
-        public float noticeLegitimacy;
-        public string playerInspection = "", routeMark = "";
+        public float noticeLegitimacy, serviceLimit, delivered;
+        public string playerInspection = "", routeMark = "", promise = "";
         public List<LivingAgent> agents = new List<LivingAgent>();
         public List<LivingEvent> events = new List<LivingEvent>();
         public List<LivingMessage> messages = new List<LivingMessage>();
@@ -212,6 +212,15 @@ namespace Garrito.Insecta.Integration
             }
             if (w.laneClosed && (Sees(a, LivingNavigation.Lane - Vector3.right * .2f) || Sees(a, LivingNavigation.Lane + Vector3.right * .2f))) Notice(a, "route-hazard", 1, "Saw the lane between hub and pump collapse");
             if (s.routeMark != "" && Sees(a, LivingNavigation.Hub)) Notice(a, "map-evidence", .8f, "Visible route mark at the hub");
+            if (s.promise != "" && (Sees(a, LivingNavigation.Refuge) || Sees(a, LivingNavigation.Hub) || Sees(a, LivingNavigation.Pump)))
+            {
+                if (s.promise == "broken" && (seen = Notice(a, "bp-pressure", 1, "Witnessed the promised water service fail")) != null && a.Toward("mara") is LivingRelationship crew)
+                {
+                    Believe(a, "bp-account", Mathf.Clamp01(1.1f - crew.trust), .6f, a.id, seen);
+                    if (a.drives.Contains("shelter")) Trust(a, "mara", -.1f, "Disappointment in witnessed service commitment", seen);
+                }
+                if (s.promise != "broken" && world.PumpActive) Notice(a, "bp-pressure", 0, "Water service back");
+            }
             if (s.routeRestricted && Sees(a, LivingNavigation.Checkpoint) && Notice(a, "authority", s.noticeLegitimacy, "Local checkpoint notice: pump access restricted, legitimacy " + s.noticeLegitimacy.ToString("0.00")) != null
                 && a.pass == "" && a.route.Count > 0 && Vector3.Distance(a.route[a.route.Count - 1], LivingNavigation.Pump) < .2f)
                 Go(a, LivingNavigation.Pump);

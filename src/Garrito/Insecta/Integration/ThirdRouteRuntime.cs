@@ -175,7 +175,7 @@ namespace Garrito.Insecta.Integration
                 c.score = Round(c.basis + c.prior + c.friction + c.relationship + c.history + c.physical + c.commitment + c.noise);
                 scored.Add(c);
             }
-            trace.candidates = scored.OrderByDescending(c => c.score).Take(4).ToList();
+            trace.candidates = scored.OrderByDescending(c => c.score).Take(3).ToList();
             var chosen = trace.candidates[0];
             trace.chosenAction = chosen.action; trace.chosenFamily = Family(chosen.action);
             var causes = evidence.Select(e => e.Substring(e.IndexOf('@') + 1)).ToList(); causes.Add(a.lastEvent != "" ? a.lastEvent : l.events[0].id);
@@ -194,7 +194,8 @@ namespace Garrito.Insecta.Integration
             if (!success) me.lastFailure = id;
             // Next choice when the next stage's pressure has been seen, or sooner after a long task.
             int next = StageOf(State.stageId) + 1, index = living.State.agents.IndexOf(a);
-            district.Done(a, next > 8 ? 20f : Mathf.Max(1f, 12f + (next - 1) * StageLength + 1.5f + .3f * index - living.State.time));
+            // Once the story has closed there is nothing more in it to choose.
+            district.Done(a, next > 8 ? 1e6f : Mathf.Max(1f, 12f + (next - 1) * StageLength + 1.5f + .3f * index - living.State.time));
         }
 
         public bool Reach(LivingDistrict district, LivingAgent a)
