@@ -9,18 +9,28 @@ using System.Linq;
 namespace UnityEngine.Rendering
 {
     public enum AmbientMode { Skybox = 0, Trilight = 1, Flat = 3, Custom = 4 }
+    public enum IndexFormat { UInt16, UInt32 }
 }
 
 namespace UnityEngine
 {
     public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
     public enum LightType { Spot, Directional, Point }
+    public enum LightShadows { None, Hard, Soft }
+    public enum FogMode { Linear = 1, Exponential, ExponentialSquared }
+    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
 
     public static class RenderSettings
     {
         public static bool fog { get; set; }
         public static Color ambientLight { get; set; }
         public static Rendering.AmbientMode ambientMode { get; set; }
+        public static FogMode fogMode { get; set; } = FogMode.ExponentialSquared;
+        public static float fogDensity { get; set; } = .01f;
+        public static Color fogColor { get; set; }
+        public static Color ambientSkyColor { get; set; }
+        public static Color ambientEquatorColor { get; set; }
+        public static Color ambientGroundColor { get; set; }
     }
     public static class QualitySettings { public static int vSyncCount { get; set; } = 1; }
 
@@ -55,6 +65,7 @@ namespace UnityEngine
         public LightType type { get; set; } = LightType.Point;
         public float intensity { get; set; } = 1f;
         public Color color { get; set; } = Color.white;
+        public LightShadows shadows { get; set; }
     }
     public sealed class AudioListener : Behaviour { }
 
@@ -81,6 +92,10 @@ namespace UnityEngine
         public void SetColor(string n, Color c) => props[n] = c;
         public Color GetColor(string n) => props.TryGetValue(n, out var v) && v is Color c ? c : Color.white;
         public void EnableKeyword(string k) => keywords.Add(k);
+        public void SetFloat(string n, float v) => props[n] = v;
+        public void SetTexture(string n, Texture t) => props[n] = t;
+        public Texture mainTexture { get => props.TryGetValue("_MainTex", out var v) ? v as Texture : null; set => props["_MainTex"] = value; }
+        public Vector2 mainTextureScale { get => props.TryGetValue("_MainTex_ST", out var v) && v is Vector2 s ? s : Vector2.one; set => props["_MainTex_ST"] = value; }
     }
 
     public enum TextureFormat { RGBA32 = 4, RGB24 = 3, ARGB32 = 5 }
@@ -95,6 +110,9 @@ namespace UnityEngine
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat format, bool mipChain) { this.width = width; this.height = height; pixels = new Color[width * height]; }
         internal void Fill(Color c) { for (int i = 0; i < pixels.Length; i++) pixels[i] = c; }
+        public TextureWrapMode wrapMode { get; set; }
+        public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = c; }
+        public void Apply() { }
         // An 8-bit RGBA PNG of the pixels (row 0 of the texture is the bottom of the image).
         public byte[] EncodeToPNG()
         {
@@ -137,6 +155,17 @@ namespace UnityEngine
     public class Mesh : Object
     {
         public Bounds bounds { get; set; }
+        public Vector3[] vertices { get; set; } = new Vector3[0];
+        public int[] triangles { get; set; } = new int[0];
+        public Vector2[] uv { get; set; } = new Vector2[0];
+        public Rendering.IndexFormat indexFormat { get; set; }
+        public void RecalculateNormals() { }
+        // The box around the vertices.
+        public void RecalculateBounds()
+        {
+            if (vertices.Length == 0) { bounds = default; return; }
+            var b = new Bounds(vertices[0], Vector3.zero); foreach (var v in vertices) b.Encapsulate(v); bounds = b;
+        }
         internal static Mesh Primitive(PrimitiveType t)
         {
             var size = t == PrimitiveType.Plane ? new Vector3(10, 0, 10) : t == PrimitiveType.Quad ? new Vector3(1, 1, 0) : t == PrimitiveType.Capsule || t == PrimitiveType.Cylinder ? new Vector3(1, 2, 1) : Vector3.one;
@@ -334,6 +363,7 @@ namespace UnityEngine
 
     public static class Physics
     {
+        public static void SyncTransforms() { }
         public const int DefaultRaycastLayers = -5;
         public static bool Raycast(Ray ray, out RaycastHit hit, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers)
         {

@@ -134,6 +134,7 @@ namespace UnityEngine
     {
         public static int targetFrameRate { get; set; } = -1;
         public static bool isMobilePlatform => false;
+        public static string version => "1.0";
         public static string persistentDataPath
         {
             get
@@ -337,4 +338,10 @@ namespace UnityEngine.SceneManagement
         }
         internal static void Reset() { table.Clear(); pending = null; sceneLoaded = null; Engine.ActiveScene = default; }
     }
+}
+
+// Unity.Collections lives in Unity's core module; NativeCity imports it, so the namespace exists here.
+namespace Unity.Collections
+{
+    public enum Allocator { Invalid, None, Temp, TempJob, Persistent }
 }

@@ -205,8 +205,8 @@ namespace Garrito.Universe
             menu = panel.parent.gameObject;
             var summit = Array.Find(catalog.city, p => p.id == "garrito-summit");
             int n = 0;
-            NativeUI.Button(panel, "F5 · Космопорт Nova · терминалы", new Vector2(8,-10 - n++ * 54), new Vector2(width-16,48), () => Spaceport.Go("A"));
-            NativeUI.Button(panel, "Автобус 01 · кольцевой", new Vector2(8,-10 - n++ * 54), new Vector2(width-16,48), () => StartCoroutine(Bus.GoToStop(-1)));
+            NativeUI.Button(panel, "F5 · Космопорт Nova · терминалы", new Vector2(8,-10 - n++ * 54), new Vector2(width-16,48), () => { if (Ready) Spaceport.Go("A"); });
+            NativeUI.Button(panel, "Автобус 01 · кольцевой", new Vector2(8,-10 - n++ * 54), new Vector2(width-16,48), () => { if (Ready) StartCoroutine(Bus.GoToStop(-1)); });
             if (summit != null) { NativeUI.Button(panel, (mobile ? "" : "Y · ") + "GARRITO SUMMIT · войти внутрь", new Vector2(8,-10 - n * 54), new Vector2(width - 16,48), () => LeaveCity("NativeSummit")); n++; }
             var regionIds = new[] { "coast-villas", "coast-artdeco", "coast-skyline" };
             for (int ri = 0; ri < regionIds.Length; ri++)

@@ -12,7 +12,7 @@ public static class NativeHubGlass {
     static Font font;
     static Font Font => font ? font : font = Resources.GetBuiltinResource<Font>("LegacyRuntime.ttf");
 
-    static RectTransform Rect(Transform parent, string name, Vector2 position, Vector2 size, Vector2 anchor) {
+    internal static RectTransform Rect(Transform parent, string name, Vector2 position, Vector2 size, Vector2 anchor) {
         var rect = new GameObject(name, typeof(RectTransform)).GetComponent<RectTransform>();
         rect.SetParent(parent, false);
         rect.anchorMin = rect.anchorMax = rect.pivot = anchor;
