@@ -11,6 +11,7 @@ namespace Play
         {
             ("Universe", typeof(Garrito.Universe.UniverseHub)),
             ("NativeCity", typeof(Garrito.Universe.NativeCity)),
+            ("NativeFame", typeof(Garrito.Universe.NativeFame)),
         };
 
         public static void Boot(string scene)

@@ -17,7 +17,7 @@ namespace UnityEngine.Networking
     public sealed class UnityWebRequest : IDisposable
     {
         public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
-        static readonly HttpClient client = new HttpClient();
+        static readonly HttpClient client = new HttpClient(), direct = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
         readonly CancellationTokenSource cancel = new CancellationTokenSource();
         readonly string url, method, body, contentType;
         Task task;
@@ -26,13 +26,18 @@ namespace UnityEngine.Networking
         public long responseCode { get; private set; }
         public DownloadHandler downloadHandler { get; } = new DownloadHandler();
         public bool isDone => task != null && task.IsCompleted;
+        public int timeout { get; set; }
+        public int redirectLimit { get; set; } = 32;
         UnityWebRequest(string url, string method, string body, string contentType) { this.url = url; this.method = method; this.body = body; this.contentType = contentType; }
+        public static UnityWebRequest Get(string uri) => new UnityWebRequest(uri, "GET", null, null);
         public static UnityWebRequest Post(string uri, string postData, string contentType) => new UnityWebRequest(uri, "POST", postData, contentType);
 
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
+            if (timeout > 0) cancel.CancelAfter(timeout * 1000);
             task = Run();
-            return new UnityWebRequestAsyncOperation { poll = () => isDone };
+            // A player's frame takes real time: each frame that waits on the request gives it a frame's worth.
+            return new UnityWebRequestAsyncOperation { poll = () => task.Wait(TimeSpan.FromSeconds(Time.Step)) };
         }
         async Task Run()
         {
@@ -40,7 +45,7 @@ namespace UnityEngine.Networking
             {
                 var message = new HttpRequestMessage(new HttpMethod(method), url);
                 if (body != null) message.Content = new StringContent(body, Encoding.UTF8, contentType);
-                var response = await client.SendAsync(message, cancel.Token);
+                var response = await (redirectLimit == 0 ? direct : client).SendAsync(message, cancel.Token);
                 responseCode = (long)response.StatusCode;
                 downloadHandler.text = await response.Content.ReadAsStringAsync();
                 result = response.IsSuccessStatusCode ? Result.Success : Result.ProtocolError;

@@ -150,7 +150,7 @@ namespace UnityEngine
             File.WriteAllBytes(filename, shot.EncodeToPNG());
         }
     }
-    public sealed class Font : Object { }
+    public sealed class Font : Object { public Material material { get; } = new Material(); }
 
     public class Mesh : Object
     {
@@ -197,11 +197,27 @@ namespace UnityEngine
         }
     }
     public sealed class MeshRenderer : Renderer { }
+    public enum TextAlignment { Left, Center, Right }
+    // 3D text: its renderer draws the font's glyphs; nothing is drawn here.
+    [RequireComponent(typeof(MeshRenderer))]
+    public sealed class TextMesh : Component
+    {
+        public string text { get; set; } = "";
+        public Font font { get; set; }
+        public int fontSize { get; set; }
+        public float characterSize { get; set; } = 1f;
+        public TextAnchor anchor { get; set; }
+        public TextAlignment alignment { get; set; }
+        public Color color { get; set; } = Color.white;
+    }
     public sealed class LineRenderer : Renderer
     {
         Vector3[] points = new Vector3[0];
         public bool useWorldSpace { get; set; } = true;
+        public bool loop { get; set; }
         public float widthMultiplier { get; set; } = 1f;
+        public int numCornerVertices { get; set; }
+        public int numCapVertices { get; set; }
         public int positionCount { get => points.Length; set => Array.Resize(ref points, value); }
         public void SetPosition(int i, Vector3 p) => points[i] = p;
         protected override Bounds LocalBounds

@@ -134,6 +134,7 @@ namespace UnityEngine
     {
         public static int targetFrameRate { get; set; } = -1;
         public static bool isMobilePlatform => false;
+        public static bool isEditor => false;
         public static string version => "1.0";
         public static string persistentDataPath
         {

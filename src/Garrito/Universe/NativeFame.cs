@@ -8,7 +8,7 @@ namespace Garrito.Universe
 {
     public sealed class NativeFame : MonoBehaviour
     {
-        private const string SceneUrl = "https://scene-host.example/fame/scene.v1.json";
+        private static string SceneUrl => System.Environment.GetEnvironmentVariable("GARRITO_FAME_SCENE_URL") ?? "https://scene-host.example/fame/scene.v1.json";
         private static readonly string[] Phases = { "Автор создаёт", "Публикации расходятся", "Аудитория вовлекается", "Люди приходят в мир" };
         private sealed class RobotRig
         {
@@ -455,7 +455,8 @@ namespace Garrito.Universe
             profileMeta.text = creator.handle + "\n" + market.title + " · " + market.city + "\n" + creator.niche + "\n" + creator.audience;
             studioPortrait.sharedMaterial = portraits[index]; phonePortrait.sharedMaterial = portraits[index];
             for (int i = 0; i < marketLabels.Count; i++) marketLabels[i].SetActive(dataset.markets[i].id == creator.market);
-            if (view == 0) { Vector3 location = LatLon(market.lat, market.lon, 1f); globeTarget = Quaternion.FromToRotation(location, new Vector3(0, .05f, -1).normalized); }
+            if (view < 2) { Vector3 location = LatLon(market.lat, market.lon, 1f); globeTarget = Quaternion.FromToRotation(location, new Vector3(0, .05f, -1).normalized); }
+            for (int i = 0; i < authorCards.Count; i++) authorCards[i].gameObject.SetActive(!scalePreview || i == selected);
             directory.SetActive(false);
         }
         public void SelectMarket(int index)
