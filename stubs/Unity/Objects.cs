@@ -40,6 +40,7 @@ namespace UnityEngine
         public static bool operator !=(Object a, Object b) => !(a == b);
         public override bool Equals(object o) => o is Object other ? this == other : o == null && !Alive;
         public override int GetHashCode() => id;
+        public int GetInstanceID() => id;
         public override string ToString() => name + " (" + GetType().FullName + ")";
 
         public static void Destroy(Object o) { if (o) Engine.Destroy(o); }
@@ -176,6 +177,7 @@ namespace UnityEngine
         }
         public void SetSiblingIndex(int i) { if (parentT == null) return; parentT.children.Remove(this); parentT.children.Insert(Mathf.Clamp(i, 0, parentT.children.Count), this); }
         public void SetAsFirstSibling() => SetSiblingIndex(0);
+        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
         public bool IsChildOf(Transform p) { for (var t = this; t != null; t = t.parentT) if (t == p) return true; return false; }
         public Transform Find(string n)
         {
@@ -199,6 +201,11 @@ namespace UnityEngine
             get => parentT != null ? parentT.rotation * lr : lr;
             set => localRotation = parentT != null ? Quaternion.Inverse(parentT.rotation) * value : value;
         }
+        public Vector3 localEulerAngles { get => lr.eulerAngles; set => localRotation = Quaternion.Euler(value); }
+        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
+        public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
+        public void Rotate(Vector3 axis, float angle, Space space) { var q = Quaternion.AngleAxis(angle, axis); if (space == Space.Self) localRotation = lr * q; else rotation = q * rotation; }
+        public void GetComponentsInChildren<T>(bool includeInactive, List<T> result) { result.Clear(); Collect(result, includeInactive); }
         public Vector3 lossyScale { get { var s = ls; for (var t = parentT; t != null; t = t.parentT) s = Vector3.Scale(s, t.ls); return s; } }
         public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
@@ -270,6 +277,12 @@ namespace UnityEngine
             var anchorRef = origin + Vector2.Scale(ps, anchorMin) + Vector2.Scale(anchorMax - anchorMin, Vector2.Scale(ps, pivot));
             var pivotPos = anchorRef + anchoredPosition;
             return new Rect(pivotPos - Vector2.Scale(pivot, size), size);
+        }
+        // Corners in the canvas's units about the root's pivot: 0 bottom-left, 1 top-left, 2 top-right, 3 bottom-right.
+        public void GetWorldCorners(Vector3[] c)
+        {
+            var r = CanvasRect(); var root = this; while (root.parentT is RectTransform up) root = up; var o = Vector2.Scale(Engine.CanvasSize(root), root.pivot);
+            c[0] = new Vector2(r.xMin, r.yMin) - o; c[1] = new Vector2(r.xMin, r.yMax) - o; c[2] = new Vector2(r.xMax, r.yMax) - o; c[3] = new Vector2(r.xMax, r.yMin) - o;
         }
         internal void CopyRect(RectTransform o) { anchorMin = o.anchorMin; anchorMax = o.anchorMax; pivot = o.pivot; anchoredPosition = o.anchoredPosition; sizeDelta = o.sizeDelta; }
     }

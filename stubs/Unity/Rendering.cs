@@ -9,6 +9,19 @@ using System.Linq;
 namespace UnityEngine.Rendering
 {
     public enum AmbientMode { Skybox = 0, Trilight = 1, Flat = 3, Custom = 4 }
+    public enum BlendMode { Zero = 0, One = 1, DstColor = 2, SrcColor = 3, OneMinusDstColor = 4, SrcAlpha = 5, OneMinusSrcColor = 6, DstAlpha = 7, OneMinusDstAlpha = 8, SrcAlphaSaturate = 9, OneMinusSrcAlpha = 10 }
+    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum VertexAttribute { Position, Normal, Tangent, Color, TexCoord0 }
+    public struct SubMeshDescriptor { public Bounds bounds { get; set; } }
+}
+
+namespace UnityEngine.Rendering.Universal
+{
+    public sealed class UniversalAdditionalCameraData : Behaviour { public bool renderPostProcessing { get; set; } }
+    public static class CameraExtensions
+    {
+        public static UniversalAdditionalCameraData GetUniversalAdditionalCameraData(this Camera cam) => cam.GetComponent<UniversalAdditionalCameraData>() ?? cam.gameObject.AddComponent<UniversalAdditionalCameraData>();
+    }
 }
 
 namespace UnityEngine
@@ -42,6 +55,11 @@ namespace UnityEngine
             float h = local.z * TanHalf, w = h * aspect;
             return new Vector3((local.x / w + 1f) * .5f * pixelWidth, (local.y / h + 1f) * .5f * pixelHeight, local.z);
         }
+        public Vector3 WorldToViewportPoint(Vector3 p) { var s = WorldToScreenPoint(p); return new Vector3(s.x / pixelWidth, s.y / pixelHeight, s.z); }
+        public Matrix4x4 worldToCameraMatrix => Matrix4x4.TRS(Vector3.zero, Quaternion.identity, new Vector3(1, 1, -1)) * transform.worldToLocalMatrix;
+        public RenderTexture targetTexture { get; set; }
+        // Nothing is drawn: a render fills the target with the clear colour.
+        public void Render() { if (targetTexture != null) targetTexture.fill = backgroundColor; }
         public Ray ScreenPointToRay(Vector3 screen)
         {
             float nx = screen.x / pixelWidth * 2f - 1f, ny = screen.y / pixelHeight * 2f - 1f;
@@ -55,12 +73,29 @@ namespace UnityEngine
         public LightType type { get; set; } = LightType.Point;
         public float intensity { get; set; } = 1f;
         public Color color { get; set; } = Color.white;
+        public float range { get; set; } = 10f;
     }
     public sealed class AudioListener : Behaviour { }
 
     public class Shader : Object
     {
         public static Shader Find(string name) => new Shader { name = name };
+        static readonly List<string> ids = new List<string>();
+        internal static readonly Dictionary<string, object> globals = new Dictionary<string, object>();
+        public static int PropertyToID(string name) { int i = ids.IndexOf(name); if (i < 0) { ids.Add(name); i = ids.Count - 1; } return i + 1; }
+        internal static string NameOf(int id) => id > 0 && id <= ids.Count ? ids[id - 1] : "#" + id;
+        public static void SetGlobalFloat(int id, float v) => globals[NameOf(id)] = v;
+        public static void SetGlobalFloat(string name, float v) => globals[name] = v;
+        public bool isSupported => true;
+    }
+    // A material holds the properties set on it (or copied from its source); it has a property once set.
+    public sealed class MaterialPropertyBlock
+    {
+        readonly Dictionary<string, object> props = new Dictionary<string, object>();
+        public void SetColor(string n, Color c) => props[n] = c;
+        public void SetFloat(string n, float v) => props[n] = v;
+        public Color GetColor(string n) => props.TryGetValue(n, out var v) && v is Color c ? c : default;
+        internal void CopyFrom(MaterialPropertyBlock o) { props.Clear(); foreach (var p in o.props) props[p.Key] = p.Value; }
     }
 
     public class Material : Object
@@ -81,20 +116,101 @@ namespace UnityEngine
         public void SetColor(string n, Color c) => props[n] = c;
         public Color GetColor(string n) => props.TryGetValue(n, out var v) && v is Color c ? c : Color.white;
         public void EnableKeyword(string k) => keywords.Add(k);
+        public bool IsKeywordEnabled(string k) => keywords.Contains(k);
+        public int renderQueue { get; set; } = 2000;
+        public bool enableInstancing { get; set; }
+        readonly Dictionary<string, string> tags = new Dictionary<string, string>();
+        public void SetOverrideTag(string tag, string value) => tags[tag] = value;
+        public string GetTag(string tag, bool searchFallbacks) => tags.TryGetValue(tag, out var v) ? v : "";
+        public bool HasProperty(string n) => props.ContainsKey(n);
+        public bool HasProperty(int id) => props.ContainsKey(Shader.NameOf(id));
+        public void SetColor(int id, Color c) => SetColor(Shader.NameOf(id), c);
+        public Color GetColor(int id) => GetColor(Shader.NameOf(id));
+        public void SetFloat(string n, float v) => props[n] = v;
+        public void SetFloat(int id, float v) => SetFloat(Shader.NameOf(id), v);
+        public float GetFloat(string n) => props.TryGetValue(n, out var v) && v is float f ? f : 0f;
+        public float GetFloat(int id) => GetFloat(Shader.NameOf(id));
+        public void SetVector(string n, Vector4 v) => props[n] = v;
+        public void SetVector(int id, Vector4 v) => SetVector(Shader.NameOf(id), v);
+        public Vector4 GetVector(string n) => props.TryGetValue(n, out var v) && v is Vector4 f ? f : default;
+        public Vector4 GetVector(int id) => GetVector(Shader.NameOf(id));
+        public void SetTexture(string n, Texture t) => props[n] = t;
+        public void SetTexture(int id, Texture t) => SetTexture(Shader.NameOf(id), t);
+        public Texture GetTexture(string n) => props.TryGetValue(n, out var v) ? v as Texture : null;
+        public Texture GetTexture(int id) => GetTexture(Shader.NameOf(id));
     }
 
-    public enum TextureFormat { RGBA32 = 4, RGB24 = 3, ARGB32 = 5 }
+    public enum TextureFormat { RGBA32 = 4, RGB24 = 3, ARGB32 = 5, RGBAHalf = 17 }
+    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
+    public enum FilterMode { Point, Bilinear, Trilinear }
     public class Texture : Object
     {
         public virtual int width { get; protected set; }
         public virtual int height { get; protected set; }
+        public TextureWrapMode wrapMode { get; set; }
+        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
+    }
+    public sealed class Sprite : Object
+    {
+        public Texture2D texture { get; private set; }
+        public Rect rect { get; private set; }
+        public Vector2 pivot { get; private set; }
+        public float pixelsPerUnit { get; private set; }
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => new Sprite { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit };
+    }
+    public enum WrapMode { Once = 1, Loop = 2, PingPong = 4, Default = 0, ClampForever = 8 }
+    public sealed class AnimationClip : Object { public float length { get; set; } = 1f; }
+    public sealed class AnimationState
+    {
+        public AnimationClip clip { get; internal set; }
+        public string name { get; internal set; }
+        public WrapMode wrapMode { get; set; }
+        public bool enabled { get; set; }
+        public float speed { get; set; } = 1f;
+        public float time { get; set; }
+        public float normalizedTime { get => clip.length > 0 ? time / clip.length : 0; set => time = value * clip.length; }
+    }
+    // Clips and their states; playing moves a state's time on each frame that asks it to sample.
+    public sealed class Animation : Behaviour
+    {
+        readonly Dictionary<string, AnimationState> states = new Dictionary<string, AnimationState>();
+        public bool playAutomatically { get; set; } = true;
+        public AnimationClip clip { get; set; }
+        public bool isPlaying => states.Values.Any(s => s.enabled);
+        public void AddClip(AnimationClip c, string name) => states[name] = new AnimationState { clip = c, name = name };
+        public AnimationClip GetClip(string name) => states.TryGetValue(name, out var s) ? s.clip : null;
+        public AnimationState this[string name] => states.TryGetValue(name, out var s) ? s : null;
+        public bool Play(string name) { var s = this[name]; if (s == null) return false; foreach (var o in states.Values) o.enabled = false; s.enabled = true; s.time = 0; return true; }
+        public void CrossFade(string name, float fade) => Play(name);
+        public void Stop() { foreach (var s in states.Values) s.enabled = false; }
+        public void Sample() { }
+        void Update() { foreach (var s in states.Values) if (s.enabled) { s.time += Time.deltaTime * s.speed; if (s.wrapMode != WrapMode.Loop && s.wrapMode != WrapMode.ClampForever && s.time >= s.clip.length) s.enabled = false; } }
+    }
+    public enum RenderTextureFormat { ARGB32, ARGBHalf }
+    public enum RenderTextureReadWrite { Default, Linear, sRGB }
+    public sealed class RenderTexture : Texture
+    {
+        internal Color fill;
+        public static RenderTexture active { get; set; }
+        public static RenderTexture GetTemporary(int w, int h, int depth, RenderTextureFormat format, RenderTextureReadWrite rw) => new RenderTexture { width = w, height = h };
+        public static void ReleaseTemporary(RenderTexture t) { }
     }
     public sealed class Texture2D : Texture
     {
         Color[] pixels;
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat format, bool mipChain) { this.width = width; this.height = height; pixels = new Color[width * height]; }
+        public Texture2D(int width, int height, TextureFormat format, bool mipChain, bool linear) : this(width, height, format, mipChain) { }
         internal void Fill(Color c) { for (int i = 0; i < pixels.Length; i++) pixels[i] = c; }
+        public void SetPixels(Color[] c) { if (c.Length != pixels.Length) throw new ArgumentException("Array size must be at least width*height"); Array.Copy(c, pixels, c.Length); }
+        public void SetPixels32(Color32[] c) { for (int i = 0; i < pixels.Length; i++) pixels[i] = c[i]; }
+        public Color[] GetPixels() => (Color[])pixels.Clone();
+        public Color GetPixel(int x, int y) => pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
+        public void SetPixel(int x, int y, Color c) => pixels[y * width + x] = c;
+        public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
+        // Reads the active render target (its clear colour: nothing is drawn).
+        public void ReadPixels(Rect r, int x, int y) { var rt = RenderTexture.active; Fill(rt != null ? rt.fill : Color.black); }
+        public void Reinitialize(int w, int h) { width = w; height = h; pixels = new Color[w * h]; }
         // An 8-bit RGBA PNG of the pixels (row 0 of the texture is the bottom of the image).
         public byte[] EncodeToPNG()
         {
@@ -137,6 +253,15 @@ namespace UnityEngine
     public class Mesh : Object
     {
         public Bounds bounds { get; set; }
+        Vector3[] verts = new Vector3[0];
+        public Vector3[] vertices { get => (Vector3[])verts.Clone(); set => verts = (Vector3[])value.Clone(); }
+        public int[] triangles { get; set; } = new int[0];
+        public Color[] colors { get; set; } = new Color[0];
+        public int subMeshCount { get; set; } = 1;
+        public void RecalculateNormals() { }
+        public void RecalculateBounds() { if (verts.Length == 0) { bounds = default; return; } var b = new Bounds(verts[0], Vector3.zero); foreach (var v in verts) b.Encapsulate(v); bounds = b; }
+        public Rendering.SubMeshDescriptor GetSubMesh(int i) => new Rendering.SubMeshDescriptor { bounds = bounds };
+        public bool HasVertexAttribute(Rendering.VertexAttribute a) => a == Rendering.VertexAttribute.Position ? verts.Length > 0 : a == Rendering.VertexAttribute.Color && colors.Length > 0;
         internal static Mesh Primitive(PrimitiveType t)
         {
             var size = t == PrimitiveType.Plane ? new Vector3(10, 0, 10) : t == PrimitiveType.Quad ? new Vector3(1, 1, 0) : t == PrimitiveType.Capsule || t == PrimitiveType.Cylinder ? new Vector3(1, 2, 1) : Vector3.one;
@@ -152,7 +277,14 @@ namespace UnityEngine
         bool on = true;
         public bool enabled { get => on; set => on = value; }
         public Material sharedMaterial { get => sharedMaterials.Length > 0 ? sharedMaterials[0] : null; set => sharedMaterials = new[] { value }; }
-        public Material[] sharedMaterials { get; set; } = new Material[0];
+        public Material[] sharedMaterials { get => (Material[])mats.Clone(); set => mats = (Material[])value.Clone(); }
+        Material[] mats = new Material[0];
+        public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
+        public bool receiveShadows { get; set; } = true;
+        public bool forceRenderingOff { get; set; }
+        readonly MaterialPropertyBlock block = new MaterialPropertyBlock();
+        public void GetPropertyBlock(MaterialPropertyBlock b) => b.CopyFrom(block);
+        public void SetPropertyBlock(MaterialPropertyBlock b) => block.CopyFrom(b);
         protected virtual Bounds LocalBounds => GetComponent<MeshFilter>()?.sharedMesh?.bounds ?? default;
         // The world box around the local bounds, as Unity gives it.
         public Bounds bounds
@@ -168,6 +300,12 @@ namespace UnityEngine
         }
     }
     public sealed class MeshRenderer : Renderer { }
+    public sealed class SkinnedMeshRenderer : Renderer
+    {
+        public Mesh sharedMesh { get; set; }
+        public bool updateWhenOffscreen { get; set; }
+        protected override Bounds LocalBounds => sharedMesh?.bounds ?? default;
+    }
     public sealed class LineRenderer : Renderer
     {
         Vector3[] points = new Vector3[0];

@@ -113,6 +113,20 @@ namespace UnityEngine.EventSystems
     public interface IPointerEnterHandler : IEventSystemHandler { void OnPointerEnter(PointerEventData e); }
     public interface IPointerExitHandler : IEventSystemHandler { void OnPointerExit(PointerEventData e); }
 
+    public enum EventTriggerType { PointerEnter, PointerExit, PointerDown, PointerUp, PointerClick }
+    // Calls the entries of each pointer event that reaches it.
+    public class EventTrigger : MonoBehaviour, IPointerDownHandler, IPointerUpHandler, IPointerExitHandler, IPointerEnterHandler, IPointerClickHandler
+    {
+        public class TriggerEvent : UnityEngine.Events.UnityEvent<BaseEventData> { }
+        public class Entry { public EventTriggerType eventID; public TriggerEvent callback = new TriggerEvent(); }
+        public List<Entry> triggers { get; set; } = new List<Entry>();
+        void Run(EventTriggerType t, BaseEventData e) { foreach (var x in triggers.ToList()) if (x.eventID == t) x.callback.Invoke(e); }
+        public void OnPointerDown(PointerEventData e) => Run(EventTriggerType.PointerDown, e);
+        public void OnPointerUp(PointerEventData e) => Run(EventTriggerType.PointerUp, e);
+        public void OnPointerExit(PointerEventData e) => Run(EventTriggerType.PointerExit, e);
+        public void OnPointerEnter(PointerEventData e) => Run(EventTriggerType.PointerEnter, e);
+        public void OnPointerClick(PointerEventData e) => Run(EventTriggerType.PointerClick, e);
+    }
     public class BaseInputModule : UIBehaviour { }
     public sealed class StandaloneInputModule : BaseInputModule { }
 
@@ -211,10 +225,13 @@ namespace UnityEngine.UI
     public abstract class MaskableGraphic : Graphic { }
     public sealed class Image : MaskableGraphic
     {
+        public Sprite sprite { get; set; }
+        public bool preserveAspect { get; set; }
     }
     public sealed class RawImage : MaskableGraphic
     {
         public Texture texture { get; set; }
+        public Rect uvRect { get; set; } = new Rect(0, 0, 1, 1);
     }
     public class Text : MaskableGraphic
     {
@@ -236,7 +253,50 @@ namespace UnityEngine.UI
         public Color effectColor { get; set; } = new Color(0, 0, 0, .5f);
         public Vector2 effectDistance { get; set; } = new Vector2(1, -1);
     }
-    public sealed class Mask : UIBehaviour { }
+    public sealed class Mask : UIBehaviour { public bool showMaskGraphic { get; set; } = true; }
+    // Layout is plain: the components keep their settings; nothing moves the children.
+    public interface ILayoutElement { }
+    public class LayoutElement : UIBehaviour, ILayoutElement
+    {
+        public bool ignoreLayout { get; set; }
+        public float minWidth { get; set; } = -1;
+        public float minHeight { get; set; } = -1;
+        public float preferredWidth { get; set; } = -1;
+        public float preferredHeight { get; set; } = -1;
+        public float flexibleWidth { get; set; } = -1;
+    }
+    public abstract class LayoutGroup : UIBehaviour
+    {
+        public RectOffset padding { get; set; } = new RectOffset();
+        public TextAnchor childAlignment { get; set; }
+    }
+    public abstract class HorizontalOrVerticalLayoutGroup : LayoutGroup
+    {
+        public float spacing { get; set; }
+    }
+    public sealed class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
+    public sealed class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
+    public sealed class GridLayoutGroup : LayoutGroup
+    {
+        public enum Constraint { Flexible, FixedColumnCount, FixedRowCount }
+        public enum Axis { Horizontal, Vertical }
+        public Vector2 cellSize { get; set; } = new Vector2(100, 100);
+        public Vector2 spacing { get; set; }
+        public Constraint constraint { get; set; }
+        public int constraintCount { get; set; } = 2;
+        public Axis startAxis { get; set; }
+    }
+    public sealed class ContentSizeFitter : UIBehaviour
+    {
+        public enum FitMode { Unconstrained, MinSize, PreferredSize }
+        public FitMode horizontalFit { get; set; }
+        public FitMode verticalFit { get; set; }
+    }
+    public static class LayoutRebuilder
+    {
+        public static void ForceRebuildLayoutImmediate(RectTransform r) { }
+        public static void MarkLayoutForRebuild(RectTransform r) { }
+    }
     public sealed class RectMask2D : UIBehaviour { }
 
     public class Selectable : UIBehaviour, IPointerDownHandler, IPointerUpHandler, IPointerEnterHandler, IPointerExitHandler
@@ -306,7 +366,46 @@ namespace UnityEngine.UI
     public sealed class GraphicRaycaster : UIBehaviour { }
 }
 
+namespace UnityEngine
+{
+    public class RectOffset
+    {
+        public int left, right, top, bottom;
+        public RectOffset() { }
+        public RectOffset(int left, int right, int top, int bottom) { this.left = left; this.right = right; this.top = top; this.bottom = bottom; }
+    }
+}
+
 namespace TMPro
 {
-    public class TextMeshProUGUI : UnityEngine.UI.Text { }
+    public sealed class TMP_FontAsset : UnityEngine.Object { }
+    public enum TextAlignmentOptions { TopLeft = 257, Top = 258, TopRight = 260, Left = 513, Center = 514, Right = 516, MidlineLeft = 4097, Midline = 4098, BottomLeft = 1025, Bottom = 1026 }
+    public enum TextWrappingModes { NoWrap, Normal, PreserveWhitespace, PreserveWhitespaceNoWrap }
+    public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate }
+    [System.Flags] public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16 }
+    public class TextMeshProUGUI : UnityEngine.UI.Text
+    {
+        float size = 36f;
+        public new float fontSize { get => size; set { size = value; base.fontSize = (int)value; } }
+        public new TMP_FontAsset font { get; set; }
+        public new FontStyles fontStyle { get; set; }
+        public new TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
+        public TextWrappingModes textWrappingMode { get; set; } = TextWrappingModes.Normal;
+        public TextOverflowModes overflowMode { get; set; }
+        public float characterSpacing { get; set; }
+        public float lineSpacing { get; set; }
+        public bool richText { get; set; } = true;
+        // An estimate: about half an em a character, wrapped to the width when wrapping is on; 1.2 em a line.
+        public UnityEngine.Vector2 GetPreferredValues(string text, float width, float height)
+        {
+            float w = 0; int lines = 0; float em = size * .55f;
+            foreach (var line in (text ?? "").Split('\n'))
+            {
+                float lw = line.Length * em;
+                int n = textWrappingMode == TextWrappingModes.Normal && width > 0 ? UnityEngine.Mathf.Max(1, UnityEngine.Mathf.CeilToInt(lw / width)) : 1;
+                lines += n; w = UnityEngine.Mathf.Max(w, n > 1 ? width : lw);
+            }
+            return new UnityEngine.Vector2(w, lines * size * 1.2f);
+        }
+    }
 }

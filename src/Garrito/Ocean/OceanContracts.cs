@@ -26,7 +26,8 @@ namespace Garrito.Ocean
         Glass,
         Danger,
         Link,
-        Tile
+        Tile,
+        Secondary
     }
     public struct OceanCameraBoom
     {

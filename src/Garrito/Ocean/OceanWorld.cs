@@ -145,6 +145,7 @@ namespace Garrito.Ocean
             ctx.Atmosphere.CreateSun();
             new OceanSky(ctx);
             ctx.Data = new OceanData();
+            new OceanQuests(ctx);
 
             ctx.WorldRoot = new GameObject("Thalassa open ocean").transform;
             new OceanCaustics(ctx);
@@ -221,6 +222,7 @@ namespace Garrito.Ocean
         {
             if (ctx == null) return;
             OceanSystems.DisposeAll(ctx);
+            ctx.Story?.Release();
             if (OceanContext.Current == ctx)
             {
                 OceanBus.Reset();
@@ -233,9 +235,11 @@ namespace Garrito.Ocean
             if (!Ready) return;
             ctx.RealDt = Mathf.Min(Time.deltaTime, 0.05f);
             ctx.Hud.SyncAirGauge();
+            ctx.Hud.Tick(ctx.RealDt);
             if (ctx.Paused) // modal: nothing advances
             {
                 ctx.Dt = 0f;
+                ctx.Story.Frame(0f);
                 OceanSystems.TickAll(ctx, 0f);
                 return;
             }
@@ -282,6 +286,7 @@ namespace Garrito.Ocean
             {
                 using (OceanPerf.Sample("legacy.player"))
                     ctx.Player.Tick(dt);
+                ctx.ChaseCamera.Follow(dt);
                 using (OceanPerf.Sample("legacy.hudPrompt"))
                     ctx.Hud.UpdatePrompt();
                 ctx.Adventure.AirDrainMultiplier = ctx.Dolphins.AirDrainMultiplier;
@@ -293,6 +298,7 @@ namespace Garrito.Ocean
             }
             else if (ctx.Stage == "pick")
                 ctx.ChaseCamera.PickOrbit();
+            ctx.Story.Frame(dt);
 
             using (OceanPerf.Sample("legacy.whale"))
                 ctx.Whale.Tick(dt, playerTr ? playerTr.position : cam.transform.position, cam, inPlay,
@@ -341,6 +347,7 @@ namespace Garrito.Ocean
                 using (OceanPerf.Sample("legacy.visuals"))
                     ctx.Visuals?.Tick(cam, cam.transform.position.y < Surface + 0.3f,
                         ctx.QualityLevel, ctx.Weather?.Storm ?? 0f);
+                ctx.Story.LateFrame();
             }
             OceanSystems.LateTickAll(ctx, ctx.Dt);
         }
