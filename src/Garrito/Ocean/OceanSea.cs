@@ -97,7 +97,7 @@ namespace Garrito.Ocean
         public static string Label(string kind) => OceanText.Get("treasure." + kind);
         public void UpdateNear(Vector3 p)
         {
-            Near = null; float best = 4f;
+            Near = null; float best = 5f;
             foreach (var t in list) { float d = Vector3.Distance(p, t.pos); if (!t.opened && d < best) { best = d; Near = t; } }
         }
         public bool TryOpenNear()

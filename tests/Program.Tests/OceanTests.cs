@@ -1,0 +1,166 @@
+using System.Linq;
+using Garrito.Ocean;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Xunit;
+
+namespace Program.Tests
+{
+    public class OceanTests
+    {
+        static OceanWorld World => Object.FindAnyObjectByType<OceanWorld>();
+
+        // A fresh save, the scene booted, and (when asked) a dive with the first fish down to play.
+        static Boot Start(bool play = true)
+        {
+            PlayerPrefs.DeleteAll(); PlayerPrefs.Save();
+            var boot = new Boot("NativeOcean", 10);
+            if (play) { Assert.True(Host.Click("Погрузиться")); Assert.True(Host.Click("Серебрянка")); Host.Frames(2); }
+            return boot;
+        }
+
+        // From the atoll, Mara hands in the compass quest; the legend then starts chapter 1.
+        static void TalkToMara()
+        {
+            World.Teleport(World.AtollMooring + Vector3.down * 2f);
+            Host.Frames(2);
+            Host.Key(KeyCode.E);
+            Host.Seconds(2f);
+            Host.Click("Отплыть");
+        }
+
+        [Fact]
+        public void BootReachesOrbitWithItsServices()
+        {
+            using var boot = Start(false);
+            Assert.True(World.Ready);
+            Assert.Equal("orbit", World.Stage);
+            Assert.Equal(3, World.TreasureCount);
+            Assert.True(World.HasDistrict("quarter"));
+            Assert.Equal("active", World.Context.Quests.State("compass"));
+            Assert.Contains("[Погрузиться в Талассу]", Boot.Screen);
+            Assert.Contains("Выйти в Галактику", Boot.Screen);
+        }
+
+        [Fact]
+        public void DiveAndChooseReachPlayAndTheExitLeadsToUniverse()
+        {
+            using var boot = Start(false);
+            Host.Key(KeyCode.Return);
+            Assert.Equal("pick", World.Stage);
+            Assert.True(Host.Click("Лимонка"));
+            Assert.Equal("play", World.Stage);
+            Assert.Equal("Лимонка", World.PlayerFish);
+            Assert.True(Host.Click("к орбите"));
+            Assert.True(Host.Click("Выйти в Галактику"));
+            Host.Frames(2);
+            Assert.Equal("Universe", Host.ActiveScene);
+        }
+
+        [Fact]
+        public void SwimmingMovesTheFishDrainsAirAndTheSurfaceRefillsIt()
+        {
+            using var boot = Start();
+            var from = World.Player.position;
+            Host.Key(KeyCode.W, 120);
+            Assert.True(Vector3.Distance(from, World.Player.position) > 5f);
+            Assert.True(World.Air < 100f);
+            Assert.Contains(Boot.Screen, l => l.StartsWith("−") && l.EndsWith(" м"));
+            float air = World.Air;
+            Host.Key(KeyCode.Space, 240);
+            Assert.True(World.Player.position.y > OceanWorld.Surface - 1f);
+            Assert.True(World.Air > air);
+        }
+
+        [Fact]
+        public void OpeningAChestNearItCountsItFound()
+        {
+            using var boot = Start();
+            Host.Key(KeyCode.E);
+            Assert.Equal(0, World.Found);
+            World.TeleportNearTreasure(0);
+            Host.Frames(2);
+            Assert.Contains("E — открыть сундук", Boot.Screen.Select(l => System.Text.RegularExpressions.Regex.Replace(l, "<[^>]+>", "")));
+            Host.Key(KeyCode.E);
+            Assert.Equal(1, World.Found);
+            Assert.Equal(1, PlayerPrefs.GetInt(OceanSave.Key("chest:quarter-chest")));
+        }
+
+        [Fact]
+        public void AFragmentPickedUpAdvancesItsChapterAndJournal()
+        {
+            using var boot = Start();
+            TalkToMara();
+            var story = World.Story;
+            Assert.Equal("turned-in", World.Context.Quests.State("compass"));
+            Assert.Equal("active", World.Context.Quests.State("land-1"));
+            Assert.Equal(1, story.Chapter);
+            World.Teleport(story.FragmentPos(1));
+            Host.Frames(3);
+            Assert.True(story.CinematicRunning);
+            Host.Seconds(4f);
+            Assert.True(story.Has(1));
+            Assert.Equal("turned-in", World.Context.Quests.State("land-1"));
+            Assert.Equal(2, story.Chapter);
+            Assert.Contains("Первый кусок карты нашёлся в затонувшем квартале.", story.JournalEntries);
+            Host.Key(KeyCode.J);
+            Assert.True(story.JournalOpen);
+            Assert.Equal("journal", World.Stage);
+            Assert.Contains(Boot.Screen, l => l.Contains("Глава 2. Сейф Нижнего города"));
+            Host.Key(KeyCode.Escape);
+            Assert.False(story.JournalOpen);
+            Assert.Equal("play", World.Stage);
+        }
+
+        [Fact]
+        public void GiveAllThenLandfallPlaysTheFinaleToItsEnd()
+        {
+            using var boot = Start();
+            var story = World.Story;
+            story.GiveAll();
+            Assert.True(story.IslandLoaded);
+            Assert.True(story.EscortOn);
+            World.Teleport(story.IslandPosition + new Vector3(30, -2, 0));
+            Host.Frames(2);
+            Assert.True(story.FinaleRunning);
+            Assert.Equal("story", World.Stage);
+            Host.Seconds(23f);
+            Assert.True(story.FinaleDone);
+            Assert.Equal("play", World.Stage);
+            Assert.Equal("turned-in", World.Context.Quests.State("land-finale"));
+        }
+
+        [Fact]
+        public void StoryProgressSurvivesAReloadOfTheScene()
+        {
+            using (Start()) { World.Story.Give(2); World.Story.Give(4); }
+            using var boot = new Boot("NativeOcean", 10);
+            Assert.Equal(new[] { 2, 4 }, World.Story.Fragments);
+            Assert.Contains("Сейф Нижнего города хранил второй кусок.", World.Story.JournalEntries);
+            Assert.True(World.Story.Unread);
+        }
+
+        [Fact]
+        public void KelpPatchesTheKelpNamedMaterialsOfALoadedDistrict()
+        {
+            using var boot = Start(false);
+            var renderer = World.DistrictRoot("quarter").GetComponentInChildren<MeshRenderer>();
+            Assert.Equal(OceanKelp.KelpShader, renderer.sharedMaterial.shader);
+            Assert.Equal("Kelp frond", renderer.sharedMaterial.name);
+            Assert.True(renderer.sharedMaterial.GetVector(OceanKelp.KelpB).z > 0);
+        }
+
+        [Fact]
+        public void AnIconRastersAndTheChartComposesTheHeldPieces()
+        {
+            var arrow = OceanIcons.Get("arrow").texture;
+            Assert.True(arrow.GetPixel(48, 48).a > 0.9f);
+            Assert.True(arrow.GetPixel(2, 2).a < 0.01f);
+            var none = OceanChart.Compose(new bool[6], null);
+            var one = OceanChart.Compose(new[] { false, true, false, false, false, false }, null);
+            var p = OceanChart.ToPx(OceanChart.Seeds[0].x, OceanChart.Seeds[0].y);
+            int x = (int)p.x, y = OceanChart.Size - 1 - (int)p.y;
+            Assert.NotEqual(none.GetPixel(x, y), one.GetPixel(x, y));
+        }
+    }
+}
