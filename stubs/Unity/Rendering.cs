@@ -35,7 +35,8 @@ namespace UnityEngine
         public static Color ambientLight { get; set; }
         public static Rendering.AmbientMode ambientMode { get; set; }
     }
-    public static class QualitySettings { public static int vSyncCount { get; set; } = 1; }
+    public enum ColorSpace { Uninitialized = -1, Gamma = 0, Linear = 1 }
+    public static class QualitySettings { public static int vSyncCount { get; set; } = 1; public static ColorSpace activeColorSpace => ColorSpace.Linear; }
 
     public sealed class Camera : Behaviour
     {
@@ -76,6 +77,37 @@ namespace UnityEngine
         public float range { get; set; } = 10f;
     }
     public sealed class AudioListener : Behaviour { }
+    // Audio is plain: sources keep their settings and know whether they play; nothing is heard.
+    public sealed class AudioClip : Object
+    {
+        public int samples { get; private set; }
+        public int frequency { get; private set; }
+        public int channels { get; private set; }
+        public float length => frequency > 0 ? samples / (float)frequency : 0f;
+        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) => new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency };
+    }
+    public static class AudioSettings { public static double dspTime => Time.realtimeSinceStartupAsDouble; }
+    public sealed class AudioSource : Behaviour
+    {
+        double until = -1;
+        public AudioClip clip { get; set; }
+        public float volume { get; set; } = 1f;
+        public float pitch { get; set; } = 1f;
+        public float panStereo { get; set; }
+        public float spatialBlend { get; set; }
+        public bool loop { get; set; }
+        public bool playOnAwake { get; set; } = true;
+        public bool isPlaying => until >= 0 && (loop || AudioSettings.dspTime < until);
+        public void Play() => PlayScheduled(AudioSettings.dspTime);
+        public void PlayScheduled(double time) => until = clip ? time + clip.length / Mathf.Max(0.01f, Mathf.Abs(pitch)) : -1;
+        public void Stop() => until = -1;
+        public void Pause() => until = -1;
+    }
+    public sealed class AudioLowPassFilter : Behaviour
+    {
+        public float cutoffFrequency { get; set; } = 5000f;
+        public float lowpassResonanceQ { get; set; } = 1f;
+    }
 
     public class Shader : Object
     {
@@ -237,6 +269,35 @@ namespace UnityEngine
             BigEndian(b, 0, ~crc); s.Write(b);
         }
         internal static Texture2D FromFile(string file) => new Texture2D(1, 1) { name = Path.GetFileNameWithoutExtension(file) };
+    }
+    // JPEG through LibJpeg.NET: the texture's rows, top first, as 8-bit RGB.
+    public static class ImageConversion
+    {
+        public static byte[] EncodeToJPG(Texture2D tex, int quality = 75)
+        {
+            var rows = new BitMiracle.LibJpeg.SampleRow[tex.height];
+            for (int y = 0; y < tex.height; y++)
+            {
+                var b = new byte[tex.width * 3];
+                for (int x = 0; x < tex.width; x++) { Color32 c = tex.GetPixel(x, tex.height - 1 - y); b[x * 3] = c.r; b[x * 3 + 1] = c.g; b[x * 3 + 2] = c.b; }
+                rows[y] = new BitMiracle.LibJpeg.SampleRow(b, tex.width, 8, 3);
+            }
+            using var img = new BitMiracle.LibJpeg.JpegImage(rows, BitMiracle.LibJpeg.Colorspace.RGB);
+            var ms = new MemoryStream();
+            img.WriteJpeg(ms, new BitMiracle.LibJpeg.CompressionParameters { Quality = quality });
+            return ms.ToArray();
+        }
+        public static bool LoadImage(Texture2D tex, byte[] data)
+        {
+            using var img = new BitMiracle.LibJpeg.JpegImage(new MemoryStream(data));
+            tex.Reinitialize(img.Width, img.Height);
+            for (int y = 0; y < img.Height; y++)
+            {
+                var b = img.GetRow(y).ToBytes(); int k = img.ComponentsPerSample;
+                for (int x = 0; x < img.Width; x++) tex.SetPixel(x, img.Height - 1 - y, new Color32(b[x * k], b[x * k + (k > 1 ? 1 : 0)], b[x * k + (k > 2 ? 2 : 0)], 255));
+            }
+            return true;
+        }
     }
     // No renderer draws here: a screenshot is the screen in the main camera's clear colour.
     public static class ScreenCapture

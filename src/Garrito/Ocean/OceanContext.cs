@@ -46,6 +46,8 @@ namespace Garrito.Ocean
         public OceanGulls Gulls;
         public OceanSurfaceLife SurfaceLife;
         public OceanStreaming Stream;
+        public OceanPhoto Photo;
+        public OceanBestiary Bestiary;
         public IOceanActions Actions;
         internal readonly List<OceanSystem> Systems = new List<OceanSystem>();
 
@@ -207,12 +209,20 @@ namespace Garrito.Ocean
         public sealed class ZoneInfo { public string Id; public string Title; }
         public sealed class DistrictInfo { public string Id; public Transform Root; }
         public sealed class TreasureInfo { public string Kind; public Vector3 Position; }
+        public sealed class DolphinInfo { public bool On; }
+        public sealed class WhaleInfo { public Vector3 Position; public float Duration; }
+        public sealed class PhotoModeInfo { public bool On; }
+        public sealed class PhotoShutterInfo { }
+        public sealed class PhotoInfo { public string Id, Behaviour; public int Quality, Stars; public bool IsNew, IsBest, Place; }
+        public sealed class PhotoNewInfo { public string Id; }
     }
 
     public static class OceanSave
     {
         public static string Key(string name) => "thalassa:" + name;
         public static string PrefKey(string name) => "thalassa.pref:" + name;
+        // A QA run that must stay silent and keep its saves apart (the -isolatedQa flag).
+        public static bool IsolatedQa => Array.IndexOf(Environment.GetCommandLineArgs(), "-isolatedQa") >= 0;
     }
 
     // Escape closes the newest owner first.
