@@ -162,5 +162,80 @@ namespace Program.Tests
             int x = (int)p.x, y = OceanChart.Size - 1 - (int)p.y;
             Assert.NotEqual(none.GetPixel(x, y), one.GetPixel(x, y));
         }
+
+        static OceanAudio Audio => (OceanAudio)World.Context.Systems.First(s => s is OceanAudio);
+
+        [Fact]
+        public void EnteringPlayStartsTheUnderwaterBedAndAChestPlaysItsClip()
+        {
+            using var boot = Start();
+            Host.Seconds(1.5f);
+            Assert.Equal("underwater", Audio.CurrentZone);
+            Assert.Contains(Audio.Voices, v => v.Entry.Name == "amb__underwater" && v.Src.isPlaying);
+            Assert.DoesNotContain(Audio.Voices, v => v.Entry.Name == "amb__orbit");
+            Assert.True(Audio.MuffleHz < 2000f);
+            string played = null;
+            Audio.Played += (ev, clip) => { if (ev == "treasure-open") played = clip; };
+            World.TeleportNearTreasure(0);
+            Host.Frames(2);
+            Host.Key(KeyCode.E);
+            Assert.Equal("treasure-open__chest", played);
+        }
+
+        [Fact]
+        public void MuteStopsTheBedsAndSurvivesARestart()
+        {
+            using (Start())
+            {
+                Audio.Test("turbo:on");
+                Assert.True(Audio.Beds.ContainsKey("turbo"));
+                Assert.True(Host.Click("Звук вкл."));
+                Assert.True(Audio.Muted);
+                Assert.Empty(Audio.Beds);
+                Host.Seconds(0.5f);
+                Assert.Equal(0f, Audio.Master.OutputGain);
+            }
+            using var boot = new Boot("NativeOcean", 10);
+            Assert.True(Audio.Muted);
+            Assert.Contains("♪ Звук выкл.", Boot.Screen);
+        }
+
+        [Fact]
+        public void PhotoModeEntersWithPAndLeavesWithEscape()
+        {
+            using var boot = Start();
+            var photo = World.Context.Photo;
+            Host.Key(KeyCode.P);
+            Assert.True(photo.Active);
+            Assert.True(photo.View.Visible);
+            Assert.False(World.Context.Hud.LayerFull(OceanHudLayer.Hud).gameObject.activeSelf);
+            Host.Key(KeyCode.Escape);
+            Assert.False(photo.Active);
+            Assert.True(World.Context.Hud.LayerFull(OceanHudLayer.Hud).gameObject.activeSelf);
+        }
+
+        [Fact]
+        public void AShotOfASubjectRecordsNewThenABetterOneRecordsBest()
+        {
+            using var boot = Start();
+            var photo = World.Context.Photo;
+            var school = World.Context.Fauna.Creatures.First(c => c.o.name == "fish-serebryanka").o;
+            World.Teleport(school.position + new Vector3(0, 0, 5));
+            Host.Frames(2);
+            Host.Key(KeyCode.P);
+            photo.Aim(school.position, school.position + new Vector3(0, 2, 9), 60);
+            Host.Key(KeyCode.Space);
+            Assert.Equal("serebryanka", photo.Last.Id);
+            Assert.True(photo.Last.IsNew);
+            Assert.NotNull(photo.Last.Shot.Jpeg);
+            Assert.Contains("НОВОЕ", Boot.Screen);
+            Host.Seconds(0.6f);
+            photo.Aim(school.position, school.position + new Vector3(0, 0.3f, 2.2f), 60);
+            Host.Key(KeyCode.Space);
+            Assert.True(photo.Last.IsBest);
+            Assert.False(photo.Last.IsNew);
+            Assert.True(Host.Click("В бестиарий"));
+            Assert.True(World.Context.Bestiary.IsOpen);
+        }
     }
 }

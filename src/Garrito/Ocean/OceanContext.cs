@@ -49,7 +49,7 @@ namespace Garrito.Ocean
         public OceanPhoto Photo;
         public OceanBestiary Bestiary;
         public IOceanActions Actions;
-        internal readonly List<OceanSystem> Systems = new List<OceanSystem>();
+        public readonly List<OceanSystem> Systems = new List<OceanSystem>();
 
         // --- clock and stage ---
         public string Stage { get; private set; } = "loading";

@@ -269,11 +269,11 @@ namespace Garrito.Ocean
         public static T Ensure<T>(GameObject go) where T : Component => go.GetComponent<T>() ?? go.AddComponent<T>();
     }
 
-    // The ⚙ drawer: the graphics quality, three levels.
+    // The ⚙ drawer: the graphics quality, three levels; beside it the sound switch (bus "mute-toggle").
     public sealed class OceanHudSettings
     {
         readonly OceanContext ctx; readonly OceanHud hud;
-        OceanButton gear;
+        OceanButton gear, sound;
         OceanShape panel;
         TextMeshProUGUI level;
         public OceanHudSettings(OceanContext ctx, OceanHud hud) { this.ctx = ctx; this.hud = hud; }
@@ -281,6 +281,8 @@ namespace Garrito.Ocean
         {
             var layer = hud.Layer(OceanHudLayer.Controls);
             gear = OceanWidgets.IconButton(layer, "gear", 40, () => panel.gameObject.SetActive(!panel.gameObject.activeSelf), OceanButtonStyle.Glass, 20);
+            sound = OceanWidgets.Button(layer, "", OceanButtonStyle.Glass, () => OceanBus.Emit("mute-toggle", null), 13);
+            OceanBus.On("audio-mute", _ => Sync());
             panel = OceanWidgets.Panel(layer, "Settings", 14);
             OceanWidgets.VStack(panel.gameObject, 8, OceanWidgets.Pad(14), TextAnchor.UpperLeft);
             level = OceanWidgets.Label(panel.transform, "", 14, OceanFont.SansSemibold);
@@ -293,14 +295,19 @@ namespace Garrito.Ocean
         {
             OceanWidgets.Place(gear.GetComponent<RectTransform>(), OceanWidgets.TopRight, new Vector2(-16, hud.Scaler.Narrow ? -64 : -16));
             OceanWidgets.Place(panel.rectTransform, OceanWidgets.TopRight, new Vector2(-16, -64));
+            OceanWidgets.Place(sound.GetComponent<RectTransform>(), OceanWidgets.TopRight, new Vector2(-64, hud.Scaler.Narrow ? -64 : -16));
         }
         public void ApplyStage(string stage)
         {
             bool on = stage == "play" || stage == "orbit";
-            gear.gameObject.SetActive(on);
+            gear.gameObject.SetActive(on); sound.gameObject.SetActive(on); Sync();
             if (!on) panel.gameObject.SetActive(false);
         }
-        public void Sync() { if (level) level.text = OceanText.Get("quality.label", OceanText.Get("quality." + ctx.QualityLevel)); }
+        public void Sync()
+        {
+            if (level) level.text = OceanText.Get("quality.label", OceanText.Get("quality." + ctx.QualityLevel));
+            if (sound) sound.Label.text = OceanText.Get(ctx.AudioMuted ? "sound.off" : "sound.on");
+        }
         public void Tick(float realDt) { }
     }
 }
