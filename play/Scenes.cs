@@ -10,6 +10,8 @@ namespace Play
         public static readonly List<(string name, Type root)> Table = new List<(string, Type)>
         {
             ("Universe", typeof(Garrito.Universe.UniverseHub)),
+            ("BralenoFlight", typeof(SceneBralenoFlight)),
+            ("BralenoWarp2", typeof(SceneBralenoWarp2)),
         };
 
         public static void Boot(string scene)

@@ -9,6 +9,9 @@ using System.Linq;
 namespace UnityEngine.Rendering
 {
     public enum AmbientMode { Skybox = 0, Trilight = 1, Flat = 3, Custom = 4 }
+    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum IndexFormat { UInt16, UInt32 }
+    public enum VertexAttribute { Position, Normal, Tangent, Color, TexCoord0, TexCoord1, TexCoord2, TexCoord3 }
 }
 
 namespace UnityEngine
@@ -60,7 +63,10 @@ namespace UnityEngine
 
     public class Shader : Object
     {
+        static readonly List<string> properties = new List<string>();
         public static Shader Find(string name) => new Shader { name = name };
+        public static int PropertyToID(string name) { int i = properties.IndexOf(name); if (i < 0) { i = properties.Count; properties.Add(name); } return i; }
+        internal static string PropertyName(int id) => properties[id];
     }
 
     public class Material : Object
@@ -80,6 +86,9 @@ namespace UnityEngine
         public Color color { get => GetColor("_BaseColor"); set { SetColor("_BaseColor", value); SetColor("_Color", value); } }
         public void SetColor(string n, Color c) => props[n] = c;
         public Color GetColor(string n) => props.TryGetValue(n, out var v) && v is Color c ? c : Color.white;
+        public void SetColor(int id, Color c) => SetColor(Shader.PropertyName(id), c);
+        public Color GetColor(int id) => GetColor(Shader.PropertyName(id));
+        public void SetTexture(int id, Texture t) => props[Shader.PropertyName(id)] = t;
         public void EnableKeyword(string k) => keywords.Add(k);
     }
 
@@ -134,9 +143,39 @@ namespace UnityEngine
     }
     public sealed class Font : Object { }
 
+    // Vertex and index data as Unity keeps it: sub-meshes of triangles, up to four UV channels.
     public class Mesh : Object
     {
+        Vector3[] verts = new Vector3[0];
+        List<int[]> subs = new List<int[]> { new int[0] };
+        readonly List<Vector4>[] uvs = new List<Vector4>[4];
+        readonly int[] uvDims = new int[4];
         public Bounds bounds { get; set; }
+        public bool isReadable => true;
+        public Rendering.IndexFormat indexFormat { get; set; }
+        public Vector3[] vertices { get => (Vector3[])verts.Clone(); set => verts = (Vector3[])value.Clone(); }
+        public Vector3[] normals { get; set; } = new Vector3[0];
+        public Vector4[] tangents { get; set; } = new Vector4[0];
+        public Color[] colors { get; set; } = new Color[0];
+        public Vector2[] uv { get => uvs[0] == null ? new Vector2[0] : uvs[0].Select(v => (Vector2)v).ToArray(); set => SetUVs(0, value.ToList()); }
+        public int[] triangles { get => subs.SelectMany(t => t).ToArray(); set { subs = new List<int[]> { (int[])value.Clone() }; RecalculateBounds(); } }
+        public int subMeshCount
+        {
+            get => subs.Count;
+            set { subs = subs.Take(value).ToList(); while (subs.Count < value) subs.Add(new int[0]); }
+        }
+        public int[] GetTriangles(int submesh) => (int[])subs[submesh].Clone();
+        public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds) { subs[submesh] = triangles.ToArray(); if (calculateBounds) RecalculateBounds(); }
+        public bool HasVertexAttribute(Rendering.VertexAttribute a) => a >= Rendering.VertexAttribute.TexCoord0 ? uvs[a - Rendering.VertexAttribute.TexCoord0] != null : (a == Rendering.VertexAttribute.Position ? verts : a == Rendering.VertexAttribute.Normal ? normals : a == Rendering.VertexAttribute.Color ? (Array)colors : tangents).Length > 0;
+        public int GetVertexAttributeDimension(Rendering.VertexAttribute a) => a >= Rendering.VertexAttribute.TexCoord0 ? uvDims[a - Rendering.VertexAttribute.TexCoord0] : a == Rendering.VertexAttribute.Tangent || a == Rendering.VertexAttribute.Color ? 4 : 3;
+        public void GetUVs(int channel, List<Vector4> uvs) { uvs.Clear(); if (this.uvs[channel] != null) uvs.AddRange(this.uvs[channel]); }
+        public void SetUVs(int channel, List<Vector2> uvs) { this.uvs[channel] = uvs.Select(v => (Vector4)v).ToList(); uvDims[channel] = 2; }
+        public void SetUVs(int channel, List<Vector4> uvs) { this.uvs[channel] = uvs.ToList(); uvDims[channel] = 4; }
+        public void RecalculateBounds()
+        {
+            if (verts.Length == 0) { bounds = default; return; }
+            var b = new Bounds(verts[0], Vector3.zero); foreach (var v in verts) b.Encapsulate(v); bounds = b;
+        }
         internal static Mesh Primitive(PrimitiveType t)
         {
             var size = t == PrimitiveType.Plane ? new Vector3(10, 0, 10) : t == PrimitiveType.Quad ? new Vector3(1, 1, 0) : t == PrimitiveType.Capsule || t == PrimitiveType.Cylinder ? new Vector3(1, 2, 1) : Vector3.one;
@@ -153,6 +192,8 @@ namespace UnityEngine
         public bool enabled { get => on; set => on = value; }
         public Material sharedMaterial { get => sharedMaterials.Length > 0 ? sharedMaterials[0] : null; set => sharedMaterials = new[] { value }; }
         public Material[] sharedMaterials { get; set; } = new Material[0];
+        public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
+        public bool receiveShadows { get; set; } = true;
         protected virtual Bounds LocalBounds => GetComponent<MeshFilter>()?.sharedMesh?.bounds ?? default;
         // The world box around the local bounds, as Unity gives it.
         public Bounds bounds
@@ -168,6 +209,13 @@ namespace UnityEngine
         }
     }
     public sealed class MeshRenderer : Renderer { }
+    public struct LOD { public float screenRelativeTransitionHeight; public Renderer[] renderers; }
+    public sealed class LODGroup : Component
+    {
+        LOD[] lods = new LOD[0];
+        public LOD[] GetLODs() => (LOD[])lods.Clone();
+        public void SetLODs(LOD[] lods) => this.lods = (LOD[])lods.Clone();
+    }
     public sealed class LineRenderer : Renderer
     {
         Vector3[] points = new Vector3[0];

@@ -130,8 +130,13 @@ namespace UnityEngine
         public static Rect safeArea => new Rect(0, 0, width, height);
     }
 
+    public enum RuntimePlatform { OSXPlayer = 1, WindowsPlayer = 2, LinuxPlayer = 13, WebGLPlayer = 17 }
     public static class Application
     {
+        // A desktop player: the page URL exists only in a WebGL build.
+        public static RuntimePlatform platform => OperatingSystem.IsWindows() ? RuntimePlatform.WindowsPlayer : OperatingSystem.IsMacOS() ? RuntimePlatform.OSXPlayer : RuntimePlatform.LinuxPlayer;
+        public static string absoluteURL => "";
+        public static bool CanStreamedLevelBeLoaded(string levelName) => SceneManagement.SceneManager.IndexOf(levelName) >= 0;
         public static int targetFrameRate { get; set; } = -1;
         public static bool isMobilePlatform => false;
         public static string persistentDataPath
@@ -300,6 +305,7 @@ namespace UnityEngine.SceneManagement
         internal static int IndexOf(string name) => table.FindIndex(e => e.name == name);
         internal static string NameAt(int i) => i >= 0 && i < table.Count ? table[i].name : null;
         public static Scene GetActiveScene() => Engine.ActiveScene;
+        public static void MoveGameObjectToScene(GameObject go, Scene scene) { if (go.transform.parent == null) go.scene = scene; }
         public static void LoadScene(string name) => LoadScene(name, LoadSceneMode.Single);
         public static void LoadScene(int index) => LoadScene(NameAt(index) ?? "#" + index);
         public static void LoadScene(string name, LoadSceneMode mode) => Queue(name);

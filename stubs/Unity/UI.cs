@@ -58,6 +58,7 @@ namespace UnityEngine
 
     public static class RectTransformUtility
     {
+        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint, Camera cam) => Pointing.ScreenRect(rect).Contains(screenPoint);
         public static bool ScreenPointToLocalPointInRectangle(RectTransform rect, Vector2 screen, Camera cam, out Vector2 local)
         {
             var canvas = rect.GetComponentInParent<Canvas>();

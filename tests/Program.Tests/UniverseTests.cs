@@ -138,14 +138,6 @@ namespace Program.Tests
                 Assert.Equal("BralenoFlight", Host.ActiveScene);
                 Assert.NotNull(GameObject.Find("Meridian Return (Universe)"));
             }
-            using (var boot = new Boot("Universe"))
-            {
-                Hub.Select(Index("braleno"));
-                Hub.OpenSelected();
-                Host.Frames(2);
-                Assert.Equal("Universe", Host.ActiveScene);
-                Assert.Null(GameObject.Find("Meridian Return (Universe)"));
-            }
         }
 
         [Fact]

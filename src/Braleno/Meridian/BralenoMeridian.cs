@@ -1,3 +1,4 @@
+using Braleno.Trip;
 using Garrito.Universe;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -11,8 +12,10 @@ public sealed class BralenoMeridian : MonoBehaviour {
         var glue = GameObject.Find(ReturnName);
         if(!glue) glue = new GameObject(ReturnName, typeof(BralenoMeridian));
         DontDestroyOnLoad(glue);
-        NativeNavigation.Go("BralenoFlight");
-        if(!NativeNavigation.Busy) Destroy(glue);
+        var trip = BralenoTrip.Request("meridian-" + System.Guid.NewGuid().ToString("N").Substring(0, 8), "meridian");
+        if(BralenoTrip.Begin(trip, out var note)) return;
+        Debug.LogWarning("BRALENO_TRIP_REFUSED " + note);
+        Destroy(glue);
     }
     void OnEnable() { SceneManager.sceneLoaded += Loaded; }
     void OnDisable() { SceneManager.sceneLoaded -= Loaded; }
