@@ -9,6 +9,7 @@ using System.Linq;
 namespace UnityEngine.Rendering
 {
     public enum AmbientMode { Skybox = 0, Trilight = 1, Flat = 3, Custom = 4 }
+    public enum IndexFormat { UInt16, UInt32 }
 }
 
 namespace UnityEngine
@@ -84,16 +85,20 @@ namespace UnityEngine
     }
 
     public enum TextureFormat { RGBA32 = 4, RGB24 = 3, ARGB32 = 5 }
+    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
     public class Texture : Object
     {
         public virtual int width { get; protected set; }
         public virtual int height { get; protected set; }
+        public TextureWrapMode wrapMode { get; set; }
     }
     public sealed class Texture2D : Texture
     {
         Color[] pixels;
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat format, bool mipChain) { this.width = width; this.height = height; pixels = new Color[width * height]; }
+        public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = c; }
+        public void Apply() { }
         internal void Fill(Color c) { for (int i = 0; i < pixels.Length; i++) pixels[i] = c; }
         // An 8-bit RGBA PNG of the pixels (row 0 of the texture is the bottom of the image).
         public byte[] EncodeToPNG()
@@ -137,6 +142,16 @@ namespace UnityEngine
     public class Mesh : Object
     {
         public Bounds bounds { get; set; }
+        public Rendering.IndexFormat indexFormat { get; set; }
+        public Vector3[] vertices { get; set; } = new Vector3[0];
+        public Vector2[] uv { get; set; } = new Vector2[0];
+        public int[] triangles { get; set; } = new int[0];
+        public void RecalculateNormals() { }
+        public void RecalculateBounds()
+        {
+            if (vertices.Length == 0) { bounds = default; return; }
+            var b = new Bounds(vertices[0], Vector3.zero); foreach (var v in vertices) b.Encapsulate(v); bounds = b;
+        }
         internal static Mesh Primitive(PrimitiveType t)
         {
             var size = t == PrimitiveType.Plane ? new Vector3(10, 0, 10) : t == PrimitiveType.Quad ? new Vector3(1, 1, 0) : t == PrimitiveType.Capsule || t == PrimitiveType.Cylinder ? new Vector3(1, 2, 1) : Vector3.one;

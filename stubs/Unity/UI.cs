@@ -71,6 +71,10 @@ namespace UnityEngine
     public class GUIStyle
     {
         public GUIStyle() { }
+        public GUIStyle(GUIStyle other) { alignment = other.alignment; fontStyle = other.fontStyle; fontSize = other.fontSize; }
+        public TextAnchor alignment { get; set; }
+        public FontStyle fontStyle { get; set; }
+        public int fontSize { get; set; }
     }
     public sealed class GUISkin { public GUIStyle label { get; } = new GUIStyle(); public GUIStyle button { get; } = new GUIStyle(); }
 
@@ -83,6 +87,10 @@ namespace UnityEngine
         internal static List<string> LastFrame { get; private set; } = new List<string>();
         public static GUISkin skin { get; } = new GUISkin();
         public static bool enabled { get; set; } = true;
+        public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
+        public static Color color { get; set; } = Color.white;
+        public static int depth { get; set; }
+        public static void DrawTexture(Rect r, Texture image) { }
         internal static void BeginFrame() => drawing.Clear();
         internal static void EndFrame() { LastFrame = drawing.ToList(); }
         public static bool Button(Rect r, string text) => Button(r, text, skin.button);

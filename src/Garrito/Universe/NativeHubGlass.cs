@@ -10,9 +10,9 @@ public static class NativeHubGlass {
     static readonly Color Glass = new Color(.05f, .07f, .13f, .78f), Field = new Color(1f, 1f, 1f, .07f);
     public static bool Motion = true;
     static Font font;
-    static Font Font => font ? font : font = Resources.GetBuiltinResource<Font>("LegacyRuntime.ttf");
+    internal static Font Font => font ? font : font = Resources.GetBuiltinResource<Font>("LegacyRuntime.ttf");
 
-    static RectTransform Rect(Transform parent, string name, Vector2 position, Vector2 size, Vector2 anchor) {
+    internal static RectTransform Rect(Transform parent, string name, Vector2 position, Vector2 size, Vector2 anchor) {
         var rect = new GameObject(name, typeof(RectTransform)).GetComponent<RectTransform>();
         rect.SetParent(parent, false);
         rect.anchorMin = rect.anchorMax = rect.pivot = anchor;

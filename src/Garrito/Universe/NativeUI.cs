@@ -1,4 +1,5 @@
 using UnityEngine;
+using UnityEngine.Events;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
@@ -20,6 +21,27 @@ public static class NativeUI {
         rect.anchorMin = Vector2.zero; rect.anchorMax = Vector2.one; rect.offsetMin = rect.offsetMax = Vector2.zero;
         rect.gameObject.AddComponent<NativeSafeArea>();
         return rect;
+    }
+    static readonly Color ButtonColor = new Color(1f, 1f, 1f, .1f);
+    // A panel placed from its anchor corner, which is also its pivot.
+    public static RectTransform Panel(Transform parent, Vector2 position, Vector2 size, Vector2 anchor, Color color) {
+        var rect = NativeHubGlass.Rect(parent, "Panel", position, size, anchor);
+        rect.gameObject.AddComponent<Image>().color = color;
+        return rect;
+    }
+    // Texts and buttons are placed from the top-left of their parent.
+    public static Text Text(Transform parent, string text, Vector2 position, Vector2 size, int fontSize) {
+        var label = NativeHubGlass.Rect(parent, "Text", position, size, new Vector2(0, 1)).gameObject.AddComponent<Text>();
+        label.font = NativeHubGlass.Font;
+        label.text = text; label.fontSize = fontSize; label.color = Color.white; label.alignment = TextAnchor.UpperLeft; label.raycastTarget = false;
+        return label;
+    }
+    public static Button Button(Transform parent, string label, Vector2 position, Vector2 size, UnityAction onClick) {
+        var rect = NativeHubGlass.Rect(parent, label, position, size, new Vector2(0, 1));
+        var image = rect.gameObject.AddComponent<Image>(); image.color = ButtonColor;
+        var button = rect.gameObject.AddComponent<Button>(); button.targetGraphic = image; button.onClick.AddListener(onClick);
+        var text = Text(rect, label, Vector2.zero, size, 16); text.alignment = TextAnchor.MiddleCenter;
+        return button;
     }
 }
 }
