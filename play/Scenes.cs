@@ -12,6 +12,7 @@ namespace Play
             ("Universe", typeof(Garrito.Universe.UniverseHub)),
             ("BralenoFlight", typeof(SceneBralenoFlight)),
             ("BralenoWarp2", typeof(SceneBralenoWarp2)),
+            ("NativeTankTraining", typeof(Garrito.Universe.NativeTankTraining)),
         };
 
         public static void Boot(string scene)

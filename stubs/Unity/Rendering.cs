@@ -93,16 +93,20 @@ namespace UnityEngine
     }
 
     public enum TextureFormat { RGBA32 = 4, RGB24 = 3, ARGB32 = 5 }
+    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
     public class Texture : Object
     {
         public virtual int width { get; protected set; }
         public virtual int height { get; protected set; }
+        public TextureWrapMode wrapMode { get; set; }
     }
     public sealed class Texture2D : Texture
     {
         Color[] pixels;
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat format, bool mipChain) { this.width = width; this.height = height; pixels = new Color[width * height]; }
+        public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = c; }
+        public void Apply() { }
         internal void Fill(Color c) { for (int i = 0; i < pixels.Length; i++) pixels[i] = c; }
         // An 8-bit RGBA PNG of the pixels (row 0 of the texture is the bottom of the image).
         public byte[] EncodeToPNG()
@@ -171,6 +175,7 @@ namespace UnityEngine
         public void GetUVs(int channel, List<Vector4> uvs) { uvs.Clear(); if (this.uvs[channel] != null) uvs.AddRange(this.uvs[channel]); }
         public void SetUVs(int channel, List<Vector2> uvs) { this.uvs[channel] = uvs.Select(v => (Vector4)v).ToList(); uvDims[channel] = 2; }
         public void SetUVs(int channel, List<Vector4> uvs) { this.uvs[channel] = uvs.ToList(); uvDims[channel] = 4; }
+        public void RecalculateNormals() { }
         public void RecalculateBounds()
         {
             if (verts.Length == 0) { bounds = default; return; }
