@@ -11,6 +11,9 @@ namespace Play
         {
             ("Universe", typeof(Garrito.Universe.UniverseHub)),
             ("NativeOcean", typeof(Garrito.Ocean.OceanWorld)),
+            ("BralenoFlight", typeof(SceneBralenoFlight)),
+            ("BralenoWarp2", typeof(SceneBralenoWarp2)),
+            ("NativeTankTraining", typeof(Garrito.Universe.NativeTankTraining)),
         };
 
         public static void Boot(string scene)

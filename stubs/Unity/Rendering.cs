@@ -9,12 +9,12 @@ using System.Linq;
 namespace UnityEngine.Rendering
 {
     public enum AmbientMode { Skybox = 0, Trilight = 1, Flat = 3, Custom = 4 }
-    public enum BlendMode { Zero = 0, One = 1, DstColor = 2, SrcColor = 3, OneMinusDstColor = 4, SrcAlpha = 5, OneMinusSrcColor = 6, DstAlpha = 7, OneMinusDstAlpha = 8, SrcAlphaSaturate = 9, OneMinusSrcAlpha = 10 }
     public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
-    public enum VertexAttribute { Position, Normal, Tangent, Color, TexCoord0 }
+    public enum IndexFormat { UInt16, UInt32 }
+    public enum VertexAttribute { Position, Normal, Tangent, Color, TexCoord0, TexCoord1, TexCoord2, TexCoord3 }
+    public enum BlendMode { Zero = 0, One = 1, DstColor = 2, SrcColor = 3, OneMinusDstColor = 4, SrcAlpha = 5, OneMinusSrcColor = 6, DstAlpha = 7, OneMinusDstAlpha = 8, SrcAlphaSaturate = 9, OneMinusSrcAlpha = 10 }
     public struct SubMeshDescriptor { public Bounds bounds { get; set; } }
 }
-
 namespace UnityEngine.Rendering.Universal
 {
     public sealed class UniversalAdditionalCameraData : Behaviour { public bool renderPostProcessing { get; set; } }
@@ -23,6 +23,7 @@ namespace UnityEngine.Rendering.Universal
         public static UniversalAdditionalCameraData GetUniversalAdditionalCameraData(this Camera cam) => cam.GetComponent<UniversalAdditionalCameraData>() ?? cam.gameObject.AddComponent<UniversalAdditionalCameraData>();
     }
 }
+
 
 namespace UnityEngine
 {
@@ -109,14 +110,15 @@ namespace UnityEngine
         public float lowpassResonanceQ { get; set; } = 1f;
     }
 
+
     public class Shader : Object
     {
+        static readonly List<string> properties = new List<string>();
         public static Shader Find(string name) => new Shader { name = name };
-        static readonly List<string> ids = new List<string>();
+        public static int PropertyToID(string name) { int i = properties.IndexOf(name); if (i < 0) { i = properties.Count; properties.Add(name); } return i; }
+        internal static string PropertyName(int id) => properties[id];
         internal static readonly Dictionary<string, object> globals = new Dictionary<string, object>();
-        public static int PropertyToID(string name) { int i = ids.IndexOf(name); if (i < 0) { ids.Add(name); i = ids.Count - 1; } return i + 1; }
-        internal static string NameOf(int id) => id > 0 && id <= ids.Count ? ids[id - 1] : "#" + id;
-        public static void SetGlobalFloat(int id, float v) => globals[NameOf(id)] = v;
+        public static void SetGlobalFloat(int id, float v) => globals[PropertyName(id)] = v;
         public static void SetGlobalFloat(string name, float v) => globals[name] = v;
         public bool isSupported => true;
     }
@@ -147,6 +149,9 @@ namespace UnityEngine
         public Color color { get => GetColor("_BaseColor"); set { SetColor("_BaseColor", value); SetColor("_Color", value); } }
         public void SetColor(string n, Color c) => props[n] = c;
         public Color GetColor(string n) => props.TryGetValue(n, out var v) && v is Color c ? c : Color.white;
+        public void SetColor(int id, Color c) => SetColor(Shader.PropertyName(id), c);
+        public Color GetColor(int id) => GetColor(Shader.PropertyName(id));
+        public void SetTexture(int id, Texture t) => props[Shader.PropertyName(id)] = t;
         public void EnableKeyword(string k) => keywords.Add(k);
         public bool IsKeywordEnabled(string k) => keywords.Contains(k);
         public int renderQueue { get; set; } = 2000;
@@ -155,26 +160,23 @@ namespace UnityEngine
         public void SetOverrideTag(string tag, string value) => tags[tag] = value;
         public string GetTag(string tag, bool searchFallbacks) => tags.TryGetValue(tag, out var v) ? v : "";
         public bool HasProperty(string n) => props.ContainsKey(n);
-        public bool HasProperty(int id) => props.ContainsKey(Shader.NameOf(id));
-        public void SetColor(int id, Color c) => SetColor(Shader.NameOf(id), c);
-        public Color GetColor(int id) => GetColor(Shader.NameOf(id));
+        public bool HasProperty(int id) => props.ContainsKey(Shader.PropertyName(id));
         public void SetFloat(string n, float v) => props[n] = v;
-        public void SetFloat(int id, float v) => SetFloat(Shader.NameOf(id), v);
+        public void SetFloat(int id, float v) => SetFloat(Shader.PropertyName(id), v);
         public float GetFloat(string n) => props.TryGetValue(n, out var v) && v is float f ? f : 0f;
-        public float GetFloat(int id) => GetFloat(Shader.NameOf(id));
+        public float GetFloat(int id) => GetFloat(Shader.PropertyName(id));
         public void SetVector(string n, Vector4 v) => props[n] = v;
-        public void SetVector(int id, Vector4 v) => SetVector(Shader.NameOf(id), v);
+        public void SetVector(int id, Vector4 v) => SetVector(Shader.PropertyName(id), v);
         public Vector4 GetVector(string n) => props.TryGetValue(n, out var v) && v is Vector4 f ? f : default;
-        public Vector4 GetVector(int id) => GetVector(Shader.NameOf(id));
+        public Vector4 GetVector(int id) => GetVector(Shader.PropertyName(id));
         public void SetTexture(string n, Texture t) => props[n] = t;
-        public void SetTexture(int id, Texture t) => SetTexture(Shader.NameOf(id), t);
         public Texture GetTexture(string n) => props.TryGetValue(n, out var v) ? v as Texture : null;
-        public Texture GetTexture(int id) => GetTexture(Shader.NameOf(id));
+        public Texture GetTexture(int id) => GetTexture(Shader.PropertyName(id));
     }
 
     public enum TextureFormat { RGBA32 = 4, RGB24 = 3, ARGB32 = 5, RGBAHalf = 17 }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
     public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
     public class Texture : Object
     {
         public virtual int width { get; protected set; }
@@ -232,17 +234,18 @@ namespace UnityEngine
         Color[] pixels;
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat format, bool mipChain) { this.width = width; this.height = height; pixels = new Color[width * height]; }
+        public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = c; }
+        public void Apply() { }
+        public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { }
         public Texture2D(int width, int height, TextureFormat format, bool mipChain, bool linear) : this(width, height, format, mipChain) { }
-        internal void Fill(Color c) { for (int i = 0; i < pixels.Length; i++) pixels[i] = c; }
         public void SetPixels(Color[] c) { if (c.Length != pixels.Length) throw new ArgumentException("Array size must be at least width*height"); Array.Copy(c, pixels, c.Length); }
         public void SetPixels32(Color32[] c) { for (int i = 0; i < pixels.Length; i++) pixels[i] = c[i]; }
         public Color[] GetPixels() => (Color[])pixels.Clone();
         public Color GetPixel(int x, int y) => pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
-        public void SetPixel(int x, int y, Color c) => pixels[y * width + x] = c;
-        public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
         // Reads the active render target (its clear colour: nothing is drawn).
         public void ReadPixels(Rect r, int x, int y) { var rt = RenderTexture.active; Fill(rt != null ? rt.fill : Color.black); }
         public void Reinitialize(int w, int h) { width = w; height = h; pixels = new Color[w * h]; }
+        internal void Fill(Color c) { for (int i = 0; i < pixels.Length; i++) pixels[i] = c; }
         // An 8-bit RGBA PNG of the pixels (row 0 of the texture is the bottom of the image).
         public byte[] EncodeToPNG()
         {
@@ -311,18 +314,41 @@ namespace UnityEngine
     }
     public sealed class Font : Object { }
 
+    // Vertex and index data as Unity keeps it: sub-meshes of triangles, up to four UV channels.
     public class Mesh : Object
     {
-        public Bounds bounds { get; set; }
         Vector3[] verts = new Vector3[0];
+        List<int[]> subs = new List<int[]> { new int[0] };
+        readonly List<Vector4>[] uvs = new List<Vector4>[4];
+        readonly int[] uvDims = new int[4];
+        public Bounds bounds { get; set; }
+        public bool isReadable => true;
+        public Rendering.IndexFormat indexFormat { get; set; }
         public Vector3[] vertices { get => (Vector3[])verts.Clone(); set => verts = (Vector3[])value.Clone(); }
-        public int[] triangles { get; set; } = new int[0];
+        public Vector3[] normals { get; set; } = new Vector3[0];
+        public Vector4[] tangents { get; set; } = new Vector4[0];
         public Color[] colors { get; set; } = new Color[0];
-        public int subMeshCount { get; set; } = 1;
+        public Vector2[] uv { get => uvs[0] == null ? new Vector2[0] : uvs[0].Select(v => (Vector2)v).ToArray(); set => SetUVs(0, value.ToList()); }
+        public int[] triangles { get => subs.SelectMany(t => t).ToArray(); set { subs = new List<int[]> { (int[])value.Clone() }; RecalculateBounds(); } }
+        public int subMeshCount
+        {
+            get => subs.Count;
+            set { subs = subs.Take(value).ToList(); while (subs.Count < value) subs.Add(new int[0]); }
+        }
+        public int[] GetTriangles(int submesh) => (int[])subs[submesh].Clone();
+        public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds) { subs[submesh] = triangles.ToArray(); if (calculateBounds) RecalculateBounds(); }
+        public bool HasVertexAttribute(Rendering.VertexAttribute a) => a >= Rendering.VertexAttribute.TexCoord0 ? uvs[a - Rendering.VertexAttribute.TexCoord0] != null : (a == Rendering.VertexAttribute.Position ? verts : a == Rendering.VertexAttribute.Normal ? normals : a == Rendering.VertexAttribute.Color ? (Array)colors : tangents).Length > 0;
+        public int GetVertexAttributeDimension(Rendering.VertexAttribute a) => a >= Rendering.VertexAttribute.TexCoord0 ? uvDims[a - Rendering.VertexAttribute.TexCoord0] : a == Rendering.VertexAttribute.Tangent || a == Rendering.VertexAttribute.Color ? 4 : 3;
+        public void GetUVs(int channel, List<Vector4> uvs) { uvs.Clear(); if (this.uvs[channel] != null) uvs.AddRange(this.uvs[channel]); }
+        public void SetUVs(int channel, List<Vector2> uvs) { this.uvs[channel] = uvs.Select(v => (Vector4)v).ToList(); uvDims[channel] = 2; }
+        public void SetUVs(int channel, List<Vector4> uvs) { this.uvs[channel] = uvs.ToList(); uvDims[channel] = 4; }
         public void RecalculateNormals() { }
-        public void RecalculateBounds() { if (verts.Length == 0) { bounds = default; return; } var b = new Bounds(verts[0], Vector3.zero); foreach (var v in verts) b.Encapsulate(v); bounds = b; }
         public Rendering.SubMeshDescriptor GetSubMesh(int i) => new Rendering.SubMeshDescriptor { bounds = bounds };
-        public bool HasVertexAttribute(Rendering.VertexAttribute a) => a == Rendering.VertexAttribute.Position ? verts.Length > 0 : a == Rendering.VertexAttribute.Color && colors.Length > 0;
+        public void RecalculateBounds()
+        {
+            if (verts.Length == 0) { bounds = default; return; }
+            var b = new Bounds(verts[0], Vector3.zero); foreach (var v in verts) b.Encapsulate(v); bounds = b;
+        }
         internal static Mesh Primitive(PrimitiveType t)
         {
             var size = t == PrimitiveType.Plane ? new Vector3(10, 0, 10) : t == PrimitiveType.Quad ? new Vector3(1, 1, 0) : t == PrimitiveType.Capsule || t == PrimitiveType.Cylinder ? new Vector3(1, 2, 1) : Vector3.one;
@@ -338,8 +364,7 @@ namespace UnityEngine
         bool on = true;
         public bool enabled { get => on; set => on = value; }
         public Material sharedMaterial { get => sharedMaterials.Length > 0 ? sharedMaterials[0] : null; set => sharedMaterials = new[] { value }; }
-        public Material[] sharedMaterials { get => (Material[])mats.Clone(); set => mats = (Material[])value.Clone(); }
-        Material[] mats = new Material[0];
+        public Material[] sharedMaterials { get; set; } = new Material[0];
         public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
         public bool forceRenderingOff { get; set; }
@@ -366,6 +391,13 @@ namespace UnityEngine
         public Mesh sharedMesh { get; set; }
         public bool updateWhenOffscreen { get; set; }
         protected override Bounds LocalBounds => sharedMesh?.bounds ?? default;
+    }
+    public struct LOD { public float screenRelativeTransitionHeight; public Renderer[] renderers; }
+    public sealed class LODGroup : Component
+    {
+        LOD[] lods = new LOD[0];
+        public LOD[] GetLODs() => (LOD[])lods.Clone();
+        public void SetLODs(LOD[] lods) => this.lods = (LOD[])lods.Clone();
     }
     public sealed class LineRenderer : Renderer
     {
