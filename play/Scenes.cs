@@ -10,6 +10,10 @@ namespace Play
         public static readonly List<(string name, Type root)> Table = new List<(string, Type)>
         {
             ("Universe", typeof(Garrito.Universe.UniverseHub)),
+            ("NativeOcean", typeof(Garrito.Ocean.OceanWorld)),
+            ("BralenoFlight", typeof(SceneBralenoFlight)),
+            ("BralenoWarp2", typeof(SceneBralenoWarp2)),
+            ("NativeTankTraining", typeof(Garrito.Universe.NativeTankTraining)),
             ("NativeCity", typeof(Garrito.Universe.NativeCity)),
             ("NativeFame", typeof(Garrito.Universe.NativeFame)),
         };

@@ -9,8 +9,21 @@ using System.Linq;
 namespace UnityEngine.Rendering
 {
     public enum AmbientMode { Skybox = 0, Trilight = 1, Flat = 3, Custom = 4 }
+    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
     public enum IndexFormat { UInt16, UInt32 }
+    public enum VertexAttribute { Position, Normal, Tangent, Color, TexCoord0, TexCoord1, TexCoord2, TexCoord3 }
+    public enum BlendMode { Zero = 0, One = 1, DstColor = 2, SrcColor = 3, OneMinusDstColor = 4, SrcAlpha = 5, OneMinusSrcColor = 6, DstAlpha = 7, OneMinusDstAlpha = 8, SrcAlphaSaturate = 9, OneMinusSrcAlpha = 10 }
+    public struct SubMeshDescriptor { public Bounds bounds { get; set; } }
 }
+namespace UnityEngine.Rendering.Universal
+{
+    public sealed class UniversalAdditionalCameraData : Behaviour { public bool renderPostProcessing { get; set; } }
+    public static class CameraExtensions
+    {
+        public static UniversalAdditionalCameraData GetUniversalAdditionalCameraData(this Camera cam) => cam.GetComponent<UniversalAdditionalCameraData>() ?? cam.gameObject.AddComponent<UniversalAdditionalCameraData>();
+    }
+}
+
 
 namespace UnityEngine
 {
@@ -18,7 +31,6 @@ namespace UnityEngine
     public enum LightType { Spot, Directional, Point }
     public enum LightShadows { None, Hard, Soft }
     public enum FogMode { Linear = 1, Exponential, ExponentialSquared }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
 
     public static class RenderSettings
     {
@@ -32,7 +44,8 @@ namespace UnityEngine
         public static Color ambientEquatorColor { get; set; }
         public static Color ambientGroundColor { get; set; }
     }
-    public static class QualitySettings { public static int vSyncCount { get; set; } = 1; }
+    public enum ColorSpace { Uninitialized = -1, Gamma = 0, Linear = 1 }
+    public static class QualitySettings { public static int vSyncCount { get; set; } = 1; public static ColorSpace activeColorSpace => ColorSpace.Linear; }
 
     public sealed class Camera : Behaviour
     {
@@ -52,6 +65,11 @@ namespace UnityEngine
             float h = local.z * TanHalf, w = h * aspect;
             return new Vector3((local.x / w + 1f) * .5f * pixelWidth, (local.y / h + 1f) * .5f * pixelHeight, local.z);
         }
+        public Vector3 WorldToViewportPoint(Vector3 p) { var s = WorldToScreenPoint(p); return new Vector3(s.x / pixelWidth, s.y / pixelHeight, s.z); }
+        public Matrix4x4 worldToCameraMatrix => Matrix4x4.TRS(Vector3.zero, Quaternion.identity, new Vector3(1, 1, -1)) * transform.worldToLocalMatrix;
+        public RenderTexture targetTexture { get; set; }
+        // Nothing is drawn: a render fills the target with the clear colour.
+        public void Render() { if (targetTexture != null) targetTexture.fill = backgroundColor; }
         public Ray ScreenPointToRay(Vector3 screen)
         {
             float nx = screen.x / pixelWidth * 2f - 1f, ny = screen.y / pixelHeight * 2f - 1f;
@@ -65,13 +83,62 @@ namespace UnityEngine
         public LightType type { get; set; } = LightType.Point;
         public float intensity { get; set; } = 1f;
         public Color color { get; set; } = Color.white;
+        public float range { get; set; } = 10f;
         public LightShadows shadows { get; set; }
     }
     public sealed class AudioListener : Behaviour { }
+    // Audio is plain: sources keep their settings and know whether they play; nothing is heard.
+    public sealed class AudioClip : Object
+    {
+        public int samples { get; private set; }
+        public int frequency { get; private set; }
+        public int channels { get; private set; }
+        public float length => frequency > 0 ? samples / (float)frequency : 0f;
+        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) => new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency };
+    }
+    public static class AudioSettings { public static double dspTime => Time.realtimeSinceStartupAsDouble; }
+    public sealed class AudioSource : Behaviour
+    {
+        double until = -1;
+        public AudioClip clip { get; set; }
+        public float volume { get; set; } = 1f;
+        public float pitch { get; set; } = 1f;
+        public float panStereo { get; set; }
+        public float spatialBlend { get; set; }
+        public bool loop { get; set; }
+        public bool playOnAwake { get; set; } = true;
+        public bool isPlaying => until >= 0 && (loop || AudioSettings.dspTime < until);
+        public void Play() => PlayScheduled(AudioSettings.dspTime);
+        public void PlayScheduled(double time) => until = clip ? time + clip.length / Mathf.Max(0.01f, Mathf.Abs(pitch)) : -1;
+        public void Stop() => until = -1;
+        public void Pause() => until = -1;
+    }
+    public sealed class AudioLowPassFilter : Behaviour
+    {
+        public float cutoffFrequency { get; set; } = 5000f;
+        public float lowpassResonanceQ { get; set; } = 1f;
+    }
+
 
     public class Shader : Object
     {
+        static readonly List<string> properties = new List<string>();
         public static Shader Find(string name) => new Shader { name = name };
+        public static int PropertyToID(string name) { int i = properties.IndexOf(name); if (i < 0) { i = properties.Count; properties.Add(name); } return i; }
+        internal static string PropertyName(int id) => properties[id];
+        internal static readonly Dictionary<string, object> globals = new Dictionary<string, object>();
+        public static void SetGlobalFloat(int id, float v) => globals[PropertyName(id)] = v;
+        public static void SetGlobalFloat(string name, float v) => globals[name] = v;
+        public bool isSupported => true;
+    }
+    // A material holds the properties set on it (or copied from its source); it has a property once set.
+    public sealed class MaterialPropertyBlock
+    {
+        readonly Dictionary<string, object> props = new Dictionary<string, object>();
+        public void SetColor(string n, Color c) => props[n] = c;
+        public void SetFloat(string n, float v) => props[n] = v;
+        public Color GetColor(string n) => props.TryGetValue(n, out var v) && v is Color c ? c : default;
+        internal void CopyFrom(MaterialPropertyBlock o) { props.Clear(); foreach (var p in o.props) props[p.Key] = p.Value; }
     }
 
     public class Material : Object
@@ -91,28 +158,105 @@ namespace UnityEngine
         public Color color { get => GetColor("_BaseColor"); set { SetColor("_BaseColor", value); SetColor("_Color", value); } }
         public void SetColor(string n, Color c) => props[n] = c;
         public Color GetColor(string n) => props.TryGetValue(n, out var v) && v is Color c ? c : Color.white;
+        public void SetColor(int id, Color c) => SetColor(Shader.PropertyName(id), c);
+        public Color GetColor(int id) => GetColor(Shader.PropertyName(id));
+        public void SetTexture(int id, Texture t) => props[Shader.PropertyName(id)] = t;
         public void EnableKeyword(string k) => keywords.Add(k);
+        public bool IsKeywordEnabled(string k) => keywords.Contains(k);
+        public int renderQueue { get; set; } = 2000;
+        public bool enableInstancing { get; set; }
+        readonly Dictionary<string, string> tags = new Dictionary<string, string>();
+        public void SetOverrideTag(string tag, string value) => tags[tag] = value;
+        public string GetTag(string tag, bool searchFallbacks) => tags.TryGetValue(tag, out var v) ? v : "";
+        public bool HasProperty(string n) => props.ContainsKey(n);
+        public bool HasProperty(int id) => props.ContainsKey(Shader.PropertyName(id));
         public void SetFloat(string n, float v) => props[n] = v;
+        public void SetFloat(int id, float v) => SetFloat(Shader.PropertyName(id), v);
+        public float GetFloat(string n) => props.TryGetValue(n, out var v) && v is float f ? f : 0f;
+        public float GetFloat(int id) => GetFloat(Shader.PropertyName(id));
+        public void SetVector(string n, Vector4 v) => props[n] = v;
+        public void SetVector(int id, Vector4 v) => SetVector(Shader.PropertyName(id), v);
+        public Vector4 GetVector(string n) => props.TryGetValue(n, out var v) && v is Vector4 f ? f : default;
+        public Vector4 GetVector(int id) => GetVector(Shader.PropertyName(id));
         public void SetTexture(string n, Texture t) => props[n] = t;
-        public Texture mainTexture { get => props.TryGetValue("_MainTex", out var v) ? v as Texture : null; set => props["_MainTex"] = value; }
+        public Texture mainTexture { get => GetTexture("_MainTex"); set => props["_MainTex"] = value; }
         public Vector2 mainTextureScale { get => props.TryGetValue("_MainTex_ST", out var v) && v is Vector2 s ? s : Vector2.one; set => props["_MainTex_ST"] = value; }
+        public Texture GetTexture(string n) => props.TryGetValue(n, out var v) ? v as Texture : null;
+        public Texture GetTexture(int id) => GetTexture(Shader.PropertyName(id));
     }
 
-    public enum TextureFormat { RGBA32 = 4, RGB24 = 3, ARGB32 = 5 }
+    public enum TextureFormat { RGBA32 = 4, RGB24 = 3, ARGB32 = 5, RGBAHalf = 17 }
+    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
     public class Texture : Object
     {
         public virtual int width { get; protected set; }
         public virtual int height { get; protected set; }
+        public TextureWrapMode wrapMode { get; set; }
+        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
+    }
+    public sealed class Sprite : Object
+    {
+        public Texture2D texture { get; private set; }
+        public Rect rect { get; private set; }
+        public Vector2 pivot { get; private set; }
+        public float pixelsPerUnit { get; private set; }
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => new Sprite { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit };
+    }
+    public enum WrapMode { Once = 1, Loop = 2, PingPong = 4, Default = 0, ClampForever = 8 }
+    public sealed class AnimationClip : Object { public float length { get; set; } = 1f; }
+    public sealed class AnimationState
+    {
+        public AnimationClip clip { get; internal set; }
+        public string name { get; internal set; }
+        public WrapMode wrapMode { get; set; }
+        public bool enabled { get; set; }
+        public float speed { get; set; } = 1f;
+        public float time { get; set; }
+        public float normalizedTime { get => clip.length > 0 ? time / clip.length : 0; set => time = value * clip.length; }
+    }
+    // Clips and their states; playing moves a state's time on each frame that asks it to sample.
+    public sealed class Animation : Behaviour
+    {
+        readonly Dictionary<string, AnimationState> states = new Dictionary<string, AnimationState>();
+        public bool playAutomatically { get; set; } = true;
+        public AnimationClip clip { get; set; }
+        public bool isPlaying => states.Values.Any(s => s.enabled);
+        public void AddClip(AnimationClip c, string name) => states[name] = new AnimationState { clip = c, name = name };
+        public AnimationClip GetClip(string name) => states.TryGetValue(name, out var s) ? s.clip : null;
+        public AnimationState this[string name] => states.TryGetValue(name, out var s) ? s : null;
+        public bool Play(string name) { var s = this[name]; if (s == null) return false; foreach (var o in states.Values) o.enabled = false; s.enabled = true; s.time = 0; return true; }
+        public void CrossFade(string name, float fade) => Play(name);
+        public void Stop() { foreach (var s in states.Values) s.enabled = false; }
+        public void Sample() { }
+        void Update() { foreach (var s in states.Values) if (s.enabled) { s.time += Time.deltaTime * s.speed; if (s.wrapMode != WrapMode.Loop && s.wrapMode != WrapMode.ClampForever && s.time >= s.clip.length) s.enabled = false; } }
+    }
+    public enum RenderTextureFormat { ARGB32, ARGBHalf }
+    public enum RenderTextureReadWrite { Default, Linear, sRGB }
+    public sealed class RenderTexture : Texture
+    {
+        internal Color fill;
+        public static RenderTexture active { get; set; }
+        public static RenderTexture GetTemporary(int w, int h, int depth, RenderTextureFormat format, RenderTextureReadWrite rw) => new RenderTexture { width = w, height = h };
+        public static void ReleaseTemporary(RenderTexture t) { }
     }
     public sealed class Texture2D : Texture
     {
         Color[] pixels;
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat format, bool mipChain) { this.width = width; this.height = height; pixels = new Color[width * height]; }
-        internal void Fill(Color c) { for (int i = 0; i < pixels.Length; i++) pixels[i] = c; }
-        public TextureWrapMode wrapMode { get; set; }
         public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = c; }
         public void Apply() { }
+        public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { }
+        public Texture2D(int width, int height, TextureFormat format, bool mipChain, bool linear) : this(width, height, format, mipChain) { }
+        public void SetPixels(Color[] c) { if (c.Length != pixels.Length) throw new ArgumentException("Array size must be at least width*height"); Array.Copy(c, pixels, c.Length); }
+        public void SetPixels32(Color32[] c) { for (int i = 0; i < pixels.Length; i++) pixels[i] = c[i]; }
+        public Color[] GetPixels() => (Color[])pixels.Clone();
+        public Color GetPixel(int x, int y) => pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
+        // Reads the active render target (its clear colour: nothing is drawn).
+        public void ReadPixels(Rect r, int x, int y) { var rt = RenderTexture.active; Fill(rt != null ? rt.fill : Color.black); }
+        public void Reinitialize(int w, int h) { width = w; height = h; pixels = new Color[w * h]; }
+        internal void Fill(Color c) { for (int i = 0; i < pixels.Length; i++) pixels[i] = c; }
         // An 8-bit RGBA PNG of the pixels (row 0 of the texture is the bottom of the image).
         public byte[] EncodeToPNG()
         {
@@ -140,6 +284,35 @@ namespace UnityEngine
         }
         internal static Texture2D FromFile(string file) => new Texture2D(1, 1) { name = Path.GetFileNameWithoutExtension(file) };
     }
+    // JPEG through LibJpeg.NET: the texture's rows, top first, as 8-bit RGB.
+    public static class ImageConversion
+    {
+        public static byte[] EncodeToJPG(Texture2D tex, int quality = 75)
+        {
+            var rows = new BitMiracle.LibJpeg.SampleRow[tex.height];
+            for (int y = 0; y < tex.height; y++)
+            {
+                var b = new byte[tex.width * 3];
+                for (int x = 0; x < tex.width; x++) { Color32 c = tex.GetPixel(x, tex.height - 1 - y); b[x * 3] = c.r; b[x * 3 + 1] = c.g; b[x * 3 + 2] = c.b; }
+                rows[y] = new BitMiracle.LibJpeg.SampleRow(b, tex.width, 8, 3);
+            }
+            using var img = new BitMiracle.LibJpeg.JpegImage(rows, BitMiracle.LibJpeg.Colorspace.RGB);
+            var ms = new MemoryStream();
+            img.WriteJpeg(ms, new BitMiracle.LibJpeg.CompressionParameters { Quality = quality });
+            return ms.ToArray();
+        }
+        public static bool LoadImage(Texture2D tex, byte[] data)
+        {
+            using var img = new BitMiracle.LibJpeg.JpegImage(new MemoryStream(data));
+            tex.Reinitialize(img.Width, img.Height);
+            for (int y = 0; y < img.Height; y++)
+            {
+                var b = img.GetRow(y).ToBytes(); int k = img.ComponentsPerSample;
+                for (int x = 0; x < img.Width; x++) tex.SetPixel(x, img.Height - 1 - y, new Color32(b[x * k], b[x * k + (k > 1 ? 1 : 0)], b[x * k + (k > 2 ? 2 : 0)], 255));
+            }
+            return true;
+        }
+    }
     // No renderer draws here: a screenshot is the screen in the main camera's clear colour.
     public static class ScreenCapture
     {
@@ -152,19 +325,40 @@ namespace UnityEngine
     }
     public sealed class Font : Object { public Material material { get; } = new Material(); }
 
+    // Vertex and index data as Unity keeps it: sub-meshes of triangles, up to four UV channels.
     public class Mesh : Object
     {
+        Vector3[] verts = new Vector3[0];
+        List<int[]> subs = new List<int[]> { new int[0] };
+        readonly List<Vector4>[] uvs = new List<Vector4>[4];
+        readonly int[] uvDims = new int[4];
         public Bounds bounds { get; set; }
-        public Vector3[] vertices { get; set; } = new Vector3[0];
-        public int[] triangles { get; set; } = new int[0];
-        public Vector2[] uv { get; set; } = new Vector2[0];
+        public bool isReadable => true;
         public Rendering.IndexFormat indexFormat { get; set; }
+        public Vector3[] vertices { get => (Vector3[])verts.Clone(); set => verts = (Vector3[])value.Clone(); }
+        public Vector3[] normals { get; set; } = new Vector3[0];
+        public Vector4[] tangents { get; set; } = new Vector4[0];
+        public Color[] colors { get; set; } = new Color[0];
+        public Vector2[] uv { get => uvs[0] == null ? new Vector2[0] : uvs[0].Select(v => (Vector2)v).ToArray(); set => SetUVs(0, value.ToList()); }
+        public int[] triangles { get => subs.SelectMany(t => t).ToArray(); set { subs = new List<int[]> { (int[])value.Clone() }; RecalculateBounds(); } }
+        public int subMeshCount
+        {
+            get => subs.Count;
+            set { subs = subs.Take(value).ToList(); while (subs.Count < value) subs.Add(new int[0]); }
+        }
+        public int[] GetTriangles(int submesh) => (int[])subs[submesh].Clone();
+        public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds) { subs[submesh] = triangles.ToArray(); if (calculateBounds) RecalculateBounds(); }
+        public bool HasVertexAttribute(Rendering.VertexAttribute a) => a >= Rendering.VertexAttribute.TexCoord0 ? uvs[a - Rendering.VertexAttribute.TexCoord0] != null : (a == Rendering.VertexAttribute.Position ? verts : a == Rendering.VertexAttribute.Normal ? normals : a == Rendering.VertexAttribute.Color ? (Array)colors : tangents).Length > 0;
+        public int GetVertexAttributeDimension(Rendering.VertexAttribute a) => a >= Rendering.VertexAttribute.TexCoord0 ? uvDims[a - Rendering.VertexAttribute.TexCoord0] : a == Rendering.VertexAttribute.Tangent || a == Rendering.VertexAttribute.Color ? 4 : 3;
+        public void GetUVs(int channel, List<Vector4> uvs) { uvs.Clear(); if (this.uvs[channel] != null) uvs.AddRange(this.uvs[channel]); }
+        public void SetUVs(int channel, List<Vector2> uvs) { this.uvs[channel] = uvs.Select(v => (Vector4)v).ToList(); uvDims[channel] = 2; }
+        public void SetUVs(int channel, List<Vector4> uvs) { this.uvs[channel] = uvs.ToList(); uvDims[channel] = 4; }
         public void RecalculateNormals() { }
-        // The box around the vertices.
+        public Rendering.SubMeshDescriptor GetSubMesh(int i) => new Rendering.SubMeshDescriptor { bounds = bounds };
         public void RecalculateBounds()
         {
-            if (vertices.Length == 0) { bounds = default; return; }
-            var b = new Bounds(vertices[0], Vector3.zero); foreach (var v in vertices) b.Encapsulate(v); bounds = b;
+            if (verts.Length == 0) { bounds = default; return; }
+            var b = new Bounds(verts[0], Vector3.zero); foreach (var v in verts) b.Encapsulate(v); bounds = b;
         }
         internal static Mesh Primitive(PrimitiveType t)
         {
@@ -182,6 +376,12 @@ namespace UnityEngine
         public bool enabled { get => on; set => on = value; }
         public Material sharedMaterial { get => sharedMaterials.Length > 0 ? sharedMaterials[0] : null; set => sharedMaterials = new[] { value }; }
         public Material[] sharedMaterials { get; set; } = new Material[0];
+        public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
+        public bool receiveShadows { get; set; } = true;
+        public bool forceRenderingOff { get; set; }
+        readonly MaterialPropertyBlock block = new MaterialPropertyBlock();
+        public void GetPropertyBlock(MaterialPropertyBlock b) => b.CopyFrom(block);
+        public void SetPropertyBlock(MaterialPropertyBlock b) => block.CopyFrom(b);
         protected virtual Bounds LocalBounds => GetComponent<MeshFilter>()?.sharedMesh?.bounds ?? default;
         // The world box around the local bounds, as Unity gives it.
         public Bounds bounds
@@ -209,6 +409,19 @@ namespace UnityEngine
         public TextAnchor anchor { get; set; }
         public TextAlignment alignment { get; set; }
         public Color color { get; set; } = Color.white;
+    }
+    public sealed class SkinnedMeshRenderer : Renderer
+    {
+        public Mesh sharedMesh { get; set; }
+        public bool updateWhenOffscreen { get; set; }
+        protected override Bounds LocalBounds => sharedMesh?.bounds ?? default;
+    }
+    public struct LOD { public float screenRelativeTransitionHeight; public Renderer[] renderers; }
+    public sealed class LODGroup : Component
+    {
+        LOD[] lods = new LOD[0];
+        public LOD[] GetLODs() => (LOD[])lods.Clone();
+        public void SetLODs(LOD[] lods) => this.lods = (LOD[])lods.Clone();
     }
     public sealed class LineRenderer : Renderer
     {

@@ -20,6 +20,7 @@ namespace UnityEngine
         public static float time { get; private set; }
         public static float unscaledTime { get; private set; }
         public static float realtimeSinceStartup => unscaledTime;
+        public static double realtimeSinceStartupAsDouble => unscaledTime;
         public static double timeAsDouble => time;
         public static float deltaTime => InFixed ? fixedDeltaTime * timeScale : Step * timeScale;
         public static float unscaledDeltaTime => Step;
@@ -37,10 +38,10 @@ namespace UnityEngine
 
     public enum KeyCode
     {
-        None = 0, Backspace = 8, Tab = 9, Return = 13, Escape = 27, Space = 32,
+        None = 0, Backspace = 8, Tab = 9, Return = 13, Escape = 27, Space = 32, Plus = 43, Minus = 45, Equals = 61,
         Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
         A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
-        Delete = 127, Keypad0 = 256, KeypadEnter = 271, UpArrow = 273, DownArrow, RightArrow, LeftArrow,
+        Delete = 127, Keypad0 = 256, KeypadMinus = 269, KeypadPlus = 270, KeypadEnter = 271, UpArrow = 273, DownArrow, RightArrow, LeftArrow,
         Insert, Home, End, PageUp, PageDown,
         F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
         RightShift = 303, LeftShift, RightControl, LeftControl, RightAlt, LeftAlt,
@@ -130,12 +131,18 @@ namespace UnityEngine
         public static Rect safeArea => new Rect(0, 0, width, height);
     }
 
+    public enum RuntimePlatform { OSXPlayer = 1, WindowsPlayer = 2, LinuxPlayer = 13, WebGLPlayer = 17 }
     public static class Application
     {
+        // A desktop player: the page URL exists only in a WebGL build.
+        public static RuntimePlatform platform => OperatingSystem.IsWindows() ? RuntimePlatform.WindowsPlayer : OperatingSystem.IsMacOS() ? RuntimePlatform.OSXPlayer : RuntimePlatform.LinuxPlayer;
+        public static string absoluteURL => "";
+        public static bool CanStreamedLevelBeLoaded(string levelName) => SceneManagement.SceneManager.IndexOf(levelName) >= 0;
         public static int targetFrameRate { get; set; } = -1;
         public static bool isMobilePlatform => false;
         public static bool isEditor => false;
         public static string version => "1.0";
+        public static bool isBatchMode => true;
         public static string persistentDataPath
         {
             get
@@ -302,6 +309,7 @@ namespace UnityEngine.SceneManagement
         internal static int IndexOf(string name) => table.FindIndex(e => e.name == name);
         internal static string NameAt(int i) => i >= 0 && i < table.Count ? table[i].name : null;
         public static Scene GetActiveScene() => Engine.ActiveScene;
+        public static void MoveGameObjectToScene(GameObject go, Scene scene) { if (go.transform.parent == null) go.scene = scene; }
         public static void LoadScene(string name) => LoadScene(name, LoadSceneMode.Single);
         public static void LoadScene(int index) => LoadScene(NameAt(index) ?? "#" + index);
         public static void LoadScene(string name, LoadSceneMode mode) => Queue(name);
