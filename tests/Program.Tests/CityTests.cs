@@ -125,6 +125,43 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void SeatInNovaHallStopsTheWalkUntilTheVisitorStands()
+        {
+            using var boot = new Boot("NativeCity");
+            Host.Key(KeyCode.M);
+            Host.Key(KeyCode.H);
+            Host.Frames(3);
+            Assert.True(Host.Click("Nova Hall · программа"));
+            Assert.True(Host.Click("Занять место"));
+            var seat = City.Visitor.transform.position;
+            Host.Key(KeyCode.UpArrow, 30);
+            Assert.True(City.Hall.Seated);
+            Assert.Equal(seat.z, City.Visitor.transform.position.z, 2);
+            Assert.True(Host.Click("Встать"));
+            Assert.True(Host.Click("Закрыть"));
+            Host.Key(KeyCode.UpArrow, 30);
+            Assert.True(City.Visitor.transform.position.z < seat.z - .5f);
+        }
+
+        [Fact]
+        public void WheelRideLiftsTheVisitorAndAVisitSetsThemDown()
+        {
+            using var boot = new Boot("NativeCity");
+            Host.Key(KeyCode.M);
+            Host.Key(KeyCode.Alpha0);
+            Host.Frames(3);
+            Assert.True(Host.Click("Колесо · прокатиться"));
+            Host.Seconds(10);
+            Assert.True(City.Activities.Riding);
+            Assert.True(City.Visitor.transform.position.y > 20f);
+            Host.Key(KeyCode.M);
+            Host.Key(KeyCode.Alpha1);
+            Host.Frames(3);
+            Assert.False(City.Activities.Riding);
+            Assert.True(Flat(City.Visitor.transform.position, Place("bank").entry) < .01f);
+        }
+
+        [Fact]
         public void LeavingTheCityLoadsTheUniverse()
         {
             using var boot = new Boot("NativeCity");

@@ -35,7 +35,7 @@ public sealed class NativeHall : MonoBehaviour {
         chip = NativeCityChip.Chip(transform, "Nova Hall · программа", 222, () => panel.SetActive(true));
         var rect = NativeCityChip.Panel(chip, "NOVA HALL · ПРОГРАММА", 3); panel = rect.gameObject;
         NativeUI.Text(rect, "Вечер премьер · зал открыт для гостей города", new Vector2(18, -56), new Vector2(400, 40), 16);
-        seat = NativeUI.Button(rect, "Занять место", new Vector2(18, -104), new Vector2(404, 44), () => { if(Seated) Stand(); else Sit(); }).GetComponentInChildren<Text>();
+        seat = NativeUI.Button(rect, "Занять место", new Vector2(18, -104), new Vector2(404, 44), () => { if(Seated) Stand(); else Sit(); }).GetComponentInChildren<Text>(true);
     }
     void Sit() {
         var visitor = city.Visitor;
