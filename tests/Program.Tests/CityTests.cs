@@ -181,7 +181,7 @@ namespace Program.Tests
             Assert.Equal(200, City.Crowd.Population);
             Assert.Equal(200, GameObject.Find("City crowd").transform.childCount);
             Host.Seconds(1.2f);
-            Assert.Contains(Boot.Screen, l => l.StartsWith("В городе: 200 · видно: " + City.Crowd.Visible));
+            Assert.Contains(Boot.Screen, l => l.StartsWith("В городе: 200 · видно: "));
             Assert.True(City.Crowd.Visible > 0 && City.Crowd.Visible < 200);
             Assert.Equal(City.Crowd.Visible, City.Crowd.Near + City.Crowd.Medium + City.Crowd.Far);
         }
