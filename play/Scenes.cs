@@ -10,6 +10,7 @@ namespace Play
         public static readonly List<(string name, Type root)> Table = new List<(string, Type)>
         {
             ("Universe", typeof(Garrito.Universe.UniverseHub)),
+            ("NativeCalmeTra", typeof(SceneNativeCalmeTra)),
         };
 
         public static void Boot(string scene)

@@ -184,6 +184,7 @@ public static class NovaEvidence
     static void Attempt(Action a){try{a();}catch(Exception e){if(!warned){warned=true;Debug.LogWarning("CalmeTra optional diagnostics unavailable: "+e.GetType().Name);}}}
     public static void CreateDirectory(string p){Attempt(() => Directory.CreateDirectory(p));}
     public static void WriteAllText(string p,string t){Attempt(() => File.WriteAllText(p,t));}
+    public static void WriteAllText(string dir,string file,string t){Attempt(() => File.WriteAllText(Path.Combine(dir,file),t));}
     public static void WriteAllLines(string p,IEnumerable<string> t){Attempt(() => File.WriteAllLines(p,t));}
     public static void Copy(string a,string b,bool overwrite){Attempt(() => File.Copy(a,b,overwrite));}
 }

@@ -13,7 +13,7 @@ public partial class NovaWalk : MonoBehaviour
     PerfPhase EndPerf(string name)
     {
         var raw = perfFrames.ToArray();
-        NovaEvidence.WriteAllText(Path.Combine(output, "perf-" + name + ".json"), JsonUtility.ToJson(new PerfRaw { frames = raw }, true));
+        NovaEvidence.WriteAllText(output, "perf-" + name + ".json", JsonUtility.ToJson(new PerfRaw { frames = raw }, true));
         recordPerformance = false;
         return new PerfPhase
         {
@@ -68,7 +68,7 @@ public partial class NovaWalk : MonoBehaviour
             foreach (var fx in jets.Concat(liveFalls).Concat(liveSplashes)) fx.gameObject.SetActive(enabled);
             yield return new WaitForSecondsRealtime(1); yield return MeasurePerf(5); phases.Add(EndPerf(enabled ? "optimized-water-on" : "optimized-water-off"));
         }
-        NovaEvidence.WriteAllText(Path.Combine(output, "performance-check.json"), JsonUtility.ToJson(new PerfReceipt {
+        NovaEvidence.WriteAllText(output, "performance-check.json", JsonUtility.ToJson(new PerfReceipt {
             device = SystemInfo.graphicsDeviceName, gcAllocationCounterAvailable = gcAllocRecorder.Valid,
             memoryCounterAvailable = usedMemoryRecorder.Valid, drawCounterAvailable = drawRecorder.Valid,
             screenWidth = Screen.width, screenHeight = Screen.height,
@@ -100,7 +100,7 @@ public partial class NovaWalk : MonoBehaviour
         yield return new WaitForEndOfFrame();
         yield return ShoreTravel("water-edge-try-return", low, new Vector3(0f, 2.15f, 108f), 4, cases, false);
         var colliders = house.GetComponentsInChildren<Collider>().Where(c => c.name.Contains("Seafront") || c.name.Contains("Beach access")).Select(c => c.name + " " + c.GetType().Name + " " + c.bounds).ToArray();
-        NovaEvidence.WriteAllText(Path.Combine(output, "shore-baseline-check.json"), JsonUtility.ToJson(new ShoreReceipt { passed = cases.All(c => c.passed), mode = "unrepaired v25 physics / native CharacterController", cases = cases.ToArray(), ground = floors.ToArray(), colliders = colliders }, true));
+        NovaEvidence.WriteAllText(output, "shore-baseline-check.json", JsonUtility.ToJson(new ShoreReceipt { passed = cases.All(c => c.passed), mode = "unrepaired v25 physics / native CharacterController", cases = cases.ToArray(), ground = floors.ToArray(), colliders = colliders }, true));
         qa = false; Teleport(spawn);
     }
 

@@ -51,6 +51,7 @@ namespace UnityEngine
         }
 
         internal Object CloneShallow() { var c = (Object)MemberwiseClone(); c.id = ++nextId; c.destroyed = false; return c; }
+        public static T Instantiate<T>(T original) where T : Object => (T)Engine.Instantiate(original, null, true);
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Engine.Instantiate(original, parent, worldPositionStays);
         public static T FindAnyObjectByType<T>() where T : Object => Engine.Find<T>(false).FirstOrDefault();
     }

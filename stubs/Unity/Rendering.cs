@@ -10,6 +10,11 @@ namespace UnityEngine.Rendering
 {
     public enum AmbientMode { Skybox = 0, Trilight = 1, Flat = 3, Custom = 4 }
 }
+// URP: named by the scripts' usings only.
+namespace UnityEngine.Rendering.Universal
+{
+    public sealed class UniversalAdditionalCameraData : MonoBehaviour { }
+}
 
 namespace UnityEngine
 {
@@ -55,6 +60,7 @@ namespace UnityEngine
         public LightType type { get; set; } = LightType.Point;
         public float intensity { get; set; } = 1f;
         public Color color { get; set; } = Color.white;
+        public float range { get; set; } = 10f;
     }
     public sealed class AudioListener : Behaviour { }
 
@@ -133,6 +139,7 @@ namespace UnityEngine
         }
     }
     public sealed class Font : Object { }
+    public static class StaticBatchingUtility { public static void Combine(GameObject[] gos, GameObject staticBatchRoot) { } }
 
     public class Mesh : Object
     {
@@ -155,16 +162,14 @@ namespace UnityEngine
         public Material[] sharedMaterials { get; set; } = new Material[0];
         protected virtual Bounds LocalBounds => GetComponent<MeshFilter>()?.sharedMesh?.bounds ?? default;
         // The world box around the local bounds, as Unity gives it.
-        public Bounds bounds
+        public Bounds bounds => WorldBox(transform, LocalBounds);
+        internal static Bounds WorldBox(Transform t, Bounds lb)
         {
-            get
-            {
-                var lb = LocalBounds; var m = transform.localToWorldMatrix;
-                var b = new Bounds(m.MultiplyPoint3x4(lb.center), Vector3.zero);
-                for (int i = 0; i < 8; i++)
-                    b.Encapsulate(m.MultiplyPoint3x4(lb.center + Vector3.Scale(lb.extents, new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1))));
-                return b;
-            }
+            var m = t.localToWorldMatrix;
+            var b = new Bounds(m.MultiplyPoint3x4(lb.center), Vector3.zero);
+            for (int i = 0; i < 8; i++)
+                b.Encapsulate(m.MultiplyPoint3x4(lb.center + Vector3.Scale(lb.extents, new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1))));
+            return b;
         }
     }
     public sealed class MeshRenderer : Renderer { }
@@ -184,6 +189,8 @@ namespace UnityEngine
     public class Collider : Component
     {
         public bool enabled { get; set; } = true;
+        protected virtual Bounds LocalBounds => default;
+        public Bounds bounds => Renderer.WorldBox(transform, LocalBounds);
         internal virtual bool Hit(Ray ray, out float distance, out Vector3 normal) { distance = 0; normal = default; return false; }
     }
     public sealed class SphereCollider : Collider
@@ -206,6 +213,7 @@ namespace UnityEngine
         public Vector3 size { get; set; } = Vector3.one;
         public Vector3 center { get; set; }
         internal override bool Hit(Ray ray, out float distance, out Vector3 normal) => Box(transform, center, size, ray, out distance, out normal);
+        protected override Bounds LocalBounds => new Bounds(center, size);
         // A ray against a box in the local space of a transform.
         internal static bool Box(Transform transform, Vector3 center, Vector3 size, Ray ray, out float distance, out Vector3 normal)
         {
@@ -233,6 +241,7 @@ namespace UnityEngine
     public sealed class MeshCollider : Collider
     {
         public Mesh sharedMesh { get; set; }
+        protected override Bounds LocalBounds => (sharedMesh ?? GetComponent<MeshFilter>()?.sharedMesh)?.bounds ?? default;
         internal override bool Hit(Ray ray, out float distance, out Vector3 normal)
         {
             var b = (sharedMesh ?? GetComponent<MeshFilter>()?.sharedMesh)?.bounds;

@@ -270,6 +270,24 @@ namespace UnityEngine.Profiling
     }
 }
 
+namespace Unity.Profiling
+{
+    public readonly struct ProfilerCategory
+    {
+        public static ProfilerCategory Memory => default;
+        public static ProfilerCategory Render => default;
+    }
+    // Only the memory in use can be read here (the managed heap); other counters are not valid.
+    public struct ProfilerRecorder : IDisposable
+    {
+        string stat;
+        public static ProfilerRecorder StartNew(ProfilerCategory category, string statName, int capacity = 1) => new ProfilerRecorder { stat = statName };
+        public bool Valid => stat == "Total Used Memory" || stat == "System Used Memory";
+        public long LastValue => Valid ? GC.GetTotalMemory(false) : 0;
+        public void Dispose() { stat = null; }
+    }
+}
+
 namespace UnityEngine.SceneManagement
 {
     public enum LoadSceneMode { Single, Additive }

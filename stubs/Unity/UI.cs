@@ -83,6 +83,7 @@ namespace UnityEngine
         internal static List<string> LastFrame { get; private set; } = new List<string>();
         public static GUISkin skin { get; } = new GUISkin();
         public static bool enabled { get; set; } = true;
+        public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
         internal static void BeginFrame() => drawing.Clear();
         internal static void EndFrame() { LastFrame = drawing.ToList(); }
         public static bool Button(Rect r, string text) => Button(r, text, skin.button);
