@@ -7,7 +7,7 @@ namespace Play
     // The NativeCalmeTra scene asset: the entry with its serialized prefab fields. The prefabs are art,
     // so each is a blank placeholder (kept under an inactive root, as prefab assets stay out of the
     // scene); the landscape is a flat ground on the world layer, and there is one villa per villa of
-    // the villa data and a few demo actors.
+    // the villa data and a few demo actors, each with its (blank) model.
     public sealed class SceneNativeCalmeTra : MonoBehaviour
     {
         [Serializable] sealed class VillaList { public object[] villas; }
@@ -30,7 +30,7 @@ namespace Play
             ground.transform.SetParent(entry.landscape.transform, false); ground.transform.localScale = new Vector3(100, 1, 100); ground.layer = 8;
             int villas = JsonUtility.FromJson<VillaList>(Resources.Load<TextAsset>("VillaRuntime").text).villas.Length;
             entry.villas = Enumerable.Range(1, villas).Select(i => Blank("villa " + i)).ToArray();
-            entry.demoActors = Enumerable.Range(1, 3).Select(i => Blank("demo actor " + i)).ToArray();
+            entry.demoActors = Enumerable.Range(1, 3).Select(i => { var actor = Blank("demo actor " + i); new GameObject("Model").transform.SetParent(actor.transform, false); return actor; }).ToArray();
         }
     }
 }

@@ -3,6 +3,8 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using CalmeTra.Actions;
+using CalmeTra.Episodes;
 using Unity.Profiling;
 using UnityEngine;
 
@@ -33,8 +35,43 @@ public partial class NovaWalk : MonoBehaviour
     public string Location => player ? CampusRoom() : "";
     public string Note => note;
     public void RecordTravelContact(ControllerColliderHit hit) { if (!travelContacts.Contains(hit.collider.name)) travelContacts.Add(hit.collider.name); }
-    public bool EpisodePilotReady => false;
-    public IEnumerator RunEpisodePhysicalPilot() { yield break; }
+    public bool EpisodePilotReady => player;
+
+    // The producer episodes done by the demo actors: an executor on each actor, a target for each
+    // station of the catalog that the campus lacks, and the Director ticked each frame.
+    public IEnumerator RunEpisodePhysicalPilot()
+    {
+        var catalog = JsonUtility.FromJson<EpisodeCatalog>(Resources.Load<TextAsset>("EpisodeCatalog").text);
+        var executors = new List<NovaActorExecutor>();
+        for (int i = 0; i < catalog.actors.Length && i < demoActors.Length; i++)
+        {
+            var actor = demoActors[i];
+            var capsule = actor.GetComponent<CharacterController>();
+            if (!capsule) capsule = actor.AddComponent<CharacterController>();
+            var executor = actor.AddComponent<NovaActorExecutor>();
+            executor.Bind(catalog.actors[i].id, capsule, actor.transform.childCount > 0 ? actor.transform.GetChild(0) : null, false);
+            executor.ResetAt(spawn + new Vector3(i * 2.5f - 2.5f, 0, 3));
+            executors.Add(executor);
+        }
+        var targets = FindObjectsByType<NovaActionTarget>(FindObjectsSortMode.None);
+        for (int i = 0; i < catalog.stations.Length; i++)
+            if (!targets.Any(t => t.targetId == catalog.stations[i].id)) PlaceTarget(catalog.stations[i].id, spawn + new Vector3(i * 3f - 3f, 0, 9));
+        var director = new Director(catalog, new NovaEpisodeExecutor(executors), 7);
+        director.Event += e => Debug.Log("EPISODE " + e);
+        while (true) { director.Tick(Time.time); yield return null; }
+    }
+
+    // A bench facing the spawn: the seat on the world layer, the approach in front of it.
+    void PlaceTarget(string id, Vector3 at)
+    {
+        var target = new GameObject("Station " + id).AddComponent<NovaActionTarget>();
+        target.transform.position = at; target.transform.rotation = Quaternion.Euler(0, 180, 0);
+        var seat = GameObject.CreatePrimitive(PrimitiveType.Cube); seat.name = id + " seat"; seat.layer = 8;
+        seat.transform.SetParent(target.transform, false); seat.transform.localPosition = new Vector3(0, .225f, 0); seat.transform.localScale = new Vector3(1.2f, .45f, .5f);
+        target.targetId = id; target.support = seat.GetComponent<Collider>();
+        target.seatPelvis = new GameObject("pelvis").transform; target.seatPelvis.SetParent(target.transform, false); target.seatPelvis.localPosition = new Vector3(0, .45f, 0);
+        target.approach = new GameObject("approach").transform; target.approach.SetParent(target.transform, false); target.approach.localPosition = new Vector3(0, 0, .8f);
+    }
 
     void Start()
     {

@@ -10,11 +10,14 @@ namespace UnityEngine.Rendering
 {
     public enum AmbientMode { Skybox = 0, Trilight = 1, Flat = 3, Custom = 4 }
 }
-// URP: named by the scripts' usings only.
+// URP, video, playables and the audio mixer: named by the scripts' usings only.
 namespace UnityEngine.Rendering.Universal
 {
     public sealed class UniversalAdditionalCameraData : MonoBehaviour { }
 }
+namespace UnityEngine.Video { public sealed class VideoPlayer : Behaviour { } }
+namespace UnityEngine.Playables { public sealed class PlayableDirector : Behaviour { } }
+namespace UnityEngine.Audio { public sealed class AudioMixer : Object { } }
 
 namespace UnityEngine
 {
@@ -192,6 +195,13 @@ namespace UnityEngine
         protected virtual Bounds LocalBounds => default;
         public Bounds bounds => Renderer.WorldBox(transform, LocalBounds);
         internal virtual bool Hit(Ray ray, out float distance, out Vector3 normal) { distance = 0; normal = default; return false; }
+        // The collider's point nearest to p (p itself inside it); none for a collider without a volume here.
+        internal virtual Vector3? Closest(Vector3 p) => null;
+        internal static Vector3 BoxClosest(Transform t, Vector3 center, Vector3 size, Vector3 p)
+        {
+            var l = t.InverseTransformPoint(p) - center; var h = size * .5f;
+            return t.TransformPoint(center + new Vector3(Mathf.Clamp(l.x, -h.x, h.x), Mathf.Clamp(l.y, -h.y, h.y), Mathf.Clamp(l.z, -h.z, h.z)));
+        }
     }
     public sealed class SphereCollider : Collider
     {
@@ -207,6 +217,12 @@ namespace UnityEngine
             float sq = Mathf.Sqrt(disc), t = -b - sq; if (t < 0) t = -b + sq; if (t < 0) return false;
             distance = t; normal = (ray.GetPoint(t) - c).normalized; return true;
         }
+        internal override Vector3? Closest(Vector3 p)
+        {
+            var s = transform.lossyScale; float r = radius * Mathf.Max(Mathf.Abs(s.x), Mathf.Max(Mathf.Abs(s.y), Mathf.Abs(s.z)));
+            var c = transform.TransformPoint(center); var d = p - c;
+            return d.magnitude <= r ? p : c + d.normalized * r;
+        }
     }
     public sealed class BoxCollider : Collider
     {
@@ -214,6 +230,7 @@ namespace UnityEngine
         public Vector3 center { get; set; }
         internal override bool Hit(Ray ray, out float distance, out Vector3 normal) => Box(transform, center, size, ray, out distance, out normal);
         protected override Bounds LocalBounds => new Bounds(center, size);
+        internal override Vector3? Closest(Vector3 p) => BoxClosest(transform, center, size, p);
         // A ray against a box in the local space of a transform.
         internal static bool Box(Transform transform, Vector3 center, Vector3 size, Ray ray, out float distance, out Vector3 normal)
         {
@@ -242,6 +259,7 @@ namespace UnityEngine
     {
         public Mesh sharedMesh { get; set; }
         protected override Bounds LocalBounds => (sharedMesh ?? GetComponent<MeshFilter>()?.sharedMesh)?.bounds ?? default;
+        internal override Vector3? Closest(Vector3 p) => BoxClosest(transform, LocalBounds.center, LocalBounds.size, p);
         internal override bool Hit(Ray ray, out float distance, out Vector3 normal)
         {
             var b = (sharedMesh ?? GetComponent<MeshFilter>()?.sharedMesh)?.bounds;
@@ -250,6 +268,7 @@ namespace UnityEngine
         }
     }
 
+    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
     public enum CollisionFlags { None = 0, Sides = 1, Above = 2, Below = 4 }
     public class ControllerColliderHit
     {
@@ -355,5 +374,41 @@ namespace UnityEngine
             return any;
         }
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers) => Raycast(new Ray(origin, direction), out hit, maxDistance, layerMask);
+        // The stand-in has no trigger colliders, so every query meets the same colliders whatever it asks of triggers.
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => Raycast(origin, direction, out hit, maxDistance, layerMask);
+        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask) => Raycast(origin, direction, out _, maxDistance, layerMask);
+
+        static IEnumerable<Collider> Live(int layerMask) => Engine.Find<Collider>(false).Where(c => c.enabled && (layerMask & (1 << c.gameObject.layer)) != 0);
+        // The capsule as spheres along its segment, each against the collider's nearest point.
+        public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            int n = 1 + (int)(Vector3.Distance(point0, point1) / Mathf.Max(radius * .5f, .01f));
+            return Live(layerMask).Where(c => Enumerable.Range(0, n + 1).Any(i =>
+            {
+                var s = Vector3.Lerp(point0, point1, i / (float)n);
+                return c.Closest(s) is Vector3 near && (near - s).sqrMagnitude <= radius * radius;
+            })).ToArray();
+        }
+        // A box meets a collider whose point nearest its centre lies in it, or that holds one of its corners.
+        static IEnumerable<Collider> InBox(Vector3 center, Vector3 half, Quaternion orientation, int layerMask)
+        {
+            var inverse = Quaternion.Inverse(orientation);
+            bool Inside(Vector3 p) { var l = inverse * (p - center); return Mathf.Abs(l.x) <= half.x && Mathf.Abs(l.y) <= half.y && Mathf.Abs(l.z) <= half.z; }
+            var corners = Enumerable.Range(0, 8).Select(i => center + orientation * Vector3.Scale(half, new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1))).ToArray();
+            return Live(layerMask).Where(c => c.Closest(center) is Vector3 near && (Inside(near) || corners.Any(p => (c.Closest(p).Value - p).sqrMagnitude < 1e-8f)));
+        }
+        public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => InBox(center, halfExtents, orientation, layerMask).Any();
+        // The box swept in steps of its smallest half extent; as in Unity, colliders it overlaps at the start are not hit.
+        public static bool BoxCast(Vector3 center, Vector3 halfExtents, Vector3 direction, out RaycastHit hitInfo, Quaternion orientation, float maxDistance, int layerMask)
+        {
+            var start = new HashSet<Collider>(InBox(center, halfExtents, orientation, layerMask));
+            float step = Mathf.Max(.01f, Mathf.Min(halfExtents.x, Mathf.Min(halfExtents.y, halfExtents.z))); direction = direction.normalized;
+            for (float d = Mathf.Min(step, maxDistance); ; d = Mathf.Min(d + step, maxDistance))
+            {
+                var at = center + direction * d; var c = InBox(at, halfExtents, orientation, layerMask).FirstOrDefault(k => !start.Contains(k));
+                if (c) { hitInfo = new RaycastHit { collider = c, point = c.Closest(at).Value, normal = direction * -1f, distance = d }; return true; }
+                if (d >= maxDistance) { hitInfo = default; return false; }
+            }
+        }
     }
 }

@@ -5,7 +5,8 @@ namespace CalmeTra.Episodes
     {
         Running,
         Succeeded,
-        Failed
+        Failed,
+        Pending
     }
     public enum BriefKind
     {
