@@ -11,6 +11,9 @@ namespace Play
         {
             ("Universe", typeof(Garrito.Universe.UniverseHub)),
             ("NativeCalmeTra", typeof(SceneNativeCalmeTra)),
+            ("BralenoFlight", typeof(SceneBralenoFlight)),
+            ("BralenoWarp2", typeof(SceneBralenoWarp2)),
+            ("NativeTankTraining", typeof(Garrito.Universe.NativeTankTraining)),
         };
 
         public static void Boot(string scene)
