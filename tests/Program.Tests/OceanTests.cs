@@ -201,17 +201,25 @@ namespace Program.Tests
         }
 
         [Fact]
-        public void PhotoModeEntersWithPAndLeavesWithEscape()
+        public void PhotoModeEntersWithPOrItsActionAndLeavesWithEscape()
         {
             using var boot = Start();
             var photo = World.Context.Photo;
+            var action = World.Context.Hud.LayerFull(OceanHudLayer.Controls).GetComponentsInChildren<OceanButton>(true).Single(b => b.name == "Action photo");
             Host.Key(KeyCode.P);
             Assert.True(photo.Active);
             Assert.True(photo.View.Visible);
+            Assert.Equal(OceanButtonStyle.Primary, action.Style);
             Assert.False(World.Context.Hud.LayerFull(OceanHudLayer.Hud).gameObject.activeSelf);
             Host.Key(KeyCode.Escape);
             Assert.False(photo.Active);
+            Assert.Equal(OceanButtonStyle.Glass, action.Style);
             Assert.True(World.Context.Hud.LayerFull(OceanHudLayer.Hud).gameObject.activeSelf);
+            Host.Seconds(0.3f);
+            Assert.True(Host.Click("Фото"));
+            Assert.True(photo.Active);
+            Host.Key(KeyCode.P);
+            Assert.False(photo.Active);
         }
 
         [Fact]

@@ -201,6 +201,7 @@ namespace Garrito.Ocean
 
             new OceanHud(ctx);
             ctx.Hud.Build();
+            OceanActionBar.Create(ctx);
             ctx.Quality.Set(ctx.QualityLevel, false);
             ctx.Map.LoadExploration();
 
