@@ -11,6 +11,7 @@ namespace Play
         {
             ("Universe", typeof(Garrito.Universe.UniverseHub)),
             ("NativeOcean", typeof(Garrito.Ocean.OceanWorld)),
+            ("NativeCalmeTra", typeof(SceneNativeCalmeTra)),
             ("BralenoFlight", typeof(SceneBralenoFlight)),
             ("BralenoWarp2", typeof(SceneBralenoWarp2)),
             ("NativeTankTraining", typeof(Garrito.Universe.NativeTankTraining)),
