@@ -15,6 +15,8 @@ namespace Play
             ("BralenoFlight", typeof(SceneBralenoFlight)),
             ("BralenoWarp2", typeof(SceneBralenoWarp2)),
             ("NativeTankTraining", typeof(Garrito.Universe.NativeTankTraining)),
+            ("NativeCity", typeof(Garrito.Universe.NativeCity)),
+            ("NativeFame", typeof(Garrito.Universe.NativeFame)),
         };
 
         public static void Boot(string scene)

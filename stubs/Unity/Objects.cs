@@ -71,6 +71,7 @@ namespace UnityEngine
         internal bool selfActive = true;
         public Scene scene { get; internal set; }
         public Transform transform { get; internal set; }
+        public GameObject gameObject => this;
         public string tag { get; set; } = "Untagged";
         public int layer { get; set; }
         public GameObject(string name) : this(name, new Type[0]) { }

@@ -32,12 +32,20 @@ namespace UnityEngine
 {
     public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
     public enum LightType { Spot, Directional, Point }
+    public enum LightShadows { None, Hard, Soft }
+    public enum FogMode { Linear = 1, Exponential, ExponentialSquared }
 
     public static class RenderSettings
     {
         public static bool fog { get; set; }
         public static Color ambientLight { get; set; }
         public static Rendering.AmbientMode ambientMode { get; set; }
+        public static FogMode fogMode { get; set; } = FogMode.ExponentialSquared;
+        public static float fogDensity { get; set; } = .01f;
+        public static Color fogColor { get; set; }
+        public static Color ambientSkyColor { get; set; }
+        public static Color ambientEquatorColor { get; set; }
+        public static Color ambientGroundColor { get; set; }
     }
     public enum ColorSpace { Uninitialized = -1, Gamma = 0, Linear = 1 }
     public static class QualitySettings { public static int vSyncCount { get; set; } = 1; public static ColorSpace activeColorSpace => ColorSpace.Linear; }
@@ -79,6 +87,7 @@ namespace UnityEngine
         public float intensity { get; set; } = 1f;
         public Color color { get; set; } = Color.white;
         public float range { get; set; } = 10f;
+        public LightShadows shadows { get; set; }
     }
     public sealed class AudioListener : Behaviour { }
     // Audio is plain: sources keep their settings and know whether they play; nothing is heard.
@@ -173,6 +182,8 @@ namespace UnityEngine
         public Vector4 GetVector(string n) => props.TryGetValue(n, out var v) && v is Vector4 f ? f : default;
         public Vector4 GetVector(int id) => GetVector(Shader.PropertyName(id));
         public void SetTexture(string n, Texture t) => props[n] = t;
+        public Texture mainTexture { get => GetTexture("_MainTex"); set => props["_MainTex"] = value; }
+        public Vector2 mainTextureScale { get => props.TryGetValue("_MainTex_ST", out var v) && v is Vector2 s ? s : Vector2.one; set => props["_MainTex_ST"] = value; }
         public Texture GetTexture(string n) => props.TryGetValue(n, out var v) ? v as Texture : null;
         public Texture GetTexture(int id) => GetTexture(Shader.PropertyName(id));
     }
@@ -315,7 +326,7 @@ namespace UnityEngine
             File.WriteAllBytes(filename, shot.EncodeToPNG());
         }
     }
-    public sealed class Font : Object { }
+    public sealed class Font : Object { public Material material { get; } = new Material(); }
     public static class StaticBatchingUtility { public static void Combine(GameObject[] gos, GameObject staticBatchRoot) { } }
 
     // Vertex and index data as Unity keeps it: sub-meshes of triangles, up to four UV channels.
@@ -388,6 +399,19 @@ namespace UnityEngine
         }
     }
     public sealed class MeshRenderer : Renderer { }
+    public enum TextAlignment { Left, Center, Right }
+    // 3D text: its renderer draws the font's glyphs; nothing is drawn here.
+    [RequireComponent(typeof(MeshRenderer))]
+    public sealed class TextMesh : Component
+    {
+        public string text { get; set; } = "";
+        public Font font { get; set; }
+        public int fontSize { get; set; }
+        public float characterSize { get; set; } = 1f;
+        public TextAnchor anchor { get; set; }
+        public TextAlignment alignment { get; set; }
+        public Color color { get; set; } = Color.white;
+    }
     public sealed class SkinnedMeshRenderer : Renderer
     {
         public Mesh sharedMesh { get; set; }
@@ -405,7 +429,10 @@ namespace UnityEngine
     {
         Vector3[] points = new Vector3[0];
         public bool useWorldSpace { get; set; } = true;
+        public bool loop { get; set; }
         public float widthMultiplier { get; set; } = 1f;
+        public int numCornerVertices { get; set; }
+        public int numCapVertices { get; set; }
         public int positionCount { get => points.Length; set => Array.Resize(ref points, value); }
         public void SetPosition(int i, Vector3 p) => points[i] = p;
         protected override Bounds LocalBounds
@@ -587,6 +614,7 @@ namespace UnityEngine
 
     public static class Physics
     {
+        public static void SyncTransforms() { }
         public const int DefaultRaycastLayers = -5;
         public static bool Raycast(Ray ray, out RaycastHit hit, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers)
         {

@@ -140,6 +140,8 @@ namespace UnityEngine
         public static bool CanStreamedLevelBeLoaded(string levelName) => SceneManagement.SceneManager.IndexOf(levelName) >= 0;
         public static int targetFrameRate { get; set; } = -1;
         public static bool isMobilePlatform => false;
+        public static bool isEditor => false;
+        public static string version => "1.0";
         public static bool isBatchMode => true;
         public static string persistentDataPath
         {
@@ -363,4 +365,10 @@ namespace UnityEngine.SceneManagement
         }
         internal static void Reset() { table.Clear(); pending = null; sceneLoaded = null; Engine.ActiveScene = default; }
     }
+}
+
+// Unity.Collections lives in Unity's core module; NativeCity imports it, so the namespace exists here.
+namespace Unity.Collections
+{
+    public enum Allocator { Invalid, None, Temp, TempJob, Persistent }
 }

@@ -22,8 +22,9 @@ public static class NativeUI {
         rect.gameObject.AddComponent<NativeSafeArea>();
         return rect;
     }
-    static readonly Color ButtonColor = new Color(1f, 1f, 1f, .1f);
+    static readonly Color PanelColor = new Color(.04f, .07f, .11f, .86f), ButtonColor = new Color(1f, 1f, 1f, .1f);
     // A panel placed from its anchor corner, which is also its pivot.
+    public static RectTransform Panel(Transform parent, Vector2 position, Vector2 size, Vector2 anchor) => Panel(parent, position, size, anchor, PanelColor);
     public static RectTransform Panel(Transform parent, Vector2 position, Vector2 size, Vector2 anchor, Color color) {
         var rect = NativeHubGlass.Rect(parent, "Panel", position, size, anchor);
         rect.gameObject.AddComponent<Image>().color = color;
@@ -42,6 +43,15 @@ public static class NativeUI {
         var button = rect.gameObject.AddComponent<Button>(); button.targetGraphic = image; button.onClick.AddListener(onClick);
         var text = Text(rect, label, Vector2.zero, size, 16); text.alignment = TextAnchor.MiddleCenter;
         return button;
+    }
+    // A clipped scroll panel; returns its content, whose parent is the panel itself.
+    public static RectTransform ScrollPanel(Transform parent, Vector2 position, Vector2 size, float contentHeight, Vector2 anchor) {
+        var panel = Panel(parent, position, size, anchor);
+        panel.gameObject.AddComponent<RectMask2D>();
+        var content = NativeHubGlass.Rect(panel, "Content", Vector2.zero, new Vector2(0, contentHeight), new Vector2(0, 1));
+        content.anchorMax = Vector2.one; content.sizeDelta = new Vector2(0, contentHeight);
+        var scroll = panel.gameObject.AddComponent<ScrollRect>(); scroll.viewport = panel; scroll.content = content; scroll.horizontal = false; scroll.movementType = ScrollRect.MovementType.Clamped;
+        return content;
     }
 }
 }
