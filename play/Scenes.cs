@@ -11,6 +11,13 @@ namespace Play
         {
             ("Universe", typeof(Garrito.Universe.UniverseHub)),
             ("PartnerDemo", typeof(Garrito.Insecta.Integration.BodyIntegrationApp)),
+            ("NativeOcean", typeof(Garrito.Ocean.OceanWorld)),
+            ("NativeCalmeTra", typeof(SceneNativeCalmeTra)),
+            ("BralenoFlight", typeof(SceneBralenoFlight)),
+            ("BralenoWarp2", typeof(SceneBralenoWarp2)),
+            ("NativeTankTraining", typeof(Garrito.Universe.NativeTankTraining)),
+            ("NativeCity", typeof(Garrito.Universe.NativeCity)),
+            ("NativeFame", typeof(Garrito.Universe.NativeFame)),
         };
 
         public static void Boot(string scene)

@@ -9,26 +9,46 @@ using System.Linq;
 namespace UnityEngine.Rendering
 {
     public enum AmbientMode { Skybox = 0, Trilight = 1, Flat = 3, Custom = 4 }
+    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum IndexFormat { UInt16, UInt32 }
+    public enum VertexAttribute { Position, Normal, Tangent, Color, TexCoord0, TexCoord1, TexCoord2, TexCoord3 }
+    public enum BlendMode { Zero = 0, One = 1, DstColor = 2, SrcColor = 3, OneMinusDstColor = 4, SrcAlpha = 5, OneMinusSrcColor = 6, DstAlpha = 7, OneMinusDstAlpha = 8, SrcAlphaSaturate = 9, OneMinusSrcAlpha = 10 }
+    public struct SubMeshDescriptor { public Bounds bounds { get; set; } }
 }
-
+// URP, video, playables and the audio mixer: named by the scripts' usings, and URP's camera data.
 namespace UnityEngine.Rendering.Universal
 {
-    // URP's per-camera data: present so that the namespace the scripts import exists.
-    public sealed class UniversalAdditionalCameraData : MonoBehaviour { }
+    public sealed class UniversalAdditionalCameraData : Behaviour { public bool renderPostProcessing { get; set; } }
+    public static class CameraExtensions
+    {
+        public static UniversalAdditionalCameraData GetUniversalAdditionalCameraData(this Camera cam) => cam.GetComponent<UniversalAdditionalCameraData>() ?? cam.gameObject.AddComponent<UniversalAdditionalCameraData>();
+    }
 }
+namespace UnityEngine.Video { public sealed class VideoPlayer : Behaviour { } }
+namespace UnityEngine.Playables { public sealed class PlayableDirector : Behaviour { } }
+namespace UnityEngine.Audio { public sealed class AudioMixer : Object { } }
 
 namespace UnityEngine
 {
     public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
     public enum LightType { Spot, Directional, Point }
+    public enum LightShadows { None, Hard, Soft }
+    public enum FogMode { Linear = 1, Exponential, ExponentialSquared }
 
     public static class RenderSettings
     {
         public static bool fog { get; set; }
         public static Color ambientLight { get; set; }
         public static Rendering.AmbientMode ambientMode { get; set; }
+        public static FogMode fogMode { get; set; } = FogMode.ExponentialSquared;
+        public static float fogDensity { get; set; } = .01f;
+        public static Color fogColor { get; set; }
+        public static Color ambientSkyColor { get; set; }
+        public static Color ambientEquatorColor { get; set; }
+        public static Color ambientGroundColor { get; set; }
     }
-    public static class QualitySettings { public static int vSyncCount { get; set; } = 1; }
+    public enum ColorSpace { Uninitialized = -1, Gamma = 0, Linear = 1 }
+    public static class QualitySettings { public static int vSyncCount { get; set; } = 1; public static ColorSpace activeColorSpace => ColorSpace.Linear; }
 
     public sealed class Camera : Behaviour
     {
@@ -48,6 +68,11 @@ namespace UnityEngine
             float h = local.z * TanHalf, w = h * aspect;
             return new Vector3((local.x / w + 1f) * .5f * pixelWidth, (local.y / h + 1f) * .5f * pixelHeight, local.z);
         }
+        public Vector3 WorldToViewportPoint(Vector3 p) { var s = WorldToScreenPoint(p); return new Vector3(s.x / pixelWidth, s.y / pixelHeight, s.z); }
+        public Matrix4x4 worldToCameraMatrix => Matrix4x4.TRS(Vector3.zero, Quaternion.identity, new Vector3(1, 1, -1)) * transform.worldToLocalMatrix;
+        public RenderTexture targetTexture { get; set; }
+        // Nothing is drawn: a render fills the target with the clear colour.
+        public void Render() { if (targetTexture != null) targetTexture.fill = backgroundColor; }
         public Ray ScreenPointToRay(Vector3 screen)
         {
             float nx = screen.x / pixelWidth * 2f - 1f, ny = screen.y / pixelHeight * 2f - 1f;
@@ -61,15 +86,64 @@ namespace UnityEngine
         public LightType type { get; set; } = LightType.Point;
         public float intensity { get; set; } = 1f;
         public Color color { get; set; } = Color.white;
+        public float range { get; set; } = 10f;
+        public LightShadows shadows { get; set; }
     }
     public sealed class AudioListener : Behaviour { }
-    // Animation writers: present so that a rig can be checked for them; nothing plays.
-    public sealed class Animation : Behaviour { }
+    // An animator is plain: present so that a rig can be checked for its animation writers; nothing plays.
     public sealed class Animator : Behaviour { }
+    // Audio is plain: sources keep their settings and know whether they play; nothing is heard.
+    public sealed class AudioClip : Object
+    {
+        public int samples { get; private set; }
+        public int frequency { get; private set; }
+        public int channels { get; private set; }
+        public float length => frequency > 0 ? samples / (float)frequency : 0f;
+        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) => new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency };
+    }
+    public static class AudioSettings { public static double dspTime => Time.realtimeSinceStartupAsDouble; }
+    public sealed class AudioSource : Behaviour
+    {
+        double until = -1;
+        public AudioClip clip { get; set; }
+        public float volume { get; set; } = 1f;
+        public float pitch { get; set; } = 1f;
+        public float panStereo { get; set; }
+        public float spatialBlend { get; set; }
+        public bool loop { get; set; }
+        public bool playOnAwake { get; set; } = true;
+        public bool isPlaying => until >= 0 && (loop || AudioSettings.dspTime < until);
+        public void Play() => PlayScheduled(AudioSettings.dspTime);
+        public void PlayScheduled(double time) => until = clip ? time + clip.length / Mathf.Max(0.01f, Mathf.Abs(pitch)) : -1;
+        public void Stop() => until = -1;
+        public void Pause() => until = -1;
+    }
+    public sealed class AudioLowPassFilter : Behaviour
+    {
+        public float cutoffFrequency { get; set; } = 5000f;
+        public float lowpassResonanceQ { get; set; } = 1f;
+    }
+
 
     public class Shader : Object
     {
+        static readonly List<string> properties = new List<string>();
         public static Shader Find(string name) => new Shader { name = name };
+        public static int PropertyToID(string name) { int i = properties.IndexOf(name); if (i < 0) { i = properties.Count; properties.Add(name); } return i; }
+        internal static string PropertyName(int id) => properties[id];
+        internal static readonly Dictionary<string, object> globals = new Dictionary<string, object>();
+        public static void SetGlobalFloat(int id, float v) => globals[PropertyName(id)] = v;
+        public static void SetGlobalFloat(string name, float v) => globals[name] = v;
+        public bool isSupported => true;
+    }
+    // A material holds the properties set on it (or copied from its source); it has a property once set.
+    public sealed class MaterialPropertyBlock
+    {
+        readonly Dictionary<string, object> props = new Dictionary<string, object>();
+        public void SetColor(string n, Color c) => props[n] = c;
+        public void SetFloat(string n, float v) => props[n] = v;
+        public Color GetColor(string n) => props.TryGetValue(n, out var v) && v is Color c ? c : default;
+        internal void CopyFrom(MaterialPropertyBlock o) { props.Clear(); foreach (var p in o.props) props[p.Key] = p.Value; }
     }
 
     public class Material : Object
@@ -89,20 +163,104 @@ namespace UnityEngine
         public Color color { get => GetColor("_BaseColor"); set { SetColor("_BaseColor", value); SetColor("_Color", value); } }
         public void SetColor(string n, Color c) => props[n] = c;
         public Color GetColor(string n) => props.TryGetValue(n, out var v) && v is Color c ? c : Color.white;
+        public void SetColor(int id, Color c) => SetColor(Shader.PropertyName(id), c);
+        public Color GetColor(int id) => GetColor(Shader.PropertyName(id));
+        public void SetTexture(int id, Texture t) => props[Shader.PropertyName(id)] = t;
         public void EnableKeyword(string k) => keywords.Add(k);
+        public bool IsKeywordEnabled(string k) => keywords.Contains(k);
+        public int renderQueue { get; set; } = 2000;
+        public bool enableInstancing { get; set; }
+        readonly Dictionary<string, string> tags = new Dictionary<string, string>();
+        public void SetOverrideTag(string tag, string value) => tags[tag] = value;
+        public string GetTag(string tag, bool searchFallbacks) => tags.TryGetValue(tag, out var v) ? v : "";
+        public bool HasProperty(string n) => props.ContainsKey(n);
+        public bool HasProperty(int id) => props.ContainsKey(Shader.PropertyName(id));
+        public void SetFloat(string n, float v) => props[n] = v;
+        public void SetFloat(int id, float v) => SetFloat(Shader.PropertyName(id), v);
+        public float GetFloat(string n) => props.TryGetValue(n, out var v) && v is float f ? f : 0f;
+        public float GetFloat(int id) => GetFloat(Shader.PropertyName(id));
+        public void SetVector(string n, Vector4 v) => props[n] = v;
+        public void SetVector(int id, Vector4 v) => SetVector(Shader.PropertyName(id), v);
+        public Vector4 GetVector(string n) => props.TryGetValue(n, out var v) && v is Vector4 f ? f : default;
+        public Vector4 GetVector(int id) => GetVector(Shader.PropertyName(id));
+        public void SetTexture(string n, Texture t) => props[n] = t;
+        public Texture mainTexture { get => GetTexture("_MainTex"); set => props["_MainTex"] = value; }
+        public Vector2 mainTextureScale { get => props.TryGetValue("_MainTex_ST", out var v) && v is Vector2 s ? s : Vector2.one; set => props["_MainTex_ST"] = value; }
+        public Texture GetTexture(string n) => props.TryGetValue(n, out var v) ? v as Texture : null;
+        public Texture GetTexture(int id) => GetTexture(Shader.PropertyName(id));
     }
 
-    public enum TextureFormat { RGBA32 = 4, RGB24 = 3, ARGB32 = 5 }
+    public enum TextureFormat { RGBA32 = 4, RGB24 = 3, ARGB32 = 5, RGBAHalf = 17 }
+    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
     public class Texture : Object
     {
         public virtual int width { get; protected set; }
         public virtual int height { get; protected set; }
+        public TextureWrapMode wrapMode { get; set; }
+        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
+    }
+    public sealed class Sprite : Object
+    {
+        public Texture2D texture { get; private set; }
+        public Rect rect { get; private set; }
+        public Vector2 pivot { get; private set; }
+        public float pixelsPerUnit { get; private set; }
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => new Sprite { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit };
+    }
+    public enum WrapMode { Once = 1, Loop = 2, PingPong = 4, Default = 0, ClampForever = 8 }
+    public sealed class AnimationClip : Object { public float length { get; set; } = 1f; }
+    public sealed class AnimationState
+    {
+        public AnimationClip clip { get; internal set; }
+        public string name { get; internal set; }
+        public WrapMode wrapMode { get; set; }
+        public bool enabled { get; set; }
+        public float speed { get; set; } = 1f;
+        public float time { get; set; }
+        public float normalizedTime { get => clip.length > 0 ? time / clip.length : 0; set => time = value * clip.length; }
+    }
+    // Clips and their states; playing moves a state's time on each frame that asks it to sample.
+    public sealed class Animation : Behaviour
+    {
+        readonly Dictionary<string, AnimationState> states = new Dictionary<string, AnimationState>();
+        public bool playAutomatically { get; set; } = true;
+        public AnimationClip clip { get; set; }
+        public bool isPlaying => states.Values.Any(s => s.enabled);
+        public void AddClip(AnimationClip c, string name) => states[name] = new AnimationState { clip = c, name = name };
+        public AnimationClip GetClip(string name) => states.TryGetValue(name, out var s) ? s.clip : null;
+        public AnimationState this[string name] => states.TryGetValue(name, out var s) ? s : null;
+        public bool Play(string name) { var s = this[name]; if (s == null) return false; foreach (var o in states.Values) o.enabled = false; s.enabled = true; s.time = 0; return true; }
+        public void CrossFade(string name, float fade) => Play(name);
+        public void Stop() { foreach (var s in states.Values) s.enabled = false; }
+        public void Sample() { }
+        void Update() { foreach (var s in states.Values) if (s.enabled) { s.time += Time.deltaTime * s.speed; if (s.wrapMode != WrapMode.Loop && s.wrapMode != WrapMode.ClampForever && s.time >= s.clip.length) s.enabled = false; } }
+    }
+    public enum RenderTextureFormat { ARGB32, ARGBHalf }
+    public enum RenderTextureReadWrite { Default, Linear, sRGB }
+    public sealed class RenderTexture : Texture
+    {
+        internal Color fill;
+        public static RenderTexture active { get; set; }
+        public static RenderTexture GetTemporary(int w, int h, int depth, RenderTextureFormat format, RenderTextureReadWrite rw) => new RenderTexture { width = w, height = h };
+        public static void ReleaseTemporary(RenderTexture t) { }
     }
     public sealed class Texture2D : Texture
     {
         Color[] pixels;
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat format, bool mipChain) { this.width = width; this.height = height; pixels = new Color[width * height]; }
+        public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = c; }
+        public void Apply() { }
+        public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { }
+        public Texture2D(int width, int height, TextureFormat format, bool mipChain, bool linear) : this(width, height, format, mipChain) { }
+        public void SetPixels(Color[] c) { if (c.Length != pixels.Length) throw new ArgumentException("Array size must be at least width*height"); Array.Copy(c, pixels, c.Length); }
+        public void SetPixels32(Color32[] c) { for (int i = 0; i < pixels.Length; i++) pixels[i] = c[i]; }
+        public Color[] GetPixels() => (Color[])pixels.Clone();
+        public Color GetPixel(int x, int y) => pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
+        // Reads the active render target (its clear colour: nothing is drawn).
+        public void ReadPixels(Rect r, int x, int y) { var rt = RenderTexture.active; Fill(rt != null ? rt.fill : Color.black); }
+        public void Reinitialize(int w, int h) { width = w; height = h; pixels = new Color[w * h]; }
         internal void Fill(Color c) { for (int i = 0; i < pixels.Length; i++) pixels[i] = c; }
         // An 8-bit RGBA PNG of the pixels (row 0 of the texture is the bottom of the image).
         public byte[] EncodeToPNG()
@@ -131,6 +289,35 @@ namespace UnityEngine
         }
         internal static Texture2D FromFile(string file) => new Texture2D(1, 1) { name = Path.GetFileNameWithoutExtension(file) };
     }
+    // JPEG through LibJpeg.NET: the texture's rows, top first, as 8-bit RGB.
+    public static class ImageConversion
+    {
+        public static byte[] EncodeToJPG(Texture2D tex, int quality = 75)
+        {
+            var rows = new BitMiracle.LibJpeg.SampleRow[tex.height];
+            for (int y = 0; y < tex.height; y++)
+            {
+                var b = new byte[tex.width * 3];
+                for (int x = 0; x < tex.width; x++) { Color32 c = tex.GetPixel(x, tex.height - 1 - y); b[x * 3] = c.r; b[x * 3 + 1] = c.g; b[x * 3 + 2] = c.b; }
+                rows[y] = new BitMiracle.LibJpeg.SampleRow(b, tex.width, 8, 3);
+            }
+            using var img = new BitMiracle.LibJpeg.JpegImage(rows, BitMiracle.LibJpeg.Colorspace.RGB);
+            var ms = new MemoryStream();
+            img.WriteJpeg(ms, new BitMiracle.LibJpeg.CompressionParameters { Quality = quality });
+            return ms.ToArray();
+        }
+        public static bool LoadImage(Texture2D tex, byte[] data)
+        {
+            using var img = new BitMiracle.LibJpeg.JpegImage(new MemoryStream(data));
+            tex.Reinitialize(img.Width, img.Height);
+            for (int y = 0; y < img.Height; y++)
+            {
+                var b = img.GetRow(y).ToBytes(); int k = img.ComponentsPerSample;
+                for (int x = 0; x < img.Width; x++) tex.SetPixel(x, img.Height - 1 - y, new Color32(b[x * k], b[x * k + (k > 1 ? 1 : 0)], b[x * k + (k > 2 ? 2 : 0)], 255));
+            }
+            return true;
+        }
+    }
     // No renderer draws here: a screenshot is the screen in the main camera's clear colour.
     public static class ScreenCapture
     {
@@ -141,11 +328,44 @@ namespace UnityEngine
             File.WriteAllBytes(filename, shot.EncodeToPNG());
         }
     }
-    public sealed class Font : Object { }
+    public sealed class Font : Object { public Material material { get; } = new Material(); }
+    public static class StaticBatchingUtility { public static void Combine(GameObject[] gos, GameObject staticBatchRoot) { } }
 
+    // Vertex and index data as Unity keeps it: sub-meshes of triangles, up to four UV channels.
     public class Mesh : Object
     {
+        Vector3[] verts = new Vector3[0];
+        List<int[]> subs = new List<int[]> { new int[0] };
+        readonly List<Vector4>[] uvs = new List<Vector4>[4];
+        readonly int[] uvDims = new int[4];
         public Bounds bounds { get; set; }
+        public bool isReadable => true;
+        public Rendering.IndexFormat indexFormat { get; set; }
+        public Vector3[] vertices { get => (Vector3[])verts.Clone(); set => verts = (Vector3[])value.Clone(); }
+        public Vector3[] normals { get; set; } = new Vector3[0];
+        public Vector4[] tangents { get; set; } = new Vector4[0];
+        public Color[] colors { get; set; } = new Color[0];
+        public Vector2[] uv { get => uvs[0] == null ? new Vector2[0] : uvs[0].Select(v => (Vector2)v).ToArray(); set => SetUVs(0, value.ToList()); }
+        public int[] triangles { get => subs.SelectMany(t => t).ToArray(); set { subs = new List<int[]> { (int[])value.Clone() }; RecalculateBounds(); } }
+        public int subMeshCount
+        {
+            get => subs.Count;
+            set { subs = subs.Take(value).ToList(); while (subs.Count < value) subs.Add(new int[0]); }
+        }
+        public int[] GetTriangles(int submesh) => (int[])subs[submesh].Clone();
+        public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds) { subs[submesh] = triangles.ToArray(); if (calculateBounds) RecalculateBounds(); }
+        public bool HasVertexAttribute(Rendering.VertexAttribute a) => a >= Rendering.VertexAttribute.TexCoord0 ? uvs[a - Rendering.VertexAttribute.TexCoord0] != null : (a == Rendering.VertexAttribute.Position ? verts : a == Rendering.VertexAttribute.Normal ? normals : a == Rendering.VertexAttribute.Color ? (Array)colors : tangents).Length > 0;
+        public int GetVertexAttributeDimension(Rendering.VertexAttribute a) => a >= Rendering.VertexAttribute.TexCoord0 ? uvDims[a - Rendering.VertexAttribute.TexCoord0] : a == Rendering.VertexAttribute.Tangent || a == Rendering.VertexAttribute.Color ? 4 : 3;
+        public void GetUVs(int channel, List<Vector4> uvs) { uvs.Clear(); if (this.uvs[channel] != null) uvs.AddRange(this.uvs[channel]); }
+        public void SetUVs(int channel, List<Vector2> uvs) { this.uvs[channel] = uvs.Select(v => (Vector4)v).ToList(); uvDims[channel] = 2; }
+        public void SetUVs(int channel, List<Vector4> uvs) { this.uvs[channel] = uvs.ToList(); uvDims[channel] = 4; }
+        public void RecalculateNormals() { }
+        public Rendering.SubMeshDescriptor GetSubMesh(int i) => new Rendering.SubMeshDescriptor { bounds = bounds };
+        public void RecalculateBounds()
+        {
+            if (verts.Length == 0) { bounds = default; return; }
+            var b = new Bounds(verts[0], Vector3.zero); foreach (var v in verts) b.Encapsulate(v); bounds = b;
+        }
         internal static Mesh Primitive(PrimitiveType t)
         {
             var size = t == PrimitiveType.Plane ? new Vector3(10, 0, 10) : t == PrimitiveType.Quad ? new Vector3(1, 1, 0) : t == PrimitiveType.Capsule || t == PrimitiveType.Cylinder ? new Vector3(1, 2, 1) : Vector3.one;
@@ -162,26 +382,59 @@ namespace UnityEngine
         public bool enabled { get => on; set => on = value; }
         public Material sharedMaterial { get => sharedMaterials.Length > 0 ? sharedMaterials[0] : null; set => sharedMaterials = new[] { value }; }
         public Material[] sharedMaterials { get; set; } = new Material[0];
+        public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
+        public bool receiveShadows { get; set; } = true;
+        public bool forceRenderingOff { get; set; }
+        readonly MaterialPropertyBlock block = new MaterialPropertyBlock();
+        public void GetPropertyBlock(MaterialPropertyBlock b) => b.CopyFrom(block);
+        public void SetPropertyBlock(MaterialPropertyBlock b) => block.CopyFrom(b);
         protected virtual Bounds LocalBounds => GetComponent<MeshFilter>()?.sharedMesh?.bounds ?? default;
         // The world box around the local bounds, as Unity gives it.
-        public Bounds bounds
+        public Bounds bounds => WorldBox(transform, LocalBounds);
+        internal static Bounds WorldBox(Transform t, Bounds lb)
         {
-            get
-            {
-                var lb = LocalBounds; var m = transform.localToWorldMatrix;
-                var b = new Bounds(m.MultiplyPoint3x4(lb.center), Vector3.zero);
-                for (int i = 0; i < 8; i++)
-                    b.Encapsulate(m.MultiplyPoint3x4(lb.center + Vector3.Scale(lb.extents, new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1))));
-                return b;
-            }
+            var m = t.localToWorldMatrix;
+            var b = new Bounds(m.MultiplyPoint3x4(lb.center), Vector3.zero);
+            for (int i = 0; i < 8; i++)
+                b.Encapsulate(m.MultiplyPoint3x4(lb.center + Vector3.Scale(lb.extents, new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1))));
+            return b;
         }
     }
     public sealed class MeshRenderer : Renderer { }
+    public enum TextAlignment { Left, Center, Right }
+    // 3D text: its renderer draws the font's glyphs; nothing is drawn here.
+    [RequireComponent(typeof(MeshRenderer))]
+    public sealed class TextMesh : Component
+    {
+        public string text { get; set; } = "";
+        public Font font { get; set; }
+        public int fontSize { get; set; }
+        public float characterSize { get; set; } = 1f;
+        public TextAnchor anchor { get; set; }
+        public TextAlignment alignment { get; set; }
+        public Color color { get; set; } = Color.white;
+    }
+    public sealed class SkinnedMeshRenderer : Renderer
+    {
+        public Mesh sharedMesh { get; set; }
+        public bool updateWhenOffscreen { get; set; }
+        protected override Bounds LocalBounds => sharedMesh?.bounds ?? default;
+    }
+    public struct LOD { public float screenRelativeTransitionHeight; public Renderer[] renderers; }
+    public sealed class LODGroup : Component
+    {
+        LOD[] lods = new LOD[0];
+        public LOD[] GetLODs() => (LOD[])lods.Clone();
+        public void SetLODs(LOD[] lods) => this.lods = (LOD[])lods.Clone();
+    }
     public sealed class LineRenderer : Renderer
     {
         Vector3[] points = new Vector3[0];
         public bool useWorldSpace { get; set; } = true;
+        public bool loop { get; set; }
         public float widthMultiplier { get; set; } = 1f;
+        public int numCornerVertices { get; set; }
+        public int numCapVertices { get; set; }
         public int positionCount { get => points.Length; set => Array.Resize(ref points, value); }
         public void SetPosition(int i, Vector3 p) => points[i] = p;
         protected override Bounds LocalBounds
@@ -193,7 +446,16 @@ namespace UnityEngine
     public class Collider : Component
     {
         public bool enabled { get; set; } = true;
+        protected virtual Bounds LocalBounds => default;
+        public Bounds bounds => Renderer.WorldBox(transform, LocalBounds);
         internal virtual bool Hit(Ray ray, out float distance, out Vector3 normal) { distance = 0; normal = default; return false; }
+        // The collider's point nearest to p (p itself inside it); none for a collider without a volume here.
+        internal virtual Vector3? Closest(Vector3 p) => null;
+        internal static Vector3 BoxClosest(Transform t, Vector3 center, Vector3 size, Vector3 p)
+        {
+            var l = t.InverseTransformPoint(p) - center; var h = size * .5f;
+            return t.TransformPoint(center + new Vector3(Mathf.Clamp(l.x, -h.x, h.x), Mathf.Clamp(l.y, -h.y, h.y), Mathf.Clamp(l.z, -h.z, h.z)));
+        }
     }
     public sealed class SphereCollider : Collider
     {
@@ -209,12 +471,20 @@ namespace UnityEngine
             float sq = Mathf.Sqrt(disc), t = -b - sq; if (t < 0) t = -b + sq; if (t < 0) return false;
             distance = t; normal = (ray.GetPoint(t) - c).normalized; return true;
         }
+        internal override Vector3? Closest(Vector3 p)
+        {
+            var s = transform.lossyScale; float r = radius * Mathf.Max(Mathf.Abs(s.x), Mathf.Max(Mathf.Abs(s.y), Mathf.Abs(s.z)));
+            var c = transform.TransformPoint(center); var d = p - c;
+            return d.magnitude <= r ? p : c + d.normalized * r;
+        }
     }
     public sealed class BoxCollider : Collider
     {
         public Vector3 size { get; set; } = Vector3.one;
         public Vector3 center { get; set; }
         internal override bool Hit(Ray ray, out float distance, out Vector3 normal) => Box(transform, center, size, ray, out distance, out normal);
+        protected override Bounds LocalBounds => new Bounds(center, size);
+        internal override Vector3? Closest(Vector3 p) => BoxClosest(transform, center, size, p);
         // A ray against a box in the local space of a transform.
         internal static bool Box(Transform transform, Vector3 center, Vector3 size, Ray ray, out float distance, out Vector3 normal)
         {
@@ -242,6 +512,8 @@ namespace UnityEngine
     public sealed class MeshCollider : Collider
     {
         public Mesh sharedMesh { get; set; }
+        protected override Bounds LocalBounds => (sharedMesh ?? GetComponent<MeshFilter>()?.sharedMesh)?.bounds ?? default;
+        internal override Vector3? Closest(Vector3 p) => BoxClosest(transform, LocalBounds.center, LocalBounds.size, p);
         internal override bool Hit(Ray ray, out float distance, out Vector3 normal)
         {
             var b = (sharedMesh ?? GetComponent<MeshFilter>()?.sharedMesh)?.bounds;
@@ -250,6 +522,7 @@ namespace UnityEngine
         }
     }
 
+    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
     public enum CollisionFlags { None = 0, Sides = 1, Above = 2, Below = 4 }
     public class ControllerColliderHit
     {
@@ -343,6 +616,7 @@ namespace UnityEngine
 
     public static class Physics
     {
+        public static void SyncTransforms() { }
         public const int DefaultRaycastLayers = -5;
         public static bool Raycast(Ray ray, out RaycastHit hit, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers)
         {
@@ -355,7 +629,41 @@ namespace UnityEngine
             return any;
         }
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers) => Raycast(new Ray(origin, direction), out hit, maxDistance, layerMask);
-        // Colliders are read from their transforms at each query, so there is nothing to sync.
-        public static void SyncTransforms() { }
+        // The stand-in has no trigger colliders, so every query meets the same colliders whatever it asks of triggers.
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => Raycast(origin, direction, out hit, maxDistance, layerMask);
+        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask) => Raycast(origin, direction, out _, maxDistance, layerMask);
+
+        static IEnumerable<Collider> Live(int layerMask) => Engine.Find<Collider>(false).Where(c => c.enabled && (layerMask & (1 << c.gameObject.layer)) != 0);
+        // The capsule as spheres along its segment, each against the collider's nearest point.
+        public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            int n = 1 + (int)(Vector3.Distance(point0, point1) / Mathf.Max(radius * .5f, .01f));
+            return Live(layerMask).Where(c => Enumerable.Range(0, n + 1).Any(i =>
+            {
+                var s = Vector3.Lerp(point0, point1, i / (float)n);
+                return c.Closest(s) is Vector3 near && (near - s).sqrMagnitude <= radius * radius;
+            })).ToArray();
+        }
+        // A box meets a collider whose point nearest its centre lies in it, or that holds one of its corners.
+        static IEnumerable<Collider> InBox(Vector3 center, Vector3 half, Quaternion orientation, int layerMask)
+        {
+            var inverse = Quaternion.Inverse(orientation);
+            bool Inside(Vector3 p) { var l = inverse * (p - center); return Mathf.Abs(l.x) <= half.x && Mathf.Abs(l.y) <= half.y && Mathf.Abs(l.z) <= half.z; }
+            var corners = Enumerable.Range(0, 8).Select(i => center + orientation * Vector3.Scale(half, new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1))).ToArray();
+            return Live(layerMask).Where(c => c.Closest(center) is Vector3 near && (Inside(near) || corners.Any(p => (c.Closest(p).Value - p).sqrMagnitude < 1e-8f)));
+        }
+        public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => InBox(center, halfExtents, orientation, layerMask).Any();
+        // The box swept in steps of its smallest half extent; as in Unity, colliders it overlaps at the start are not hit.
+        public static bool BoxCast(Vector3 center, Vector3 halfExtents, Vector3 direction, out RaycastHit hitInfo, Quaternion orientation, float maxDistance, int layerMask)
+        {
+            var start = new HashSet<Collider>(InBox(center, halfExtents, orientation, layerMask));
+            float step = Mathf.Max(.01f, Mathf.Min(halfExtents.x, Mathf.Min(halfExtents.y, halfExtents.z))); direction = direction.normalized;
+            for (float d = Mathf.Min(step, maxDistance); ; d = Mathf.Min(d + step, maxDistance))
+            {
+                var at = center + direction * d; var c = InBox(at, halfExtents, orientation, layerMask).FirstOrDefault(k => !start.Contains(k));
+                if (c) { hitInfo = new RaycastHit { collider = c, point = c.Closest(at).Value, normal = direction * -1f, distance = d }; return true; }
+                if (d >= maxDistance) { hitInfo = default; return false; }
+            }
+        }
     }
 }
