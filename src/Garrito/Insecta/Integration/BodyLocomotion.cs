@@ -133,6 +133,7 @@ namespace Garrito.Insecta.Integration
         public readonly Dictionary<string, int> TransitionCounts = new Dictionary<string, int>();
         public readonly List<string> TransitionLog = new List<string>();
         public Vector3 Velocity; public float AppliedAsymmetricDrift;
+        // Resets counts hidden recoveries only (the body thrown out of the district), never a named Reset.
         public int CollisionStops, TakeoffsBlocked, UnsafePerchRejects, DynamicPerchAborts, Resets, Landings, FailedLandings, Aborts, ObstacleReroutes;
         public int Perch = -1;
         Vector3 air; float stateTime; int ticks;
