@@ -90,6 +90,8 @@ namespace UnityEngine
         public LightShadows shadows { get; set; }
     }
     public sealed class AudioListener : Behaviour { }
+    // An animator is plain: present so that a rig can be checked for its animation writers; nothing plays.
+    public sealed class Animator : Behaviour { }
     // Audio is plain: sources keep their settings and know whether they play; nothing is heard.
     public sealed class AudioClip : Object
     {

@@ -140,6 +140,7 @@ namespace UnityEngine
         public static bool CanStreamedLevelBeLoaded(string levelName) => SceneManagement.SceneManager.IndexOf(levelName) >= 0;
         public static int targetFrameRate { get; set; } = -1;
         public static bool isMobilePlatform => false;
+        public static string unityVersion => "6000.0 (stand-in)";
         public static bool isEditor => false;
         public static string version => "1.0";
         public static bool isBatchMode => true;

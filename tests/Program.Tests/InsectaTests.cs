@@ -1,6 +1,10 @@
 using System;
+using System.IO;
 using System.Linq;
 using Garrito.Insecta;
+using Garrito.Insecta.Integration;
+using UnityEngine;
+using UnityEngine.StandIn;
 using Xunit;
 
 namespace Program.Tests
@@ -90,6 +94,211 @@ namespace Program.Tests
             Assert.Equal(sim.S.restrictionEvent, sim.S.events.Last().parents.Single());
             sim.Step();
             Assert.True(sim.Move("Player", "D"));
+        }
+    
+        static BodyIntegrationApp App => UnityEngine.Object.FindAnyObjectByType<BodyIntegrationApp>();
+
+        static void Live(BodyIntegrationApp app, int ticks) { for (int i = 0; i < ticks; i++) { app.World.Tick(.02f); app.Living.Tick(.02f); } }
+
+        [Fact]
+        public void DemoKeysLandTheBodyOnAPerchAndTakeItOffAgain()
+        {
+            using var boot = new Boot("PartnerDemo", 5);
+            var c = App.Controller;
+            Host.Key(KeyCode.L);
+            Host.Seconds(3);
+            Assert.Equal(BodyLocomotionState.Grounded, c.State);
+            Assert.Equal(1, c.Landings);
+            Assert.Contains(Boot.Screen, l => l.StartsWith("INSECTA · Grounded on perch 0"));
+            foreach (var step in new[] { "Airborne->Approach", "Approach->Landing", "Landing->Contact", "Contact->Grounded" }) Assert.Equal(1, c.TransitionCounts[step]);
+            Host.Key(KeyCode.T);
+            Host.Seconds(1);
+            Assert.Equal(BodyLocomotionState.Airborne, c.State);
+            var at = c.Body.position;
+            Host.Key(KeyCode.W, 60);
+            Assert.True(c.Body.position.z - at.z > .2f);
+        }
+
+        [Fact]
+        public void SensedPumpDimsBehindAnOccluderAndFallsToZeroWhenStopped()
+        {
+            using var boot = new Boot("PartnerDemo", 1);
+            var app = App; var pump = app.Sensory.Sources.First(x => x.Channel == BodySensory.Channel.Mechanical);
+            app.Controller.Body.position = pump.Position + Vector3.up * .3f;
+            float Sense()
+            {
+                app.Sensory.Reset(); app.Sensory.Tick(.1f, Vector3.zero, FlightMode.DriftObserve, true);
+                return app.Sensory.Percepts.Where(p => p.Channel == BodySensory.Channel.Mechanical).Select(p => p.Strength).DefaultIfEmpty(0).Max();
+            }
+            float clear = Sense();
+            Assert.True(clear > .1f);
+            var slab = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            slab.transform.position = pump.Position + Vector3.up * .15f; slab.transform.localScale = new Vector3(.2f, .02f, .2f);
+            Assert.Equal(clear, Sense());
+            slab.layer = DistrictZone.OccluderLayer;
+            Assert.InRange(Sense(), 1e-4f, clear * .25f);
+            app.World.PumpActive = false;
+            Assert.Equal(0, Sense());
+        }
+
+        [Fact]
+        public void LivingDistrictKeepsEveryDropOfWaterAndOrdersItsLedger()
+        {
+            using var boot = new Boot("PartnerDemo", 1);
+            var app = App; app.BeginLivingFixture(); var s = app.Living.State;
+            for (int i = 0; i < 100; i++) { Live(app, 50); Assert.Equal(s.initialWater, app.Living.Account()); }
+            Assert.Contains(s.events, e => e.action == "ResourceTransfer" && e.actor != "player");
+            Assert.True(s.consumed > 0);
+            Assert.False(app.Living.PlayerInteract(new Vector3(100, 100, 100), "pickup"));
+            Assert.True(app.Living.PlayerInteract(LivingNavigation.Pump, "pickup"));
+            Assert.Equal(.5f, s.playerWater);
+            Assert.Equal(s.initialWater, app.Living.Account());
+            for (int i = 0; i < s.events.Count; i++)
+            {
+                Assert.Equal("e" + (i + 1).ToString("D7"), s.events[i].id);
+                Assert.All(s.events[i].causes, c => Assert.True(string.CompareOrdinal(c, s.events[i].id) < 0));
+            }
+        }
+
+        [Fact]
+        public void SavedDistrictReloadsExactlyAndRefusesABrokenSave()
+        {
+            using var boot = new Boot("PartnerDemo", 1);
+            var app = App; app.BeginLivingFixture();
+            Live(app, 1000);
+            string saved = app.Living.SaveJson();
+            Live(app, 300);
+            string control = app.Living.SaveJson();
+            Assert.True(app.Living.LoadJson(saved));
+            Assert.Equal(saved, app.Living.SaveJson());
+            Live(app, 300);
+            Assert.Equal(control, app.Living.SaveJson());
+            var moreWater = JsonUtility.FromJson<LivingState>(control); moreWater.refugeWater += 1;
+            var laterCause = JsonUtility.FromJson<LivingState>(control); laterCause.events[1].causes.Add(laterCause.events[2].id);
+            foreach (var broken in new[] { "{", "{}", JsonUtility.ToJson(moreWater), JsonUtility.ToJson(laterCause) })
+            {
+                Assert.False(app.Living.LoadJson(broken));
+                Assert.Equal(control, app.Living.SaveJson());
+            }
+        }
+
+        // Runs a verifier as the app runs it, to the line it logs at its end.
+        static BodyIntegrationApp Verify(Boot boot, Func<BodyIntegrationApp, System.Collections.IEnumerator> verifier, string done)
+        {
+            var app = App; app.Output = Directory.CreateTempSubdirectory("insecta-qa").FullName; app.Verifying = true;
+            app.StartCoroutine(verifier(app));
+            for (int i = 0; i < 20000 && !boot.Log.Any(l => l.StartsWith(done)); i++) Host.Frames(1);
+            return app;
+        }
+        static T Report<T>(BodyIntegrationApp app, string file) => JsonUtility.FromJson<T>(File.ReadAllText(Path.Combine(app.Output, file)));
+
+        [Fact]
+        public void BodyVerifierRunsToItsEndWithEveryCheckPassing()
+        {
+            using var boot = new Boot("PartnerDemo", 1);
+            var app = Verify(boot, BodyIndependentVerifier.Run, "BODY_VERIFY_COMPLETE");
+            var report = JsonUtility.FromJson<BodyIndependentVerifier.Report>(File.ReadAllText(Path.Combine(app.Output, "body-verifier.json")));
+            Assert.Equal("PARTIAL", report.verdict);
+            Assert.All(report.tests, t => Assert.Equal("PASS", t.status));
+            Assert.Equal(0, report.discontinuities + report.impossibleTransitions + report.groundFlightPose + report.unreachableSamples + report.ownershipConflicts);
+            Assert.False(app.Verifying);
+        }
+    
+        // One fixed tick of a story as the scene runs it: world, residents, then the story's pressure.
+        static void Story(BodyIntegrationApp app, Action<float> runtime, int ticks) { for (int i = 0; i < ticks; i++) { app.World.Tick(.02f); app.Living.Tick(.02f); runtime(.02f); } }
+
+        [Fact]
+        public void EachStoryReplaysToTheByteAndResumesExactlyFromAMidRunSave()
+        {
+            using var boot = new Boot("PartnerDemo", 1);
+            var app = App;
+            var stories = new (Func<(Action<float> tick, Func<string> save, Func<string, bool> load)> start, int ticks)[]
+            {
+                (() => { app.BeginLivingFixture(); var r = new ScenarioRuntime(app.World, app.Zone, app.Living); r.Restart("A"); return (r.Tick, r.SaveJson, r.LoadJson); }, 1800),
+                (() => { app.BeginLivingFixture(); var r = new ThirdRouteRuntime(app.World, app.Zone, app.Living); r.Restart("B"); return (r.Tick, r.SaveJson, r.LoadJson); }, 1600),
+                (() => { app.BeginLivingFixture(); var r = new CrossStoryRuntime(app.World, app.Zone, app.Living); r.Restart("D"); return (r.Tick, r.SaveJson, r.LoadJson); }, 1500),
+            };
+            foreach (var (start, ticks) in stories)
+            {
+                var first = start(); Story(app, first.tick, ticks);
+                string saved = first.save();
+                Story(app, first.tick, 300);
+                string control = first.save();
+                var second = start(); Story(app, second.tick, ticks);
+                Assert.Equal(saved, second.save());
+                Story(app, second.tick, 100);
+                Assert.True(second.load(saved));
+                Assert.Equal(saved, second.save());
+                Story(app, second.tick, 300);
+                Assert.Equal(control, second.save());
+            }
+        }
+
+        [Fact]
+        public void ForgedSnapshotsAreRefusedWithoutTouchingTheStory()
+        {
+            using var boot = new Boot("PartnerDemo", 1);
+            var app = App; app.BeginLivingFixture();
+            var spine = new ScenarioRuntime(app.World, app.Zone, app.Living); spine.Restart("A");
+            Story(app, spine.Tick, 1500);
+            string stable = spine.SaveJson();
+            var forged = JsonUtility.FromJson<ScenarioSnapshot>(stable);
+            Assert.NotEqual("", forged.context.failureEvent);
+            forged.context.failureEvent = forged.runtime.events[0].causes.Count > 0 ? forged.runtime.events[0].causes[0] : "e0000001";
+            forged.checksum = ScenarioRuntime.SnapshotChecksum(forged);
+            Assert.False(spine.LoadJson(JsonUtility.ToJson(forged)));
+            Assert.Equal(stable, spine.SaveJson());
+            app.BeginLivingFixture();
+            var route = new ThirdRouteRuntime(app.World, app.Zone, app.Living); route.Restart("A");
+            Story(app, route.Tick, 1200);
+            stable = route.SaveJson();
+            var scored = JsonUtility.FromJson<ThirdRouteSnapshot>(stable);
+            scored.context.decisions[0].candidates[1].history += .5f; scored.checksum = ThirdRouteRuntime.SnapshotChecksum(scored);
+            var charged = JsonUtility.FromJson<ThirdRouteSnapshot>(stable);
+            charged.context.interfaceCharge = 1; charged.context.characters[0].lastFailure = charged.context.decisions[0].eventId; charged.checksum = ThirdRouteRuntime.SnapshotChecksum(charged);
+            foreach (var bad in new[] { scored, charged }) { Assert.False(route.LoadJson(JsonUtility.ToJson(bad))); Assert.Equal(stable, route.SaveJson()); }
+        }
+
+        [Fact]
+        public void BiographyImportRefusesASourceWhoseHashDiffers()
+        {
+            using var boot = new Boot("PartnerDemo", 1);
+            var shipped = Resources.Load<TextAsset>("CrossStory/third-route-A").text;
+            var package = CrossStoryBiography.For("A");
+            Assert.Equal(ScenarioRuntime.Hash(shipped), package.sourceSnapshotHash);
+            Assert.True(CrossStoryBiography.TryLoadBoundary(CrossStoryBiography.SaveBoundary(package), "A", out _));
+            var altered = CrossStoryBiography.Import("third-route-A", shipped.Replace("\\\"trust\\\":0.", "\\\"trust\\\":0.0"));
+            Assert.NotEqual(package.sourceSnapshotHash, altered.sourceSnapshotHash);
+            Assert.False(CrossStoryBiography.TryLoadBoundary(CrossStoryBiography.SaveBoundary(altered), "A", out var loaded));
+            Assert.Null(loaded);
+            Assert.False(CrossStoryBiography.TryLoadBoundary(CrossStoryBiography.SaveBoundary(package), "D", out _));
+        }
+
+        [Fact]
+        public void SpineVerifierRunsToItsEndWithEveryCheckPassing()
+        {
+            using var boot = new Boot("PartnerDemo", 1);
+            var report = Report<SpineVerifier.Report>(Verify(boot, SpineVerifier.Run, "SPINE_VERIFIER_DONE"), "spine-verifier.json");
+            Assert.Equal("PARTIAL", report.verdict);
+            Assert.DoesNotContain(report.tests, t => t.status == "FAIL");
+        }
+
+        [Fact]
+        public void CharacterSpineVerifierRunsToItsEndWithNoIntegrityFailure()
+        {
+            using var boot = new Boot("PartnerDemo", 1);
+            var report = Report<CharacterSpineVerifier.Report>(Verify(boot, CharacterSpineVerifier.Run, "CHARACTER_SPINE_VERIFIER_DONE"), "character-spine-verifier.json");
+            Assert.NotEqual("FAIL", report.verdict);
+            Assert.True(report.tests.Count(t => t.status == "PASS") > 80);
+        }
+
+        [Fact]
+        public void CrossStoryVerifierRunsToItsEndWithNoIntegrityFailure()
+        {
+            using var boot = new Boot("PartnerDemo", 1);
+            var report = Report<CrossStoryVerifier.Report>(Verify(boot, CrossStoryVerifier.Run, "CROSS_STORY_VERIFIER_DONE"), "cross-story-verifier.json");
+            Assert.NotEqual("FAIL", report.verdict);
+            Assert.Contains(report.tests, t => t.name == "A_actual_v16_field_provenance" && t.status == "PASS");
         }
     }
 }
