@@ -10,12 +10,13 @@ namespace Program.Tests
     {
         static OceanWorld World => Object.FindAnyObjectByType<OceanWorld>();
 
-        // A fresh save, the scene booted, and (when asked) a dive with the first fish down to play.
+        // A fresh save, the scene booted, and (when asked) a dive with the first fish down to play
+        // (the descent to the picker and the plunge to the fish take their time).
         static Boot Start(bool play = true)
         {
             PlayerPrefs.DeleteAll(); PlayerPrefs.Save();
             var boot = new Boot("NativeOcean", 10);
-            if (play) { Assert.True(Host.Click("Погрузиться")); Assert.True(Host.Click("Серебрянка")); Host.Frames(2); }
+            if (play) { Assert.True(Host.Click("Погрузиться")); Host.Seconds(2.5f); Assert.True(Host.Click("Серебрянка")); Host.Seconds(1.3f); }
             return boot;
         }
 
@@ -26,7 +27,8 @@ namespace Program.Tests
             Host.Frames(2);
             Host.Key(KeyCode.E);
             Host.Seconds(2f);
-            Host.Click("Отплыть");
+            Host.Key(KeyCode.Escape);
+            Assert.Equal("play", World.Stage);
         }
 
         [Fact]
@@ -37,6 +39,7 @@ namespace Program.Tests
             Assert.Equal("orbit", World.Stage);
             Assert.Equal(3, World.TreasureCount);
             Assert.True(World.HasDistrict("quarter"));
+            Assert.Equal("quarter-chest", World.Context.Treasures.All.Single().id);
             Assert.Equal("active", World.Context.Quests.State("compass"));
             Assert.Contains("[Погрузиться в Талассу]", Boot.Screen);
             Assert.Contains("Выйти в Галактику", Boot.Screen);
@@ -47,9 +50,15 @@ namespace Program.Tests
         {
             using var boot = Start(false);
             Host.Key(KeyCode.Return);
+            Assert.Equal("descent", World.Stage);
+            Host.Seconds(2.5f);
             Assert.Equal("pick", World.Stage);
+            Assert.True(World.Cam.transform.position.y < 50f);
             Assert.True(Host.Click("Лимонка"));
+            Assert.Equal("plunge", World.Stage);
+            Host.Seconds(1.3f);
             Assert.Equal("play", World.Stage);
+            Assert.True(World.Cam.transform.position.y < OceanWorld.Surface);
             Assert.Equal("Лимонка", World.PlayerFish);
             Assert.True(Host.Click("к орбите"));
             Assert.True(Host.Click("Выйти в Галактику"));
@@ -110,6 +119,28 @@ namespace Program.Tests
             Host.Key(KeyCode.Escape);
             Assert.False(story.JournalOpen);
             Assert.Equal("play", World.Stage);
+        }
+
+        [Fact]
+        public void TheLampGatedPieceWaitsForMarasLamp()
+        {
+            using var boot = Start();
+            var story = World.Story;
+            World.Context.Quests.Restore(new[] { "compass", "land-1", "land-2" }.ToDictionary(q => q, q => ("turned-in", 0, 0)));
+            World.Context.Quests.Give("land-3");
+            World.Teleport(story.FragmentPos(3));
+            World.Teleport(story.FragmentPos(3));
+            Host.Frames(3);
+            Assert.False(story.CinematicRunning);
+            Assert.Contains("Слишком темно — без фонаря кусок не разглядеть.", Boot.Screen);
+            World.Teleport(World.AtollMooring + Vector3.down * 2f);
+            Host.Frames(2);
+            Host.Key(KeyCode.E);
+            Assert.True(Host.Click("Взять фонарь"));
+            Assert.Equal("play", World.Stage);
+            World.Teleport(story.FragmentPos(3));
+            Host.Frames(3);
+            Assert.True(story.CinematicRunning);
         }
 
         [Fact]

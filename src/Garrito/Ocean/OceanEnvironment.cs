@@ -67,7 +67,6 @@ namespace Garrito.Ocean
         public OceanCaustics(OceanContext ctx) { this.ctx = ctx; ctx.Caustics = this; }
         public void Attach(Transform root) { if (root && !roots.Contains(root)) roots.Add(root); }
         public void OnDistrictLoaded(string id, Transform root) => Attach(root);
-        public int Attached { get { roots.RemoveAll(r => !r); return roots.Count; } }
         public void Apply()
         {
             Material.SetFloat("_Time", ctx.T);

@@ -81,18 +81,12 @@ namespace Garrito.Ocean
         }
     }
 
-    // While the screen overlay is up, glow materials draw in its queue; holders keep it up.
+    // While the screen overlay is up, glow materials draw in its queue.
     public static class OceanOverlayBridge
     {
-        static int holds;
         public static bool Active { get; set; }
-        public static int Holds => holds;
         public static void Route(Material m, bool overlay) { if (m) m.renderQueue = overlay ? 4000 : 3000; }
-        public static void Hold(ref bool held, bool want)
-        {
-            if (held == want) return;
-            held = want; holds += want ? 1 : -1;
-        }
+        public static void Hold(ref bool held, bool want) => held = want;
     }
 
     public static class OceanEmissiveStrength

@@ -13,7 +13,6 @@ namespace Garrito.Ocean
         readonly List<(TextMeshProUGUI t, float until)> shown = new List<(TextMeshProUGUI, float)>();
         RectTransform column;
         public OceanToasts(OceanContext ctx) { this.ctx = ctx; ctx.Toasts = this; }
-        public IEnumerable<string> Lines { get { foreach (var s in shown) yield return s.t.text; } }
         public void Build(RectTransform layer)
         {
             column = OceanWidgets.Rect(layer, "Toasts");
@@ -58,7 +57,6 @@ namespace Garrito.Ocean
         }
         public bool Visible => mini && mini.gameObject.activeSelf;
         public bool FullMapVisible => full && full.gameObject.activeSelf;
-        public IReadOnlyDictionary<string, OceanMapMarker> Markers => markers;
         int Side => Mathf.CeilToInt(ctx.Data.HalfWorld * 2 / CellM);
         int Cell(Vector3 p) => Mathf.Clamp(Mathf.FloorToInt((p.x + ctx.Data.HalfWorld) / CellM), 0, Side - 1) * Side + Mathf.Clamp(Mathf.FloorToInt((p.z + ctx.Data.HalfWorld) / CellM), 0, Side - 1);
         public bool IsExplored(Vector3 p) => explored.Contains(Cell(p));
@@ -220,9 +218,6 @@ namespace Garrito.Ocean
         }
         static void Stretchy(RectTransform rt, float y0, float y1) { rt.anchorMin = new Vector2(0, y0); rt.anchorMax = new Vector2(1, y1); rt.offsetMin = rt.offsetMax = Vector2.zero; }
         public bool BubbleOpen => bubble.gameObject.activeSelf;
-        public bool Letterboxed => top.gameObject.activeSelf;
-        public bool TitleShown => title.gameObject.activeSelf;
-        public bool CreditsShown => credits.gameObject.activeSelf;
         public void Say(string who, Color color, Texture2D portrait, string text, float seconds)
         {
             if (string.IsNullOrEmpty(text)) return;

@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -92,10 +93,12 @@ namespace Garrito.Ocean
         }
     }
 
-    // The stages: orbit → descent → pick (the fish picker) → plunge → play, and back; atoll, journal
-    // and the story film sit on top of play.
+    // The stages: orbit → descent (the camera flies down to the dive point) → pick (the fish picker)
+    // → plunge (the camera dives to the fish) → play, and back; atoll, journal and the story film sit
+    // on top of play. The flights hold the chase camera's pose override until they land.
     public sealed class OceanStages
     {
+        const float DescentTime = 2.4f, PlungeTime = 1.2f;
         readonly OceanContext ctx;
         public OceanStages(OceanContext ctx) { this.ctx = ctx; ctx.Stages = this; }
         public void EnterOrbitAtBoot() { ctx.SetStage("orbit"); ctx.Hud.ShowOrbitLabel(true); }
@@ -103,7 +106,7 @@ namespace Garrito.Ocean
         {
             if (ctx.Stage != "orbit") return;
             ctx.SetStage("descent");
-            SkipDescent();
+            ctx.World.StartCoroutine(Fly("descent", DescentTime, () => ctx.ChaseCamera.PickOrbit(), SkipDescent));
         }
         public void SkipDescent()
         {
@@ -123,9 +126,28 @@ namespace Garrito.Ocean
             ctx.SetStage("plunge");
             ctx.Player.Teleport(ctx.Start);
             ctx.Stream.Update(ctx.Start);
-            ctx.SetStage("play");
-            ctx.ChaseCamera.Snap();
-            OceanBus.Emit("underwater", true);
+            ctx.World.StartCoroutine(Fly("plunge", PlungeTime, () => { ctx.ChaseCamera.ClearOverride(); ctx.ChaseCamera.Snap(); }, () =>
+            {
+                ctx.SetStage("play");
+                ctx.ChaseCamera.Snap();
+            }));
+        }
+        // Eases the camera from where it is to the pose `land` puts it in, while the stage lasts.
+        IEnumerator Fly(string stage, float time, Action land, Action done)
+        {
+            var cam = ctx.Camera.transform;
+            Vector3 p0 = cam.position, look0 = p0 + cam.forward * 50f;
+            bool under = p0.y < OceanWorld.Surface;
+            for (float t = 0; ctx.Stage == stage; t += Time.deltaTime)
+            {
+                land();
+                float e = OceanMath.Ease(t / time);
+                ctx.ChaseCamera.SetOverride(new OceanCamera.Pose { Position = Vector3.Lerp(p0, cam.position, e), LookAt = Vector3.Lerp(look0, cam.position + cam.forward * 50f, e) });
+                if (!under && cam.position.y < OceanWorld.Surface) { under = true; OceanBus.Emit("underwater", true); }
+                if (t >= time) { ctx.ChaseCamera.ClearOverride(); done(); yield break; }
+                yield return null;
+            }
+            ctx.ChaseCamera.ClearOverride();
         }
         public void BackToOrbit()
         {
@@ -142,7 +164,7 @@ namespace Garrito.Ocean
     }
 
     // Home atoll with Mara: near its mooring the prompt opens her card (the story's chapter card,
-    // and a talk step handed in or the next chapter started).
+    // and a talk step handed in or the next chapter started); she lends the lamp.
     public sealed class OceanAtoll
     {
         readonly OceanContext ctx; readonly OceanData data;
@@ -167,6 +189,7 @@ namespace Garrito.Ocean
             if (IsOpen) return;
             IsOpen = true;
             ctx.Stages.EnterAtoll();
+            OceanEsc.Push(this, Close);
             OceanBus.Emit("atoll-open", hub ?? "home");
             story?.StartOrFinishAtMara();
             var ui = new OceanStoryCardUi { Say = ctx.Toast };
@@ -176,14 +199,23 @@ namespace Garrito.Ocean
         OceanCardButton[] Buttons(OceanStoryCard c)
         {
             var list = new List<OceanCardButton>();
+            if (!Lamp) list.Add(new OceanCardButton(OceanText.Get("atoll.lamp"), () => { Close(); TakeLamp(); }, OceanButtonStyle.Gold));
             if (c.Buttons != null) foreach (var b in c.Buttons) { var act = b.Act; list.Add(new OceanCardButton(b.Label, () => { Close(); act?.Invoke(); }, b.Style)); }
             list.Add(new OceanCardButton(OceanText.Get("atoll.leave"), Close, OceanButtonStyle.Secondary));
             return list.ToArray();
+        }
+        // Mara's lamp: it lights the dark places (the lamp-gated pieces of the chart); L switches it.
+        void TakeLamp()
+        {
+            PlayerPrefs.SetInt(OceanSave.Key("atoll:lamp"), 1); PlayerPrefs.Save();
+            ctx.Player.LampOn = true;
+            ctx.Toast(OceanText.Get("atoll.lamp.taken"));
         }
         public void Close()
         {
             if (!IsOpen) return;
             IsOpen = false;
+            OceanEsc.Remove(this);
             ctx.Hud.ShowCard(null, null);
             ctx.Stages.LeaveAtoll();
             OceanBus.Emit("atoll-close", null);

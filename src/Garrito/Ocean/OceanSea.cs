@@ -32,7 +32,11 @@ namespace Garrito.Ocean
         public void Update(Vector3 p)
         {
             float half = data.HalfWorld, tile = 100f;
-            TileCount = Mathf.CeilToInt(reach * 2 / tile) * Mathf.CeilToInt(reach * 2 / tile);
+            int tiles = 0;     // the seabed's 100 m tiles of the world within reach
+            for (float x = -half; x < half; x += tile)
+                for (float z = -half; z < half; z += tile)
+                    if (new Vector2(x + tile / 2 - p.x, z + tile / 2 - p.z).magnitude < reach + tile * 0.71f) tiles++;
+            TileCount = tiles;
             Zone = OceanText.Get("zone.open"); ZoneId = "open-ocean";
             foreach (var d in data.WorldNode["districts"].Items)
             {
@@ -69,36 +73,38 @@ namespace Garrito.Ocean
         public void Render() { }
     }
 
-    // The chests of the sea: opened ones are kept in PlayerPrefs ("chest:<id>").
+    // The chests of the sea: each lies in its district and is there while the district is loaded;
+    // opened ones are kept in PlayerPrefs ("chest:<id>").
     public sealed class OceanTreasures
     {
-        public sealed class Treasure { public string id; public bool opened; public string kind; public Vector3 pos; public Transform t; public float openT = -1; }
+        public sealed class Treasure { public string id, district; public bool opened; public string kind; public Vector3 pos; public Transform t; public float openT = -1; }
         readonly OceanContext ctx;
         readonly List<Treasure> list = new List<Treasure>();
         public OceanTreasures(OceanContext ctx)
         {
             this.ctx = ctx; ctx.Treasures = this;
             foreach (var n in ctx.Data.WorldNode["treasures"].Items)
-            {
-                var tr = new Treasure { id = n["id"].Str(""), kind = n["kind"].Str("chest"), pos = n["pos"].Pos };
-                tr.t = new GameObject("treasure " + tr.id).transform; tr.t.SetParent(ctx.WorldRoot, false); tr.t.position = tr.pos;
-                list.Add(tr);
-            }
+                list.Add(new Treasure { id = n["id"].Str(""), district = n["district"].Str(""), kind = n["kind"].Str("chest"), pos = n["pos"].Pos });
         }
-        public IEnumerable<Treasure> All => list;
+        // The chests of the loaded districts.
+        public IEnumerable<Treasure> All { get { foreach (var t in list) if (t.t) yield return t; } }
         public int Count => list.Count;
         public int Found { get { int n = 0; foreach (var t in list) if (t.opened) n++; return n; } }
         public Vector3 Position(int i) => list[i].pos;
         public bool Opening(int i) => list[i].openT >= 0 && ctx.T - list[i].openT < 1.2f;
         public Treasure Near { get; private set; }
         public void RestoreFound() { foreach (var t in list) t.opened = PlayerPrefs.GetInt(OceanSave.Key("chest:" + t.id), 0) == 1; }
-        public void OnDistrictLoaded(string id, Transform root) { }
-        public void OnDistrictUnloaded(string id, Transform root) { }
+        public void OnDistrictLoaded(string id, Transform root)
+        {
+            foreach (var t in list)
+                if (t.district == id) { t.t = new GameObject("treasure " + t.id).transform; t.t.SetParent(root, false); t.t.position = t.pos; }
+        }
+        public void OnDistrictUnloaded(string id, Transform root) { foreach (var t in list) if (t.district == id) t.t = null; }
         public static string Label(string kind) => OceanText.Get("treasure." + kind);
         public void UpdateNear(Vector3 p)
         {
             Near = null; float best = 5f;
-            foreach (var t in list) { float d = Vector3.Distance(p, t.pos); if (!t.opened && d < best) { best = d; Near = t; } }
+            foreach (var t in All) { float d = Vector3.Distance(p, t.pos); if (!t.opened && d < best) { best = d; Near = t; } }
         }
         public bool TryOpenNear()
         {
@@ -112,31 +118,32 @@ namespace Garrito.Ocean
         }
     }
 
-    // Fish schools and creatures: each swims a slow circle about its home.
+    // Fish schools and creatures of each district, there while it is loaded: each swims a slow
+    // circle about its home.
     public sealed class OceanFauna
     {
-        public sealed class Creature { public string kind; public Transform o; public Vector3 home; public float r, ph; }
+        public sealed class Creature { public string kind, file, district; public Transform o; public Vector3 home; public float r, ph; }
         readonly OceanContext ctx;
         readonly List<Creature> creatures = new List<Creature>();
-        public IEnumerable<Creature> Creatures => creatures;
+        public IEnumerable<Creature> Creatures { get { foreach (var c in creatures) if (c.o) yield return c; } }
         public OceanFauna(OceanContext ctx)
         {
             this.ctx = ctx; ctx.Fauna = this;
             int i = 0;
             foreach (var n in ctx.Data.WorldNode["fauna"].Items)
-            {
-                var o = new GameObject(n["file"].Str(n["kind"].Str("fish"))).transform;
-                o.SetParent(ctx.WorldRoot, false);
-                creatures.Add(new Creature { kind = n["kind"].Str("school"), o = o, home = n["pos"].Pos, r = n["radius"].Num(6f), ph = i++ * 1.3f });
-            }
-            Tick(0);
+                creatures.Add(new Creature { kind = n["kind"].Str("school"), file = n["file"].Str(n["kind"].Str("fish")), district = n["district"].Str(""), home = n["pos"].Pos, r = n["radius"].Num(6f), ph = i++ * 1.3f });
         }
-        public int SchoolCount { get { int n = 0; foreach (var c in creatures) if (c.kind == "school") n++; return n; } }
-        public void OnDistrictLoaded(string id, Transform root) { }
-        public void OnDistrictUnloaded(string id, Transform root) { }
-        public void Tick(float dt)
+        public int SchoolCount { get { int n = 0; foreach (var c in Creatures) if (c.kind == "school") n++; return n; } }
+        public void OnDistrictLoaded(string id, Transform root)
         {
             foreach (var c in creatures)
+                if (c.district == id) { c.o = new GameObject(c.file).transform; c.o.SetParent(root, false); }
+            Tick(0);
+        }
+        public void OnDistrictUnloaded(string id, Transform root) { foreach (var c in creatures) if (c.district == id) c.o = null; }
+        public void Tick(float dt)
+        {
+            foreach (var c in Creatures)
             {
                 float a = ctx.T * 0.2f + c.ph;
                 c.o.position = c.home + new Vector3(Mathf.Cos(a) * c.r, Mathf.Sin(a * 0.7f), Mathf.Sin(a) * c.r);
