@@ -280,7 +280,6 @@ namespace UnityEngine
     public static class Random
     {
         static System.Random rnd = new System.Random();
-        public static void InitState(int seed) => rnd = new System.Random(seed);
         public static float value => (float)rnd.NextDouble();
         public static int Range(int min, int max) => max <= min ? min : rnd.Next(min, max);
         public static float Range(float min, float max) => min + (float)rnd.NextDouble() * (max - min);

@@ -210,7 +210,6 @@ namespace UnityEngine
             set => localRotation = parentT != null ? Quaternion.Inverse(parentT.rotation) * value : value;
         }
         public Vector3 localEulerAngles { get => lr.eulerAngles; set => localRotation = Quaternion.Euler(value); }
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public void Rotate(Vector3 axis, float angle, Space space) { var q = Quaternion.AngleAxis(angle, axis); if (space == Space.Self) localRotation = lr * q; else rotation = q * rotation; }
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> result) { result.Clear(); Collect(result, includeInactive); }
         public Vector3 lossyScale { get { var s = ls; for (var t = parentT; t != null; t = t.parentT) s = Vector3.Scale(s, t.ls); return s; } }

@@ -167,12 +167,10 @@ namespace UnityEngine
         public Color GetColor(int id) => GetColor(Shader.PropertyName(id));
         public void SetTexture(int id, Texture t) => props[Shader.PropertyName(id)] = t;
         public void EnableKeyword(string k) => keywords.Add(k);
-        public bool IsKeywordEnabled(string k) => keywords.Contains(k);
         public int renderQueue { get; set; } = 2000;
         public bool enableInstancing { get; set; }
         readonly Dictionary<string, string> tags = new Dictionary<string, string>();
         public void SetOverrideTag(string tag, string value) => tags[tag] = value;
-        public string GetTag(string tag, bool searchFallbacks) => tags.TryGetValue(tag, out var v) ? v : "";
         public bool HasProperty(string n) => props.ContainsKey(n);
         public bool HasProperty(int id) => props.ContainsKey(Shader.PropertyName(id));
         public void SetFloat(string n, float v) => props[n] = v;
@@ -205,8 +203,7 @@ namespace UnityEngine
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
         public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; }
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => new Sprite { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => new Sprite { texture = texture, rect = rect, pivot = pivot };
     }
     public enum WrapMode { Once = 1, Loop = 2, PingPong = 4, Default = 0, ClampForever = 8 }
     public sealed class AnimationClip : Object { public float length { get; set; } = 1f; }
@@ -226,8 +223,6 @@ namespace UnityEngine
         readonly Dictionary<string, AnimationState> states = new Dictionary<string, AnimationState>();
         public bool playAutomatically { get; set; } = true;
         public AnimationClip clip { get; set; }
-        public bool isPlaying => states.Values.Any(s => s.enabled);
-        public void AddClip(AnimationClip c, string name) => states[name] = new AnimationState { clip = c, name = name };
         public AnimationClip GetClip(string name) => states.TryGetValue(name, out var s) ? s.clip : null;
         public AnimationState this[string name] => states.TryGetValue(name, out var s) ? s : null;
         public bool Play(string name) { var s = this[name]; if (s == null) return false; foreach (var o in states.Values) o.enabled = false; s.enabled = true; s.time = 0; return true; }
