@@ -221,7 +221,7 @@ namespace Garrito.Ocean
     {
         public static string Key(string name) => "thalassa:" + name;
         public static string PrefKey(string name) => "thalassa.pref:" + name;
-        // A QA run that must stay silent and keep its saves apart (the -isolatedQa flag).
+        // A QA run that must stay silent (the -isolatedQa flag).
         public static bool IsolatedQa => Array.IndexOf(Environment.GetCommandLineArgs(), "-isolatedQa") >= 0;
     }
 

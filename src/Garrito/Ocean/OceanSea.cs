@@ -218,7 +218,6 @@ namespace Garrito.Ocean
     // Barry the whale swims a wide loop; close to his back the diver is carried along.
     public sealed class OceanWhale
     {
-        readonly Action<string> notice;
         Vector3 last;
         float singT = -1;
         public Transform Root { get; }
@@ -228,7 +227,6 @@ namespace Garrito.Ocean
         public bool Singing => singT > 0;
         public OceanWhale(Transform parent, bool mobile, Action<string> notice)
         {
-            this.notice = notice;
             Root = new GameObject("Barry").transform; Root.SetParent(parent, false);
             Root.position = last = new Vector3(-300, 24, -280);
         }
@@ -252,13 +250,11 @@ namespace Garrito.Ocean
         public sealed class Member { public Transform o; public string state = "swim"; public bool air; }
         public sealed class Pod { public Vector3 home; public List<Member> members = new List<Member>(); }
         readonly List<Pod> pods = new List<Pod>();
-        readonly Action<string> notice;
         public IEnumerable<Pod> Pods => pods;
         public int Count { get { int n = 0; foreach (var p in pods) n += p.members.Count; return n; } }
         public float AirDrainMultiplier { get; private set; } = 1f;
         public OceanDolphins(Transform root, Action<string> notice)
         {
-            this.notice = notice;
             foreach (var home in new[] { new Vector3(120, 36, 160), new Vector3(-420, 36, 60) })
             {
                 var pod = new Pod { home = home };
@@ -286,9 +282,9 @@ namespace Garrito.Ocean
     // The view from orbit: the camera circles high over the sea, the dive point marked below.
     public sealed class OceanOrbit
     {
-        readonly Camera cam; readonly OceanData data;
+        readonly Camera cam;
         float a;
-        public OceanOrbit(OceanData data, Camera cam, Action<string> notice) { this.data = data; this.cam = cam; }
+        public OceanOrbit(OceanData data, Camera cam, Action<string> notice) { this.cam = cam; }
         public bool Visible => OceanContext.Current != null && OceanContext.Current.OrbitView;
         public Vector3 MarkerWorldPosition => OceanContext.Current?.Start ?? Vector3.zero;
         public string SelectedLabel => OceanText.Get("orbit.label");
