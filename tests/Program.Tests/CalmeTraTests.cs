@@ -1,8 +1,6 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using CalmeTra.Actions;
 using CalmeTra.Episodes;
 using UnityEngine;
@@ -85,20 +83,21 @@ namespace Program.Tests
             Assert.Equal(0, Quaternion.Angle(hinge.localRotation, Quaternion.identity), 1);
         }
 
+        // The flag reaches the code only through the start's own command line, so the start runs as a process.
         [Fact]
-        public void ShoreAuditLogsEachCaseAndEndsAtTheSpawn()
+        public void IntegrationQaRunsTheAuditsToTheirEndAndHoldsThePilotBack()
         {
-            using var boot = new Boot("NativeCalmeTra", 0);
-            UnityEngine.Object.DestroyImmediate(GameObject.Find("CalmeTra producer composition"));   // as under --integration-qa
-            Host.Frames(1);
-            var audit = (IEnumerator)typeof(NovaWalk).GetMethod("ShoreAudit", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Walk, null);
-            Walk.StartCoroutine(audit);
-            Host.Seconds(120);
-            var cases = boot.Log.Where(l => l.StartsWith("NOVA_SHORE ")).ToList();
+            var start = new System.Diagnostics.ProcessStartInfo("dotnet", "play.dll NativeCalmeTra --integration-qa") { WorkingDirectory = AppContext.BaseDirectory, RedirectStandardInput = true, RedirectStandardOutput = true };
+            using var play = System.Diagnostics.Process.Start(start);
+            play.StandardInput.Write("seconds 170\nquit\n"); play.StandardInput.Close();
+            var log = play.StandardOutput.ReadToEnd().Split('\n').Select(l => l.TrimEnd('\r')).ToList();
+            play.WaitForExit();
+            var cases = log.Where(l => l.StartsWith("NOVA_SHORE ")).ToList();
             Assert.Equal(14, cases.Count);
             Assert.StartsWith("NOVA_SHORE water-edge-drop True (0.00, 0.00, 112.", cases[12]);
             Assert.All(cases, c => Assert.EndsWith("contacts=Plane", c));
-            Assert.True(Walk.avatar.transform.position.magnitude < .01f);
+            Assert.Contains("NOVA_QA audits done", log);
+            Assert.DoesNotContain(log, l => l.StartsWith("EPISODE "));
         }
         // Producer episodes.
         sealed class ScriptedExecutor : IActionExecutor
