@@ -37,7 +37,6 @@ namespace Braleno
         public float range = 2600f;
         public float damage = 25f;
         public PirateShip assistTarget;
-        public int shots;
 
         BralenoShipAnimator anim;
         bool right;
@@ -48,7 +47,7 @@ namespace Braleno
         {
             if (!assistTarget || !assistTarget.Alive || !InReach(assistTarget)) assistTarget = Nearest();
             if (!Input.GetKeyDown(KeyCode.Space)) return;
-            right = !right; ++shots;
+            right = !right;
             if (anim) anim.OnFired(right);
             if (assistTarget) assistTarget.Hit(damage);
         }

@@ -420,7 +420,7 @@ namespace UnityEngine
         public bool updateWhenOffscreen { get; set; }
         protected override Bounds LocalBounds => sharedMesh?.bounds ?? default;
     }
-    public struct LOD { public float screenRelativeTransitionHeight; public Renderer[] renderers; }
+    public struct LOD { public Renderer[] renderers; }
     public sealed class LODGroup : Component
     {
         LOD[] lods = new LOD[0];

@@ -75,6 +75,20 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void FromTheHubJAtTheGateReturnsToo()
+        {
+            using var boot = new Boot("Universe", 1);
+            BralenoMeridian.Enter();
+            Host.Frames(5);
+            Host.Key(KeyCode.J);
+            Assert.Equal("BralenoFlight", Host.ActiveScene);
+            Find<FlightShip>().transform.position = new Vector3(0f, 0f, 19000f);
+            Host.Frames(1);
+            Host.Key(KeyCode.J);
+            Assert.Equal("BralenoWarp2", Host.ActiveScene);
+        }
+
+        [Fact]
         public void CombatAimsAtTheNearestPirateAheadAndFiringDownsIt()
         {
             using var boot = new Boot("BralenoFlight", 2);
@@ -94,7 +108,7 @@ namespace Program.Tests
             go.SetActive(false);
             go.AddComponent<FlightShip>();
             go.AddComponent<FlightKeys>();
-            var combat = go.AddComponent<PlayerCombat>();
+            go.AddComponent<PlayerCombat>();
             var anim = go.AddComponent<BralenoShipAnimator>();
             var lod = new GameObject("LOD0").transform;
             lod.SetParent(go.transform, false);
@@ -128,7 +142,7 @@ namespace Program.Tests
             Assert.True(Quaternion.Angle(open, vane.localRotation) < 1f);
 
             Host.Key(KeyCode.Space);
-            Assert.Equal((1, 1), (combat.shots, anim.recoils));
+            Assert.Equal(1, anim.recoils);
             Assert.True(anim.First("heavy_1_recoil").localPosition.z < 1.9f);
             Host.Frames(10);
             Assert.Equal(rest, anim.First("heavy_1_recoil").localPosition);

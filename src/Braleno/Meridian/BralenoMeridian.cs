@@ -20,5 +20,11 @@ public sealed class BralenoMeridian : MonoBehaviour {
     void OnEnable() { SceneManager.sceneLoaded += Loaded; }
     void OnDisable() { SceneManager.sceneLoaded -= Loaded; }
     void Loaded(Scene scene, LoadSceneMode mode) { if(scene.name != "BralenoFlight") Destroy(gameObject); }
+    // The hub's "J у Врат — обратно в Меридиан": the flight's return gate leaves J to this object.
+    void Update() {
+        if(!Input.GetKeyDown(KeyCode.J)) return;
+        var gate = FindAnyObjectByType<BralenoTripReturn>();
+        if(gate && gate.NearGate) gate.Request();
+    }
 }
 }
