@@ -116,6 +116,7 @@ namespace Program.Tests
             Assert.Equal(16, City.LoadedDistricts);
             var bounds = City.OverviewBounds();
             Assert.Equal(bounds.center, City.Overview.Focus);
+            Assert.True(bounds.max.y >= GameObject.Find("Terminal A").GetComponent<Renderer>().bounds.max.y);
             Assert.True(Camera.main.transform.position.y > 500f);
             Host.Key(KeyCode.Escape);
             Host.Frames(2);

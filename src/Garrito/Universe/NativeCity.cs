@@ -151,7 +151,7 @@ namespace Garrito.Universe
             Spaceport.transform.SetParent(transform, false);
             Spaceport.City = this;
             yield return Spaceport.Load();
-            Bus = gameObject.AddComponent<NativeCityBus>();
+            Bus = new GameObject("Bus 01 line").AddComponent<NativeCityBus>(); Bus.transform.SetParent(transform, false);
             Bus.City = this;
             yield return Bus.Load();
             Ready = true;
