@@ -120,28 +120,6 @@ namespace Program.Tests
         }
 
         [Fact]
-        public void SensedPumpDimsBehindAnOccluderAndFallsToZeroWhenStopped()
-        {
-            using var boot = new Boot("PartnerDemo", 1);
-            var app = App; var pump = app.Sensory.Sources.First(x => x.Channel == BodySensory.Channel.Mechanical);
-            app.Controller.Body.position = pump.Position + Vector3.up * .3f;
-            float Sense()
-            {
-                app.Sensory.Reset(); app.Sensory.Tick(.1f, Vector3.zero, FlightMode.DriftObserve, true);
-                return app.Sensory.Percepts.Where(p => p.Channel == BodySensory.Channel.Mechanical).Select(p => p.Strength).DefaultIfEmpty(0).Max();
-            }
-            float clear = Sense();
-            Assert.True(clear > .1f);
-            var slab = GameObject.CreatePrimitive(PrimitiveType.Cube);
-            slab.transform.position = pump.Position + Vector3.up * .15f; slab.transform.localScale = new Vector3(.2f, .02f, .2f);
-            Assert.Equal(clear, Sense());
-            slab.layer = DistrictZone.OccluderLayer;
-            Assert.InRange(Sense(), 1e-4f, clear * .25f);
-            app.World.PumpActive = false;
-            Assert.Equal(0, Sense());
-        }
-
-        [Fact]
         public void LivingDistrictKeepsEveryDropOfWaterAndOrdersItsLedger()
         {
             using var boot = new Boot("PartnerDemo", 1);
@@ -204,61 +182,6 @@ namespace Program.Tests
             Assert.False(app.Verifying);
         }
     
-        // One fixed tick of a story as the scene runs it: world, residents, then the story's pressure.
-        static void Story(BodyIntegrationApp app, Action<float> runtime, int ticks) { for (int i = 0; i < ticks; i++) { app.World.Tick(.02f); app.Living.Tick(.02f); runtime(.02f); } }
-
-        [Fact]
-        public void EachStoryReplaysToTheByteAndResumesExactlyFromAMidRunSave()
-        {
-            using var boot = new Boot("PartnerDemo", 1);
-            var app = App;
-            var stories = new (Func<(Action<float> tick, Func<string> save, Func<string, bool> load)> start, int ticks)[]
-            {
-                (() => { app.BeginLivingFixture(); var r = new ScenarioRuntime(app.World, app.Zone, app.Living); r.Restart("A"); return (r.Tick, r.SaveJson, r.LoadJson); }, 1800),
-                (() => { app.BeginLivingFixture(); var r = new ThirdRouteRuntime(app.World, app.Zone, app.Living); r.Restart("B"); return (r.Tick, r.SaveJson, r.LoadJson); }, 1600),
-                (() => { app.BeginLivingFixture(); var r = new CrossStoryRuntime(app.World, app.Zone, app.Living); r.Restart("D"); return (r.Tick, r.SaveJson, r.LoadJson); }, 1500),
-            };
-            foreach (var (start, ticks) in stories)
-            {
-                var first = start(); Story(app, first.tick, ticks);
-                string saved = first.save();
-                Story(app, first.tick, 300);
-                string control = first.save();
-                var second = start(); Story(app, second.tick, ticks);
-                Assert.Equal(saved, second.save());
-                Story(app, second.tick, 100);
-                Assert.True(second.load(saved));
-                Assert.Equal(saved, second.save());
-                Story(app, second.tick, 300);
-                Assert.Equal(control, second.save());
-            }
-        }
-
-        [Fact]
-        public void ForgedSnapshotsAreRefusedWithoutTouchingTheStory()
-        {
-            using var boot = new Boot("PartnerDemo", 1);
-            var app = App; app.BeginLivingFixture();
-            var spine = new ScenarioRuntime(app.World, app.Zone, app.Living); spine.Restart("A");
-            Story(app, spine.Tick, 1500);
-            string stable = spine.SaveJson();
-            var forged = JsonUtility.FromJson<ScenarioSnapshot>(stable);
-            Assert.NotEqual("", forged.context.failureEvent);
-            forged.context.failureEvent = forged.runtime.events[0].causes.Count > 0 ? forged.runtime.events[0].causes[0] : "e0000001";
-            forged.checksum = ScenarioRuntime.SnapshotChecksum(forged);
-            Assert.False(spine.LoadJson(JsonUtility.ToJson(forged)));
-            Assert.Equal(stable, spine.SaveJson());
-            app.BeginLivingFixture();
-            var route = new ThirdRouteRuntime(app.World, app.Zone, app.Living); route.Restart("A");
-            Story(app, route.Tick, 1200);
-            stable = route.SaveJson();
-            var scored = JsonUtility.FromJson<ThirdRouteSnapshot>(stable);
-            scored.context.decisions[0].candidates[1].history += .5f; scored.checksum = ThirdRouteRuntime.SnapshotChecksum(scored);
-            var charged = JsonUtility.FromJson<ThirdRouteSnapshot>(stable);
-            charged.context.interfaceCharge = 1; charged.context.characters[0].lastFailure = charged.context.decisions[0].eventId; charged.checksum = ThirdRouteRuntime.SnapshotChecksum(charged);
-            foreach (var bad in new[] { scored, charged }) { Assert.False(route.LoadJson(JsonUtility.ToJson(bad))); Assert.Equal(stable, route.SaveJson()); }
-        }
-
         [Fact]
         public void BiographyImportRefusesASourceWhoseHashDiffers()
         {

@@ -102,13 +102,12 @@ namespace Garrito.Insecta.Integration
         public static PerchAssessment Evaluate(BodyLocomotion c, int perchIndex)
         {
             var p = c.Zone.Perches[perchIndex]; var at = c.Body.position;
-            var a = new PerchAssessment { Index = perchIndex, Normal = p.Normal, Distance = Vector3.Distance(at, p.Center), SupportRadius = p.Radius, UsableArea = Mathf.PI * p.Radius * p.Radius, RelativeSpeed = c.Velocity.magnitude };
+            var a = new PerchAssessment { Distance = Vector3.Distance(at, p.Center) };
             a.SlopeDegrees = Mathf.Acos(Mathf.Clamp(Vector3.Dot(p.Normal, Vector3.up), -1, 1)) * Mathf.Rad2Deg;
-            a.WindExposure = p.Exposure; a.WindRisk = c.Physiology.Wind.magnitude * p.Exposure;
+            a.WindRisk = c.Physiology.Wind.magnitude * p.Exposure;
             Vector3 to = p.Center + p.Normal * .05f - at;
             a.ObstructionRisk = Physics.Raycast(at, to, out _, to.magnitude, 1 << DistrictZone.OccluderLayer) ? 1 : 0;
             a.ReachableFeet = LegIK.Rest.Count(r => r.magnitude <= p.Radius);
-            a.MinimumReachMargin = p.Radius - LegIK.Rest.Max(r => r.magnitude);
             a.Reachable = a.Distance <= 3f && a.ObstructionRisk < .5f;
             bool wet = p.Wettable && c.World.WaterFlow > 0;
             a.Reason = !p.Collider.enabled ? "surface gone" : a.SlopeDegrees > 40 ? "slope " + a.SlopeDegrees.ToString("0") + " deg too steep" : a.ReachableFeet < 4 ? "only " + a.ReachableFeet + " feet find a hold" : wet ? "wet surface under the spray" : a.WindRisk > .3f ? "wind risk " + a.WindRisk.ToString("0.00") : !a.Reachable ? "no clear reach" : p.Category + " accepted";

@@ -107,7 +107,6 @@ namespace Garrito.Insecta.Integration
         public IResidentPolicy Policy;
         readonly DistrictWorld world;
         public LivingDistrict(DistrictWorld world) { this.world = world; }
-        public DistrictWorld World => world;
 
         public LivingAgent Agent(string id) => State.agents.Find(a => a.id == id);
         public float Account() => world.Reservoir + world.Drained + State.refugeWater + State.playerWater + State.consumed + State.agents.Sum(a => a.water);
