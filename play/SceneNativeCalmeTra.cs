@@ -10,7 +10,7 @@ namespace Play
     // the villa data and a few demo actors, each with its (blank) model.
     public sealed class SceneNativeCalmeTra : MonoBehaviour
     {
-        [Serializable] sealed class VillaList { public object[] villas; }
+        [Serializable] sealed class VillaList { public object[] villas = null; }
 
         void Awake()
         {

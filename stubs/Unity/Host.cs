@@ -23,7 +23,7 @@ namespace UnityEngine.StandIn
 
         public static void Start(string scene)
         {
-            if (SceneManager.IndexOf(scene) < 0) SceneManager.LoadScene(scene);
+            if (SceneManager.IndexOf(scene) < 0) SceneManager.LoadSceneAsync(scene);
             else SceneManager.Load(scene);
             Engine.RunInitializers(RuntimeInitializeLoadType.AfterSceneLoad);
         }

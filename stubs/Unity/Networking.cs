@@ -25,7 +25,6 @@ namespace UnityEngine.Networking
         public string error { get; private set; }
         public long responseCode { get; private set; }
         public DownloadHandler downloadHandler { get; } = new DownloadHandler();
-        public bool isDone => task != null && task.IsCompleted;
         public int timeout { get; set; }
         public int redirectLimit { get; set; } = 32;
         UnityWebRequest(string url, string method, string body, string contentType) { this.url = url; this.method = method; this.body = body; this.contentType = contentType; }

@@ -1,6 +1,8 @@
-// Stand-in for Unity (cameras with real projection, lights, renderers, meshes, materials, textures,
-// colliders and Physics.Raycast against sphere and box colliders), written from this project's calls.
-// Rendering itself is plain data: nothing is drawn.
+// Stand-in for Unity (cameras with real projection, lights, renderers, meshes, materials, textures with PNG
+// encoding and JPEG through LibJpeg.NET, screenshots, audio sources and clips, animation, colliders, the
+// CharacterController, and Physics raycasts, capsule and box overlaps and box casts against sphere, box and
+// mesh-bounds colliders), written from this project's calls. Rendering, audio and animation are plain data:
+// nothing is drawn, heard or played.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -97,9 +99,8 @@ namespace UnityEngine
     {
         public int samples { get; private set; }
         public int frequency { get; private set; }
-        public int channels { get; private set; }
         public float length => frequency > 0 ? samples / (float)frequency : 0f;
-        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) => new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency };
+        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) => new AudioClip { name = name, samples = lengthSamples, frequency = frequency };
     }
     public static class AudioSettings { public static double dspTime => Time.realtimeSinceStartupAsDouble; }
     public sealed class AudioSource : Behaviour
@@ -133,7 +134,6 @@ namespace UnityEngine
         internal static string PropertyName(int id) => properties[id];
         internal static readonly Dictionary<string, object> globals = new Dictionary<string, object>();
         public static void SetGlobalFloat(int id, float v) => globals[PropertyName(id)] = v;
-        public static void SetGlobalFloat(string name, float v) => globals[name] = v;
         public bool isSupported => true;
     }
     // A material holds the properties set on it (or copied from its source); it has a property once set.
@@ -141,8 +141,6 @@ namespace UnityEngine
     {
         readonly Dictionary<string, object> props = new Dictionary<string, object>();
         public void SetColor(string n, Color c) => props[n] = c;
-        public void SetFloat(string n, float v) => props[n] = v;
-        public Color GetColor(string n) => props.TryGetValue(n, out var v) && v is Color c ? c : default;
         internal void CopyFrom(MaterialPropertyBlock o) { props.Clear(); foreach (var p in o.props) props[p.Key] = p.Value; }
     }
 
@@ -182,8 +180,8 @@ namespace UnityEngine
         public Vector4 GetVector(string n) => props.TryGetValue(n, out var v) && v is Vector4 f ? f : default;
         public Vector4 GetVector(int id) => GetVector(Shader.PropertyName(id));
         public void SetTexture(string n, Texture t) => props[n] = t;
-        public Texture mainTexture { get => GetTexture("_MainTex"); set => props["_MainTex"] = value; }
-        public Vector2 mainTextureScale { get => props.TryGetValue("_MainTex_ST", out var v) && v is Vector2 s ? s : Vector2.one; set => props["_MainTex_ST"] = value; }
+        public Texture mainTexture { set => props["_MainTex"] = value; }
+        public Vector2 mainTextureScale { set => props["_MainTex_ST"] = value; }
         public Texture GetTexture(string n) => props.TryGetValue(n, out var v) ? v as Texture : null;
         public Texture GetTexture(int id) => GetTexture(Shader.PropertyName(id));
     }
@@ -201,23 +199,21 @@ namespace UnityEngine
     public sealed class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => new Sprite { texture = texture, rect = rect, pivot = pivot };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => new Sprite { texture = texture };
     }
     public enum WrapMode { Once = 1, Loop = 2, PingPong = 4, Default = 0, ClampForever = 8 }
     public sealed class AnimationClip : Object { public float length { get; set; } = 1f; }
     public sealed class AnimationState
     {
-        public AnimationClip clip { get; internal set; }
-        public string name { get; internal set; }
+        public AnimationClip clip { get; }
         public WrapMode wrapMode { get; set; }
         public bool enabled { get; set; }
         public float speed { get; set; } = 1f;
         public float time { get; set; }
-        public float normalizedTime { get => clip.length > 0 ? time / clip.length : 0; set => time = value * clip.length; }
+        public float normalizedTime { set => time = value * clip.length; }
     }
-    // Clips and their states; playing moves a state's time on each frame that asks it to sample.
+    // Clips and their states, by name, as a model asset brings them; the blank placeholder models bring none,
+    // so nothing plays.
     public sealed class Animation : Behaviour
     {
         readonly Dictionary<string, AnimationState> states = new Dictionary<string, AnimationState>();
@@ -229,7 +225,6 @@ namespace UnityEngine
         public void CrossFade(string name, float fade) => Play(name);
         public void Stop() { foreach (var s in states.Values) s.enabled = false; }
         public void Sample() { }
-        void Update() { foreach (var s in states.Values) if (s.enabled) { s.time += Time.deltaTime * s.speed; if (s.wrapMode != WrapMode.Loop && s.wrapMode != WrapMode.ClampForever && s.time >= s.clip.length) s.enabled = false; } }
     }
     public enum RenderTextureFormat { ARGB32, ARGBHalf }
     public enum RenderTextureReadWrite { Default, Linear, sRGB }
@@ -340,7 +335,7 @@ namespace UnityEngine
         public Vector3[] normals { get; set; } = new Vector3[0];
         public Vector4[] tangents { get; set; } = new Vector4[0];
         public Color[] colors { get; set; } = new Color[0];
-        public Vector2[] uv { get => uvs[0] == null ? new Vector2[0] : uvs[0].Select(v => (Vector2)v).ToArray(); set => SetUVs(0, value.ToList()); }
+        public Vector2[] uv { set => SetUVs(0, value.ToList()); }
         public int[] triangles { get => subs.SelectMany(t => t).ToArray(); set { subs = new List<int[]> { (int[])value.Clone() }; RecalculateBounds(); } }
         public int subMeshCount
         {
@@ -430,7 +425,7 @@ namespace UnityEngine
         public float widthMultiplier { get; set; } = 1f;
         public int numCornerVertices { get; set; }
         public int numCapVertices { get; set; }
-        public int positionCount { get => points.Length; set => Array.Resize(ref points, value); }
+        public int positionCount { set => Array.Resize(ref points, value); }
         public void SetPosition(int i, Vector3 p) => points[i] = p;
         protected override Bounds LocalBounds
         {
@@ -521,14 +516,7 @@ namespace UnityEngine
     public enum CollisionFlags { None = 0, Sides = 1, Above = 2, Below = 4 }
     public class ControllerColliderHit
     {
-        public CharacterController controller { get; internal set; }
         public Collider collider { get; internal set; }
-        public GameObject gameObject => collider.gameObject;
-        public Transform transform => collider.transform;
-        public Vector3 point { get; internal set; }
-        public Vector3 normal { get; internal set; }
-        public Vector3 moveDirection { get; internal set; }
-        public float moveLength { get; internal set; }
     }
 
     // A capsule walker: Move slides along the colliders it meets (rays from the capsule), climbs what
@@ -543,8 +531,6 @@ namespace UnityEngine
         public float skinWidth { get; set; } = .08f;
         public float minMoveDistance { get; set; } = .001f;
         public bool isGrounded { get; private set; }
-        public Vector3 velocity { get; private set; }
-        public CollisionFlags collisionFlags { get; private set; }
 
         bool Cast(Vector3 from, Vector3 dir, float length, out RaycastHit hit)
         {
@@ -556,16 +542,15 @@ namespace UnityEngine
             }
             return any;
         }
-        void Touch(RaycastHit hit, Vector3 motion)
+        void Touch(RaycastHit hit)
         {
-            var contact = new ControllerColliderHit { controller = this, collider = hit.collider, point = hit.point, normal = hit.normal, moveDirection = motion.normalized, moveLength = motion.magnitude };
+            var contact = new ControllerColliderHit { collider = hit.collider };
             foreach (var c in gameObject.GetComponents<MonoBehaviour>()) Engine.Call(c, "OnControllerColliderHit", contact);
         }
 
         public CollisionFlags Move(Vector3 motion)
         {
-            var start = transform.position;
-            if (motion.magnitude < minMoveDistance) return collisionFlags = CollisionFlags.None;
+            if (motion.magnitude < minMoveDistance) return CollisionFlags.None;
             var flags = CollisionFlags.None; var hits = new List<RaycastHit>();
             float scale = Mathf.Abs(transform.lossyScale.y), half = height * .5f * scale, r = radius * scale;
             var feet = transform.TransformPoint(center) - Vector3.up * half;
@@ -594,9 +579,7 @@ namespace UnityEngine
             else feet.y += motion.y;
             transform.position += feet - (transform.TransformPoint(center) - Vector3.up * half);
             isGrounded = (flags & CollisionFlags.Below) != 0;
-            velocity = (transform.position - start) / Mathf.Max(Time.deltaTime, 1e-6f);
-            collisionFlags = flags;
-            foreach (var h in hits) Touch(h, motion);
+            foreach (var h in hits) Touch(h);
             return flags;
         }
     }

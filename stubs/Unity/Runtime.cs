@@ -1,6 +1,7 @@
-// Stand-in for Unity (Time at a fixed 1/60 s step, Input fed by the start, Screen, Application, Debug to
-// standard output, Resources from src/Resources, PlayerPrefs in a file, JsonUtility handed on to
-// Newtonsoft.Json, SceneManager with the start's scene table), written from this project's calls.
+// Stand-in for Unity (Time at a fixed 1/60 s step, Input fed by the start, Screen, Application, SystemInfo,
+// Debug to standard output, Resources from src/Resources, PlayerPrefs in a file, JsonUtility handed on to
+// Newtonsoft.Json, the profilers' memory reading, SceneManager with the start's scene table), written from
+// this project's calls.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -16,24 +17,20 @@ namespace UnityEngine
         public const float Step = 1f / 60f;
         internal static float fixedAccumulator;
         internal static bool InFixed;
-        public static float timeScale { get; set; } = 1f;
         public static float time { get; private set; }
-        public static float unscaledTime { get; private set; }
+        public static float unscaledTime => time;
         public static float realtimeSinceStartup => unscaledTime;
         public static double realtimeSinceStartupAsDouble => unscaledTime;
-        public static double timeAsDouble => time;
-        public static float deltaTime => InFixed ? fixedDeltaTime * timeScale : Step * timeScale;
+        public static float deltaTime => InFixed ? fixedDeltaTime : Step;
         public static float unscaledDeltaTime => Step;
-        public static float smoothDeltaTime => deltaTime;
         public static float fixedDeltaTime { get; set; } = .02f;
-        public static float fixedTime { get; private set; }
         public static int frameCount { get; private set; }
         internal static void Advance()
         {
-            frameCount++; unscaledTime += Step; time += Step * timeScale;
-            fixedAccumulator += Step * timeScale;
+            frameCount++; time += Step;
+            fixedAccumulator += Step;
         }
-        internal static void Reset() { time = unscaledTime = 0; frameCount = 0; fixedAccumulator = 0; timeScale = 1; }
+        internal static void Reset() { time = 0; frameCount = 0; fixedAccumulator = 0; }
     }
 
     public enum KeyCode
@@ -54,7 +51,6 @@ namespace UnityEngine
         public Vector2 position { get; set; }
         public Vector2 deltaPosition { get; set; }
         public TouchPhase phase { get; set; }
-        public int tapCount { get; set; }
     }
 
     // The start feeds the keys, pointer and touches; the project's code reads them as from Unity's Input.
@@ -66,12 +62,9 @@ namespace UnityEngine
         static Vector3 mouse, lastMouse;
         static readonly List<Touch> touchList = new List<Touch>();
         public static bool simulateMouseWithTouches { get; set; } = true;
-        public static bool multiTouchEnabled { get; set; } = true;
         public static Vector3 mousePosition => mouse;
         public static Vector2 mouseScrollDelta { get; private set; }
         public static string inputString { get; private set; } = "";
-        public static bool anyKey => held.Count > 0 || buttons.Any(b => b);
-        public static bool anyKeyDown => down.Count > 0 || buttonsDown.Any(b => b);
         public static bool GetKey(KeyCode k) => held.ContainsKey(k) || (k >= KeyCode.Mouse0 && k <= KeyCode.Mouse2 && buttons[k - KeyCode.Mouse0]);
         public static bool GetKeyDown(KeyCode k) => down.Contains(k) || (k >= KeyCode.Mouse0 && k <= KeyCode.Mouse2 && buttonsDown[k - KeyCode.Mouse0]);
         public static bool GetKeyUp(KeyCode k) => up.Contains(k) || (k >= KeyCode.Mouse0 && k <= KeyCode.Mouse2 && buttonsUp[k - KeyCode.Mouse0]);
@@ -93,7 +86,6 @@ namespace UnityEngine
                 default: throw new ArgumentException("Input Axis " + axis + " is not setup.");
             }
         }
-        public static float GetAxis(string axis) => GetAxisRaw(axis);
 
         // --- fed by the start ---
         public static void PressKey(KeyCode k, int frames)
@@ -124,10 +116,10 @@ namespace UnityEngine
     public enum FullScreenMode { ExclusiveFullScreen, FullScreenWindow, MaximizedWindow, Windowed }
     public static class Screen
     {
-        public static int width { get; internal set; } = 1440;
-        public static int height { get; internal set; } = 900;
+        public static int width { get; } = 1440;
+        public static int height { get; } = 900;
         public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.Windowed;
-        public static bool fullScreen { get => fullScreenMode != FullScreenMode.Windowed; set => fullScreenMode = value ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed; }
+        public static bool fullScreen { get => fullScreenMode != FullScreenMode.Windowed; }
         public static Rect safeArea => new Rect(0, 0, width, height);
     }
 
@@ -176,11 +168,8 @@ namespace UnityEngine
             Application.Logged(text, type);
         }
         public static void Log(object message) => Write(message, LogType.Log);
-        public static void Log(object message, Object context) => Write(message, LogType.Log);
         public static void LogWarning(object message) => Write(message, LogType.Warning);
-        public static void LogWarning(object message, Object context) => Write(message, LogType.Warning);
         public static void LogError(object message) => Write(message, LogType.Error);
-        public static void LogError(object message, Object context) => Write(message, LogType.Error);
         public static void LogException(Exception e) => Write(e.GetType().FullName + ": " + e.Message + "\n" + e.StackTrace, LogType.Exception);
     }
 
@@ -207,7 +196,6 @@ namespace UnityEngine
             return Directory.GetFiles(dir).FirstOrDefault(f => Path.GetFileNameWithoutExtension(f) == name);
         }
         public static T Load<T>(string path) where T : Object => (T)Load(path, typeof(T));
-        public static Object Load(string path) => Load(path, typeof(Object));
         public static Object Load(string path, Type type)
         {
             if (cache.TryGetValue((path, type), out var hit) && hit) return hit;
@@ -236,14 +224,10 @@ namespace UnityEngine
         static Dictionary<string, string> values;
         static string FilePath => Path.Combine(Application.persistentDataPath, "playerprefs.json");
         static Dictionary<string, string> Values => values ??= File.Exists(FilePath) ? JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(FilePath)) : new Dictionary<string, string>();
-        public static bool HasKey(string k) => Values.ContainsKey(k);
         public static string GetString(string k, string d = "") => Values.TryGetValue(k, out var v) ? v : d;
         public static int GetInt(string k, int d = 0) => Values.TryGetValue(k, out var v) && int.TryParse(v, out var i) ? i : d;
-        public static float GetFloat(string k, float d = 0) => Values.TryGetValue(k, out var v) && float.TryParse(v, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var f) ? f : d;
         public static void SetString(string k, string v) => Values[k] = v;
         public static void SetInt(string k, int v) => Values[k] = v.ToString();
-        public static void SetFloat(string k, float v) => Values[k] = v.ToString(System.Globalization.CultureInfo.InvariantCulture);
-        public static void DeleteKey(string k) => Values.Remove(k);
         public static void DeleteAll() => Values.Clear();
         public static void Save() => File.WriteAllText(FilePath, JsonConvert.SerializeObject(Values));
         internal static void Reset() => values = null;
@@ -268,7 +252,6 @@ namespace UnityEngine
         public static string ToJson(object o) => ToJson(o, false);
         public static string ToJson(object o, bool pretty) => o == null ? "" : JsonConvert.SerializeObject(o, pretty ? Formatting.Indented : Formatting.None, settings);
         public static T FromJson<T>(string json) => string.IsNullOrEmpty(json) ? default : JsonConvert.DeserializeObject<T>(json, settings);
-        public static object FromJson(string json, Type t) => JsonConvert.DeserializeObject(json, t, settings);
     }
 }
 
@@ -303,13 +286,10 @@ namespace UnityEngine.SceneManagement
     public enum LoadSceneMode { Single, Additive }
     public struct Scene : IEquatable<Scene>
     {
-        internal readonly string sceneName; internal readonly int handle; readonly int index;
-        internal Scene(string name, int buildIndex, int handle) { sceneName = name; index = buildIndex; this.handle = handle; }
+        internal readonly string sceneName; internal readonly int handle;
+        internal Scene(string name, int handle) { sceneName = name; this.handle = handle; }
         public string name => sceneName;
-        public int buildIndex => index;
-        public bool isLoaded => handle != 0;
         public bool IsValid() => handle != 0;
-        public GameObject[] GetRootGameObjects() { var self = this; return Engine.Objects.Where(g => g.Alive && g.transform.parent == null && g.scene == self).ToArray(); }
         public static bool operator ==(Scene a, Scene b) => a.handle == b.handle;
         public static bool operator !=(Scene a, Scene b) => a.handle != b.handle;
         public bool Equals(Scene o) => handle == o.handle;
@@ -322,20 +302,13 @@ namespace UnityEngine.SceneManagement
         // The scene table the start registers: a scene name and the root component that builds it.
         static readonly List<(string name, Type root)> table = new List<(string, Type)>();
         static int handles;
-        static (string name, AsyncOperation op, bool[] done)? pending;
+        static (string name, bool[] done)? pending;
         public static event Action<Scene, LoadSceneMode> sceneLoaded;
         public static void Register(string name, Type root) { table.RemoveAll(e => e.name == name); table.Add((name, root)); }
         internal static int IndexOf(string name) => table.FindIndex(e => e.name == name);
-        internal static string NameAt(int i) => i >= 0 && i < table.Count ? table[i].name : null;
         public static Scene GetActiveScene() => Engine.ActiveScene;
         public static void MoveGameObjectToScene(GameObject go, Scene scene) { if (go.transform.parent == null) go.scene = scene; }
-        public static void LoadScene(string name) => LoadScene(name, LoadSceneMode.Single);
-        public static void LoadScene(int index) => LoadScene(NameAt(index) ?? "#" + index);
-        public static void LoadScene(string name, LoadSceneMode mode) => Queue(name);
-        public static AsyncOperation LoadSceneAsync(string name) => Queue(name);
-        public static AsyncOperation LoadSceneAsync(string name, LoadSceneMode mode) => Queue(name);
-        public static AsyncOperation LoadSceneAsync(int index) => Queue(NameAt(index) ?? "#" + index);
-        static AsyncOperation Queue(string name)
+        public static AsyncOperation LoadSceneAsync(string name)
         {
             if (IndexOf(name) < 0)
             {
@@ -343,7 +316,7 @@ namespace UnityEngine.SceneManagement
                 return null;
             }
             var done = new bool[1]; var op = new AsyncOperation { poll = () => done[0] };
-            pending = (name, op, done);
+            pending = (name, done);
             return op;
         }
         // Runs at the end of the frame, as Unity swaps scenes between frames.
@@ -358,7 +331,7 @@ namespace UnityEngine.SceneManagement
         {
             var old = Engine.ActiveScene;
             if (old.IsValid()) Engine.UnloadScene(old);
-            var scene = new Scene(name, IndexOf(name), ++handles);
+            var scene = new Scene(name, ++handles);
             Engine.ActiveScene = scene;
             var root = table[IndexOf(name)].root;
             new GameObject(root.Name).AddComponent(root);

@@ -1,6 +1,7 @@
-// Stand-in for Unity (uGUI: Canvas, RectTransform layout, Text, Image, Button, InputField, ScrollRect,
-// the EventSystem with pointer raycasts, selection and click handlers, UnityEvents, and IMGUI's GUI.Button),
-// written from this project's calls. Nothing is drawn; positions, hits and events are real.
+// Stand-in for Unity (uGUI: Canvas and its scaler, CanvasGroup, Text, Image, RawImage, Button, InputField,
+// ScrollRect, plain layout components, the EventSystem with pointer raycasts, selection, click handlers and
+// EventTrigger, UnityEvents; IMGUI's GUI.Button and GUI.Label; TMPro's TextMeshProUGUI as a Text), written
+// from this project's calls. Nothing is drawn; positions, hits and events are real.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -113,7 +114,6 @@ namespace UnityEngine.EventSystems
     public class PointerEventData : BaseEventData
     {
         public Vector2 position { get; set; }
-        public int pointerId { get; set; }
     }
     public interface IEventSystemHandler { }
     public interface IPointerDownHandler : IEventSystemHandler { void OnPointerDown(PointerEventData e); }
@@ -166,7 +166,7 @@ namespace UnityEngine.EventSystems
             if (active != this) return;
             var pos = (Vector2)Input.mousePosition;
             var hit = Pointing.Raycast(pos);
-            var data = new PointerEventData { position = pos, pointerId = -1 };
+            var data = new PointerEventData { position = pos };
             if (hit != hovered)
             {
                 if (hovered) Send<IPointerExitHandler>(hovered, h => h.OnPointerExit(data));
@@ -235,7 +235,6 @@ namespace UnityEngine.UI
     public sealed class Image : MaskableGraphic
     {
         public Sprite sprite { get; set; }
-        public bool preserveAspect { get; set; }
     }
     public sealed class RawImage : MaskableGraphic
     {
@@ -379,9 +378,8 @@ namespace UnityEngine
 {
     public class RectOffset
     {
-        public int left, right, top, bottom;
         public RectOffset() { }
-        public RectOffset(int left, int right, int top, int bottom) { this.left = left; this.right = right; this.top = top; this.bottom = bottom; }
+        public RectOffset(int left, int right, int top, int bottom) { }
     }
 }
 
@@ -395,7 +393,7 @@ namespace TMPro
     public class TextMeshProUGUI : UnityEngine.UI.Text
     {
         float size = 36f;
-        public new float fontSize { get => size; set { size = value; base.fontSize = (int)value; } }
+        public new float fontSize { set { size = value; base.fontSize = (int)value; } }
         public new TMP_FontAsset font { get; set; }
         public new FontStyles fontStyle { get; set; }
         public new TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
@@ -403,7 +401,6 @@ namespace TMPro
         public TextOverflowModes overflowMode { get; set; }
         public float characterSpacing { get; set; }
         public float lineSpacing { get; set; }
-        public bool richText { get; set; } = true;
         // An estimate: about half an em a character, wrapped to the width when wrapping is on; 1.2 em a line.
         public UnityEngine.Vector2 GetPreferredValues(string text, float width, float height)
         {
