@@ -111,8 +111,7 @@ namespace Garrito.Insecta.Integration
 
         public static bool TryLoadBoundary(string json, string run, out CrossStoryBiographyPackage package)
         {
-            package = null; CrossStoryBiographyPackage read;
-            try { read = JsonUtility.FromJson<CrossStoryBiographyPackage>(json); } catch (Exception) { return false; }
+            package = null; var read = LivingDistrict.Read<CrossStoryBiographyPackage>(json);
             var expected = For(run);
             if (read == null || expected == null || JsonUtility.ToJson(read) != JsonUtility.ToJson(expected)) return false;
             package = read; return true;
@@ -164,7 +163,7 @@ namespace Garrito.Insecta.Integration
             return baseline.Select(e => new BaselineEdge { agent = e.agent, other = e.other, trust = e.trust, debt = e.debt }).ToList();
         }
 
-        public static string SnapshotChecksum(CrossStorySnapshot s) { string own = s.checksum; s.checksum = ""; string h = ScenarioRuntime.Hash(JsonUtility.ToJson(s)); s.checksum = own; return h; }
+        public static string SnapshotChecksum(CrossStorySnapshot s) => ScenarioRuntime.Checksum(s, ref s.checksum);
         static string Family(string action) => Actions.First(a => a.action == action).family;
         static int StageOf(string id) => id != null && id.Length == 3 && id.StartsWith("BP") && id[2] >= '0' && id[2] <= '9' ? id[2] - '0' : -1;
 
@@ -341,10 +340,9 @@ namespace Garrito.Insecta.Integration
         // as its run imports it, characters, and every decision against its scores and scored sources.
         public bool LoadJson(string json)
         {
-            CrossStorySnapshot snap;
-            try { snap = JsonUtility.FromJson<CrossStorySnapshot>(json); } catch (Exception) { return false; }
+            var snap = LivingDistrict.Read<CrossStorySnapshot>(json);
             if (snap == null || snap.version != Version || snap.context == null || snap.runtime == null || snap.checksum != SnapshotChecksum(snap)) return false;
-            LivingState l; try { l = JsonUtility.FromJson<LivingState>(snap.livingJson); } catch (Exception) { return false; }
+            var l = LivingDistrict.Read<LivingState>(snap.livingJson);
             var c = snap.context; var r = snap.runtime;
             if (!LivingDistrict.Valid(l) || c.characters == null || c.decisions == null || c.relationshipBaseline == null || r.events == null) return false;
             var byId = l.events.ToDictionary(e => e.id); int stage = StageOf(r.stageId);

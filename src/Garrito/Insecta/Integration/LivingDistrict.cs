@@ -462,11 +462,12 @@ namespace Garrito.Insecta.Integration
 
         // --- persistence ---
         public string SaveJson() { State.world = world.S; return JsonUtility.ToJson(State); }
+        // A saved value read whole, or null when the text is not one; the stories' snapshots read through it too.
+        public static T Read<T>(string json) where T : class { try { return JsonUtility.FromJson<T>(json); } catch (Exception) { return null; } }
 
         public bool LoadJson(string json)
         {
-            LivingState next;
-            try { next = JsonUtility.FromJson<LivingState>(json); } catch (Exception) { return false; }
+            var next = Read<LivingState>(json);
             if (!Valid(next)) return false;
             State = next; world.RestoreState(next.world); State.world = world.S;
             return true;

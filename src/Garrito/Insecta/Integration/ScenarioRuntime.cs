@@ -56,7 +56,9 @@ namespace Garrito.Insecta.Integration
         }
 
         public static string Hash(string value) { using (var sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(value ?? ""))).Replace("-", "").ToLowerInvariant(); }
-        public static string SnapshotChecksum(ScenarioSnapshot s) { string own = s.checksum; s.checksum = ""; string h = Hash(JsonUtility.ToJson(s)); s.checksum = own; return h; }
+        // A snapshot's seal, for every story's snapshot: the hash of its JSON with the seal itself left blank.
+        public static string Checksum(object snapshot, ref string checksum) { string own = checksum; checksum = ""; string h = Hash(JsonUtility.ToJson(snapshot)); checksum = own; return h; }
+        public static string SnapshotChecksum(ScenarioSnapshot s) => Checksum(s, ref s.checksum);
 
         // The district from its T0 with the variant's one input: B doubts Miro's rumour, C doubts the checkpoint.
         public void Restart(string variant)
@@ -110,16 +112,13 @@ namespace Garrito.Insecta.Integration
             return JsonUtility.ToJson(snap);
         }
 
-        static LivingState Living(string json) { try { return JsonUtility.FromJson<LivingState>(json); } catch (Exception) { return null; } }
-
         // A snapshot is taken whole or not at all: checksum, living state, stage, causes, the failure and
         // every access row against the ledger, every convergence against its own carry.
         public bool LoadJson(string json)
         {
-            ScenarioSnapshot snap;
-            try { snap = JsonUtility.FromJson<ScenarioSnapshot>(json); } catch (Exception) { return false; }
+            var snap = LivingDistrict.Read<ScenarioSnapshot>(json);
             if (snap == null || snap.version != Version || snap.context == null || snap.runtime == null || snap.checksum != SnapshotChecksum(snap)) return false;
-            var l = Living(snap.livingJson); var r = snap.runtime; var c = snap.context;
+            var l = LivingDistrict.Read<LivingState>(snap.livingJson); var r = snap.runtime; var c = snap.context;
             if (!LivingDistrict.Valid(l) || r.events == null || r.convergences == null || c.access == null) return false;
             var byId = l.events.ToDictionary(e => e.id);
             int stage = Array.IndexOf(Stages, r.stageId);
@@ -133,9 +132,8 @@ namespace Garrito.Insecta.Integration
             if (r.convergences.Count != (stage >= 4 ? 1 : 0)) return false;
             foreach (var record in r.convergences)
             {
-                BehaviouralCarryState carry;
-                try { carry = JsonUtility.FromJson<BehaviouralCarryState>(record.carryJson); } catch (Exception) { return false; }
-                if (record.id != Convergence || Hash(record.carryJson) != record.carryHash || carry == null || carry.convergenceId != record.id || carry.livingHash != Hash(record.livingJson) || !LivingDistrict.Valid(Living(record.livingJson))) return false;
+                var carry = LivingDistrict.Read<BehaviouralCarryState>(record.carryJson);
+                if (record.id != Convergence || Hash(record.carryJson) != record.carryHash || carry == null || carry.convergenceId != record.id || carry.livingHash != Hash(record.livingJson) || !LivingDistrict.Valid(LivingDistrict.Read<LivingState>(record.livingJson))) return false;
             }
             if (!living.LoadJson(snap.livingJson)) return false;
             State = r; Context = c;

@@ -104,7 +104,7 @@ namespace Garrito.Insecta.Integration
         }
         static List<CharacterAgentState> Cast(bool neutral, float silex) => CharacterProfileCatalog.Load().profiles.Select(p => new CharacterAgentState { agentId = p.agentId, profileId = p.id, profileVersion = p.version, neutral = neutral, authorityLegitimacy = p.agentId == "silex" ? silex : p.authority }).ToList();
 
-        public static string SnapshotChecksum(ThirdRouteSnapshot s) { string own = s.checksum; s.checksum = ""; string h = ScenarioRuntime.Hash(JsonUtility.ToJson(s)); s.checksum = own; return h; }
+        public static string SnapshotChecksum(ThirdRouteSnapshot s) => ScenarioRuntime.Checksum(s, ref s.checksum);
         static readonly string[] Story = { "route-hazard", "map-evidence", "interface", "authority" };
         static string Family(string action) => Actions.First(a => a.action == action).family;
         public static int StageOf(string id) => id != null && id.Length == 3 && id.StartsWith("TR") && id[2] >= '0' && id[2] <= '8' ? id[2] - '0' : -1;
@@ -277,10 +277,9 @@ namespace Garrito.Insecta.Integration
         // character against its profile and ledger, every decision against its own scores.
         public bool LoadJson(string json)
         {
-            ThirdRouteSnapshot snap;
-            try { snap = JsonUtility.FromJson<ThirdRouteSnapshot>(json); } catch (Exception) { return false; }
+            var snap = LivingDistrict.Read<ThirdRouteSnapshot>(json);
             if (snap == null || snap.version != Version || snap.context == null || snap.runtime == null || snap.checksum != SnapshotChecksum(snap) || snap.profileHash != ProfileHash) return false;
-            LivingState l; try { l = JsonUtility.FromJson<LivingState>(snap.livingJson); } catch (Exception) { return false; }
+            var l = LivingDistrict.Read<LivingState>(snap.livingJson);
             var c = snap.context; var r = snap.runtime;
             if (!LivingDistrict.Valid(l) || c.characters == null || c.decisions == null || r.events == null || r.convergences == null) return false;
             var byId = l.events.ToDictionary(e => e.id); int stage = StageOf(r.stageId);
@@ -289,7 +288,7 @@ namespace Garrito.Insecta.Integration
             if (r.convergences.Count != (stage >= 5 ? 1 : 0)) return false;
             foreach (var record in r.convergences)
             {
-                ThirdRouteCarry carry; try { carry = JsonUtility.FromJson<ThirdRouteCarry>(record.carryJson); } catch (Exception) { return false; }
+                var carry = LivingDistrict.Read<ThirdRouteCarry>(record.carryJson);
                 if (record.id != Convergence || ScenarioRuntime.Hash(record.carryJson) != record.carryHash || carry == null || !LivingDistrict.Valid(carry.living)) return false;
             }
             var profiles = CharacterProfileCatalog.Load().profiles;
