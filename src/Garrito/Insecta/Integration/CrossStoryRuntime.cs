@@ -165,7 +165,7 @@ namespace Garrito.Insecta.Integration
 
         public static string SnapshotChecksum(CrossStorySnapshot s) => ScenarioRuntime.Checksum(s, ref s.checksum);
         static string Family(string action) => Actions.First(a => a.action == action).family;
-        static int StageOf(string id) => id != null && id.Length == 3 && id.StartsWith("BP") && id[2] >= '0' && id[2] <= '9' ? id[2] - '0' : -1;
+        static int StageOf(string id) => ThirdRouteRuntime.StageOf("BP", 9, id);
 
         // The same T1 for every run; only the biography it brings differs.
         public void Restart(string run)
@@ -180,11 +180,9 @@ namespace Garrito.Insecta.Integration
 
         public void Tick(float dt)
         {
-            var l = living.State; int stage = StageOf(State.stageId);
-            if (stage >= 9 || l.time < 10f + stage * StageLength) return;
-            stage++;
-            State.stageId = Context.stageId = "BP" + stage; Context.pressure = stage >= 2 && stage <= 7;
-            State.events.Add(new ScenarioEvent { kind = "StageEntered", stageId = State.stageId, time = l.time, causes = new List<string> { l.events[l.events.Count - 1].id } });
+            var l = living.State; int stage = ThirdRouteRuntime.Advance("BP", 9, 10f, StageLength, l, ref State.stageId, State.events);
+            if (stage < 0) return;
+            Context.stageId = State.stageId; Context.pressure = stage >= 2 && stage <= 7;
             if (stage == 2) { world.PumpActive = false; l.promise = "broken"; }
             if (stage == 8 && !world.PumpActive) { world.PumpActive = true; l.promise = "mended"; }
             if (stage == 9) State.status = "complete";

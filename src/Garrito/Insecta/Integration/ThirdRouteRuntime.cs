@@ -107,7 +107,19 @@ namespace Garrito.Insecta.Integration
         public static string SnapshotChecksum(ThirdRouteSnapshot s) => ScenarioRuntime.Checksum(s, ref s.checksum);
         static readonly string[] Story = { "route-hazard", "map-evidence", "interface", "authority" };
         static string Family(string action) => Actions.First(a => a.action == action).family;
-        public static int StageOf(string id) => id != null && id.Length == 3 && id.StartsWith("TR") && id[2] >= '0' && id[2] <= '8' ? id[2] - '0' : -1;
+        public static int StageOf(string id) => StageOf("TR", 8, id);
+        // A timed story's stage number from its id ("TR3" is 3), or -1 outside its stages 0 to last.
+        internal static int StageOf(string prefix, int last, string id) => id != null && id.Length == 3 && id.StartsWith(prefix) && id[2] >= '0' && id[2] <= '0' + last ? id[2] - '0' : -1;
+        // A timed story's clock, shared with the v17 story: the next stage is entered once the district's time
+        // reaches first + stage * length, caused by the ledger's latest event. The stage entered, or -1.
+        internal static int Advance(string prefix, int last, float first, float length, LivingState l, ref string stageId, List<ScenarioEvent> events)
+        {
+            int stage = StageOf(prefix, last, stageId);
+            if (stage >= last || l.time < first + stage * length) return -1;
+            stageId = prefix + ++stage;
+            events.Add(new ScenarioEvent { kind = "StageEntered", stageId = stageId, time = l.time, causes = new List<string> { l.events[l.events.Count - 1].id } });
+            return stage;
+        }
 
         // From T0 with the variant's input: B without profiles, C with a checkpoint Silex himself doubts.
         public void Restart(string variant)
@@ -124,17 +136,16 @@ namespace Garrito.Insecta.Integration
 
         public void Tick(float dt)
         {
-            var l = living.State; int stage = StageOf(State.stageId);
-            if (stage >= 8 || l.time < 12f + (stage) * StageLength) return;
-            State.stageId = Context.stageId = "TR" + (stage + 1);
-            State.events.Add(new ScenarioEvent { kind = "StageEntered", stageId = State.stageId, time = l.time, causes = new List<string> { l.events[l.events.Count - 1].id } });
-            if (stage + 1 == 1) world.S.laneClosed = true;
-            if (stage + 1 == 5)
+            int stage = Advance("TR", 8, 12f, StageLength, living.State, ref State.stageId, State.events);
+            if (stage < 0) return;
+            Context.stageId = State.stageId;
+            if (stage == 1) world.S.laneClosed = true;
+            if (stage == 5)
             {
                 var carry = JsonUtility.ToJson(CaptureCarry());
                 State.convergences.Add(new ScenarioConvergenceRecord { id = Convergence, livingJson = "", carryJson = carry, carryHash = ScenarioRuntime.Hash(carry) });
             }
-            if (stage + 1 == 8) State.status = "complete";
+            if (stage == 8) State.status = "complete";
         }
 
         // --- the residents' side, inside the district's tick ---
