@@ -189,7 +189,6 @@ namespace Garrito.Insecta.Integration
         }
 
         // --- the residents' side ---
-        static Vector3 Place(int place, LivingAgent a, LivingDistrict d) => place == 0 ? LivingNavigation.Pump : place == 1 ? LivingNavigation.Hub : place == 3 ? LivingNavigation.Refuge : a.home;
         static float Round(float v) => Mathf.Round(v * 100) / 100;
         static readonly string[] Observed = { "bp-pressure", "bp-account", "pump-running", "refuge-water" };
         bool KnowsWayRound(string agent) => Context.biography.Agent(agent).beliefs.Any(b => b.enabled && b.belief.topic == "map-evidence" && b.belief.value >= .5f);
@@ -228,7 +227,7 @@ namespace Garrito.Insecta.Integration
             {
                 var (action, family, place) = Actions[k];
                 var c = new BrokenPromiseCandidateTrace { action = action, family = family, basis = Basis[stage][k], prior = Round(profile.Prior(family)) };
-                c.friction = Round(-.05f * Vector3.Distance(a.position, Place(place, a, district)) - (family == "defy" ? .3f * a.empathy : family == "control" ? .2f * (1 - a.skepticism) : 0));
+                c.friction = Round(-.05f * Vector3.Distance(a.position, ThirdRouteRuntime.Place(place, a)) - (family == "defy" ? .3f * a.empathy : family == "control" ? .2f * (1 - a.skepticism) : 0));
                 c.physical = Round(action == "carry-water" && running.value < .5f && !KnowsWayRound(a.id) ? -.4f : action == "confront-mara" && a.id == "mara" ? -2f : action == "repair-line" && !a.drives.Contains("repair") ? -.3f : 0);
                 foreach (var f in me.history.Where(h => !h.success && h.time < l.time))
                     if (f.action == action) { c.currentHistory -= Mathf.Min(2f, 2 * profile.learning); c.currentSources.Add(f.eventId); }
@@ -252,7 +251,7 @@ namespace Garrito.Insecta.Integration
             trace.eventId = a.taskEvent = district.Record(a.id, "BPDecision", chosen.action + " framed as " + trace.framing + " score " + chosen.score.ToString("0.00"), causes.ToArray());
             Context.decisions.Add(trace);
             a.task = chosen.action; a.step = 0;
-            district.Go(a, Place(Actions.First(x => x.action == chosen.action).place, a, district));
+            district.Go(a, ThirdRouteRuntime.Place(Actions.First(x => x.action == chosen.action).place, a));
             return true;
         }
 

@@ -149,7 +149,7 @@ namespace Garrito.Insecta.Integration
         }
 
         // --- the residents' side, inside the district's tick ---
-        static Vector3 Place(int place, LivingAgent a) => place == 0 ? LivingNavigation.Pump : place == 1 ? LivingNavigation.Hub : place == 2 ? LivingNavigation.Checkpoint : place == 3 ? LivingNavigation.Refuge : a.home;
+        internal static Vector3 Place(int place, LivingAgent a) => place == 0 ? LivingNavigation.Pump : place == 1 ? LivingNavigation.Hub : place == 2 ? LivingNavigation.Checkpoint : place == 3 ? LivingNavigation.Refuge : a.home;
         static float Round(float v) => Mathf.Round(v * 100) / 100;
 
         public bool Choose(LivingDistrict district, LivingAgent a)
