@@ -260,17 +260,9 @@ namespace UnityEngine
             get => anchoredPosition + Vector2.Scale(sizeDelta, Vector2.one - pivot);
             set { var d = value - offsetMax; sizeDelta += d; anchoredPosition += Vector2.Scale(d, pivot); }
         }
-        // The size of the parent rect drives the anchors; a root rect takes its canvas's screen size.
-        internal Vector2 ParentSize => parentT is RectTransform p ? p.rect.size : Engine.CanvasSize(this);
         bool IsRoot => !(parentT is RectTransform);
-        public Rect rect
-        {
-            get
-            {
-                var size = IsRoot ? Engine.CanvasSize(this) : Vector2.Scale(anchorMax - anchorMin, ParentSize) + sizeDelta;
-                return new Rect(-Vector2.Scale(pivot, size), size);
-            }
-        }
+        // The rect about its pivot, sized as in its canvas (the parent's size drives the anchors).
+        public Rect rect { get { var size = CanvasRect().size; return new Rect(-Vector2.Scale(pivot, size), size); } }
         // The rect in its canvas's units, origin bottom-left of the canvas.
         internal Rect CanvasRect()
         {

@@ -256,17 +256,24 @@ namespace UnityEngine
         public byte[] EncodeToPNG()
         {
             var raw = new MemoryStream();
-            for (int y = height - 1; y >= 0; y--)
-            {
-                raw.WriteByte(0);
-                for (int x = 0; x < width; x++) { Color32 c = pixels[y * width + x]; raw.WriteByte(c.r); raw.WriteByte(c.g); raw.WriteByte(c.b); raw.WriteByte(c.a); }
-            }
+            for (int y = 0; y < height; y++) { raw.WriteByte(0); raw.Write(TopRow(y, 4)); }
             var packed = new MemoryStream();
             using (var z = new System.IO.Compression.ZLibStream(packed, System.IO.Compression.CompressionLevel.Optimal, true)) raw.WriteTo(z);
             var png = new MemoryStream(); png.Write(new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 });
             var head = new byte[13]; BigEndian(head, 0, width); BigEndian(head, 4, height); head[8] = 8; head[9] = 6;
             Chunk(png, "IHDR", head); Chunk(png, "IDAT", packed.ToArray()); Chunk(png, "IEND", new byte[0]);
             return png.ToArray();
+        }
+        // Row y counted from the top of the image, 8 bits a channel: RGB (3 channels) or RGBA (4).
+        internal byte[] TopRow(int y, int channels)
+        {
+            var b = new byte[width * channels];
+            for (int x = 0; x < width; x++)
+            {
+                Color32 c = pixels[(height - 1 - y) * width + x];
+                b[x * channels] = c.r; b[x * channels + 1] = c.g; b[x * channels + 2] = c.b; if (channels == 4) b[x * channels + 3] = c.a;
+            }
+            return b;
         }
         static void BigEndian(byte[] b, int at, long v) { for (int i = 0; i < 4; i++) b[at + i] = (byte)(v >> (24 - 8 * i)); }
         static void Chunk(Stream s, string type, byte[] data)
@@ -285,12 +292,7 @@ namespace UnityEngine
         public static byte[] EncodeToJPG(Texture2D tex, int quality = 75)
         {
             var rows = new BitMiracle.LibJpeg.SampleRow[tex.height];
-            for (int y = 0; y < tex.height; y++)
-            {
-                var b = new byte[tex.width * 3];
-                for (int x = 0; x < tex.width; x++) { Color32 c = tex.GetPixel(x, tex.height - 1 - y); b[x * 3] = c.r; b[x * 3 + 1] = c.g; b[x * 3 + 2] = c.b; }
-                rows[y] = new BitMiracle.LibJpeg.SampleRow(b, tex.width, 8, 3);
-            }
+            for (int y = 0; y < tex.height; y++) rows[y] = new BitMiracle.LibJpeg.SampleRow(tex.TopRow(y, 3), tex.width, 8, 3);
             using var img = new BitMiracle.LibJpeg.JpegImage(rows, BitMiracle.LibJpeg.Colorspace.RGB);
             var ms = new MemoryStream();
             img.WriteJpeg(ms, new BitMiracle.LibJpeg.CompressionParameters { Quality = quality });
@@ -441,20 +443,25 @@ namespace UnityEngine
         internal virtual bool Hit(Ray ray, out float distance, out Vector3 normal) { distance = 0; normal = default; return false; }
         // The collider's point nearest to p (p itself inside it); none for a collider without a volume here.
         internal virtual Vector3? Closest(Vector3 p) => null;
-        internal static Vector3 BoxClosest(Transform t, Vector3 center, Vector3 size, Vector3 p)
+        internal static Vector3 BoxClosest(Transform t, Bounds box, Vector3 p)
         {
-            var l = t.InverseTransformPoint(p) - center; var h = size * .5f;
-            return t.TransformPoint(center + new Vector3(Mathf.Clamp(l.x, -h.x, h.x), Mathf.Clamp(l.y, -h.y, h.y), Mathf.Clamp(l.z, -h.z, h.z)));
+            var l = t.InverseTransformPoint(p) - box.center; var h = box.extents;
+            return t.TransformPoint(box.center + new Vector3(Mathf.Clamp(l.x, -h.x, h.x), Mathf.Clamp(l.y, -h.y, h.y), Mathf.Clamp(l.z, -h.z, h.z)));
         }
     }
     public sealed class SphereCollider : Collider
     {
         public float radius { get; set; } = .5f;
         public Vector3 center { get; set; }
+        // The sphere in world space: its centre, and its radius scaled by the largest axis.
+        Vector3 WorldCenter(out float r)
+        {
+            var s = transform.lossyScale; r = radius * Mathf.Max(Mathf.Abs(s.x), Mathf.Max(Mathf.Abs(s.y), Mathf.Abs(s.z)));
+            return transform.TransformPoint(center);
+        }
         internal override bool Hit(Ray ray, out float distance, out Vector3 normal)
         {
-            var s = transform.lossyScale; float r = radius * Mathf.Max(Mathf.Abs(s.x), Mathf.Max(Mathf.Abs(s.y), Mathf.Abs(s.z)));
-            var c = transform.TransformPoint(center); var oc = ray.origin - c;
+            var c = WorldCenter(out float r); var oc = ray.origin - c;
             float b = Vector3.Dot(oc, ray.direction), q = oc.sqrMagnitude - r * r, disc = b * b - q;
             distance = 0; normal = default;
             if (disc < 0) return false;
@@ -463,8 +470,7 @@ namespace UnityEngine
         }
         internal override Vector3? Closest(Vector3 p)
         {
-            var s = transform.lossyScale; float r = radius * Mathf.Max(Mathf.Abs(s.x), Mathf.Max(Mathf.Abs(s.y), Mathf.Abs(s.z)));
-            var c = transform.TransformPoint(center); var d = p - c;
+            var c = WorldCenter(out float r); var d = p - c;
             return d.magnitude <= r ? p : c + d.normalized * r;
         }
     }
@@ -472,19 +478,19 @@ namespace UnityEngine
     {
         public Vector3 size { get; set; } = Vector3.one;
         public Vector3 center { get; set; }
-        internal override bool Hit(Ray ray, out float distance, out Vector3 normal) => Box(transform, center, size, ray, out distance, out normal);
+        internal override bool Hit(Ray ray, out float distance, out Vector3 normal) => Box(transform, LocalBounds, ray, out distance, out normal);
         protected override Bounds LocalBounds => new Bounds(center, size);
-        internal override Vector3? Closest(Vector3 p) => BoxClosest(transform, center, size, p);
+        internal override Vector3? Closest(Vector3 p) => BoxClosest(transform, LocalBounds, p);
         // A ray against a box in the local space of a transform.
-        internal static bool Box(Transform transform, Vector3 center, Vector3 size, Ray ray, out float distance, out Vector3 normal)
+        internal static bool Box(Transform transform, Bounds box, Ray ray, out float distance, out Vector3 normal)
         {
             var inv = transform.worldToLocalMatrix;
-            var o = inv.MultiplyPoint3x4(ray.origin) - center; var d = inv.MultiplyVector(ray.direction);
+            var o = inv.MultiplyPoint3x4(ray.origin) - box.center; var d = inv.MultiplyVector(ray.direction);
             float tmin = float.NegativeInfinity, tmax = float.PositiveInfinity; int axis = 0;
             distance = 0; normal = default;
             for (int i = 0; i < 3; i++)
             {
-                float h = size[i] * .5f;
+                float h = box.extents[i];
                 if (Mathf.Abs(d[i]) < 1e-9f) { if (o[i] < -h || o[i] > h) return false; continue; }
                 float a = (-h - o[i]) / d[i], b = (h - o[i]) / d[i]; if (a > b) { var k = a; a = b; b = k; }
                 if (a > tmin) { tmin = a; axis = i; }
@@ -492,7 +498,7 @@ namespace UnityEngine
             }
             if (tmax < Mathf.Max(tmin, 0)) return false;
             var localHit = o + d * Mathf.Max(tmin, 0);
-            distance = Vector3.Distance(ray.origin, transform.TransformPoint(localHit + center));
+            distance = Vector3.Distance(ray.origin, transform.TransformPoint(localHit + box.center));
             var n = Vector3.zero; n[axis] = -Mathf.Sign(d[axis]); normal = transform.TransformDirection(n).normalized;
             return true;
         }
@@ -502,13 +508,13 @@ namespace UnityEngine
     public sealed class MeshCollider : Collider
     {
         public Mesh sharedMesh { get; set; }
-        protected override Bounds LocalBounds => (sharedMesh ?? GetComponent<MeshFilter>()?.sharedMesh)?.bounds ?? default;
-        internal override Vector3? Closest(Vector3 p) => BoxClosest(transform, LocalBounds.center, LocalBounds.size, p);
+        Mesh Shape => sharedMesh ?? GetComponent<MeshFilter>()?.sharedMesh;
+        protected override Bounds LocalBounds => Shape?.bounds ?? default;
+        internal override Vector3? Closest(Vector3 p) => BoxClosest(transform, LocalBounds, p);
         internal override bool Hit(Ray ray, out float distance, out Vector3 normal)
         {
-            var b = (sharedMesh ?? GetComponent<MeshFilter>()?.sharedMesh)?.bounds;
             distance = 0; normal = default;
-            return b != null && BoxCollider.Box(transform, b.Value.center, b.Value.size, ray, out distance, out normal);
+            return Shape?.bounds is Bounds b && BoxCollider.Box(transform, b, ray, out distance, out normal);
         }
     }
 
@@ -532,16 +538,8 @@ namespace UnityEngine
         public float minMoveDistance { get; set; } = .001f;
         public bool isGrounded { get; private set; }
 
-        bool Cast(Vector3 from, Vector3 dir, float length, out RaycastHit hit)
-        {
-            hit = default; float best = length; bool any = false;
-            foreach (var c in Engine.Find<Collider>(false))
-            {
-                if (!c.enabled || c is CharacterController || c.transform.IsChildOf(transform)) continue;
-                if (c.Hit(new Ray(from, dir), out float d, out var n) && d <= best) { best = d; any = true; hit = new RaycastHit { collider = c, point = from + dir * d, normal = n, distance = d }; }
-            }
-            return any;
-        }
+        bool Cast(Vector3 from, Vector3 dir, float length, out RaycastHit hit) =>
+            Physics.Nearest(new Ray(from, dir), Engine.Find<Collider>(false).Where(c => c.enabled && !(c is CharacterController) && !c.transform.IsChildOf(transform)), length, out hit);
         void Touch(RaycastHit hit)
         {
             var contact = new ControllerColliderHit { collider = hit.collider };
@@ -596,14 +594,13 @@ namespace UnityEngine
     {
         public static void SyncTransforms() { }
         public const int DefaultRaycastLayers = -5;
-        public static bool Raycast(Ray ray, out RaycastHit hit, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers)
+        public static bool Raycast(Ray ray, out RaycastHit hit, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers) => Nearest(ray, Live(layerMask), maxDistance, out hit);
+        // The nearest of the colliders that the ray meets within maxDistance.
+        internal static bool Nearest(Ray ray, IEnumerable<Collider> colliders, float maxDistance, out RaycastHit hit)
         {
             hit = default; float best = maxDistance; bool any = false;
-            foreach (var c in Engine.Find<Collider>(false))
-            {
-                if (!c.enabled || (layerMask & (1 << c.gameObject.layer)) == 0) continue;
+            foreach (var c in colliders)
                 if (c.Hit(ray, out float d, out var n) && d <= best) { best = d; any = true; hit = new RaycastHit { collider = c, point = ray.GetPoint(d), normal = n, distance = d }; }
-            }
             return any;
         }
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers) => Raycast(new Ray(origin, direction), out hit, maxDistance, layerMask);
