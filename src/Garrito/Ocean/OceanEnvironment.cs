@@ -226,7 +226,7 @@ namespace Garrito.Ocean
         public void Tick(float time, float cameraY, bool mobile)
         {
             bool on = cameraY > OceanWorld.Surface - 12f;
-            if (flock.gameObject.activeSelf != on) flock.gameObject.SetActive(on);
+            OceanLife.Show(flock.gameObject, on);
             if (!on) return;
             foreach (var (t, c, r, ph) in birds)
             {
@@ -254,11 +254,10 @@ namespace Garrito.Ocean
         }
         public void Tick(float dt)
         {
-            OceanWater.Amplitudes(ctx.Weather, out float a, out float c);
             foreach (var t in floats)
             {
-                var w = OceanCoords.ToWeb(t.position);
-                t.position = new Vector3(t.position.x, OceanWorld.Surface + OceanWater.HeightAt(w.x, w.z, ctx.T, a, c), t.position.z);
+                var w = OceanLife.Web(t.position);
+                t.position = new Vector3(t.position.x, OceanLife.WaveAt(ctx, w.x, w.z, ctx.T), t.position.z);
             }
         }
     }

@@ -124,8 +124,7 @@ namespace Garrito.Ocean
         public void Plunge()
         {
             ctx.SetStage("plunge");
-            ctx.Player.Teleport(ctx.Start);
-            ctx.Stream.Update(ctx.Start);
+            ctx.World.Teleport(ctx.Start);
             ctx.World.StartCoroutine(Fly("plunge", PlungeTime, () => { ctx.ChaseCamera.ClearOverride(); ctx.ChaseCamera.Snap(); }, () =>
             {
                 ctx.SetStage("play");
