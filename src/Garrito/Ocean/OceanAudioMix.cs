@@ -51,14 +51,13 @@ namespace Garrito.Ocean
         public static void Load()
         {
             if (entries.Count > 0) return;
-            var bank = new OceanNode(OceanData.Parse(Resources.Load<TextAsset>("Ocean/audio")?.text ?? "{}"));
+            var bank = OceanData.Load("audio");
             var def = bank["default"];
             foreach (var group in new[] { "fx", "master", "atoll", "layer-orbit", "layer-surface", "layer-underwater" })
                 foreach (var n in bank[group].Items)
                 {
                     var e = new OceanAudioEntry { Name = n[0].Str(""), Bus = group, Volume = n[1].Num(def["volume"].Num(1)), Positional = n[2].Bool(false), Length = n[3].Num(def["length"].Num(1)) };
                     e.Ref = def["ref"].Num(6); e.Max = def["max"].Num(120);
-                    if (e.Positional && entries.ContainsKey(e.Name + ".wet")) e.Wet = e.Name + ".wet";
                     entries[e.Name] = e;
                 }
             foreach (var e in entries.Values) if (entries.ContainsKey(e.Name + ".wet")) e.Wet = e.Name + ".wet";

@@ -29,7 +29,7 @@ namespace Garrito.Ocean
         public override void Init()
         {
             Ctx.Bestiary = this;
-            foreach (var n in new OceanNode(OceanData.Parse(Resources.Load<TextAsset>("Ocean/bestiary")?.text ?? "[]")).Items)
+            foreach (var n in OceanData.Load("bestiary").Items)
             {
                 var e = new OceanBestiaryEntry { Id = n["id"].Str(""), Name = n["name"].Str(""), Size = n["size"].IsNull ? (float?)null : n["size"].Num(1) };
                 entries[e.Id] = e;

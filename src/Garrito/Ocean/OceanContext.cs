@@ -297,7 +297,7 @@ namespace Garrito.Ocean
         static Dictionary<string, object> table;
         public static string Get(string key, params object[] args)
         {
-            table ??= OceanData.Obj(OceanData.Parse(Resources.Load<TextAsset>("Ocean/text")?.text ?? "{}")) as Dictionary<string, object>;
+            table ??= OceanData.Obj(OceanData.Load("text").Raw) as Dictionary<string, object>;
             var f = table != null && table.TryGetValue(key, out var v) ? v as string : key;
             return args == null || args.Length == 0 ? f : string.Format(System.Globalization.CultureInfo.InvariantCulture, f, args);
         }

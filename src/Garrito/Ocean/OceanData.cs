@@ -14,7 +14,8 @@ namespace Garrito.Ocean
         {
             StoryNode = Load("story"); AtollNode = Load("atoll"); WorldNode = Load("world"); QuestNode = Load("quests");
         }
-        static OceanNode Load(string name) => new OceanNode(Parse(Resources.Load<TextAsset>("Ocean/" + name)?.text ?? "null"));
+        // A data file of Resources/Ocean; a missing one is the null node.
+        public static OceanNode Load(string name) => new OceanNode(Parse(Resources.Load<TextAsset>("Ocean/" + name)?.text ?? "null"));
         public float HalfWorld => WorldNode["halfWorld"].Num(750f);
         public object Scatter => Get(WorldNode.Raw, "scatter");
 

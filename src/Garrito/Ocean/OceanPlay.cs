@@ -260,8 +260,10 @@ namespace Garrito.Ocean
                 states[q["id"].Str("")] = (saved[0], int.Parse(saved[1]));
             }
             foreach (var q in defs) if (states[q["id"].Str("")].state == "active") { Active = new Run { Id = q["id"].Str(""), Title = q["title"].Str(""), Step = states[q["id"].Str("")].step, Def = q }; break; }
-            foreach (var q in defs) if (q["auto"].Bool(false) && Active == null && State(q["id"].Str("")) == "available" && RequirementsMet(q["id"].Str(""))) Give(q["id"].Str(""));
+            GiveAuto();
         }
+        // The auto quests whose requirements are met start while none is active.
+        void GiveAuto() { foreach (var q in defs) if (q["auto"].Bool(false) && Active == null && State(q["id"].Str("")) == "available" && RequirementsMet(q["id"].Str(""))) Give(q["id"].Str("")); }
         OceanNode Def(string id) { foreach (var q in defs) if (q["id"].Str("") == id) return q; return default; }
         public string State(string id) => id != null && states.TryGetValue(id, out var s) ? s.state : null;
         public bool RequirementsMet(string id) { foreach (var r in Def(id)["requires"].Items) if (State(r.Str("")) != "turned-in") return false; return !Def(id).IsNull; }
@@ -287,7 +289,7 @@ namespace Garrito.Ocean
             Active = null;
             Save(id, "turned-in", a.Step);
             OceanBus.Emit("quest-reward", new OceanEvents.QuestRewardInfo { Id = id });
-            foreach (var q in defs) if (q["auto"].Bool(false) && Active == null && State(q["id"].Str("")) == "available" && RequirementsMet(q["id"].Str(""))) Give(q["id"].Str(""));
+            GiveAuto();
         }
         public void Talk(string npc) { var a = Active; if (a != null && a.Type == "talk" && a.StepDef["npc"].Str("") == npc) Advance(a.Id); }
         public void Restore(Dictionary<string, (string state, int step, int progress)> saved)
