@@ -13,10 +13,11 @@ namespace Garrito.Ocean
         public OceanData()
         {
             StoryNode = Load("story"); AtollNode = Load("atoll"); WorldNode = Load("world"); QuestNode = Load("quests");
+            HalfWorld = WorldNode["halfWorld"].Num(750f);
         }
         // A data file of Resources/Ocean; a missing one is the null node.
         public static OceanNode Load(string name) => new OceanNode(Parse(Resources.Load<TextAsset>("Ocean/" + name)?.text ?? "null"));
-        public float HalfWorld => WorldNode["halfWorld"].Num(750f);
+        public readonly float HalfWorld;
         public object Scatter => Get(WorldNode.Raw, "scatter");
 
         public static object Get(object node, string key) => node is Dictionary<string, object> d && d.TryGetValue(key, out var v) ? v : null;

@@ -61,6 +61,7 @@ namespace Garrito.Ocean
     // The light patterns on the floor: a material per district root, moved with the clock.
     public sealed class OceanCaustics
     {
+        static readonly int StrengthId = Shader.PropertyToID("_Strength");
         readonly OceanContext ctx;
         readonly List<Transform> roots = new List<Transform>();
         public readonly Material Material = new Material(Shader.Find("Garrito/OceanCaustics")) { name = "Thalassa caustics" };
@@ -70,7 +71,7 @@ namespace Garrito.Ocean
         public void Apply()
         {
             Material.SetFloat("_Time", ctx.T);
-            Material.SetFloat("_Strength", ctx.Underwater ? ctx.DaylightTrue * (1f - ctx.StormFactor * 0.6f) : 0f);
+            Material.SetFloat(StrengthId, ctx.Underwater ? ctx.DaylightTrue * (1f - ctx.StormFactor * 0.6f) : 0f);
         }
     }
 
@@ -113,6 +114,7 @@ namespace Garrito.Ocean
     // The sea surface: a plane at sea level, its waves from the weather.
     public sealed class OceanWater
     {
+        static readonly int WaveAId = Shader.PropertyToID("_WaveA"), WaveCId = Shader.PropertyToID("_WaveC"), TintId = Shader.PropertyToID("_Tint");
         readonly OceanContext ctx; readonly Transform plane;
         public readonly Material Material = new Material(Shader.Find("Garrito/OceanWater")) { name = "Thalassa water" };
         public OceanWater(OceanContext ctx)
@@ -137,8 +139,8 @@ namespace Garrito.Ocean
         public void ApplyMaterial()
         {
             Amplitudes(ctx.Weather, out float a, out float c);
-            Material.SetFloat("_WaveA", a); Material.SetFloat("_WaveC", c);
-            Material.SetColor("_Tint", Color.Lerp(new Color(0.02f, 0.1f, 0.2f), new Color(0.1f, 0.45f, 0.6f), ctx.DaylightTrue));
+            Material.SetFloat(WaveAId, a); Material.SetFloat(WaveCId, c);
+            Material.SetColor(TintId, Color.Lerp(new Color(0.02f, 0.1f, 0.2f), new Color(0.1f, 0.45f, 0.6f), ctx.DaylightTrue));
         }
     }
 

@@ -245,6 +245,7 @@ namespace Garrito.Ocean
             public int Steps => Def["steps"].Count;
         }
         static readonly Dictionary<string, OceanQuestStep> steps = new Dictionary<string, OceanQuestStep>();
+        static readonly OceanQuestStep plainStep = new OceanQuestStep();
         public static void RegisterStep(string stepType, OceanQuestStep handler) => steps[stepType] = handler;
         readonly Dictionary<string, (string state, int step)> states = new Dictionary<string, (string, int)>();
         readonly List<OceanNode> defs = new List<OceanNode>();
@@ -300,7 +301,7 @@ namespace Garrito.Ocean
                 Save(kv.Key, kv.Value.state, kv.Value.step);
             }
         }
-        OceanQuestStep Handler(Run run) => steps.TryGetValue(run.Type, out var h) ? h : new OceanQuestStep();
+        OceanQuestStep Handler(Run run) => steps.TryGetValue(run.Type, out var h) ? h : plainStep;
         // The step's own point: its "target" in the world data's frame, or Mara's mooring for a talk.
         public Vector3? DefaultTarget(Run run)
         {

@@ -11,11 +11,13 @@ namespace Garrito.Ocean
         readonly OceanData data; readonly Transform worldRoot;
         readonly Dictionary<string, Transform> loaded = new Dictionary<string, Transform>();
         readonly Dictionary<string, Material> instanceMaterials = new Dictionary<string, Material>();
-        readonly float reach;
+        readonly float reach, seabedBase, seabedAmp;
         public event Action<string, Transform> DistrictLoaded, DistrictUnloaded;
         public OceanStreaming(OceanData data, Transform worldRoot, Transform city, bool mobile)
         {
             this.data = data; this.worldRoot = worldRoot; reach = mobile ? 120f : 220f;
+            var s = data.WorldNode["seabed"];
+            seabedBase = s["base"].Num(4f); seabedAmp = s["amp"].Num(3f);
         }
         public int TileCount { get; private set; }
         public int DistrictCount => loaded.Count;
@@ -24,11 +26,7 @@ namespace Garrito.Ocean
         public Transform DistrictRoot(string id) => id != null && loaded.TryGetValue(id, out var t) && t ? t : null;
         public string Zone { get; private set; } = "";
         public string ZoneId { get; private set; } = "open-ocean";
-        public float SeabedHeight(Vector3 p)
-        {
-            var s = data.WorldNode["seabed"];
-            return s["base"].Num(4f) + s["amp"].Num(3f) * Mathf.Sin(p.x / 61f) * Mathf.Cos(p.z / 73f);
-        }
+        public float SeabedHeight(Vector3 p) => seabedBase + seabedAmp * Mathf.Sin(p.x / 61f) * Mathf.Cos(p.z / 73f);
         public void Update(Vector3 p)
         {
             float half = data.HalfWorld, tile = 100f;
@@ -157,8 +155,9 @@ namespace Garrito.Ocean
     public sealed class OceanAdventure
     {
         sealed class Relic { public string id, name; public Vector3 pos; public bool quarter, taken; }
-        readonly OceanData data; readonly List<Relic> relics = new List<Relic>();
+        readonly List<Relic> relics = new List<Relic>();
         readonly Func<Vector3, float> floorAt;
+        readonly Vector3? fortress; readonly float fortressRadius;
         float turretT;
         public event Action<string> Notice;
         public event Action<Vector3> Knockback;
@@ -174,7 +173,9 @@ namespace Garrito.Ocean
         public string Objective => OceanText.Get("adventure.objective");
         public OceanAdventure(OceanData data, Transform root, OceanStreaming stream, Func<Vector3, float> floorAt)
         {
-            this.data = data; this.floorAt = floorAt;
+            this.floorAt = floorAt;
+            var f = data.WorldNode["fortress"];
+            if (!f.IsNull) { fortress = f["pos"].Pos; fortressRadius = f["radius"].Num(60); }
             foreach (var n in data.WorldNode["relics"].Items)
             {
                 var r = new Relic { id = n["id"].Str(""), name = n["name"].Str(""), pos = n["pos"].Pos, quarter = n["quarter"].Bool(false) };
@@ -202,15 +203,14 @@ namespace Garrito.Ocean
             if (was >= 25 && Air < 25) { OceanBus.Emit("air-low", null); Notice?.Invoke(OceanText.Get("air.low")); }
             if (was > 0 && Air <= 0) { OceanBus.Emit("air-empty", null); Notice?.Invoke(OceanText.Get("air.empty")); Knockback?.Invoke(Vector3.up * 12f); }
             if (was < MaxAir && Air >= MaxAir && !under) OceanBus.Emit("air-refilled", null);
-            var f = data.WorldNode["fortress"];
-            bool inZone = !f.IsNull && new Vector2(p.x - f["pos"].Pos.x, p.z - f["pos"].Pos.z).magnitude < f["radius"].Num(60);
+            bool inZone = fortress != null && new Vector2(p.x - fortress.Value.x, p.z - fortress.Value.z).magnitude < fortressRadius;
             if (inZone != FortressWarning) OceanBus.Emit("fortress-zone", inZone);
             FortressWarning = inZone;
             if (inZone && p.y > OceanWorld.Surface - 4f && (turretT -= dt) <= 0)
             {
                 turretT = 3f;
                 OceanBus.Emit("turret-fire", null);
-                if (UnityEngine.Random.value < 0.5f * TurretAccuracy) { OceanBus.Emit("turret-hit", null); Knockback?.Invoke((p - f["pos"].Pos).normalized * 8f); }
+                if (UnityEngine.Random.value < 0.5f * TurretAccuracy) { OceanBus.Emit("turret-hit", null); Knockback?.Invoke((p - fortress.Value).normalized * 8f); }
             }
         }
     }
