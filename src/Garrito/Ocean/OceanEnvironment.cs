@@ -58,7 +58,7 @@ namespace Garrito.Ocean
         }
     }
 
-    // The light patterns on the floor: a material per district root, moved with the clock.
+    // The light patterns on the floor: a material per district root, moved by the world's global _OceanTime.
     public sealed class OceanCaustics
     {
         static readonly int StrengthId = Shader.PropertyToID("_Strength");
@@ -70,7 +70,6 @@ namespace Garrito.Ocean
         public void OnDistrictLoaded(string id, Transform root) => Attach(root);
         public void Apply()
         {
-            Material.SetFloat("_Time", ctx.T);
             Material.SetFloat(StrengthId, ctx.Underwater ? ctx.DaylightTrue * (1f - ctx.StormFactor * 0.6f) : 0f);
         }
     }

@@ -30,7 +30,8 @@ namespace Garrito.Ocean
             OceanWidgets.Fit(pill.gameObject);
             shown.Add((t, Time.unscaledTime + 3.5f));
         }
-        public void Tick() => Tick(0f);
+        // The world's call: the HUD's Tick(realDt) has already expired them this frame.
+        public void Tick() { }
         public void Tick(float realDt)
         {
             for (int i = shown.Count - 1; i >= 0; i--)
