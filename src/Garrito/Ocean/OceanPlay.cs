@@ -124,8 +124,7 @@ namespace Garrito.Ocean
         public void Plunge()
         {
             ctx.SetStage("plunge");
-            ctx.Player.Teleport(ctx.Start);
-            ctx.Stream.Update(ctx.Start);
+            ctx.World.Teleport(ctx.Start);
             ctx.World.StartCoroutine(Fly("plunge", PlungeTime, () => { ctx.ChaseCamera.ClearOverride(); ctx.ChaseCamera.Snap(); }, () =>
             {
                 ctx.SetStage("play");
@@ -246,6 +245,7 @@ namespace Garrito.Ocean
             public int Steps => Def["steps"].Count;
         }
         static readonly Dictionary<string, OceanQuestStep> steps = new Dictionary<string, OceanQuestStep>();
+        static readonly OceanQuestStep plainStep = new OceanQuestStep();
         public static void RegisterStep(string stepType, OceanQuestStep handler) => steps[stepType] = handler;
         readonly Dictionary<string, (string state, int step)> states = new Dictionary<string, (string, int)>();
         readonly List<OceanNode> defs = new List<OceanNode>();
@@ -261,8 +261,10 @@ namespace Garrito.Ocean
                 states[q["id"].Str("")] = (saved[0], int.Parse(saved[1]));
             }
             foreach (var q in defs) if (states[q["id"].Str("")].state == "active") { Active = new Run { Id = q["id"].Str(""), Title = q["title"].Str(""), Step = states[q["id"].Str("")].step, Def = q }; break; }
-            foreach (var q in defs) if (q["auto"].Bool(false) && Active == null && State(q["id"].Str("")) == "available" && RequirementsMet(q["id"].Str(""))) Give(q["id"].Str(""));
+            GiveAuto();
         }
+        // The auto quests whose requirements are met start while none is active.
+        void GiveAuto() { foreach (var q in defs) if (q["auto"].Bool(false) && Active == null && State(q["id"].Str("")) == "available" && RequirementsMet(q["id"].Str(""))) Give(q["id"].Str("")); }
         OceanNode Def(string id) { foreach (var q in defs) if (q["id"].Str("") == id) return q; return default; }
         public string State(string id) => id != null && states.TryGetValue(id, out var s) ? s.state : null;
         public bool RequirementsMet(string id) { foreach (var r in Def(id)["requires"].Items) if (State(r.Str("")) != "turned-in") return false; return !Def(id).IsNull; }
@@ -288,7 +290,7 @@ namespace Garrito.Ocean
             Active = null;
             Save(id, "turned-in", a.Step);
             OceanBus.Emit("quest-reward", new OceanEvents.QuestRewardInfo { Id = id });
-            foreach (var q in defs) if (q["auto"].Bool(false) && Active == null && State(q["id"].Str("")) == "available" && RequirementsMet(q["id"].Str(""))) Give(q["id"].Str(""));
+            GiveAuto();
         }
         public void Talk(string npc) { var a = Active; if (a != null && a.Type == "talk" && a.StepDef["npc"].Str("") == npc) Advance(a.Id); }
         public void Restore(Dictionary<string, (string state, int step, int progress)> saved)
@@ -299,7 +301,7 @@ namespace Garrito.Ocean
                 Save(kv.Key, kv.Value.state, kv.Value.step);
             }
         }
-        OceanQuestStep Handler(Run run) => steps.TryGetValue(run.Type, out var h) ? h : new OceanQuestStep();
+        OceanQuestStep Handler(Run run) => steps.TryGetValue(run.Type, out var h) ? h : plainStep;
         // The step's own point: its "target" in the world data's frame, or Mara's mooring for a talk.
         public Vector3? DefaultTarget(Run run)
         {
