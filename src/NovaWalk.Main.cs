@@ -151,7 +151,6 @@ public partial class NovaWalk : MonoBehaviour
 
     static bool Under(Transform t, Transform root) => root && t.IsChildOf(root);
 
-    [Serializable] partial class WalkCase { }
     [Serializable] class PerfFrame { public float frameMs, cpuMs, gpuMs, mainMs, renderMs, doorsMs, villasMs, drawCalls; public long gcBytes, memoryBytes; public int doorWrites; }
     [Serializable] class PerfRaw { public PerfFrame[] frames; }
     [Serializable] class PerfPhase
