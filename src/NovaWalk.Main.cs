@@ -102,7 +102,7 @@ public partial class NovaWalk : MonoBehaviour
     void Update()
     {
         if (!player) return;
-        var clock = System.Diagnostics.Stopwatch.StartNew();
+        long clock = System.Diagnostics.Stopwatch.GetTimestamp();
         if (!qa)
         {
             player.Rotate(0, Input.GetAxisRaw("Horizontal") * 100f * Time.deltaTime, 0);
@@ -114,16 +114,19 @@ public partial class NovaWalk : MonoBehaviour
             cam.transform.LookAt(player.position + Vector3.up * 1.5f);
         }
         if (GameplayKeyDown(KeyCode.E)) note = "";
-        int writes = diagnosticDoorWrites; var villas = System.Diagnostics.Stopwatch.StartNew();
+        int writes = diagnosticDoorWrites; long villas = System.Diagnostics.Stopwatch.GetTimestamp();
         TickVillas();
         if (recordPerformance) perfFrames.Add(new PerfFrame
         {
-            frameMs = Time.unscaledDeltaTime * 1000f, mainMs = (float)clock.Elapsed.TotalMilliseconds, villasMs = (float)villas.Elapsed.TotalMilliseconds,
+            frameMs = Time.unscaledDeltaTime * 1000f, mainMs = MillisecondsSince(clock), villasMs = MillisecondsSince(villas),
             gcBytes = gcAllocRecorder.LastValue, memoryBytes = usedMemoryRecorder.LastValue, drawCalls = drawRecorder.LastValue, doorWrites = diagnosticDoorWrites - writes
         });
     }
 
     bool GameplayKeyDown(KeyCode key) => Input.GetKeyDown(key);
+
+    // Timed by timestamps, so that the frame's own timing allocates nothing for the GC counter it records.
+    static float MillisecondsSince(long timestamp) => (System.Diagnostics.Stopwatch.GetTimestamp() - timestamp) * 1000f / System.Diagnostics.Stopwatch.Frequency;
 
     // One move of the player: along the direction at the speed (m/s), turned to face it if asked, with gravity.
     void Step(Vector3 direction, float dt, float speed, bool face)
