@@ -58,9 +58,10 @@ namespace Garrito.Ocean
         }
     }
 
-    // The light patterns on the floor: a material per district root, moved with the clock.
+    // The light patterns on the floor: a material per district root, moved by the world's global _OceanTime.
     public sealed class OceanCaustics
     {
+        static readonly int StrengthId = Shader.PropertyToID("_Strength");
         readonly OceanContext ctx;
         readonly List<Transform> roots = new List<Transform>();
         public readonly Material Material = new Material(Shader.Find("Garrito/OceanCaustics")) { name = "Thalassa caustics" };
@@ -69,8 +70,7 @@ namespace Garrito.Ocean
         public void OnDistrictLoaded(string id, Transform root) => Attach(root);
         public void Apply()
         {
-            Material.SetFloat("_Time", ctx.T);
-            Material.SetFloat("_Strength", ctx.Underwater ? ctx.DaylightTrue * (1f - ctx.StormFactor * 0.6f) : 0f);
+            Material.SetFloat(StrengthId, ctx.Underwater ? ctx.DaylightTrue * (1f - ctx.StormFactor * 0.6f) : 0f);
         }
     }
 
@@ -113,6 +113,7 @@ namespace Garrito.Ocean
     // The sea surface: a plane at sea level, its waves from the weather.
     public sealed class OceanWater
     {
+        static readonly int WaveAId = Shader.PropertyToID("_WaveA"), WaveCId = Shader.PropertyToID("_WaveC"), TintId = Shader.PropertyToID("_Tint");
         readonly OceanContext ctx; readonly Transform plane;
         public readonly Material Material = new Material(Shader.Find("Garrito/OceanWater")) { name = "Thalassa water" };
         public OceanWater(OceanContext ctx)
@@ -137,8 +138,8 @@ namespace Garrito.Ocean
         public void ApplyMaterial()
         {
             Amplitudes(ctx.Weather, out float a, out float c);
-            Material.SetFloat("_WaveA", a); Material.SetFloat("_WaveC", c);
-            Material.SetColor("_Tint", Color.Lerp(new Color(0.02f, 0.1f, 0.2f), new Color(0.1f, 0.45f, 0.6f), ctx.DaylightTrue));
+            Material.SetFloat(WaveAId, a); Material.SetFloat(WaveCId, c);
+            Material.SetColor(TintId, Color.Lerp(new Color(0.02f, 0.1f, 0.2f), new Color(0.1f, 0.45f, 0.6f), ctx.DaylightTrue));
         }
     }
 
@@ -226,7 +227,7 @@ namespace Garrito.Ocean
         public void Tick(float time, float cameraY, bool mobile)
         {
             bool on = cameraY > OceanWorld.Surface - 12f;
-            if (flock.gameObject.activeSelf != on) flock.gameObject.SetActive(on);
+            OceanLife.Show(flock.gameObject, on);
             if (!on) return;
             foreach (var (t, c, r, ph) in birds)
             {
@@ -254,11 +255,10 @@ namespace Garrito.Ocean
         }
         public void Tick(float dt)
         {
-            OceanWater.Amplitudes(ctx.Weather, out float a, out float c);
             foreach (var t in floats)
             {
-                var w = OceanCoords.ToWeb(t.position);
-                t.position = new Vector3(t.position.x, OceanWorld.Surface + OceanWater.HeightAt(w.x, w.z, ctx.T, a, c), t.position.z);
+                var w = OceanLife.Web(t.position);
+                t.position = new Vector3(t.position.x, OceanLife.WaveAt(ctx, w.x, w.z, ctx.T), t.position.z);
             }
         }
     }
