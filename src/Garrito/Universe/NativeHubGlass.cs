@@ -58,8 +58,9 @@ public static class NativeHubGlass {
         return field;
     }
     // A clipped scroll view; returns its content, stretched across and anchored to the top.
-    public static RectTransform Scroll(Transform parent, string name, Vector2 position, Vector2 size, float contentHeight) {
-        var viewport = Rect(parent, name, position, size, new Vector2(0, 1));
+    public static RectTransform Scroll(Transform parent, string name, Vector2 position, Vector2 size, float contentHeight) => Scroll(Rect(parent, name, position, size, new Vector2(0, 1)), contentHeight);
+    // Makes a placed rect a clipped vertical scroll view and returns its content.
+    internal static RectTransform Scroll(RectTransform viewport, float contentHeight) {
         viewport.gameObject.AddComponent<RectMask2D>();
         var content = Rect(viewport, "Content", Vector2.zero, new Vector2(0, contentHeight), new Vector2(0, 1));
         content.anchorMax = Vector2.one; content.sizeDelta = new Vector2(0, contentHeight);

@@ -31,12 +31,7 @@ public static class NativeUI {
         return rect;
     }
     // Texts and buttons are placed from the top-left of their parent.
-    public static Text Text(Transform parent, string text, Vector2 position, Vector2 size, int fontSize) {
-        var label = NativeHubGlass.Rect(parent, "Text", position, size, new Vector2(0, 1)).gameObject.AddComponent<Text>();
-        label.font = NativeHubGlass.Font;
-        label.text = text; label.fontSize = fontSize; label.color = Color.white; label.alignment = TextAnchor.UpperLeft; label.raycastTarget = false;
-        return label;
-    }
+    public static Text Text(Transform parent, string text, Vector2 position, Vector2 size, int fontSize) => NativeHubGlass.Label(parent, text, position, size, fontSize);
     public static Button Button(Transform parent, string label, Vector2 position, Vector2 size, UnityAction onClick) {
         var rect = NativeHubGlass.Rect(parent, label, position, size, new Vector2(0, 1));
         var image = rect.gameObject.AddComponent<Image>(); image.color = ButtonColor;
@@ -45,13 +40,6 @@ public static class NativeUI {
         return button;
     }
     // A clipped scroll panel; returns its content, whose parent is the panel itself.
-    public static RectTransform ScrollPanel(Transform parent, Vector2 position, Vector2 size, float contentHeight, Vector2 anchor) {
-        var panel = Panel(parent, position, size, anchor);
-        panel.gameObject.AddComponent<RectMask2D>();
-        var content = NativeHubGlass.Rect(panel, "Content", Vector2.zero, new Vector2(0, contentHeight), new Vector2(0, 1));
-        content.anchorMax = Vector2.one; content.sizeDelta = new Vector2(0, contentHeight);
-        var scroll = panel.gameObject.AddComponent<ScrollRect>(); scroll.viewport = panel; scroll.content = content; scroll.horizontal = false; scroll.movementType = ScrollRect.MovementType.Clamped;
-        return content;
-    }
+    public static RectTransform ScrollPanel(Transform parent, Vector2 position, Vector2 size, float contentHeight, Vector2 anchor) => NativeHubGlass.Scroll(Panel(parent, position, size, anchor), contentHeight);
 }
 }
