@@ -35,6 +35,7 @@ namespace Garrito.Universe
         // Закрывает меню мест.
         public void ClosePlaces() { if (menu) menu.SetActive(false); }
         public bool OverviewActive { get { return Overview && Overview.Active; } }
+        public NativeCatalog Catalog { get { return catalog; } }
         public bool MenuOpen { get { return menu && menu.activeSelf; } }
         public NativeVenue GetVenue(string id)
         {

@@ -17,7 +17,7 @@ public sealed class NativeCityBus : MonoBehaviour {
 
     public IEnumerator Load() {
         stops.Add(new NativePlace { id = "square", title = "Площадь", entry = new Vector3(0f, .3f, 27f) });
-        var ring = Array.FindAll(NativeCatalog.Read().city, p => p.id != "garrito-summit" && !p.id.StartsWith("coast-"));
+        var ring = Array.FindAll(City.Catalog.city, p => p.id != "garrito-summit" && !p.id.StartsWith("coast-"));
         Array.Sort(ring, (a, b) => Mathf.Atan2(a.entry.x, a.entry.z).CompareTo(Mathf.Atan2(b.entry.x, b.entry.z)));
         stops.AddRange(ring);
         var vehicle = GameObject.CreatePrimitive(PrimitiveType.Cube); vehicle.name = "Bus 01";

@@ -78,7 +78,7 @@ public sealed class NativeCityCommerce : MonoBehaviour {
     void Start() {
         var chip = NativeCityChip.Chip(transform, "Покупки", 156, () => panel.SetActive(!panel.activeSelf));
         var rect = NativeCityChip.Panel(chip, "МАГАЗИНЫ И УСЛУГИ", Shops.Length); panel = rect.gameObject;
-        var city = NativeCatalog.Read().city;
+        var city = City.Catalog.city;
         for(int i = 0; i < Shops.Length; i++) {
             var place = Array.Find(city, p => p.id == Shops[i]);
             if(place != null) NativeUI.Button(rect, place.title + "  →", new Vector2(18, -56 - i * 52), new Vector2(404, 44), () => { panel.SetActive(false); City.StartCoroutine(City.Visit(place)); });
@@ -98,7 +98,7 @@ public sealed class NativeCityActivities : MonoBehaviour {
     public bool Riding { get; private set; }
 
     void Start() {
-        wheel = Array.Find(NativeCatalog.Read().city, p => p.id == "wheel");
+        wheel = Array.Find(City.Catalog.city, p => p.id == "wheel");
         chip = NativeCityChip.Chip(transform, "Колесо · прокатиться", 222, Ride);
     }
     void Ride() {
