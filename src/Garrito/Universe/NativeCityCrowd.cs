@@ -13,6 +13,7 @@ public sealed class NativeCityCrowd : MonoBehaviour {
     const float Spread = 95f;
     sealed class Walker { public Transform body; public Vector3 target; public float speed; }
     readonly List<Walker> walkers = new List<Walker>();
+    readonly int[] seen = new int[3];
     readonly System.Random random = new System.Random(11);
     Transform root;
     NativeCrowdHud hud;
@@ -54,7 +55,7 @@ public sealed class NativeCityCrowd : MonoBehaviour {
     void Update() {
         var view = City && City.Visitor && City.Visitor.View ? City.Visitor.View : Camera.main;
         Error = view ? null : "Нет камеры города: жителей не видно";
-        int[] seen = new int[3];
+        System.Array.Clear(seen, 0, seen.Length);
         foreach(var walker in walkers) {
             var position = walker.body.position; var way = walker.target + Vector3.up - position;
             if(way.magnitude < .5f) walker.target = Somewhere();
