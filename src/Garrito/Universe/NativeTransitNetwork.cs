@@ -11,8 +11,7 @@ public sealed class NativeTransitNetwork : MonoBehaviour {
         public Vector3 Point(float t) { float u = 1f - t; return u * u * from + 2f * u * t * control + t * t * to; }
     }
 
-    readonly Dictionary<string, GameObject> lines = new Dictionary<string, GameObject>();
-    readonly Dictionary<string, NativeRoute> routes = new Dictionary<string, NativeRoute>();
+    readonly List<(NativeRoute route, GameObject line)> lines = new List<(NativeRoute, GameObject)>();
 
     public static RouteCurve RoutePath(NativeRoute route, NativePlanet from, NativePlanet to) {
         float length = Vector3.Distance(from.position, to.position);
@@ -33,13 +32,13 @@ public sealed class NativeTransitNetwork : MonoBehaviour {
             line.sharedMaterial = baseMaterial; line.widthMultiplier = route.kind == "hyperloop" ? .35f : .18f;
             line.positionCount = samples + 1;
             for(int i = 0; i <= samples; i++) line.SetPosition(i, curve.Point(i / (float)samples));
-            network.lines[route.id] = line.gameObject; network.routes[route.id] = route;
+            network.lines.Add((route, line.gameObject));
         }
         return network;
     }
 
-    public void ShowAll() { foreach(var line in lines.Values) line.SetActive(true); }
-    public void ShowRoute(string routeId) { foreach(var pair in lines) pair.Value.SetActive(pair.Key == routeId); }
-    public void ShowConnections(string planetId) { foreach(var pair in lines) pair.Value.SetActive(routes[pair.Key].from == planetId || routes[pair.Key].to == planetId); }
+    public void ShowAll() { foreach(var (_, line) in lines) line.SetActive(true); }
+    public void ShowRoute(string routeId) { foreach(var (route, line) in lines) line.SetActive(route.id == routeId); }
+    public void ShowConnections(string planetId) { foreach(var (route, line) in lines) line.SetActive(route.from == planetId || route.to == planetId); }
 }
 }
