@@ -111,8 +111,7 @@ namespace Garrito.Insecta.Integration
 
         public static bool TryLoadBoundary(string json, string run, out CrossStoryBiographyPackage package)
         {
-            package = null; CrossStoryBiographyPackage read;
-            try { read = JsonUtility.FromJson<CrossStoryBiographyPackage>(json); } catch (Exception) { return false; }
+            package = null; var read = LivingDistrict.Read<CrossStoryBiographyPackage>(json);
             var expected = For(run);
             if (read == null || expected == null || JsonUtility.ToJson(read) != JsonUtility.ToJson(expected)) return false;
             package = read; return true;
@@ -164,9 +163,9 @@ namespace Garrito.Insecta.Integration
             return baseline.Select(e => new BaselineEdge { agent = e.agent, other = e.other, trust = e.trust, debt = e.debt }).ToList();
         }
 
-        public static string SnapshotChecksum(CrossStorySnapshot s) { string own = s.checksum; s.checksum = ""; string h = ScenarioRuntime.Hash(JsonUtility.ToJson(s)); s.checksum = own; return h; }
+        public static string SnapshotChecksum(CrossStorySnapshot s) => ScenarioRuntime.Checksum(s, ref s.checksum);
         static string Family(string action) => Actions.First(a => a.action == action).family;
-        static int StageOf(string id) => id != null && id.Length == 3 && id.StartsWith("BP") && id[2] >= '0' && id[2] <= '9' ? id[2] - '0' : -1;
+        static int StageOf(string id) => ThirdRouteRuntime.StageOf("BP", 9, id);
 
         // The same T1 for every run; only the biography it brings differs.
         public void Restart(string run)
@@ -181,18 +180,15 @@ namespace Garrito.Insecta.Integration
 
         public void Tick(float dt)
         {
-            var l = living.State; int stage = StageOf(State.stageId);
-            if (stage >= 9 || l.time < 10f + stage * StageLength) return;
-            stage++;
-            State.stageId = Context.stageId = "BP" + stage; Context.pressure = stage >= 2 && stage <= 7;
-            State.events.Add(new ScenarioEvent { kind = "StageEntered", stageId = State.stageId, time = l.time, causes = new List<string> { l.events[l.events.Count - 1].id } });
+            var l = living.State; int stage = ThirdRouteRuntime.Advance("BP", 9, 10f, StageLength, l, ref State.stageId, State.events);
+            if (stage < 0) return;
+            Context.stageId = State.stageId; Context.pressure = stage >= 2 && stage <= 7;
             if (stage == 2) { world.PumpActive = false; l.promise = "broken"; }
             if (stage == 8 && !world.PumpActive) { world.PumpActive = true; l.promise = "mended"; }
             if (stage == 9) State.status = "complete";
         }
 
         // --- the residents' side ---
-        static Vector3 Place(int place, LivingAgent a, LivingDistrict d) => place == 0 ? LivingNavigation.Pump : place == 1 ? LivingNavigation.Hub : place == 3 ? LivingNavigation.Refuge : a.home;
         static float Round(float v) => Mathf.Round(v * 100) / 100;
         static readonly string[] Observed = { "bp-pressure", "bp-account", "pump-running", "refuge-water" };
         bool KnowsWayRound(string agent) => Context.biography.Agent(agent).beliefs.Any(b => b.enabled && b.belief.topic == "map-evidence" && b.belief.value >= .5f);
@@ -231,7 +227,7 @@ namespace Garrito.Insecta.Integration
             {
                 var (action, family, place) = Actions[k];
                 var c = new BrokenPromiseCandidateTrace { action = action, family = family, basis = Basis[stage][k], prior = Round(profile.Prior(family)) };
-                c.friction = Round(-.05f * Vector3.Distance(a.position, Place(place, a, district)) - (family == "defy" ? .3f * a.empathy : family == "control" ? .2f * (1 - a.skepticism) : 0));
+                c.friction = Round(-.05f * Vector3.Distance(a.position, ThirdRouteRuntime.Place(place, a)) - (family == "defy" ? .3f * a.empathy : family == "control" ? .2f * (1 - a.skepticism) : 0));
                 c.physical = Round(action == "carry-water" && running.value < .5f && !KnowsWayRound(a.id) ? -.4f : action == "confront-mara" && a.id == "mara" ? -2f : action == "repair-line" && !a.drives.Contains("repair") ? -.3f : 0);
                 foreach (var f in me.history.Where(h => !h.success && h.time < l.time))
                     if (f.action == action) { c.currentHistory -= Mathf.Min(2f, 2 * profile.learning); c.currentSources.Add(f.eventId); }
@@ -255,7 +251,7 @@ namespace Garrito.Insecta.Integration
             trace.eventId = a.taskEvent = district.Record(a.id, "BPDecision", chosen.action + " framed as " + trace.framing + " score " + chosen.score.ToString("0.00"), causes.ToArray());
             Context.decisions.Add(trace);
             a.task = chosen.action; a.step = 0;
-            district.Go(a, Place(Actions.First(x => x.action == chosen.action).place, a, district));
+            district.Go(a, ThirdRouteRuntime.Place(Actions.First(x => x.action == chosen.action).place, a));
             return true;
         }
 
@@ -341,10 +337,9 @@ namespace Garrito.Insecta.Integration
         // as its run imports it, characters, and every decision against its scores and scored sources.
         public bool LoadJson(string json)
         {
-            CrossStorySnapshot snap;
-            try { snap = JsonUtility.FromJson<CrossStorySnapshot>(json); } catch (Exception) { return false; }
+            var snap = LivingDistrict.Read<CrossStorySnapshot>(json);
             if (snap == null || snap.version != Version || snap.context == null || snap.runtime == null || snap.checksum != SnapshotChecksum(snap)) return false;
-            LivingState l; try { l = JsonUtility.FromJson<LivingState>(snap.livingJson); } catch (Exception) { return false; }
+            var l = LivingDistrict.Read<LivingState>(snap.livingJson);
             var c = snap.context; var r = snap.runtime;
             if (!LivingDistrict.Valid(l) || c.characters == null || c.decisions == null || c.relationshipBaseline == null || r.events == null) return false;
             var byId = l.events.ToDictionary(e => e.id); int stage = StageOf(r.stageId);
