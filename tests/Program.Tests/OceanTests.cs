@@ -27,6 +27,7 @@ namespace Program.Tests
             Host.Frames(2);
             Host.Key(KeyCode.E);
             Host.Seconds(2f);
+            Assert.Contains(Boot.Screen, l => l.StartsWith("Куски карты 0/5  ○○○○○"));
             Host.Key(KeyCode.Escape);
             Assert.Equal("play", World.Stage);
         }
@@ -49,7 +50,7 @@ namespace Program.Tests
         public void DiveAndChooseReachPlayAndTheExitLeadsToUniverse()
         {
             using var boot = Start(false);
-            Host.Key(KeyCode.Return);
+            Assert.True(Host.Click("Погрузиться"));
             Assert.Equal("descent", World.Stage);
             Host.Seconds(2.5f);
             Assert.Equal("pick", World.Stage);
@@ -82,6 +83,15 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void AtZeroAirTheCurrentCarriesTheFishToTheSurface()
+        {
+            using var boot = Start();
+            World.Context.Adventure.Tick(62f, World.Player.position);
+            Host.Seconds(3f);
+            Assert.True(World.Player.position.y > OceanWorld.Surface - 1.2f);
+        }
+
+        [Fact]
         public void OpeningAChestNearItCountsItFound()
         {
             using var boot = Start();
@@ -104,6 +114,9 @@ namespace Program.Tests
             Assert.Equal("turned-in", World.Context.Quests.State("compass"));
             Assert.Equal("active", World.Context.Quests.State("land-1"));
             Assert.Equal(1, story.Chapter);
+            Host.Key(KeyCode.J);
+            Assert.Contains("Карта пуста", Boot.Screen);
+            Host.Key(KeyCode.Escape);
             World.Teleport(story.FragmentPos(1));
             Host.Frames(3);
             Assert.True(story.CinematicRunning);
@@ -116,9 +129,16 @@ namespace Program.Tests
             Assert.True(story.JournalOpen);
             Assert.Equal("journal", World.Stage);
             Assert.Contains(Boot.Screen, l => l.Contains("Глава 2. Сейф Нижнего города"));
+            Assert.Contains("Нижний город", Boot.Screen);
+            Assert.DoesNotContain("Карта пуста", Boot.Screen);
+            Assert.Equal(story.JournalEntries.Distinct(), story.JournalEntries);
             Host.Key(KeyCode.Escape);
             Assert.False(story.JournalOpen);
             Assert.Equal("play", World.Stage);
+            World.Teleport(World.AtollMooring + Vector3.down * 2f);
+            Host.Frames(2);
+            Host.Key(KeyCode.E);
+            Assert.Contains(Boot.Screen, l => l.StartsWith("Куски карты 1/5  ●○○○○"));
         }
 
         [Fact]

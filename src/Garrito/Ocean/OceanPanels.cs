@@ -179,6 +179,15 @@ namespace Garrito.Ocean
             rows.text = string.Join("\n", lines);
             log.text = string.Join("\n", m.Log);
             chart.texture = OceanChart.Compose(m.Have, chart.texture as Texture2D);
+            foreach (Transform c in chart.transform) UnityEngine.Object.Destroy(c.gameObject);
+            float k = chart.rectTransform.sizeDelta.x / OceanChart.Size;
+            foreach (var l in OceanChart.Labels(m.Have))
+            {
+                var t = OceanWidgets.Label(chart.transform, l.Text, l.Size * k, l.Bold ? OceanFont.SerifBold : l.Italic ? OceanFont.SerifItalic : OceanFont.Serif, l.Color, TextAlignmentOptions.Center);
+                if (l.Bold && l.Italic) t.fontStyle = FontStyles.Italic;
+                t.rectTransform.anchorMin = t.rectTransform.anchorMax = OceanWidgets.TopLeft;
+                t.rectTransform.anchoredPosition = new Vector2(l.X, l.Size * 0.35f - l.Y) * k;
+            }
         }
     }
 

@@ -64,8 +64,8 @@ namespace Garrito.Ocean
         }
     }
 
-    // Keys and the on-screen controls: the camera's yaw and pitch, the touch jets, and the keys of
-    // each stage (Return dives from orbit, E opens, J the journal, Escape closes, L the lamp).
+    // Keys and the on-screen controls: the camera's yaw and pitch, the touch jets, the dive button in
+    // orbit, and the keys of each stage (E opens, J the journal, Escape closes, L the lamp).
     public sealed class OceanInput
     {
         readonly OceanContext ctx;
@@ -84,7 +84,6 @@ namespace Garrito.Ocean
             if (frame == Time.frameCount) return;
             frame = Time.frameCount;
             if (Down(KeyCode.Escape)) OceanBus.Emit("escape", new OceanEvents.EscapeInfo { Stage = s });
-            if (s == "orbit" && Down(KeyCode.Return)) ctx.Stages.StartDive();
             if (s != "play") return;
             if (Down(KeyCode.E)) ctx.World.TryOpen();
             if (Down(KeyCode.J)) ctx.Story?.ToggleJournal();
@@ -191,8 +190,10 @@ namespace Garrito.Ocean
             OceanEsc.Push(this, Close);
             OceanBus.Emit("atoll-open", hub ?? "home");
             story?.StartOrFinishAtMara();
-            var ui = new OceanStoryCardUi { Say = ctx.Toast };
-            ui.Card = c => ctx.Hud.ShowCard(c.Title, c.Desc, Buttons(c));
+            string sec = "";
+            var ui = new OceanStoryCardUi { Say = ctx.Toast, Sec = (label, value) => sec = label + " " + value };
+            ui.Card = c => ctx.Hud.ShowCard(c.Title, sec + (c.Pips == null ? "" : "  " + string.Join("", Array.ConvertAll(c.Pips, h => h ? "●" : "○")))
+                + (string.IsNullOrEmpty(c.Desc) ? "" : "\n" + c.Desc), Buttons(c));
             story?.AtollCard(ui);
         }
         OceanCardButton[] Buttons(OceanStoryCard c)

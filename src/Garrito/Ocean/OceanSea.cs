@@ -201,7 +201,8 @@ namespace Garrito.Ocean
             float was = Air;
             Air = under ? Mathf.Max(0, Air - dt * 1.6f * AirDrainMultiplier) : Mathf.Min(MaxAir, Air + dt * 25f);
             if (was >= 25 && Air < 25) { OceanBus.Emit("air-low", null); Notice?.Invoke(OceanText.Get("air.low")); }
-            if (was > 0 && Air <= 0) { OceanBus.Emit("air-empty", null); Notice?.Invoke(OceanText.Get("air.empty")); Knockback?.Invoke(Vector3.up * 12f); }
+            if (was > 0 && Air <= 0) { OceanBus.Emit("air-empty", null); Notice?.Invoke(OceanText.Get("air.empty")); }
+            if (Air <= 0 && under) Knockback?.Invoke(Vector3.up * 24f * dt);
             if (was < MaxAir && Air >= MaxAir && !under) OceanBus.Emit("air-refilled", null);
             bool inZone = fortress != null && new Vector2(p.x - fortress.Value.x, p.z - fortress.Value.z).magnitude < fortressRadius;
             if (inZone != FortressWarning) OceanBus.Emit("fortress-zone", inZone);
