@@ -210,9 +210,13 @@ namespace Program.Tests
         public void CharacterSpineVerifierRunsToItsEndWithNoIntegrityFailure()
         {
             using var boot = new Boot("PartnerDemo", 1);
-            var report = Report<CharacterSpineVerifier.Report>(Verify(boot, CharacterSpineVerifier.Run, "CHARACTER_SPINE_VERIFIER_DONE"), "character-spine-verifier.json");
+            var app = Verify(boot, CharacterSpineVerifier.Run, "CHARACTER_SPINE_VERIFIER_DONE");
+            var report = Report<CharacterSpineVerifier.Report>(app, "character-spine-verifier.json");
             Assert.NotEqual("FAIL", report.verdict);
             Assert.True(report.tests.Count(t => t.status == "PASS") > 80);
+            var stages = Report<ThirdRouteState>(app, "character-A-scenario-ledger.json").events.Where(e => e.kind == "StageEntered").ToList();
+            Assert.Equal(8, stages.Count);
+            Assert.All(stages, e => Assert.Empty(e.causes));
         }
 
         [Fact]

@@ -344,7 +344,7 @@ namespace Garrito.Insecta.Integration
             if (!LivingDistrict.Valid(l) || c.characters == null || c.decisions == null || c.relationshipBaseline == null || r.events == null) return false;
             var byId = l.events.ToDictionary(e => e.id); int stage = StageOf(r.stageId);
             if (stage < 0 || c.stageId != r.stageId || r.status != (stage == 9 ? "complete" : "running") || c.pressure != (stage >= 2 && stage <= 7) || r.events.Any(e => e.causes == null || e.causes.Any(x => !byId.ContainsKey(x)))) return false;
-            if (JsonUtility.ToJson(c.relationshipBaseline) != JsonUtility.ToJson(Baseline())) return false;
+            if (string.Join("|", c.relationshipBaseline.Select(JsonUtility.ToJson)) != string.Join("|", Baseline().Select(JsonUtility.ToJson))) return false;
             if (!CrossStoryBiography.TryLoadBoundary(JsonUtility.ToJson(c.biography), r.variant, out _)) return false;
             var profiles = CharacterProfileCatalog.Load().profiles;
             if (c.characters.Count != profiles.Count) return false;

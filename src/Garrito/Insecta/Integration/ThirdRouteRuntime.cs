@@ -111,13 +111,13 @@ namespace Garrito.Insecta.Integration
         // A timed story's stage number from its id ("TR3" is 3), or -1 outside its stages 0 to last.
         internal static int StageOf(string prefix, int last, string id) => id != null && id.Length == 3 && id.StartsWith(prefix) && id[2] >= '0' && id[2] <= '0' + last ? id[2] - '0' : -1;
         // A timed story's clock, shared with the v17 story: the next stage is entered once the district's time
-        // reaches first + stage * length, caused by the ledger's latest event. The stage entered, or -1.
+        // reaches first + stage * length; the clock, not an event, causes it. The stage entered, or -1.
         internal static int Advance(string prefix, int last, float first, float length, LivingState l, ref string stageId, List<ScenarioEvent> events)
         {
             int stage = StageOf(prefix, last, stageId);
             if (stage >= last || l.time < first + stage * length) return -1;
             stageId = prefix + ++stage;
-            events.Add(new ScenarioEvent { kind = "StageEntered", stageId = stageId, time = l.time, causes = new List<string> { l.events[l.events.Count - 1].id } });
+            events.Add(new ScenarioEvent { kind = "StageEntered", stageId = stageId, time = l.time });
             return stage;
         }
 
