@@ -39,7 +39,7 @@ namespace Play
             {
                 case "frames": Host.Frames((int)Number(parts[0])); break;
                 case "seconds": Host.Seconds(Number(parts[0])); break;
-                case "key": Host.Key(Enum.Parse<KeyCode>(parts[0], true), parts.Length > 1 ? (int)Number(parts[1]) : 1); break;
+                case "key": Host.Key(parts[0].Split('+').Select(k => Enum.Parse<KeyCode>(k, true)).ToArray(), parts.Length > 1 ? (int)Number(parts[1]) : 1); break;
                 case "click": if (!Host.Click(rest)) Console.WriteLine("no button: " + rest); break;
                 case "type": if (!Host.Type(rest)) Console.WriteLine("no input field"); break;
                 case "pointer": Host.Pointer(Number(parts[0]), Number(parts[1])); break;

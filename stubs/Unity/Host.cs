@@ -31,7 +31,8 @@ namespace UnityEngine.StandIn
         public static void Frames(int n) { for (int i = 0; i < n; i++) Engine.Frame(); }
         public static void Seconds(float s) => Frames(Mathf.Max(1, Mathf.RoundToInt(s / Time.Step)));
 
-        public static void Key(KeyCode key, int frames = 1) { Input.PressKey(key, frames); Frames(frames); }
+        public static void Key(KeyCode key, int frames = 1) => Key(new[] { key }, frames);
+        public static void Key(KeyCode[] keys, int frames) { foreach (var k in keys) Input.PressKey(k, frames); Frames(frames); }
 
         public static void Pointer(float x, float y) { Input.MoveMouse(new Vector2(x, y)); Frames(1); }
 

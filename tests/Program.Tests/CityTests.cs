@@ -44,7 +44,7 @@ namespace Program.Tests
             Host.Key(KeyCode.RightArrow, 30);
             Assert.True(visitor.forward.z > -.9f);
             start = visitor.position;
-            Input.PressKey(KeyCode.LeftShift, 60); Host.Key(KeyCode.UpArrow, 60);
+            Host.Key(new[] { KeyCode.LeftShift, KeyCode.UpArrow }, 60);
             Assert.True(Flat(visitor.position, start) > walked * 2f);
             Host.Key(KeyCode.C);
             Assert.InRange(Flat(eye.position, visitor.position), 0f, .01f);
