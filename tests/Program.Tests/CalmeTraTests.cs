@@ -170,6 +170,16 @@ namespace Program.Tests
             Assert.Equal(1, director.ActiveEpisodes);
         }
 
+        [Fact]
+        public void ACommandHoldingOneActorLeavesTheOthersToEpisodes()
+        {
+            var executor = new ScriptedExecutor(); var director = new Director(Catalog(2), executor, 5);
+            Assert.True(director.TryReserveCommand("command", new[] { "a1" }, "desk", 10));
+            director.Tick(0); director.Tick(.1f);
+            Assert.Equal(1, director.ActiveEpisodes);
+            Assert.Equal("a2", executor.Started[0].request.actorId);
+        }
+
         // A bench on the ground, and an actor bound to its executor 6 m from it.
         sealed class YardScene : MonoBehaviour
         {

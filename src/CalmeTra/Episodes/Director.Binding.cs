@@ -18,6 +18,6 @@ namespace CalmeTra.Episodes {
    }
    return list;
   }
-  bool Matches(ActorState actor,RoleSlot role)=>actor.episodeId==null&&!producerHeld.Contains(actor.profile.id)&&actor.nextEligible<=now&&actor.energy>=restEnergy;
+  bool Matches(ActorState actor,RoleSlot role)=>actor.episodeId==null&&!producerHeld.Contains(actor.profile.id)&&actor.nextEligible<=now&&actor.energy>=restEnergy&&reservations.Available("actor:"+actor.profile.id,1);
  }
 }

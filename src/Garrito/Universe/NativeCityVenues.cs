@@ -53,18 +53,26 @@ public sealed class NativeHall : MonoBehaviour {
 
 // The city's music: "Музыка" opens the panel of the city's stations; the chosen one plays over the whole city.
 public sealed class NativeCityMusic : MonoBehaviour {
-    static readonly string[] Stations = { "Nova FM · городской поп", "Марина · лаунж у воды", "Комета · ночной джаз" };
+    static readonly string[] Stations = { "Nova FM · городской поп", "Марина · лаунж у воды", "Комета · ночной джаз" }, Clips = { "nova-fm", "marina", "kometa" };
     GameObject panel;
     Text playing;
+    AudioSource source;
     public NativeCity City { get; set; }
     public bool PanelOpen => panel && panel.activeSelf;
 
     void Start() {
+        source = gameObject.AddComponent<AudioSource>(); source.loop = true; source.playOnAwake = false;
         var chip = NativeCityChip.Chip(transform, "Музыка", 90, () => panel.SetActive(!panel.activeSelf));
         var rect = NativeCityChip.Panel(chip, "МУЗЫКА ГОРОДА", Stations.Length + 2); panel = rect.gameObject;
         playing = NativeUI.Text(rect, "Сейчас играет: тишина", new Vector2(18, -56), new Vector2(400, 30), 16);
-        for(int i = 0; i < Stations.Length; i++) { string station = Stations[i]; NativeUI.Button(rect, station, new Vector2(18, -128 - i * 52), new Vector2(404, 44), () => playing.text = "Сейчас играет: " + station); }
-        NativeUI.Button(rect, "Выключить", new Vector2(18, -76), new Vector2(404, 44), () => playing.text = "Сейчас играет: тишина");
+        for(int i = 0; i < Stations.Length; i++) { int station = i; NativeUI.Button(rect, Stations[i], new Vector2(18, -128 - i * 52), new Vector2(404, 44), () => Play(station)); }
+        NativeUI.Button(rect, "Выключить", new Vector2(18, -76), new Vector2(404, 44), () => Play(-1));
+    }
+    // A station's clip (Resources/Native/CityMusic) loops over the city; -1 stops it. The label names what the source plays.
+    void Play(int station) {
+        source.Stop();
+        if(station >= 0) { source.clip = Resources.Load<AudioClip>("Native/CityMusic/" + Clips[station]); source.Play(); }
+        playing.text = "Сейчас играет: " + (source.isPlaying ? Stations[station] : "тишина");
     }
 }
 
