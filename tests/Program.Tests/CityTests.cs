@@ -172,6 +172,20 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void AStationPlaysItsClipOverTheCityUntilSwitchedOff()
+        {
+            using var boot = new Boot("NativeCity");
+            var source = City.GetComponentInChildren<AudioSource>();
+            Assert.True(Host.Click("Музыка") && Host.Click("Марина"));
+            Assert.True(source.isPlaying && source.loop);
+            Assert.Equal("marina", source.clip.name);
+            Assert.Contains("Сейчас играет: Марина · лаунж у воды", Boot.Screen);
+            Assert.True(Host.Click("Выключить"));
+            Assert.False(source.isPlaying);
+            Assert.Contains("Сейчас играет: тишина", Boot.Screen);
+        }
+
+        [Fact]
         public void CrowdPanelChangesThePopulation()
         {
             using var boot = new Boot("NativeCity");
