@@ -44,7 +44,7 @@ namespace Program.Tests
             Host.Key(KeyCode.RightArrow, 30);
             Assert.True(visitor.forward.z > -.9f);
             start = visitor.position;
-            Input.PressKey(KeyCode.LeftShift, 60); Host.Key(KeyCode.UpArrow, 60);
+            Host.Key(new[] { KeyCode.LeftShift, KeyCode.UpArrow }, 60);
             Assert.True(Flat(visitor.position, start) > walked * 2f);
             Host.Key(KeyCode.C);
             Assert.InRange(Flat(eye.position, visitor.position), 0f, .01f);
@@ -169,6 +169,20 @@ namespace Program.Tests
             Assert.True(Host.Click("Во вселенную"));
             Host.Frames(2);
             Assert.Equal("Universe", Host.ActiveScene);
+        }
+
+        [Fact]
+        public void AStationPlaysItsClipOverTheCityUntilSwitchedOff()
+        {
+            using var boot = new Boot("NativeCity");
+            var source = City.GetComponentInChildren<AudioSource>();
+            Assert.True(Host.Click("Музыка") && Host.Click("Марина"));
+            Assert.True(source.isPlaying && source.loop);
+            Assert.Equal("marina", source.clip.name);
+            Assert.Contains("Сейчас играет: Марина · лаунж у воды", Boot.Screen);
+            Assert.True(Host.Click("Выключить"));
+            Assert.False(source.isPlaying);
+            Assert.Contains("Сейчас играет: тишина", Boot.Screen);
         }
 
         [Fact]
