@@ -86,7 +86,7 @@ namespace Program.Tests
         public void AtZeroAirTheCurrentCarriesTheFishToTheSurface()
         {
             using var boot = Start();
-            World.Context.Adventure.Tick(62f, World.Player.position);
+            for (int i = 0; i < 62 * 60; i++) World.Context.Adventure.Tick(1f / 60f, World.Player.position);
             Host.Seconds(3f);
             Assert.True(World.Player.position.y > OceanWorld.Surface - 1.2f);
         }
