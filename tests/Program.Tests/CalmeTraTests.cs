@@ -218,6 +218,20 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void AnActorRunningOffTheGroundIsPutBackAndItsActionEnds()
+        {
+            using var boot = new Boot("Yard", 2, ("Yard", typeof(YardScene)));
+            var actor = UnityEngine.Object.FindAnyObjectByType<NovaActorExecutor>();
+            NovaActionResult result = null; actor.Completed += r => result = r;
+            actor.Begin(new NovaActionRequest { actorId = "tester", actionId = "run", destination = new Vector3(0, 0, -25) });
+            Host.Seconds(8);
+            Assert.Equal(1, actor.RecoveryCount);
+            Assert.Equal(NovaActionStatus.Cancelled, result.status);
+            Assert.Equal(NovaBodyState.Walking, actor.State);
+            Assert.True(actor.transform.position.z > -15.1f && actor.transform.position.y > -.1f);
+        }
+
+        [Fact]
         public void PilotInTheCampusRunsEpisodesToSuccess()
         {
             using var boot = new Boot("NativeCalmeTra");

@@ -376,6 +376,7 @@ namespace CalmeTra.Actions
                 // travel/run animation used while approaching.
                 State = routePosture;
                 TickMotion(target.normalized, Mathf.Min(requested, target.magnitude / dt), dt);
+                if (request == null) return;   // a recovery during the step relocated the actor and ended the action
                 State = NovaBodyState.Approaching;
                 if ((transform.position - previousRoute).sqrMagnitude > .015f) { routeStall = 0; previousRoute = transform.position; }
                 else routeStall += dt;
@@ -413,7 +414,7 @@ namespace CalmeTra.Actions
             if (State == NovaBodyState.Sitting || State == NovaBodyState.Reading)
             {
                 holdTime += dt;
-                if (request.duration > 0 && holdTime >= request.duration) StartRise();
+                if (cancelPending || request.duration > 0 && holdTime >= request.duration) StartRise();
                 return;
             }
             if (!externalLocomotion || State == NovaBodyState.Airborne)

@@ -53,7 +53,7 @@ namespace CalmeTra.Episodes {
   }
   bool BindLocations(EpisodeTemplate t,int index,Dictionary<string,StationSpec> bound){
    if(index==t.locations.Length)return true;var l=t.locations[index];
-   foreach(var s in catalog.stations.Where(s=>s.verified&&s.capabilities.Contains(l.capability)&&reservations.Available("station:"+s.id,l.slots)).OrderBy(s=>s.id,StringComparer.Ordinal)){bound[l.id]=s;if(t.locations.Take(index+1).Where(x=>bound[x.id].id==s.id).Sum(x=>x.slots)<=s.capacity&&BindLocations(t,index+1,bound))return true;bound.Remove(l.id);}return false;
+   foreach(var s in catalog.stations.Where(s=>s.verified&&s.capabilities.Contains(l.capability)&&reservations.Available("station:"+s.id,l.slots)).OrderBy(s=>s.id,StringComparer.Ordinal)){bound[l.id]=s;if(reservations.Available("station:"+s.id,t.locations.Take(index+1).Where(x=>bound[x.id].id==s.id).Sum(x=>x.slots))&&BindLocations(t,index+1,bound))return true;bound.Remove(l.id);}return false;
   }
   void Start(Candidate candidate){
    string id="episode-"+(++serial);var plan=new Plan{id=id,candidate=candidate,deadline=now+candidate.template.maxDuration};
