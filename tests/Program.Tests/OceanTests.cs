@@ -42,6 +42,7 @@ namespace Program.Tests
             Assert.True(World.HasDistrict("quarter"));
             Assert.Equal("quarter-chest", World.Context.Treasures.All.Single().id);
             Assert.Equal("active", World.Context.Quests.State("compass"));
+            Assert.NotEmpty(GameObject.Find("Sea surface").GetComponent<MeshFilter>().sharedMesh.triangles);
             Assert.Contains("[Погрузиться в Талассу]", Boot.Screen);
             Assert.Contains("Выйти в Галактику", Boot.Screen);
         }
@@ -146,8 +147,8 @@ namespace Program.Tests
         {
             using var boot = Start();
             var story = World.Story;
-            World.Context.Quests.Restore(new[] { "compass", "land-1", "land-2" }.ToDictionary(q => q, q => ("turned-in", 0, 0)));
-            World.Context.Quests.Give("land-3");
+            World.Context.Quests.Restore(new[] { "compass", "land-1", "land-2", "land-3" }.ToDictionary(q => q, q => (q == "land-3" ? "active" : "turned-in", 0, 0)));
+            Assert.Equal("land-3", World.Context.Quests.Active?.Id);
             World.Teleport(story.FragmentPos(3));
             World.Teleport(story.FragmentPos(3));
             Host.Frames(3);
@@ -212,6 +213,11 @@ namespace Program.Tests
             var p = OceanChart.ToPx(OceanChart.Seeds[0].x, OceanChart.Seeds[0].y);
             int x = (int)p.x, y = OceanChart.Size - 1 - (int)p.y;
             Assert.NotEqual(none.GetPixel(x, y), one.GetPixel(x, y));
+            // A translucent stroke is as dark at its joins as along its segments.
+            var c = new OceanCanvas2D(40, 20);
+            c.BeginPath(); c.MoveTo(2, 10); c.LineTo(20, 10); c.LineTo(38, 10);
+            c.Stroke(new Color(0, 0, 0, 0.5f), 4);
+            Assert.Equal(c.Px[10 * 40 + 10].a, c.Px[10 * 40 + 20].a, 3);
         }
 
         static OceanAudio Audio => (OceanAudio)World.Context.Systems.First(s => s is OceanAudio);

@@ -365,7 +365,7 @@ namespace Garrito.Ocean
             var rnd = new System.Random(128);
             for (int i = 0; i < 14; i++)
             {
-                float px = 30f + (float)rnd.NextDouble() * 68f, py = Surface + (float)rnd.NextDouble() * 52f, r = 18f + (float)rnd.NextDouble() * 26f;
+                float px = 30f + (float)rnd.NextDouble() * 68f, py = 38f + (float)rnd.NextDouble() * 52f, r = 18f + (float)rnd.NextDouble() * 26f;
                 c.BeginPath(); c.Rect(0, 0, 128, 128);
                 c.Fill((x, y) => { float d = Mathf.Sqrt((x - px) * (x - px) + (y - py) * (y - py)); return new Color(1, 1, 1, 0.55f * Mathf.Clamp01(1f - d / r)); });
             }

@@ -83,7 +83,7 @@ namespace Garrito.Ocean
             LightBeacon(1f);                 // idempotent end state: the beacon's full bloom, gulls and all
             EnsureGulls();
             ctx.SetRain?.Invoke(null);       // the player's own rain/clear choice, back in force
-            if (!f.sun) ctx.SetHour?.Invoke(16.6f);
+            ctx.SetHour?.Invoke(16.6f);      // the afternoon, also when a skip cut the easing short
             cine?.ResetFinale();
             cine?.Letterbox(false);
             finale = true;

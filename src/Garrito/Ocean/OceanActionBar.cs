@@ -48,7 +48,7 @@ namespace Garrito.Ocean
             int at = 0;
             foreach (var s in slots.Values) if (s.Order <= order) at++;
             shape.transform.SetSiblingIndex(at);
-            Enum.TryParse(key, true, out KeyCode k);
+            Enum.TryParse(key != null && key.Length == 1 && char.IsDigit(key[0]) ? "Alpha" + key : key, true, out KeyCode k);
             slots[id] = new Slot { Button = b, Cooldown = cd, Key = k, Press = onPress, Release = onRelease, Order = order };
         }
 

@@ -121,6 +121,16 @@ namespace Garrito.Ocean
             this.ctx = ctx; ctx.Water = this;
             plane = new GameObject("Sea surface", typeof(MeshFilter), typeof(MeshRenderer)).transform;
             plane.SetParent(ctx.WorldRoot, false);
+            // A grid for the shader's waves, as wide as the world on each side of the camera it follows.
+            const int N = 128; float size = ctx.Data.HalfWorld * 4f;
+            var v = new List<Vector3>(); var tri = new List<int>();
+            for (int z = 0; z <= N; z++)
+                for (int x = 0; x <= N; x++)
+                {
+                    v.Add(new Vector3((x / (float)N - 0.5f) * size, 0f, (z / (float)N - 0.5f) * size));
+                    if (x < N && z < N) { int a = z * (N + 1) + x, b = a + N + 1; tri.AddRange(new[] { a, b, a + 1, a + 1, b, b + 1 }); }
+                }
+            plane.GetComponent<MeshFilter>().sharedMesh = new Mesh { name = "Thalassa sea", vertices = v.ToArray(), triangles = tri.ToArray() };
             plane.GetComponent<MeshRenderer>().sharedMaterial = Material;
         }
         public static void Amplitudes(OceanWeather w, out float waveA, out float waveC)

@@ -29,6 +29,13 @@ namespace Garrito.Ocean
             var m = new Material(Shader.Find(mode == Mode.Lit ? "Universal Render Pipeline/Lit" : "Universal Render Pipeline/Unlit")) { name = name, renderQueue = transparent ? 3000 : 2000 };
             m.SetColor("_BaseColor", color);
             m.SetFloat("_Cull", doubleSided ? 0 : 2);
+            if (transparent)     // URP transparent surface; halos add their light
+            {
+                m.SetFloat("_Surface", 1); m.SetFloat("_Blend", mode == Mode.Halo ? 2 : 0); m.SetFloat("_ZWrite", 0);
+                m.SetFloat("_SrcBlend", (float)BlendMode.SrcAlpha);
+                m.SetFloat("_DstBlend", (float)(mode == Mode.Halo ? BlendMode.One : BlendMode.OneMinusSrcAlpha));
+                m.EnableKeyword("_SURFACE_TYPE_TRANSPARENT"); m.SetOverrideTag("RenderType", "Transparent");
+            }
             r.sharedMaterial = m;
             r.shadowCastingMode = shadows ? ShadowCastingMode.On : ShadowCastingMode.Off;
             r.receiveShadows = shadows;
@@ -101,9 +108,10 @@ namespace Garrito.Ocean
         {
             if (!m) return m;
             var baseColor = m.HasProperty("baseColorFactor") ? m.GetColor("baseColorFactor") : (Color?)null;
+            var emissive = m.HasProperty("emissiveFactor") ? m.GetColor("emissiveFactor") : (Color?)null;
             if (target) m.shader = target;
             if (baseColor != null) m.SetColor("_BaseColor", baseColor.Value);
-            if (m.HasProperty("emissiveFactor")) { m.SetColor("_EmissionColor", m.GetColor("emissiveFactor")); m.EnableKeyword("_EMISSION"); }
+            if (emissive != null) { m.SetColor("_EmissionColor", emissive.Value); m.EnableKeyword("_EMISSION"); }
             return m;
         }
     }
@@ -221,7 +229,7 @@ namespace Garrito.Ocean
                     if (on && h > 0.75f) polys.Add(Disc(b, h));
                 }
             }
-            foreach (var poly in polys) Scan(new List<List<Vector2>> { poly }, (x, y) => p);
+            Scan(polys, (x, y) => p);     // one pass, so overlaps at the joins are painted once
         }
         static List<Vector2> Segment(Vector2 a, Vector2 b, float h)
         {
@@ -231,7 +239,7 @@ namespace Garrito.Ocean
         static List<Vector2> Disc(Vector2 c, float r)
         {
             var l = new List<Vector2>();
-            for (int i = 0; i < 12; i++) l.Add(c + new Vector2(Mathf.Cos(i * Mathf.PI / 6), Mathf.Sin(i * Mathf.PI / 6)) * r);
+            for (int i = 0; i < 12; i++) l.Add(c + new Vector2(Mathf.Cos(i * Mathf.PI / 6), -Mathf.Sin(i * Mathf.PI / 6)) * r);   // wound as the segments are
             return l;
         }
         // Nonzero-winding scanlines at four sub-rows a pixel, exact horizontal coverage per span.

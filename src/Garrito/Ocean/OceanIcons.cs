@@ -74,8 +74,9 @@ namespace Garrito.Ocean
 
         public static void Register(string name, params Part[] parts)
         {
+            Defaults();
             defs[name] = parts;
-            if (cache.TryGetValue(name, out var old) && old) UnityEngine.Object.Destroy(old);
+            if (cache.TryGetValue(name, out var old) && old) { UnityEngine.Object.Destroy(old.texture); UnityEngine.Object.Destroy(old); }
             cache.Remove(name);
         }
 

@@ -615,7 +615,7 @@ public sealed class OceanPhoto : OceanSystem
         var best = Ctx.Bestiary.Best(s.Id);
         // Shown frame = this moment's thumb when this attempt is the
         // slot's best, else the stored best.
-        var disp = best != null && best.Jpeg == jpg ? best : shot;
+        var disp = best != null && best.Jpeg != jpg ? best : shot;
         Last = new LastShot { Id = e0.Id, Stars = s.Stars, Beh = s.BehKey, Shot = disp, IsNew = r.IsNew, IsBest = r.IsBest };
         string tag = r.IsNew ? OceanText.Get("photo.tag.new") : r.IsBest ? OceanText.Get("photo.tag.best") : null;
         // The page title carries the behaviour.

@@ -299,6 +299,7 @@ namespace Garrito.Ocean
             foreach (var kv in saved)
             {
                 if (Active != null && Active.Id == kv.Key && kv.Value.state != "active") Active = null;
+                if (kv.Value.state == "active") Active = new Run { Id = kv.Key, Title = Def(kv.Key)["title"].Str(""), Step = kv.Value.step, Def = Def(kv.Key) };
                 Save(kv.Key, kv.Value.state, kv.Value.step);
             }
         }

@@ -72,7 +72,7 @@ namespace Garrito.Ocean
         public OceanShape Shape { get; private set; }
         public TextMeshProUGUI Label { get; private set; }
         public Image IconImage { get; set; }
-        public HorizontalLayoutGroup Stack => GetComponent<HorizontalLayoutGroup>() ?? gameObject.AddComponent<HorizontalLayoutGroup>();
+        public HorizontalLayoutGroup Stack => OceanWidgets.Ensure<HorizontalLayoutGroup>(gameObject);
         public OceanButtonStyle Style { get; private set; }
         public void Bind(OceanShape shape, TextMeshProUGUI label, OceanButtonStyle style, Action onClick)
         {
@@ -266,7 +266,7 @@ namespace Garrito.Ocean
             Size(s.gameObject, 8, 8, 8, 8);
             return s;
         }
-        public static T Ensure<T>(GameObject go) where T : Component => go.GetComponent<T>() ?? go.AddComponent<T>();
+        public static T Ensure<T>(GameObject go) where T : Component { var c = go.GetComponent<T>(); return c ? c : go.AddComponent<T>(); }
     }
 
     // The ⚙ drawer: the graphics quality, three levels; beside it the sound switch (bus "mute-toggle").
@@ -294,7 +294,7 @@ namespace Garrito.Ocean
         public void Relayout()
         {
             OceanWidgets.Place(gear.GetComponent<RectTransform>(), OceanWidgets.TopRight, new Vector2(-16, hud.Scaler.Narrow ? -64 : -16));
-            OceanWidgets.Place(panel.rectTransform, OceanWidgets.TopRight, new Vector2(-16, -64));
+            OceanWidgets.Place(panel.rectTransform, OceanWidgets.TopRight, new Vector2(-16, hud.Scaler.Narrow ? -112 : -64));
             OceanWidgets.Place(sound.GetComponent<RectTransform>(), OceanWidgets.TopRight, new Vector2(-64, hud.Scaler.Narrow ? -64 : -16));
         }
         public void ApplyStage(string stage)
