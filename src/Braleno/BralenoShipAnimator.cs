@@ -105,6 +105,8 @@ namespace Braleno
         readonly Transform[] flare = new Transform[2];
         Material plumeMat, flashMat;
         Mesh plumeMesh, flareQuad;
+        readonly Dictionary<Mesh, Mesh> plumeMeshes = new Dictionary<Mesh, Mesh>();   // each plume graft's own gradient copy
+        readonly List<Mesh> cutMeshes = new List<Mesh>();
         float flareDiameter = 1f;
         System.Random flareRnd = new System.Random(4113);
         public float[] FlareRolls { get; } = new float[2];
@@ -150,7 +152,8 @@ namespace Braleno
                 if (flareTexture) flashMat.SetTexture(BaseMapId, flareTexture);
             }
             foreach (var g in grafts)
-                if (g.glow == 1 && g.mesh && !plumeMesh) plumeMesh = PlumeGradient(g.mesh);
+                if (g.glow == 1 && g.mesh && !plumeMeshes.ContainsKey(g.mesh))
+                { plumeMeshes[g.mesh] = PlumeGradient(g.mesh); if (!plumeMesh) plumeMesh = plumeMeshes[g.mesh]; }
             if (flareTexture && flashMat)
             {
                 foreach (var g in grafts) if (g.glow == 2 && g.mesh)
@@ -223,7 +226,7 @@ namespace Braleno
                         go.transform.localPosition = src.localPosition;
                         go.transform.localRotation = src.localRotation;
                         go.transform.localScale = src.localScale;
-                        go.AddComponent<MeshFilter>().sharedMesh = cut.Build(part.tris, go.name);
+                        cutMeshes.Add(go.AddComponent<MeshFilter>().sharedMesh = cut.Build(part.tris, go.name));
                         var r = go.AddComponent<MeshRenderer>();
                         r.sharedMaterials = mr.sharedMaterials;
                         r.shadowCastingMode = mr.shadowCastingMode; r.receiveShadows = mr.receiveShadows;
@@ -234,7 +237,7 @@ namespace Braleno
                     var rest = new List<int>();
                     for (int t = 0; t < claimed.Length; ++t) if (!claimed[t]) rest.Add(t);
                     if (rest.Count == 0) mr.enabled = false;
-                    else mf.sharedMesh = cut.Build(rest.ToArray(), mesh.name + " (rest)");
+                    else cutMeshes.Add(mf.sharedMesh = cut.Build(rest.ToArray(), mesh.name + " (rest)"));
                 }
 
                 foreach (var g in grafts)
@@ -246,7 +249,7 @@ namespace Braleno
                     var go = new GameObject(g.pivot + " · graft");
                     go.transform.SetParent(piv, false);
                     go.AddComponent<MeshFilter>().sharedMesh =
-                        (g.glow == 1 && plumeMesh) ? plumeMesh : g.mesh;
+                        (g.glow == 1 && plumeMeshes.TryGetValue(g.mesh, out var gradient) && gradient) ? gradient : g.mesh;
                     var mr = go.AddComponent<MeshRenderer>();
                     // Glow meshes must use the additive materials, else lit shading
                     // paints a grey panel over the tube/flash.
@@ -604,7 +607,8 @@ namespace Braleno
         {
             if (plumeMat) Destroy(plumeMat);
             if (flashMat) Destroy(flashMat);
-            if (plumeMesh) Destroy(plumeMesh);
+            foreach (var m in plumeMeshes.Values) if (m) Destroy(m);
+            foreach (var m in cutMeshes) if (m) Destroy(m);
             if (flareQuad) Destroy(flareQuad);
         }
 

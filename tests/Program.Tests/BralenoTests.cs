@@ -128,6 +128,8 @@ namespace Program.Tests
             anim.tracks.Add(new BralenoShipAnimator.Track { clip = "warp_open", node = "warp_vane_0_hinge", kind = 1, fps = 2f, q = new[] { Quaternion.identity, open } });
             var rest = new Vector3(1f, 0f, 2f);
             anim.tracks.Add(new BralenoShipAnimator.Track { clip = "turret_side_fire", node = "heavy_1_recoil", kind = 0, fps = 10f, v = new[] { rest, rest, new Vector3(1f, 0f, 1.5f), rest } });
+            foreach (var (pivot, length) in new[] { ("warp_vane_0_hinge", 2f), ("heavy_1_recoil", 5f) })
+                anim.grafts.Add(new BralenoShipAnimator.Graft { pivot = pivot, glow = 1, mesh = new Mesh { vertices = new[] { Vector3.zero, Vector3.right, Vector3.forward * length }, triangles = new[] { 0, 1, 2 } } });
             go.SetActive(true);
             Host.Frames(2);
 
@@ -135,6 +137,8 @@ namespace Program.Tests
             Assert.Equal(1, anim.splitMeshes);
             Assert.Equal(new[] { 0, 1, 2 }, anim.First("warp_vane_0_hinge").GetChild(0).GetComponent<MeshFilter>().sharedMesh.triangles);
             Assert.Equal(3, hull.GetComponent<MeshFilter>().sharedMesh.triangles.Length);
+            foreach (var (pivot, length) in new[] { ("warp_vane_0_hinge", 2f), ("heavy_1_recoil", 5f) })
+                Assert.Equal(length, anim.First(pivot).Find(pivot + " · graft").GetComponent<MeshFilter>().sharedMesh.vertices[2].z);
             var vane = anim.First("warp_vane_0_hinge");
             Assert.True(Quaternion.Angle(Quaternion.identity, vane.localRotation) < 1f);
             Host.Key(KeyCode.LeftShift, 60);
