@@ -220,6 +220,21 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void AResidentWhoMendsTheLineBeforeStageEightMendsThePromise()
+        {
+            using var boot = new Boot("PartnerDemo", 1);
+            var app = App; app.BeginLivingFixture();
+            var runtime = new CrossStoryRuntime(app.World, app.Zone, app.Living); runtime.Restart("A");
+            for (int i = 0; i < 10000 && runtime.State.stageId != "BP5"; i++) { app.World.Tick(.02f); app.Living.Tick(.02f); runtime.Tick(.02f); }
+            Assert.Equal("broken", app.Living.State.promise);
+            var resident = app.Living.State.agents.First(a => runtime.Context.decisions.Any(d => d.agentId == a.id));
+            resident.task = "repair-line"; resident.step = 0;
+            runtime.Reach(app.Living, resident);
+            Assert.True(app.World.PumpActive);
+            Assert.Equal("mended", app.Living.State.promise);
+        }
+
+        [Fact]
         public void CrossStoryVerifierRunsToItsEndWithNoIntegrityFailure()
         {
             using var boot = new Boot("PartnerDemo", 1);

@@ -317,7 +317,7 @@ namespace Garrito.Insecta.Integration
                 case "repair-line0":
                     bool mended = StageOf(State.stageId) >= 5 && !world.PumpActive;
                     acted = district.Record(a.id, "WorldStateChange", mended ? "service line mended, pump running" : world.PumpActive ? "pump already running" : "service line still parted, no spare yet", a.taskEvent);
-                    if (mended) { world.PumpActive = true; district.Believe(a, "pump-running", 1, .9f, a.id, acted); }
+                    if (mended) { world.PumpActive = true; l.promise = "mended"; district.Believe(a, "pump-running", 1, .9f, a.id, acted); }
                     Outcome(district, a, mended, .1f, mended ? "line mended" : "repair did not hold", acted);
                     return true;
                 default:

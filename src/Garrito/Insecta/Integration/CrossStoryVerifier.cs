@@ -451,7 +451,7 @@ namespace Garrito.Insecta.Integration
                         BrokenPromiseCandidateTrace selected = d.candidates.Find((BrokenPromiseCandidateTrace c) => c.action == d.chosenAction);
                         if (strongOverride == null && selected.friction < 0 && selected.biography + selected.currentHistory > 0 && (selected.biographyInputs.Count > 0 || selected.currentSources.Count > 0) && d.candidates.Any((BrokenPromiseCandidateTrace c) => c.action != selected.action && c.score > selected.score - selected.biography - selected.currentHistory + .0001f)) { strongOverride = d; overrideRun = n; }
                         if (changedFailure == null)
-                        foreach (BrokenPromiseCandidateTrace c in d.candidates)
+                        foreach (BrokenPromiseCandidateTrace c in d.candidates.TakeWhile((BrokenPromiseCandidateTrace x) => changedFailure == null))
                             foreach (string src in c.currentSources)
                             {
                                 CharacterAgentState state = s.context.characters.Find((CharacterAgentState x) => x.agentId == d.agentId);

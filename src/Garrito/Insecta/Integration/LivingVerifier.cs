@@ -170,7 +170,7 @@ namespace Garrito.Insecta.Integration
                 yield return Steps(650);
                 app.Controller.RequestTakeoff();
                 wait = 0;
-                while (wait < 180 && app.Controller.State != BodyLocomotionState.Airborne) { Tick(Vector3.zero); if (wait % 50 == 0) yield return null; wait++; }
+                while (wait < 180 && app.Controller.State != BodyLocomotionState.Airborne && active.ticks < Horizon) { Tick(Vector3.zero); if (wait % 50 == 0) yield return null; wait++; }
                 reached = app.Controller.State == BodyLocomotionState.Airborne;
                 app.Controller.Physiology.Mode = FlightMode.Cruise;
             }
