@@ -24,6 +24,7 @@ namespace Program.Tests
             Assert.Contains("18 планета · врата Эридана", Boot.Screen);
             Assert.All(catalog.planets, p => Assert.NotNull(GameObject.Find(p.id).GetComponent<PlanetTarget>()));
             Assert.Equal(catalog.routes.Length, GameObject.Find("Transit routes").transform.childCount);
+            Assert.All(GameObject.Find("Stars").GetComponentsInChildren<MeshRenderer>(), s => Assert.True(Vector3.Dot(-s.transform.forward, -s.transform.position) > 0));
         }
 
         [Fact]

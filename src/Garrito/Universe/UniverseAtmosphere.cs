@@ -15,7 +15,7 @@ public sealed class UniverseAtmosphere : MonoBehaviour {
             var direction = new Vector3((float)random.NextDouble() * 2 - 1, (float)random.NextDouble() * 2 - 1, (float)random.NextDouble() * 2 - 1).normalized;
             var star = GameObject.CreatePrimitive(PrimitiveType.Quad);
             Destroy(star.GetComponent<Collider>());
-            star.transform.SetParent(stars, false); star.transform.position = direction * Shell; star.transform.LookAt(Vector3.zero);
+            star.transform.SetParent(stars, false); star.transform.position = direction * Shell; star.transform.rotation = Quaternion.LookRotation(direction); // the quad's face (-z) toward the hub
             star.transform.localScale = Vector3.one * (.6f + 1.4f * (float)random.NextDouble());
             star.GetComponent<Renderer>().sharedMaterial = glow;
         }

@@ -176,6 +176,7 @@ public sealed class UniverseHub : MonoBehaviour {
 
     public void Select(int index) {
         if(!ready || index<0 || index>=catalog.planets.Length) return;
+        traveling=false;
         Selected=index;
         var p=catalog.planets[index];
         title.text=p.title;
