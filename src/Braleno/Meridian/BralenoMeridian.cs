@@ -19,7 +19,7 @@ public sealed class BralenoMeridian : MonoBehaviour {
     }
     void OnEnable() { SceneManager.sceneLoaded += Loaded; }
     void OnDisable() { SceneManager.sceneLoaded -= Loaded; }
-    void Loaded(Scene scene, LoadSceneMode mode) { if(scene.name != "BralenoFlight") Destroy(gameObject); }
+    void Loaded(Scene scene, LoadSceneMode mode) { if(scene.name != BralenoTrip.Flight) Destroy(gameObject); }
     // The hub's "J у Врат — обратно в Меридиан": the flight's return gate leaves J to this object.
     void Update() {
         if(!Input.GetKeyDown(KeyCode.J)) return;

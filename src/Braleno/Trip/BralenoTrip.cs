@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
+using Braleno.Meridian;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
@@ -22,7 +23,7 @@ namespace Braleno.Trip
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
         private static void Boot()
         {
-            if (!BralenoTrip.InBuild("BralenoWarp2")) return;
+            if (!BralenoTrip.InBuild(BralenoTrip.Hyperloop)) return;
             UnityEngine.SceneManagement.SceneManager.sceneLoaded -= OnLoaded;
             UnityEngine.SceneManagement.SceneManager.sceneLoaded += OnLoaded;
             OnLoaded(UnityEngine.SceneManagement.SceneManager.GetActiveScene(),
@@ -30,7 +31,7 @@ namespace Braleno.Trip
         }
         private static void OnLoaded(Scene scene, LoadSceneMode mode)
         {
-            if (scene.name != "BralenoFlight") return;
+            if (scene.name != BralenoTrip.Flight) return;
             if (FindAnyObjectByType<BralenoTripReturn>()) return;
             var go = new GameObject("Trip Return (G)");
             SceneManager.MoveGameObjectToScene(go, scene);
@@ -60,7 +61,7 @@ namespace Braleno.Trip
                 }
             }
             yield return null;
-            universeGlue = GameObject.Find("Meridian Return (Universe)");
+            universeGlue = GameObject.Find(BralenoMeridian.ReturnName);
             BuildUi();
         }
         private void BuildUi()
@@ -194,7 +195,7 @@ namespace Braleno.Trip
                 if (!BralenoTrip.WebPathAllowed(returnUrl)) { why = "return not whitelisted"; return null; }
                 r.returnUrl = returnUrl;
             }
-            r.returnMode = BralenoTrip.InBuild("Universe")
+            r.returnMode = BralenoTrip.InBuild(BralenoTrip.Hub)
                 ? "hub" : "lab";
             if (string.IsNullOrEmpty(tripId)) { why = "no trip id"; return null; }
             string v = BralenoTrip.Validate(r);
