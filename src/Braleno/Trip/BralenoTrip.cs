@@ -105,11 +105,11 @@ namespace Braleno.Trip
             if (ship && gate)
                 GateDistance = Vector3.Distance(ship.transform.position,
                                                 gate.transform.position + gateOffset);
-            bool search = hud && hud.helpOpen;
+            bool helpOpen = hud && hud.helpOpen;
             if (prompt)
             {
                 string key = LabKeys && !universeGlue ? "G / J" : "G";
-                if (search)
+                if (helpOpen)
                     prompt.text = "";
                 else if (NearGate)
                     prompt.text = universeGlue
@@ -124,9 +124,9 @@ namespace Braleno.Trip
                          || (LabKeys && !universeGlue && Input.GetKeyDown(KeyCode.J));
             if (press)
             {
-                if (NearGate || search) Request(); else farToast = Time.unscaledTime;
+                if (NearGate || helpOpen) Request(); else farToast = Time.unscaledTime;
             }
-            if (search && HelpButton && Input.GetMouseButtonDown(0)
+            if (helpOpen && HelpButton && Input.GetMouseButtonDown(0)
                 && RectTransformUtility.RectangleContainsScreenPoint(HelpButton, Input.mousePosition, null))
                 Request();
         }
