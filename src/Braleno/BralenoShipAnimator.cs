@@ -167,7 +167,7 @@ namespace Braleno
                     f.transform.SetParent(transform, false);
                     f.AddComponent<MeshFilter>().sharedMesh = flareQuad;
                     var mr = f.AddComponent<MeshRenderer>();
-                    mr.sharedMaterial = flashMat; mr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off; mr.receiveShadows = false;
+                    mr.sharedMaterial = flashMat; mr.shadowCastingMode = ShadowCastingMode.Off; mr.receiveShadows = false;
                     f.SetActive(false);
                     flare[i] = f.transform;
                 }
@@ -256,7 +256,7 @@ namespace Braleno
                     if (g.glow == 1 && plumeMat) mr.sharedMaterial = plumeMat;
                     else if (g.glow == 2 && flashMat) mr.sharedMaterial = flashMat;
                     else mr.sharedMaterials = g.materials;
-                    if (g.glow != 0) mr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+                    if (g.glow != 0) mr.shadowCastingMode = ShadowCastingMode.Off;
                     ++builtGrafts;
                 }
             }

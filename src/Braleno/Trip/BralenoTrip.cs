@@ -24,10 +24,10 @@ namespace Braleno.Trip
         private static void Boot()
         {
             if (!BralenoTrip.InBuild(BralenoTrip.Hyperloop)) return;
-            UnityEngine.SceneManagement.SceneManager.sceneLoaded -= OnLoaded;
-            UnityEngine.SceneManagement.SceneManager.sceneLoaded += OnLoaded;
-            OnLoaded(UnityEngine.SceneManagement.SceneManager.GetActiveScene(),
-                     UnityEngine.SceneManagement.LoadSceneMode.Single);
+            SceneManager.sceneLoaded -= OnLoaded;
+            SceneManager.sceneLoaded += OnLoaded;
+            OnLoaded(SceneManager.GetActiveScene(),
+                     LoadSceneMode.Single);
         }
         private static void OnLoaded(Scene scene, LoadSceneMode mode)
         {
