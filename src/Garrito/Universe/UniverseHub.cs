@@ -22,8 +22,8 @@ public sealed class UniverseHub : MonoBehaviour {
     readonly List<Material> pulses = new();
     static readonly Vector3 OverviewFocus = new Vector3(-1f, 3f, -4f);
     Vector3 focus = OverviewFocus, targetFocus = OverviewFocus;
-    float yaw = -32f, pitch = 25f, distance = 112f;
-    float targetYaw = -32f, targetPitch = 25f, targetDistance = 112f;
+    float yaw = -32f, pitch = 25f, distance = OverviewDistance;
+    float targetYaw = -32f, targetPitch = 25f, targetDistance = OverviewDistance;
     const float OverviewDistance = 112f;
     readonly HashSet<int> uiTouches = new();
     int worldFinger = -1;
