@@ -464,9 +464,8 @@ public sealed class UniverseHub : MonoBehaviour {
             if(other==null) continue;
             int index=Array.FindIndex(catalog.planets,p=>p.id==other);
             if(index<0) continue;
-            NativeRoute chosen=route;int target=index;
             string kind=route.kind=="hyperloop"?"ГИПЕРЛУП":route.kind=="bridge"?"МОСТ":route.kind=="flight"?"ПОЛЁТ":"ШАТТЛ";
-            Button row=NativeHubGlass.Button(connectionContent,"",new Vector2(4,-count*70),new Vector2(316,62),()=>TravelTo(chosen,target));
+            Button row=NativeHubGlass.Button(connectionContent,"",new Vector2(4,-count*70),new Vector2(316,62),()=>TravelTo(route,index));
             NativeHubGlass.Label(row.transform,kind,new Vector2(15,-8),new Vector2(270,19),10,NativeHubGlass.Accent);
             var label=NativeHubGlass.Label(row.transform,catalog.planets[index].title+"  →",new Vector2(15,-28),new Vector2(285,28),16);
             label.resizeTextForBestFit=true;label.resizeTextMinSize=12;label.resizeTextMaxSize=16;count++;
