@@ -240,8 +240,8 @@ namespace Garrito.Universe
             studioPortrait = portrait.GetComponent<Renderer>();
             Ring(studio, "Studio halo", new Vector3(-.1f, .06f, -.26f), 1.9f, .035f, gold, Quaternion.identity);
             Box(studio, "Publishing phone frame", new Vector3(1.33f, -.6f, 1f), new Vector3(.76f, 1.43f, .14f), screen);
-            var studioPointer = Shape(studio, PrimitiveType.Quad, "Publishing phone screen", new Vector3(1.33f, -.6f, .91f), new Vector3(.65f, 1.23f, 1f), portraits[0]);
-            phonePortrait = studioPointer.GetComponent<Renderer>();
+            var phoneScreen = Shape(studio, PrimitiveType.Quad, "Publishing phone screen", new Vector3(1.33f, -.6f, .91f), new Vector3(.65f, 1.23f, 1f), portraits[0]);
+            phonePortrait = phoneScreen.GetComponent<Renderer>();
             Label(studio, "СТУДИЯ АВТОРА", new Vector3(0, 2.32f, 0), .64f, gold.color, Quaternion.identity);
             socials = new GameObject("Ten social satellites").transform; socials.SetParent(host, false); socials.localPosition = Position(dataset.layout.socialsDesktop);
             for (int i = 0; i < dataset.channels.Length; i++)
