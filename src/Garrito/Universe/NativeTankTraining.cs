@@ -82,7 +82,7 @@ namespace Garrito.Universe
             var bottle=Material(new Color(.3f,.86f,.44f)); var cap=Material(new Color(.96f,.8f,.23f));
             for(int i=0;i<BottleCount;i++)
             {
-                float distance=45+i*(track.length-90)/42f; var f=Frame(distance); float lane=i%3==0?0:i%2==0?2.4f:-2.4f;
+                float distance=45+i*(track.length-90)/BottleCount; var f=Frame(distance); float lane=i%3==0?0:i%2==0?2.4f:-2.4f;
                 var item=new GameObject("Fresh Bar bottle "+(i+1)); item.transform.SetParent(transform,false); item.transform.position=f.centre+f.side*lane+Vector3.up*1.15f;
                 Block("Bottle body",item.transform.position,new Vector3(.7f,1.55f,.7f),bottle,PrimitiveType.Cylinder).transform.SetParent(item.transform,true);
                 Block("Bottle cap",item.transform.position+Vector3.up*.9f,new Vector3(.5f,.25f,.5f),cap,PrimitiveType.Cylinder).transform.SetParent(item.transform,true);
@@ -136,7 +136,7 @@ namespace Garrito.Universe
             int lap=Mathf.Clamp(Mathf.FloorToInt(Mathf.Max(0,p.s)/track.length),0,Laps);
             if(lap>currentLap&&lap<Laps){currentLap=lap;for(int i=0;i<BottleCount;i++){taken[i]=false;bottles[i].SetActive(true);}notice.text="Круг "+(lap+1)+" из "+Laps;}
             if(p.s>=track.length*Laps){finished=true;notice.text=$"Финиш! Место {Rank()} из 6 · бутылок: {score}. Enter — новый заезд";return;}
-            for(int i=0;i<BottleCount;i++)if(!taken[i]){float bs=45+i*(track.length-90)/42f+currentLap*track.length;if(Mathf.Abs(p.s-bs)>3.5f)continue;var pos=bottles[i].transform.position;var f=Frame(p.s);if(Vector3.Distance(f.centre+f.side*p.lane+Vector3.up*1.15f,pos)<2.5f){taken[i]=true;bottles[i].SetActive(false);score++;}}
+            for(int i=0;i<BottleCount;i++)if(!taken[i]){float bs=45+i*(track.length-90)/BottleCount+currentLap*track.length;if(Mathf.Abs(p.s-bs)>3.5f)continue;var pos=bottles[i].transform.position;var f=Frame(p.s);if(Vector3.Distance(f.centre+f.side*p.lane+Vector3.up*1.15f,pos)<2.5f){taken[i]=true;bottles[i].SetActive(false);score++;}}
         }
         private int Rank(){int rank=1;for(int i=1;i<racers.Length;i++)if(racers[i].s>racers[0].s)rank++;return rank;}
         private void MoveActors(){for(int i=0;i<racers.Length;i++){var r=racers[i];if(r==null||!r.model)continue;var f=Frame(r.s);r.model.position=f.centre+f.side*r.lane+Vector3.up*.13f;r.model.rotation=Quaternion.LookRotation(f.forward,Vector3.up);}}
