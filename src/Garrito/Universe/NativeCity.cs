@@ -328,10 +328,10 @@ namespace Garrito.Universe
             {
                 if (Input.GetKeyDown(KeyCode.F5)) Spaceport.Go("A");
                 // F2–F4 ведут к прибрежным районам.
-                var carrierRegions = new[] { "coast-villas", "coast-artdeco", "coast-skyline" };
-                for (int ri = 0; ri < carrierRegions.Length; ri++)
+                var regionIds = new[] { "coast-villas", "coast-artdeco", "coast-skyline" };
+                for (int ri = 0; ri < regionIds.Length; ri++)
                     if (Input.GetKeyDown(KeyCode.F2 + ri))
-                        StartCoroutine(Visit(Array.Find(catalog.city, p => p.id == carrierRegions[ri])));
+                        StartCoroutine(Visit(Array.Find(catalog.city, p => p.id == regionIds[ri])));
             }
             if (menu.activeSelf && Ready && Input.GetKeyDown(KeyCode.Y)) LeaveCity("NativeSummit");
             if (menu.activeSelf && Ready)
@@ -339,7 +339,7 @@ namespace Garrito.Universe
                 // H ведёт в Nova Hall, T — на Nova TV, F — на вечеринку.
                 if (Input.GetKeyDown(KeyCode.H)) StartCoroutine(Visit(Array.Find(catalog.city, p => p.id == "nova-hall")));
                 for (int i = 0; i < catalog.city.Length; i++)
-                    if (PlaceKey(i) <= 9 && Input.GetKeyDown((KeyCode)((int)KeyCode.Alpha0 + PlaceKey(i)))) StartCoroutine(Visit(catalog.city[i]));
+                    if (PlaceKey(i) <= 9 && Input.GetKeyDown(KeyCode.Alpha0 + PlaceKey(i))) StartCoroutine(Visit(catalog.city[i]));
                 if (Input.GetKeyDown(KeyCode.Alpha6)) LeaveCity("Waterfront");
                 if (Input.GetKeyDown(KeyCode.Alpha0)) StartCoroutine(Visit(Array.Find(catalog.city, p => p.id == "wheel")));
                 if (Input.GetKeyDown(KeyCode.T)) StartCoroutine(Visit(Array.Find(catalog.city, p => p.id == "nova-tv")));
