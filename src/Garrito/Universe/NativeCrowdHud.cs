@@ -19,7 +19,7 @@ namespace Garrito.Universe
         float elapsed;
         Coroutine routine;
         int previousCount;
-        public bool PanelOpen => (bool)panel && panel.activeSelf;
+        public bool PanelOpen => panel && panel.activeSelf;
         public bool Benchmarking { get; private set; }
         public float FPS { get; private set; }
         public float P95 { get; private set; }
