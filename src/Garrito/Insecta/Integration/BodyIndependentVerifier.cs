@@ -209,7 +209,7 @@ namespace Garrito.Insecta.Integration
                 Check("signal_attenuation",near>far*2&&near>.012f,"near="+near+" far="+far+" explicit stationary sensor fixtures");
                 c.Body.position=moving.Position+Vector3.up*.35f; Physics.SyncTransforms(); app.Sensory.Reset(); app.Sensory.Tick(.1f,Vector3.zero,FlightMode.DriftObserve,true);
                 float clear=Signal(BodySensory.Channel.BiologicalBuzz); nearConfidence=Confidence(BodySensory.Channel.BiologicalBuzz);
-                GameObject blocker=GameObject.CreatePrimitive(PrimitiveType.Cube); blocker.name="VERIFIER explicit occlusion fixture"; blocker.layer=8; blocker.transform.position=moving.Position+Vector3.up*.17f; blocker.transform.localScale=new Vector3(.25f,.02f,.25f); Physics.SyncTransforms();
+                GameObject blocker=GameObject.CreatePrimitive(PrimitiveType.Cube); blocker.name="VERIFIER explicit occlusion fixture"; blocker.layer=DistrictZone.OccluderLayer; blocker.transform.position=moving.Position+Vector3.up*.17f; blocker.transform.localScale=new Vector3(.25f,.02f,.25f); Physics.SyncTransforms();
                 app.Sensory.Reset(); app.Sensory.Tick(.1f,Vector3.zero,FlightMode.DriftObserve,true); float blocked=Signal(BodySensory.Channel.BiologicalBuzz),blockedConfidence=Confidence(BodySensory.Channel.BiologicalBuzz);
                 blocker.GetComponent<Collider>().enabled=false; UnityEngine.Object.Destroy(blocker); Physics.SyncTransforms();
                 Check("signal_occlusion_confidence",blocked<clear*.25f&&blockedConfidence<nearConfidence*.5f,"clear="+clear+" blocked="+blocked+" confidence="+nearConfidence+" -> "+blockedConfidence);

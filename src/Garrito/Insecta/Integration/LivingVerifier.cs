@@ -286,7 +286,7 @@ namespace Garrito.Insecta.Integration
                 string before = app.Living.SaveJson();
                 bool accepted = app.Living.PlayerInteract(new Vector3(100, 100, 100), "toggle-pump") || app.Living.PlayerInteract(new Vector3(100, 100, 100), "pickup");
                 Check("remote_intervention_rejected", !accepted && before == app.Living.SaveJson(), "No mutation from physically distant input");
-                var blocker = GameObject.CreatePrimitive(PrimitiveType.Cube); blocker.name = "VERIFIER isolated lower-lane blocker"; blocker.layer = 8;
+                var blocker = GameObject.CreatePrimitive(PrimitiveType.Cube); blocker.name = "VERIFIER isolated lower-lane blocker"; blocker.layer = DistrictZone.OccluderLayer;
                 blocker.transform.position = LivingNavigation.Hub; blocker.transform.localScale = new Vector3(.18f, .6f, .8f);
                 Physics.SyncTransforms();
                 var start = LivingNavigation.Refuge; var end = LivingNavigation.Pump;
