@@ -235,14 +235,14 @@ namespace Garrito.Insecta.Integration
                     if (reached) yield return RestEast();
                     if (reached)
                     {
-                        yield return Travel(new Vector3(2.15f, .62f, 1.5f));
+                        yield return Travel(LivingNavigation.Pump);
                         Check(name + "_pump_arrival", reached, "endpoint=" + app.Controller.Body.position);
                         if (reached)
                         {
                             if (name == "B")
                             {
                                 Interact("inspect"); Interact("pickup");
-                                yield return Travel(new Vector3(-2.15f, .62f, 1.5f));
+                                yield return Travel(LivingNavigation.Refuge);
                                 Check(name + "_refuge_arrival", reached, "endpoint=" + app.Controller.Body.position);
                                 if (reached) { Interact("deliver"); Interact("report"); }
                             }
