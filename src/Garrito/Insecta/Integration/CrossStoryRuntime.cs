@@ -19,7 +19,7 @@ namespace Garrito.Insecta.Integration
     // What a resident brings from the v16 story: beliefs, ties and strategies, each with the source events it came from.
     [Serializable] public sealed class CrossStoryBiographyPackage
     {
-        public int version = 17, sourceVersion = 16;
+        public int version = CrossStoryRuntime.Version, sourceVersion = ThirdRouteRuntime.Version;
         public string sourceStory = "insecta.third-route", sourceRun, sourceSnapshotHash;
         public List<BiographyAgent> agents = new List<BiographyAgent>();
         public BiographyAgent Agent(string agentId) => agents.Find(a => a.agentId == agentId);

@@ -208,7 +208,7 @@ namespace Garrito.Insecta.Integration
                 ThirdRouteSnapshot v16 = JsonUtility.FromJson<ThirdRouteSnapshot>(sourceAsset.text);
                 LivingState source = JsonUtility.FromJson<LivingState>(v16.livingJson);
                 HashSet<string> valid = new HashSet<string>(source.events.Select((LivingEvent e) => e.id));
-                bool ok = p.version == 17 && p.sourceVersion == 16 && p.sourceStory == "insecta.third-route" && p.sourceSnapshotHash == Hash(sourceAsset.text) && p.agents.Count == 6;
+                bool ok = p.version == CrossStoryRuntime.Version && p.sourceVersion == ThirdRouteRuntime.Version && p.sourceStory == "insecta.third-route" && p.sourceSnapshotHash == Hash(sourceAsset.text) && p.agents.Count == 6;
                 int fields = 0;
                 foreach (BiographyAgent actor in p.agents)
                 {
