@@ -92,10 +92,10 @@ namespace Garrito.Insecta.Integration
                 app.World.Tick(Dt);
                 app.Living.Tick(Dt);
                 string oldStage = runtime.State.stageId;
-                string action = runtime.State.status == "running" || runtime.State.status == "failed-but-advanced" ? string.Join("|", l.agents.Select(a => JsonUtility.ToJson(a))) : "";
+                string agentsBefore = runtime.State.status == "running" || runtime.State.status == "failed-but-advanced" ? string.Join("|", l.agents.Select(a => JsonUtility.ToJson(a))) : "";
                 int payloadStart = l.events.Count;
                 runtime.Tick(Dt);
-                if (oldStage != runtime.State.stageId && (payloadStart != l.events.Count || action != string.Join("|", l.agents.Select(a => JsonUtility.ToJson(a))))) active.stageMutations++;
+                if (oldStage != runtime.State.stageId && (payloadStart != l.events.Count || agentsBefore != string.Join("|", l.agents.Select(a => JsonUtility.ToJson(a))))) active.stageMutations++;
                 active.ticks++; frame++;
                 foreach (var a in l.agents)
                 {
@@ -115,8 +115,8 @@ namespace Garrito.Insecta.Integration
                     }
                     if (e.action == "AuthorityAcknowledged" || e.action == "MaintenanceAttemptFailed" || e.action == "MaintenanceStabilized")
                     {
-                        var a = l.agents.FirstOrDefault(x => x.id == e.actor); var causePump = e.action == "AuthorityAcknowledged" ? LivingNavigation.Checkpoint : LivingNavigation.Pump;
-                        if (a == null || Vector3.Distance(a.position, causePump) > .27f || !LivingNavigation.SegmentClear(a.position, causePump)) active.remoteActions++;
+                        var a = l.agents.FirstOrDefault(x => x.id == e.actor); var place = e.action == "AuthorityAcknowledged" ? LivingNavigation.Checkpoint : LivingNavigation.Pump;
+                        if (a == null || Vector3.Distance(a.position, place) > .27f || !LivingNavigation.SegmentClear(a.position, place)) active.remoteActions++;
                     }
                     if (e.action == "MaintenanceObserved")
                     {
