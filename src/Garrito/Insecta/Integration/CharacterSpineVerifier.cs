@@ -89,17 +89,17 @@ namespace Garrito.Insecta.Integration
             float Account() { var a=app.Living.State; return app.World.Reservoir + app.World.Drained + a.refugeWater + a.playerWater + a.consumed + a.agents.Sum(x=>x.water); }
             void Tick()
             {
-                var before=app.Living.State; var old=before.agents.ToDictionary(a=>a.id,a=>a.position); int first=before.events.Count;
-                app.World.Tick(Dt); app.Living.Tick(Dt); var motionBefore = string.Join("|", before.agents.Select(JsonUtility.ToJson)); runtime.Tick(Dt); if (motionBefore != string.Join("|", before.agents.Select(JsonUtility.ToJson))) active.stageMutations++;
-                active.ticks++; frame++; active.maxResourceError=Mathf.Max(active.maxResourceError,Mathf.Abs(Account()-before.initialWater));
-                foreach(var a in before.agents){ var d=Vector3.Distance(a.position,old[a.id]); active.maxStep=Mathf.Max(active.maxStep,d); if(float.IsNaN(d)||float.IsInfinity(d)||d>.018f)active.discontinuities++; }
-                foreach(var e in before.events.Skip(first))
+                var state=app.Living.State; var old=state.agents.ToDictionary(a=>a.id,a=>a.position); int first=state.events.Count;
+                app.World.Tick(Dt); app.Living.Tick(Dt); var motionBefore = string.Join("|", state.agents.Select(JsonUtility.ToJson)); runtime.Tick(Dt); if (motionBefore != string.Join("|", state.agents.Select(JsonUtility.ToJson))) active.stageMutations++;
+                active.ticks++; frame++; active.maxResourceError=Mathf.Max(active.maxResourceError,Mathf.Abs(Account()-state.initialWater));
+                foreach(var a in state.agents){ var d=Vector3.Distance(a.position,old[a.id]); active.maxStep=Mathf.Max(active.maxStep,d); if(float.IsNaN(d)||float.IsInfinity(d)||d>.018f)active.discontinuities++; }
+                foreach(var e in state.events.Skip(first))
                 {
-                    if(e.action=="MessageReceived"){var m=before.messages.FirstOrDefault(x=>e.detail.StartsWith(x.id+" ")); var r=before.agents.FirstOrDefault(a=>a.id==e.actor); var s=m==null?null:before.agents.FirstOrDefault(a=>a.id==m.sender); if(m==null||r==null||s==null||Vector3.Distance(r.position,s.position)>1.38f||!LivingNavigation.SegmentClear(r.position,s.position)||before.time+.001f<m.due)active.remoteMessages++;}
-                    if(e.action=="CharacterInspectMap"||e.action=="CharacterTestInterface"){var p=before.agents.FirstOrDefault(a=>a.id==e.actor);Vector3?t=LivingNavigation.Pump;if(p==null||Vector3.Distance(p.position,t.Value)>.27f||!LivingNavigation.SegmentClear(p.position,t.Value))active.remoteActions++;}
-                    if(e.action=="CharacterMarkRoute"||e.action=="CharacterCoordinate"){var p=before.agents.FirstOrDefault(a=>a.id==e.actor);Vector3?t=LivingNavigation.Hub;if(p==null||Vector3.Distance(p.position,t.Value)>.27f||!LivingNavigation.SegmentClear(p.position,t.Value))active.remoteActions++;}
-                    if(e.action=="CharacterRestrictAccess"||e.action=="CharacterBypass"){var p=before.agents.FirstOrDefault(a=>a.id==e.actor);Vector3? t=LivingNavigation.Checkpoint;if(p==null||Vector3.Distance(p.position,t.Value)>.27f||!LivingNavigation.SegmentClear(p.position,t.Value))active.remoteActions++;}
-                    if(e.action=="CharacterShelter"){var p=before.agents.FirstOrDefault(a=>a.id==e.actor);Vector3? t=LivingNavigation.Refuge;if(p==null||Vector3.Distance(p.position,t.Value)>.27f||!LivingNavigation.SegmentClear(p.position,t.Value))active.remoteActions++;}
+                    if(e.action=="MessageReceived"){var m=state.messages.FirstOrDefault(x=>e.detail.StartsWith(x.id+" ")); var r=state.agents.FirstOrDefault(a=>a.id==e.actor); var s=m==null?null:state.agents.FirstOrDefault(a=>a.id==m.sender); if(m==null||r==null||s==null||Vector3.Distance(r.position,s.position)>1.38f||!LivingNavigation.SegmentClear(r.position,s.position)||state.time+.001f<m.due)active.remoteMessages++;}
+                    if(e.action=="CharacterInspectMap"||e.action=="CharacterTestInterface"){var p=state.agents.FirstOrDefault(a=>a.id==e.actor);Vector3?t=LivingNavigation.Pump;if(p==null||Vector3.Distance(p.position,t.Value)>.27f||!LivingNavigation.SegmentClear(p.position,t.Value))active.remoteActions++;}
+                    if(e.action=="CharacterMarkRoute"||e.action=="CharacterCoordinate"){var p=state.agents.FirstOrDefault(a=>a.id==e.actor);Vector3?t=LivingNavigation.Hub;if(p==null||Vector3.Distance(p.position,t.Value)>.27f||!LivingNavigation.SegmentClear(p.position,t.Value))active.remoteActions++;}
+                    if(e.action=="CharacterRestrictAccess"||e.action=="CharacterBypass"){var p=state.agents.FirstOrDefault(a=>a.id==e.actor);Vector3? t=LivingNavigation.Checkpoint;if(p==null||Vector3.Distance(p.position,t.Value)>.27f||!LivingNavigation.SegmentClear(p.position,t.Value))active.remoteActions++;}
+                    if(e.action=="CharacterShelter"){var p=state.agents.FirstOrDefault(a=>a.id==e.actor);Vector3? t=LivingNavigation.Refuge;if(p==null||Vector3.Distance(p.position,t.Value)>.27f||!LivingNavigation.SegmentClear(p.position,t.Value))active.remoteActions++;}
                 }
                 CaptureStage();
                 if(active.run=="A"&&historyFork==null&&runtime.State.stageId.StartsWith("TR2",StringComparison.Ordinal)){historyFork=runtime.SaveJson();Write("character-D-frozen-TR2.json",historyFork);}
