@@ -295,9 +295,9 @@ namespace Garrito.Insecta.Integration
                 var previous = start;
                 foreach (var point in route) { nonIntersecting &= LivingNavigation.SegmentClear(previous, point); previous = point; }
                 var position = start;
-                var route2 = new List<Vector3> { end };
+                var direct = new List<Vector3> { end };
                 int index = 0;
-                for (int i = 0; i < 500; i++) LivingNavigation.Advance(ref position, route2, ref index, .48f, Dt, app.World, false);
+                for (int i = 0; i < 500; i++) LivingNavigation.Advance(ref position, direct, ref index, .48f, Dt, app.World, false);
                 Check("blocked_route_no_teleport", (route.Count == 0 || nonIntersecting) && position.x < -.1f && index == 0, "planned=" + route.Count + " direct endpoint=" + position + " index=" + index);
                 blocker.GetComponent<Collider>().enabled = false; UnityEngine.Object.Destroy(blocker);
                 Physics.SyncTransforms();
