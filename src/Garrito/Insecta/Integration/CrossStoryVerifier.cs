@@ -218,20 +218,20 @@ namespace Garrito.Insecta.Integration
                     ok &= actor.profileId == character.profileId && actor.profileVersion == character.profileVersion;
                     foreach (BiographyBelief b in actor.beliefs)
                     {
-                        LivingBelief source0 = living.beliefs.Find((LivingBelief x) => x.topic == b.belief.topic);
-                        ok &= source0 != null && JsonUtility.ToJson(source0) == JsonUtility.ToJson(b.belief) && b.provenance.Count > 0 && b.provenance.All(valid.Contains);
+                        LivingBelief sourceBelief = living.beliefs.Find((LivingBelief x) => x.topic == b.belief.topic);
+                        ok &= sourceBelief != null && JsonUtility.ToJson(sourceBelief) == JsonUtility.ToJson(b.belief) && b.provenance.Count > 0 && b.provenance.All(valid.Contains);
                         fields++;
                     }
                     foreach (BiographyRelationship r in actor.relationships)
                     {
-                        LivingRelationship source0 = living.relationships.Find((LivingRelationship x) => x.other == r.other);
-                        ok &= source0 != null && r.trust == source0.trust && r.debt == source0.debt && r.provenance.Count > 0 && r.provenance.All(valid.Contains);
+                        LivingRelationship sourceTie = living.relationships.Find((LivingRelationship x) => x.other == r.other);
+                        ok &= sourceTie != null && r.trust == sourceTie.trust && r.debt == sourceTie.debt && r.provenance.Count > 0 && r.provenance.All(valid.Contains);
                         fields++;
                     }
                     foreach (BiographyStrategy h in actor.history)
                     {
-                        CharacterStrategyMemory source0 = character.history.Find((CharacterStrategyMemory x) => x.eventId == h.memory.eventId);
-                        ok &= source0 != null && source0.action == h.memory.action && source0.family == h.memory.family && source0.success == h.memory.success && source0.cost == h.memory.cost && h.memory.stageId == "" && h.provenance.All(valid.Contains);
+                        CharacterStrategyMemory sourceMemory = character.history.Find((CharacterStrategyMemory x) => x.eventId == h.memory.eventId);
+                        ok &= sourceMemory != null && sourceMemory.action == h.memory.action && sourceMemory.family == h.memory.family && sourceMemory.success == h.memory.success && sourceMemory.cost == h.memory.cost && h.memory.stageId == "" && h.provenance.All(valid.Contains);
                         fields++;
                     }
                 }
