@@ -188,7 +188,7 @@ namespace Garrito.Insecta.Integration
             void Behaviour()
             {
                 var a=Final("A"); var b=Final("B"); var c=Final("C");
-                // Actual shared evidence, not “same stage”: six independent roles reresent the same T1 gap.
+                // Actual shared evidence, not “same stage”: six independent roles represent the same T1 gap.
                 var sharedA=a.context.decisions.Where(Shared).GroupBy(d=>d.stageId).Where(g=>g.Select(x=>x.agentId).Distinct().Count()==6).OrderByDescending(g=>g.GroupBy(x=>x.agentId).Select(x=>x.First().framing).Distinct().Count()).FirstOrDefault();
                 int framings=sharedA==null?0:sharedA.GroupBy(d=>d.agentId).Select(g=>g.First().framing).Distinct().Count(); int strategies=sharedA==null?0:MaximumDistinctStrategies(sharedA.ToList());
                 CheckIt("shared_pressure_four_framings",framings>=4,"Same stage="+(sharedA==null?"none":sharedA.Key)+" all six observed closure; first shared decision per actor framing count="+framings,true);
