@@ -110,7 +110,7 @@ namespace Garrito.Ocean
                 var m = Glow("beam", OceanGameplayFx.Cone(16, 0), beaconSpin, OceanGameplayFx.Mode.Flat, OceanGameplayFx.Hex(0xfff0c0, 0));
                 m.transform.localPosition = new Vector3(70 * s, 0, 0);
                 m.transform.localRotation = Quaternion.LookRotation(new Vector3(-s, 0, 0));
-                m.transform.localScale = new Vector3(CineDur, CineDur, 70);
+                m.transform.localScale = new Vector3(3.2f, 3.2f, 70);
                 beams.Add(m);
             }
         }
