@@ -22,7 +22,7 @@ namespace Garrito.Ocean
             var c = PlayerPrefs.GetInt(OceanSave.Key("story:chapters"), 0);
             for (int i = 1; i <= 6; i++) if ((c & (1 << (i - 1))) != 0) chapters.Add(i);
             var j = PlayerPrefs.GetString(OceanSave.Key("story:journal"), "");
-            if (j != "") journalLog.AddRange(j.Split('\u001e'));
+            if (j != "") journalLog.AddRange(j.Split(Sep));
             finale = PlayerPrefs.GetInt(OceanSave.Key("story:finale"), 0) == 1;
             unread = PlayerPrefs.GetInt(OceanSave.Key("story:unread"), 0) == 1;
         }
@@ -33,7 +33,7 @@ namespace Garrito.Ocean
             foreach (var n in chapters) c |= 1 << (n - 1);
             PlayerPrefs.SetInt(OceanSave.Key("story:fragments"), f);
             PlayerPrefs.SetInt(OceanSave.Key("story:chapters"), c);
-            PlayerPrefs.SetString(OceanSave.Key("story:journal"), string.Join("\u001e", journalLog));
+            PlayerPrefs.SetString(OceanSave.Key("story:journal"), string.Join(Sep, journalLog));
             PlayerPrefs.SetInt(OceanSave.Key("story:finale"), finale ? 1 : 0);
             PlayerPrefs.SetInt(OceanSave.Key("story:unread"), unread ? 1 : 0);
             PlayerPrefs.Save();
