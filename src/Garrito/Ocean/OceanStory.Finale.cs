@@ -87,8 +87,7 @@ namespace Garrito.Ocean
             cine?.ResetFinale();
             cine?.Letterbox(false);
             finale = true;
-            var j = D["finale"]["journal"];
-            Journal(j.Str(""));
+            Journal(D["finale"]["journal"].Str(""));
             Persist();
             // Put the player down at the island's landing spot.
             var pl = ctx.Player;
