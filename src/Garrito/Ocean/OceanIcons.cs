@@ -373,8 +373,7 @@ namespace Garrito.Ocean
                             // Each segment is a quad plus a disc at each end; a disc is
                             // left off only at the open ends of a stroke without round caps.
                             bool capA = part.round || k > 0 || closed, capB = part.round || k < n - 1 || closed;
-                            var ea = capA ? a : a; var eb = capB ? b : b;
-                            FillPaths(mask, W, new List<List<Vector2>> { new List<Vector2> { ea + nrm, eb + nrm, eb - nrm, ea - nrm } });
+                            FillPaths(mask, W, new List<List<Vector2>> { new List<Vector2> { a + nrm, b + nrm, b - nrm, a - nrm } });
                             if (capA) FillPaths(mask, W, new List<List<Vector2>> { Disc(a, half) });
                             if (capB) FillPaths(mask, W, new List<List<Vector2>> { Disc(b, half) });
                         }
