@@ -84,13 +84,13 @@ namespace Garrito.Ocean
                 if (Has(have, n)) any = true;
                 else all = false;
             }
-            OceanCanvas2D base2 = new OceanCanvas2D(Size, Size);
-            base2.FillAll(C("#16303c"));
+            OceanCanvas2D chart = new OceanCanvas2D(Size, Size);
+            chart.FillAll(C("#16303c"));
             Color grid = new Color(1, 1, 1, 0.05f);
             for (int s = 0; s < Size; s += 64)
             {
-                base2.FillRect(s - 0.5f, 0, 1, Size, grid);
-                base2.FillRect(0, s - 0.5f, Size, 1, grid);
+                chart.FillRect(s - 0.5f, 0, 1, Size, grid);
+                chart.FillRect(0, s - 0.5f, Size, 1, grid);
             }
             float[] m = new float[N * N];
             for (int i = 0; i < m.Length; i++) m[i] = Has(have, mask[i]) ? 1 : 0;
@@ -135,11 +135,11 @@ namespace Garrito.Ocean
                     {
                         int i = y * Size + x;
                         float fx = x + 0.5f, fy = y + 0.5f;
-                        base2.BlendPremul(i, dp, Shade(fx, fy - 7));
-                        base2.BlendPremul(i, pp, Keep(fx, fy));
-                        for (int v = 0; v < 8; v++) base2.BlendPremul(i, pp, Keep(fx - step[v].x, fy - step[v].y));
+                        chart.BlendPremul(i, dp, Shade(fx, fy - 7));
+                        chart.BlendPremul(i, pp, Keep(fx, fy));
+                        for (int v = 0; v < 8; v++) chart.BlendPremul(i, pp, Keep(fx - step[v].x, fy - step[v].y));
                         float keep = Keep(fx, fy);
-                        if (keep > 0) base2.BlendPremul(i, under.Px[i], keep);
+                        if (keep > 0) chart.BlendPremul(i, under.Px[i], keep);
                     }
                 }
                 Color hot = OceanCanvas2D.Premul(Rgba(90, 54, 20, 0.45f));
@@ -152,10 +152,10 @@ namespace Garrito.Ocean
                         if (other == 0 || !Has(have, other)) continue;
                         for (int a = 0; a < 2; a++)
                             for (int b = 0; b < 2; b++)
-                                base2.BlendPremul((py * 2 + a) * Size + px * 2 + b, hot, 1);
+                                chart.BlendPremul((py * 2 + a) * Size + px * 2 + b, hot, 1);
                     }
             }
-            return base2.ToTexture(tex, true, "Thalassa story chart");
+            return chart.ToTexture(tex, true, "Thalassa story chart");
         }
 
         public static byte[] Masks()
