@@ -420,7 +420,7 @@ namespace Garrito.Ocean
                 c.FillRect(fp.x - 9, fp.y - 9, 18, 18, Ink);
                 Label(labels, "story.chart.fortress", fp.x, fp.y + 30, 17);
                 Vector2 bp = ToPx(-420, -420);
-                Color red = C("#2a4a6a");
+                Color blue = C("#2a4a6a");
                 c.BeginPath();
                 c.MoveTo(bp.x - 40, bp.y);
                 c.QuadTo(bp.x - 10, bp.y - 30, bp.x + 30, bp.y - 6);
@@ -429,13 +429,13 @@ namespace Garrito.Ocean
                 c.LineTo(bp.x - 56, bp.y - 12);
                 c.MoveTo(bp.x - 40, bp.y);
                 c.LineTo(bp.x - 56, bp.y + 10);
-                c.Stroke(red, 3);
+                c.Stroke(blue, 3);
                 c.BeginPath();
                 c.MoveTo(bp.x + 18, bp.y - 22);
                 c.QuadTo(bp.x + 14, bp.y - 40, bp.x + 6, bp.y - 46);
                 c.MoveTo(bp.x + 18, bp.y - 22);
                 c.QuadTo(bp.x + 24, bp.y - 40, bp.x + 32, bp.y - 46);
-                c.Stroke(red, 3);
+                c.Stroke(blue, 3);
                 Label(labels, "story.chart.barry", bp.x, bp.y + 34, 18);
 
                 // compass rose
