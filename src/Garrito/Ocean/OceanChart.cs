@@ -185,7 +185,7 @@ namespace Garrito.Ocean
         public static int PieceAt(float px, float py)
         {
             byte[] m = Masks();
-            int x = Mathf.Clamp((int)(px / 2), 0, N - 1), y = Mathf.Clamp((int)(py / 2), 0, N - 1);
+            int x = Mathf.Clamp((int)(px / Cell), 0, N - 1), y = Mathf.Clamp((int)(py / Cell), 0, N - 1);
             return m[y * N + x];
         }
 
