@@ -59,7 +59,7 @@ public sealed class OceanPhoto : OceanSystem
     static readonly HashSet<string> Kinds = new() { "jelly", "turtle", "moray", "crab", "shark", "octopus", "angler", "glowjelly", "otter" };
     static readonly Dictionary<string, float> RangeId = new()
     {
-        ["gull"] = FovMax, ["dolphin"] = 55, ["flyingfish"] = 45, ["guard"] = 45,
+        ["gull"] = 75, ["dolphin"] = 55, ["flyingfish"] = 45, ["guard"] = 45,
     };
     static readonly Dictionary<string, float> Cy = new()
     {
@@ -132,7 +132,7 @@ public sealed class OceanPhoto : OceanSystem
     {
         var cam = Ctx.Camera;
         if (active || Ctx.Stage != "play" || Ctx.Player == null || !Ctx.Player.Transform || !cam) return false;
-        if (Time.unscaledTime - toggled < Slow) return false;
+        if (Time.unscaledTime - toggled < .25f) return false;
         toggled = Time.unscaledTime; toggledFrame = Time.frameCount;
         active = true;
         fov0 = fov = fovT = cam.fieldOfView;
@@ -452,7 +452,7 @@ public sealed class OceanPhoto : OceanSystem
         var cam = Ctx.Camera;
         var co = cam.transform.position;
         float dist = Vector3.Distance(co, c.Pos);
-        if (dist < .3f || dist > (o?.MaxD ?? Mathf.Max(35f, r * FovMin))) return null;
+        if (dist < .3f || dist > (o?.MaxD ?? Mathf.Max(35f, r * 16f))) return null;
         if (cam.worldToCameraMatrix.MultiplyPoint(c.Pos).z > -.2f) return null;     // behind the drone
         var vp = cam.WorldToViewportPoint(c.Pos);
         float nx = vp.x * 2f - 1f, ny = vp.y * 2f - 1f;
