@@ -57,7 +57,7 @@ public sealed class OceanPhoto : OceanSystem
         ["fauna-dolphin"] = "dolphin",
     };
     static readonly HashSet<string> Kinds = new() { "jelly", "turtle", "moray", "crab", "shark", "octopus", "angler", "glowjelly", "otter" };
-    static readonly Dictionary<string, float> RangeId = new()
+    static readonly Dictionary<string, float> MaxDistance = new()
     {
         ["gull"] = 75, ["dolphin"] = 55, ["flyingfish"] = 45, ["guard"] = 45,
     };
@@ -559,7 +559,7 @@ public sealed class OceanPhoto : OceanSystem
         foreach (var raw in Gather())
         {
             var s = Score(raw, SizeOf(raw.Id),
-                RangeId.TryGetValue(raw.Id, out var mx) ? new ScoreOpts { MaxD = mx } : null);
+                MaxDistance.TryGetValue(raw.Id, out var mx) ? new ScoreOpts { MaxD = mx } : null);
             if (s == null) continue;
             float dApp = s.Dc - .35f * s.SizeS;           // "visible and BIG" eases the tie
             if (dApp < bestD) { bestD = dApp; best = s; }
