@@ -679,14 +679,14 @@ public sealed class OceanPhoto : OceanSystem
     void Focus()
     {
         var s = Detect();
-        var beh = s != null ? ById(s.Id) : null;
-        bool focused = beh != null && !s.Place && s.Dc < .5f;
-        view?.SetRing(focused || (beh != null && s.Place), s?.BehKey != null);
-        string key = beh != null ? s.Id + s.Stars + s.BehKey + Mathf.RoundToInt(s.Dist) : "";
+        var entry = s != null ? ById(s.Id) : null;
+        bool focused = entry != null && !s.Place && s.Dc < .5f;
+        view?.SetRing(focused || (entry != null && s.Place), s?.BehKey != null);
+        string key = entry != null ? s.Id + s.Stars + s.BehKey + Mathf.RoundToInt(s.Dist) : "";
         if (focusKey == key) return;
         focusKey = key;
-        if (beh == null) { view?.SetLabel("", "", ""); return; }
-        string name = Ctx.Bestiary.Has(s.Id) ? beh.Name : OceanText.Get("photo.unknown");
+        if (entry == null) { view?.SetLabel("", "", ""); return; }
+        string name = Ctx.Bestiary.Has(s.Id) ? entry.Name : OceanText.Get("photo.unknown");
         if (!s.Place) name = OceanText.Get("photo.nameDist", name, Mathf.RoundToInt(s.Dist));
         view?.SetLabel(name, OceanBestiary.StarStr(s.Stars), s.BehLabel != null ? OceanText.Get("photo.behMark", s.BehLabel) : "");
     }
