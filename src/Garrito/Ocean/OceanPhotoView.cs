@@ -36,9 +36,9 @@ namespace Garrito.Ocean
 		RectTransform ringRt;
 		OceanPainter ring;
 		RectTransform labelRt;
-		TextMeshProUGUI lb;
-		TextMeshProUGUI ls;
-		TextMeshProUGUI le;
+		TextMeshProUGUI nameLabel;
+		TextMeshProUGUI starsLabel;
+		TextMeshProUGUI behLabel;
 		OceanShape top;
 		TextMeshProUGUI topHint;
 		TextMeshProUGUI zoom;
@@ -83,9 +83,9 @@ namespace Garrito.Ocean
 
 		public bool Visible => root && root.gameObject.activeSelf;
 		public bool ResultVisible => resOn;
-		public string LabelText => lb ? lb.text : "";
-		public string StarsText => ls ? ls.text : "";
-		public string BehText => le ? le.text : "";
+		public string LabelText => nameLabel ? nameLabel.text : "";
+		public string StarsText => starsLabel ? starsLabel.text : "";
+		public string BehText => behLabel ? behLabel.text : "";
 		public bool RingLocked => ringLock;
 		public string ResultName => resName ? resName.text : "";
 		public string ResultTag => resTag && resTag.gameObject.activeSelf ? resTagText.text : null;
@@ -175,11 +175,11 @@ namespace Garrito.Ocean
 			labelRt.anchoredPosition = new Vector2(0f, -52f);
 			OceanWidgets.VStack(labelRt.gameObject, 0f, null, TextAnchor.UpperCenter);
 			OceanWidgets.Fit(labelRt.gameObject, true, true);
-			lb = Shadowed(OceanWidgets.Label(labelRt, "", 15f, OceanFont.SansBold, OceanTheme.Ink, TextAlignmentOptions.Center), OceanFont.SansBold);
-			ls = Shadowed(OceanWidgets.Label(labelRt, "", 13f, OceanFont.SansSemibold, OceanTheme.Gold, TextAlignmentOptions.Center), OceanFont.SansSemibold);
-			OceanWidgets.LetterSpacing(ls, 0.08f);
-			le = Shadowed(OceanWidgets.Label(labelRt, "", 12f, OceanFont.SansSemibold, Cream, TextAlignmentOptions.Center), OceanFont.SansSemibold);
-			foreach (var l in new[] { lb, ls, le })
+			nameLabel = Shadowed(OceanWidgets.Label(labelRt, "", 15f, OceanFont.SansBold, OceanTheme.Ink, TextAlignmentOptions.Center), OceanFont.SansBold);
+			starsLabel = Shadowed(OceanWidgets.Label(labelRt, "", 13f, OceanFont.SansSemibold, OceanTheme.Gold, TextAlignmentOptions.Center), OceanFont.SansSemibold);
+			OceanWidgets.LetterSpacing(starsLabel, 0.08f);
+			behLabel = Shadowed(OceanWidgets.Label(labelRt, "", 12f, OceanFont.SansSemibold, Cream, TextAlignmentOptions.Center), OceanFont.SansSemibold);
+			foreach (var l in new[] { nameLabel, starsLabel, behLabel })
 				OceanWidgets.LineHeight(l, 1.3f);
 
 			top = OceanWidgets.Panel(safe, "Top bar", 14f);
@@ -419,13 +419,13 @@ namespace Garrito.Ocean
 
 		public void SetLabel(string name, string stars, string beh)
 		{
-			if (!lb) return;
-			lb.text = name ?? "";
-			ls.text = Stars(stars);
-			le.text = beh ?? "";
-			ls.gameObject.SetActive(!string.IsNullOrEmpty(stars));
-			le.gameObject.SetActive(!string.IsNullOrEmpty(beh));
-			lb.gameObject.SetActive(!string.IsNullOrEmpty(name));
+			if (!nameLabel) return;
+			nameLabel.text = name ?? "";
+			starsLabel.text = Stars(stars);
+			behLabel.text = beh ?? "";
+			starsLabel.gameObject.SetActive(!string.IsNullOrEmpty(stars));
+			behLabel.gameObject.SetActive(!string.IsNullOrEmpty(beh));
+			nameLabel.gameObject.SetActive(!string.IsNullOrEmpty(name));
 		}
 
 		public void SetRing(bool lockOn, bool special)
