@@ -194,8 +194,8 @@ namespace Garrito.Ocean
 			OceanWidgets.Place(top.rectTransform, OceanWidgets.TopCenter, new Vector2(0, -16));
 
 			book = OceanWidgets.Button(safe, OceanText.Get("photo.book"), OceanButtonStyle.Glass, () => photo.OpenBook(false), 13f);
-			((HorizontalOrVerticalLayoutGroup)book.Stack).padding = OceanWidgets.Pad(14f, 14f, 0, 0);
-			((HorizontalOrVerticalLayoutGroup)book.Stack).spacing = 6f;
+			book.Stack.padding = OceanWidgets.Pad(14f, 14f, 0, 0);
+			book.Stack.spacing = 6f;
 			OceanWidgets.Size(book.gameObject, -1f, 44f, -1f, 44f);
 			OceanWidgets.Icon(book.transform, "book", 16f).transform.SetAsFirstSibling();
 			OceanWidgets.Fit(book.gameObject, true, true);
@@ -295,7 +295,7 @@ namespace Garrito.Ocean
 			OceanWidgets.LineHeight(resTip, 1.3f);
 
 			resBtn = OceanWidgets.Button(col, OceanText.Get("photo.toBook"), OceanButtonStyle.Glass, () => photo.OpenBook(true), 12f);
-			((HorizontalOrVerticalLayoutGroup)resBtn.Stack).padding = OceanWidgets.Pad(12f, 12f, 6, 6);
+			resBtn.Stack.padding = OceanWidgets.Pad(12f, 12f, 6, 6);
 			OceanWidgets.Size(resBtn.gameObject, -1f, -1f, -1f, 34f);
 			resBtn.Shape.color = ButtonTint;
 			resBtn.Shape.SetBorder(OceanTheme.Line, 1f);
