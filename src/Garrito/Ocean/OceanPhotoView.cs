@@ -499,7 +499,7 @@ namespace Garrito.Ocean
 			var tex = resImg.texture;
 			float aspect = tex != null ? (float)tex.width / Mathf.Max(1, tex.height) : 16f / 9f;
 			float h = Mathf.Min(140f, w / aspect);
-			resFrameSize.preferredWidth = w = resFrameSize.minWidth = w;
+			resFrameSize.preferredWidth = resFrameSize.minWidth = w;
 			resFrameSize.preferredHeight = resFrameSize.minHeight = h;
 			float frameAspect = w / h;
 			if (aspect > frameAspect)
