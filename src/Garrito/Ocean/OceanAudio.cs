@@ -683,7 +683,7 @@ namespace Garrito.Ocean
             swimGain.Target(k * k * .2f, .15f);
             swimFreq.Target(250f + k * 1100f, .15f);
             bool under = zone == UnderwaterZone;
-            float depth = under ? Mathf.Max(0, 38f - CameraPos.y) : 0;
+            float depth = under ? Mathf.Max(0, OceanWorld.Surface - CameraPos.y) : 0;
             if (under || !muffle.Ramping(now))
                 muffle.Target(under ? 520f + 900f * Mathf.Exp(-depth / 6f) : 18000f,
                     under ? .25f : .4f);

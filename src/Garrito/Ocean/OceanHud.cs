@@ -804,7 +804,7 @@ namespace Garrito.Ocean
             airPill.SetBorder(low ? Color.Lerp(OceanTheme.Line, airC, pulse) : OceanTheme.Line);
             airPill.SetShadow(low ? OceanTheme.Alpha(airC, pulse) : Color.clear, 14f, 3f);
 
-            int depth = Mathf.Max(0, Mathf.RoundToInt(38f - pl.position.y));
+            int depth = Mathf.Max(0, Mathf.RoundToInt(OceanWorld.Surface - pl.position.y));
             if (depth != chipDepthM)
             {
                 chipDepthM = depth;
