@@ -130,12 +130,12 @@ namespace Garrito.Ocean
                 g.Src.PlayScheduled(dsp + .05);
                 g.Started = true; g.Start = now; g.End = now + .05 + gd + .05;
                 b.Head = g; Played?.Invoke(b.Name, head);
-                OceanAudioVoice grr = BedVoice(b, loop, fx, null, now);
-                if (grr != null)
+                OceanAudioVoice loopVoice = BedVoice(b, loop, fx, null, now);
+                if (loopVoice != null)
                 {
-                    grr.Src.loop = true; grr.Src.volume = Mathf.Clamp01(grr.Volume);
-                    grr.Src.PlayScheduled(dsp + .05 + gd);
-                    grr.Started = true; grr.Start = now + .05 + gd; b.Loop = grr;
+                    loopVoice.Src.loop = true; loopVoice.Src.volume = Mathf.Clamp01(loopVoice.Volume);
+                    loopVoice.Src.PlayScheduled(dsp + .05 + gd);
+                    loopVoice.Started = true; loopVoice.Start = now + .05 + gd; b.Loop = loopVoice;
                 }
             }
         }
