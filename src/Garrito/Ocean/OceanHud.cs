@@ -469,8 +469,8 @@ namespace Garrito.Ocean
                 b.Label.font = OceanTheme.Font(OceanFont.Sans);
             }
             back.Label.gameObject.SetActive(!(narrow || shortV));
-            float back32 = narrow || shortV ? 20 : 15;
-            OceanWidgets.Size(back.IconImage.gameObject, back32, back32, back32, back32);
+            float backIcon = narrow || shortV ? 20 : 15;
+            OceanWidgets.Size(back.IconImage.gameObject, backIcon, backIcon, backIcon, backIcon);
             var tle = OceanWidgets.Ensure<LayoutElement>(titlePanel.gameObject);
             tle.minHeight = coarse ? 44 : -1;
             titlePanel.GetComponent<HorizontalLayoutGroup>().padding = coarse ? OceanWidgets.Pad(12, 2, 0, 0) : OceanWidgets.Pad(14, 14, 8, 8);
