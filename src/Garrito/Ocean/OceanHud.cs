@@ -993,10 +993,10 @@ namespace Garrito.Ocean
                 x = cx + ux * t;
                 y = cy + uy * t;
                 float ang = Mathf.Atan2(uy, ux) * Mathf.Rad2Deg + 90;
-                RectTransform erRt = m.EdgeShadow.rectTransform, meRt = m.Edge.rectTransform;
+                RectTransform shadowRt = m.EdgeShadow.rectTransform, edgeRt = m.Edge.rectTransform;
                 var rot = new Vector3(0, 0, -ang);
-                erRt.localEulerAngles = rot;
-                meRt.localEulerAngles = rot;
+                shadowRt.localEulerAngles = rot;
+                edgeRt.localEulerAngles = rot;
             }
             RectTransform rt = m.Root;
             rt.anchorMin = rt.anchorMax = new Vector2(0, 1);
