@@ -4,11 +4,10 @@ using UnityEngine;
 namespace Garrito.Ocean {
 public static class OceanLife
 {
-    const float PI = 3.14159265f;
     public const float SURFACE = 38f;
 
     public static float Heading(float vx, float vz) { return Mathf.Atan2(-vz, vx); }   // web(dx,dz) -> Unity(x,z)
-    public static float AngLerp(float a, float b, float k) { return a + ((b - a + 3 * PI) % (2 * PI) - PI) * k; }
+    public static float AngLerp(float a, float b, float k) { return a + ((b - a + 3 * Mathf.PI) % (2 * Mathf.PI) - Mathf.PI) * k; }
     public static float Smooth(float e0, float e1, float x) { float t = Mathf.Clamp01((x - e0) / (e1 - e0)); return t * t * (3 - 2 * t); }
 
     // JS Math.round rounds halves toward +infinity (Math.round(-8.5) = -8); seeds derived from rounded
