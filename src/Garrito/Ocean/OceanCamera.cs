@@ -170,10 +170,10 @@ namespace Garrito.Ocean
         // Idle-pick orbit around the start point.
         public void PickOrbit()
         {
-            float a = ctx.Start.x, z = ctx.Start.z, t = ctx.T * 0.12f;
+            float x = ctx.Start.x, z = ctx.Start.z, t = ctx.T * 0.12f;
             var camTr = ctx.Camera.transform;
-            camTr.position = new Vector3(a - Mathf.Cos(t) * 18f, 45f, z + Mathf.Sin(t) * 18f);
-            camTr.LookAt(new Vector3(a, 38f, z), Vector3.up);
+            camTr.position = new Vector3(x - Mathf.Cos(t) * 18f, 45f, z + Mathf.Sin(t) * 18f);
+            camTr.LookAt(new Vector3(x, 38f, z), Vector3.up);
             if (!Override.HasValue && ctx.Camera.fieldOfView != ctx.FovBase) ctx.Camera.fieldOfView = ctx.FovBase;
         }
     }
