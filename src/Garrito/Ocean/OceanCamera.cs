@@ -173,7 +173,7 @@ namespace Garrito.Ocean
             float x = ctx.Start.x, z = ctx.Start.z, t = ctx.T * 0.12f;
             var camTr = ctx.Camera.transform;
             camTr.position = new Vector3(x - Mathf.Cos(t) * 18f, 45f, z + Mathf.Sin(t) * 18f);
-            camTr.LookAt(new Vector3(x, 38f, z), Vector3.up);
+            camTr.LookAt(new Vector3(x, OceanWorld.Surface, z), Vector3.up);
             if (!Override.HasValue && ctx.Camera.fieldOfView != ctx.FovBase) ctx.Camera.fieldOfView = ctx.FovBase;
         }
     }
