@@ -62,10 +62,9 @@ public partial class NovaWalk : MonoBehaviour
             Teleport(new Vector3(-8, 7, -5)); cam.transform.position = new Vector3(-11, 12, 8); cam.transform.LookAt(new Vector3(0, 6.5f, 0));
             yield return new WaitForSecondsRealtime(2); yield return MeasurePerf(6); phases.Add(EndPerf(prefix + "-fountains"));
         }
-        var jets = liveJets;
         foreach (bool enabled in new[] { false, true })
         {
-            foreach (var fx in jets.Concat(liveFalls).Concat(liveSplashes)) fx.gameObject.SetActive(enabled);
+            foreach (var fx in liveJets.Concat(liveFalls).Concat(liveSplashes)) fx.gameObject.SetActive(enabled);
             yield return new WaitForSecondsRealtime(1); yield return MeasurePerf(5); phases.Add(EndPerf(enabled ? "optimized-water-on" : "optimized-water-off"));
         }
         NovaEvidence.WriteAllText(output, "performance-check.json", JsonUtility.ToJson(new PerfReceipt {
