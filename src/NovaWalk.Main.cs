@@ -17,7 +17,7 @@ public partial class NovaWalk : MonoBehaviour
     public string output;
 
     Camera cam; Transform player; CharacterController body; Vector3 spawn; float fall;
-    bool qa, maxCamera, performanceOptimized, first, navigation;
+    bool qa, cameraHeld, performanceOptimized, first, navigation;
     bool actionInteractionConsumed, golfInteractionConsumed; object activeGolf; string note = "";
     VillaInfo[] villaData; CampusData campus; List<Renderer>[] interiorRenderers;
     readonly HashSet<string> villaSolids = new HashSet<string>();
@@ -108,7 +108,7 @@ public partial class NovaWalk : MonoBehaviour
             player.Rotate(0, Input.GetAxisRaw("Horizontal") * 100f * Time.deltaTime, 0);
             Step(player.forward * Input.GetAxisRaw("Vertical"), Time.deltaTime, 1.8f, false);
         }
-        if (!maxCamera)
+        if (!cameraHeld)
         {
             cam.transform.position = player.position - player.forward * 4.5f + Vector3.up * 2.4f;
             cam.transform.LookAt(player.position + Vector3.up * 1.5f);

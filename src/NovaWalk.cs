@@ -46,7 +46,7 @@ public partial class NovaWalk : MonoBehaviour
     {
         qa = true;
         var phases = new List<PerfPhase>();
-        maxCamera = true;
+        cameraHeld = true;
         foreach (bool opt in new[] { false, true })
         {
             performanceOptimized = opt;
@@ -73,7 +73,7 @@ public partial class NovaWalk : MonoBehaviour
             screenWidth = Screen.width, screenHeight = Screen.height,
             measuredAt = DateTime.UtcNow.ToString("o"), cpuGpuMeasured = phases.Any(p => p.medianCpuMs > 0 && p.medianGpuMs > 0), phases = phases.ToArray()
         }, true));
-        performanceOptimized = true; maxCamera = false; qa = false; Teleport(spawn);
+        performanceOptimized = true; cameraHeld = false; qa = false; Teleport(spawn);
     }
     void OnDestroy() { gcAllocRecorder.Dispose(); usedMemoryRecorder.Dispose(); drawRecorder.Dispose(); }
 
@@ -113,8 +113,8 @@ public partial class NovaWalk : MonoBehaviour
         var probe = new ShoreProbe { label = label, from = from, to = to, actual = player.position, error = error, grounded = body.isGrounded, passed = error < .2f && Mathf.Abs(player.position.y - to.y) < .22f, contacts = travelContacts.ToArray() };
         results.Add(probe);
         Debug.Log("NOVA_SHORE " + label + " " + probe.passed + " " + player.position + " contacts=" + string.Join("|", travelContacts));
-        maxCamera=true;
-        cam.transform.position = player.position + new Vector3(5,3,6); cam.transform.LookAt(player.position + Vector3.up); Capture(label); yield return new WaitForEndOfFrame(); maxCamera=false;
+        cameraHeld=true;
+        cam.transform.position = player.position + new Vector3(5,3,6); cam.transform.LookAt(player.position + Vector3.up); Capture(label); yield return new WaitForEndOfFrame(); cameraHeld=false;
     }
 
     void SetupVillas()
