@@ -124,10 +124,10 @@ namespace Garrito.Universe
             camera.fieldOfView = 62; camera.nearClipPlane = .08f; camera.farClipPlane = 14000f;
             camera.clearFlags = CameraClearFlags.SolidColor;
             camera.backgroundColor = RenderSettings.fogColor;
-            cameraObject.gameObject.AddComponent<AudioListener>();
+            cameraObject.AddComponent<AudioListener>();
             Visitor.View = camera;
             Visitor.AllowGuidedWalk = false;
-            cameraObject.gameObject.AddComponent<NativeCoastalLighting>();
+            cameraObject.AddComponent<NativeCoastalLighting>();
             catalog = NativeCatalog.Read();
             foreach (var place in catalog.city)
             {
